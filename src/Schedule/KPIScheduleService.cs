@@ -1,0 +1,18 @@
+using Kingdee.BOS.Contracts;
+using Kingdee.BOS.App.KDSService.Schedule.BgService;
+
+namespace Kingdee.BOS.App.KDSService.Schedule
+{
+    public class KPIScheduleService : IScheduleService
+    {
+        /// <summary>
+        /// Each scheduled run builds a fresh KPI service, so no state carries over between runs.
+        /// </summary>
+        public void Run(Context ctx, Core.Schedule.Schedule schedule)
+        {
+            BaseBgService bgService = new AutoCalculateKPIBgService(ctx, schedule);
+            bgService.Excuete();
+        }
+
+    }
+}
