@@ -1,6 +1,5 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.ProductModel;
 using Kingdee.BOS.Verification;
 using Kingdee.BOS.VerificationService;
 using System;

@@ -1,9 +1,7 @@
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.KDSLogService;
 using Kingdee.BOS.Util;
 using System;
 using Kingdee.BOS.KDSReportCommon.Enums;
-using Kingdee.BOS.KDSReportCommon.Instance;
 
 namespace Kingdee.BOS.App.KDSService.Calendar
 {

@@ -1,7 +1,5 @@
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.KDSLogService;
 using Kingdee.BOS.KDSReportCommon.Enums;
-using Kingdee.BOS.KDSReportCommon.Instance;
 using Kingdee.BOS.Util;
 using System;
 

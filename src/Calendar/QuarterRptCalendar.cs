@@ -1,4 +1,3 @@
-using Kingdee.BOS.KDSLogService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,7 +5,6 @@ using System.Data;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.KDSReportCommon.Enums;
-using Kingdee.BOS.KDSReportCommon.Instance;
 
 namespace Kingdee.BOS.App.KDSService.Calendar
 {

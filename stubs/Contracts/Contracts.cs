@@ -1,0 +1,160 @@
+// Stand-in for the platform's service registry and service contracts. ServiceFactory resolves a
+// contract through one table of contract -> type name, as the host does: the project's services
+// by their type names, the platform's own to the stand-ins in this assembly.
+using System;
+using System.Collections.Generic;
+using Kingdee.BOS.Core.DynamicForm;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.Permission;
+using Kingdee.BOS.Core.SqlBuilder;
+using Kingdee.BOS.KDSReportEntity.Entity;
+using Kingdee.BOS.Orm;
+using Kingdee.BOS.Orm.DataEntity;
+
+namespace Kingdee.BOS.Contracts
+{
+    public static class ServiceFactory
+    {
+        private const string Project = ",Kingdee.BOS.App.KDSService";
+        private const string Platform = ",Stubs";
+
+        private static readonly Dictionary<string, string> services = new Dictionary<string, string>
+        {
+            { typeof(IKDSCommonService).FullName, "Kingdee.BOS.App.KDSService.KDSCommonService" + Project },
+            { typeof(IKDSReportInfoService).FullName, "Kingdee.BOS.App.KDSService.KDSReportInfoService" + Project },
+            { typeof(IMetaDataService).FullName, "Kingdee.BOS.App.Core.MetaDataService" + Platform },
+            { typeof(ISaveService).FullName, "Kingdee.BOS.App.Core.SaveService" + Platform },
+            { typeof(IViewService).FullName, "Kingdee.BOS.App.Core.ViewService" + Platform },
+            { typeof(IQueryService).FullName, "Kingdee.BOS.App.Core.Query.QueryService" + Platform },
+            { typeof(IDBService).FullName, "Kingdee.BOS.App.Core.DBService" + Platform },
+            { typeof(ITemporaryTableService).FullName, "Kingdee.BOS.App.Core.DBService" + Platform },
+            { typeof(ITimeService).FullName, "Kingdee.BOS.App.Core.TimeService" + Platform },
+            { typeof(IPermissionService).FullName, "Kingdee.BOS.App.Security.Permission.PermissionService" + Platform },
+        };
+
+        public static T GetService<T>(Context ctx)
+        {
+            return Create<T>();
+        }
+
+        internal static T Create<T>()
+        {
+            string typeName;
+            if (!services.TryGetValue(typeof(T).FullName, out typeName))
+            {
+                throw new KDException("", "No service registered for " + typeof(T).FullName);
+            }
+            return (T)Activator.CreateInstance(Type.GetType(typeName, true));
+        }
+
+        public static IKDSCommonService GetKDSCommonService(Context ctx)
+        {
+            return GetService<IKDSCommonService>(ctx);
+        }
+
+        public static IKDSReportInfoService GetKDSReportInfoService(Context ctx)
+        {
+            return GetService<IKDSReportInfoService>(ctx);
+        }
+
+        public static IMetaDataService GetMetaDataService(Context ctx)
+        {
+            return GetService<IMetaDataService>(ctx);
+        }
+
+        public static IPermissionService GetPermissionService(Context ctx)
+        {
+            return GetService<IPermissionService>(ctx);
+        }
+
+        public static IViewService GetViewService(Context ctx)
+        {
+            return GetService<IViewService>(ctx);
+        }
+
+        public static void CloseService(object service)
+        {
+            var disposable = service as IDisposable;
+            if (disposable != null)
+            {
+                disposable.Dispose();
+            }
+        }
+    }
+
+    public interface IKDSReportInfoService
+    {
+        EKDReport GetReportDetail(Context ctx, KDSContext kdsContext, Guid greportid, bool hasData = true);
+    }
+
+    public interface IMetaDataService
+    {
+        object Load(Context ctx, string formId, bool isCache);
+    }
+
+    public interface ISaveService
+    {
+        IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataObjects, OperateOption option, string operationNumber);
+    }
+
+    public interface IViewService
+    {
+        DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selectItems, OQLFilter filter);
+    }
+
+    public interface IQueryService
+    {
+        DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList);
+    }
+
+    public interface IDBService
+    {
+        IEnumerable<long> GetSequenceInt64(Context ctx, string tableName, int count);
+        string CreateTemporaryTableName(Context ctx);
+        void DeleteTemporaryTableName(Context ctx, string[] tableNames);
+    }
+
+    public interface ITemporaryTableService
+    {
+        void DropTable(Context ctx, HashSet<string> tableNames);
+    }
+
+    public interface ITimeService
+    {
+        DateTime GetSystemDateTime(Context ctx);
+    }
+
+    public interface IPermissionService
+    {
+        List<long> GetPermissionOrg(Context ctx, BusinessObject businessObject, string permissionItemId);
+    }
+}
+
+namespace Kingdee.BOS.App
+{
+    public static class ServiceHelper
+    {
+        public static T GetService<T>()
+        {
+            return Kingdee.BOS.Contracts.ServiceFactory.Create<T>();
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core
+{
+    /// <summary>One scheduled job as the host's scheduler hands it to a schedule service.</summary>
+    public class Schedule
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.Contracts
+{
+    public interface IScheduleService
+    {
+        void Run(Context ctx, Kingdee.BOS.Core.Schedule schedule);
+    }
+}

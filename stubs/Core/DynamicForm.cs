@@ -1,0 +1,62 @@
+// Stand-in for the platform's dynamic-form types: operation options and results, and the view a
+// form plug-in sees.
+using System.Collections.Generic;
+using Kingdee.BOS.Orm;
+using Kingdee.BOS.Orm.DataEntity;
+
+namespace Kingdee.BOS.Orm
+{
+    public class OperateOption
+    {
+        private readonly Dictionary<string, object> variables = new Dictionary<string, object>();
+
+        public static OperateOption Create()
+        {
+            return new OperateOption();
+        }
+
+        public void SetVariableValue(string name, object value)
+        {
+            variables[name] = value;
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.DynamicForm
+{
+    public interface IOperationResult
+    {
+        bool IsSuccess { get; set; }
+        List<DynamicObject> SuccessDataEnity { get; }
+    }
+
+    public class OperationResult : IOperationResult
+    {
+        public bool IsSuccess { get; set; } = true;
+        public List<DynamicObject> SuccessDataEnity { get; } = new List<DynamicObject>();
+    }
+
+    public static class OperateOptionUtils
+    {
+        public static void SetIgnoreWarning(OperateOption option, bool ignoreWarning)
+        {
+            option.SetVariableValue("IgnoreWarning", ignoreWarning);
+        }
+
+        public static void SetIsThrowValidationInfo(OperateOption option, bool flag)
+        {
+            option.SetVariableValue("IsThrowValidationInfo", flag);
+        }
+    }
+
+    public class OpenParameter
+    {
+        public string FormId { get; set; }
+    }
+
+    public interface IDynamicFormView
+    {
+        IDynamicFormView ParentFormView { get; }
+        OpenParameter OpenParameter { get; }
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the platform's resource manager: texts come back in the language they are written in.
+namespace Kingdee.BOS.Resource
+{
+    public static class ResManager
+    {
+        public static string LoadKDString(string text, string resourceId, SubSystemType subSystem, params object[] args)
+        {
+            return text;
+        }
+    }
+}

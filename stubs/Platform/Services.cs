@@ -1,0 +1,229 @@
+// Stand-ins for the platform's own services (metadata, save, view, query, DB sequences and temp
+// tables, time, permissions, operation log), each working on the SQLite database of the context.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Contracts;
+using Kingdee.BOS.Core.DynamicForm;
+using Kingdee.BOS.Core.Log;
+using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.Permission;
+using Kingdee.BOS.Core.SqlBuilder;
+using Kingdee.BOS.Orm;
+using Kingdee.BOS.Orm.DataEntity;
+
+namespace Kingdee.BOS.App.Core
+{
+    public class MetaDataService : IMetaDataService
+    {
+        public object Load(Context ctx, string formId, bool isCache)
+        {
+            return new FormMetadata(FormRegistry.Get(formId));
+        }
+    }
+
+    public class SaveService : ISaveService
+    {
+        /// <summary>Writes each object to its form's table (and TABLE_L for language columns); a new object gets its key.</summary>
+        public IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataObjects, OperateOption option, string operationNumber)
+        {
+            var form = businessInfo.Form;
+            var result = new OperationResult();
+            foreach (var obj in dataObjects)
+            {
+                string pkProperty = obj.PropertyNames.FirstOrDefault(p => string.Equals(form.Column(p), form.Pk, StringComparison.OrdinalIgnoreCase)) ?? "Id";
+                long id = DbValue.To(obj[pkProperty], 0L);
+                if (id == 0)
+                {
+                    id = SequenceReader.Next(ctx, form.Table, 1)[0];
+                    obj[pkProperty] = id;
+                }
+                var main = new List<SqlParam> { new SqlParam(form.Pk, KDDbType.Int64, id) };
+                var local = new List<SqlParam>();
+                foreach (var property in obj.PropertyNames.Where(p => p != pkProperty))
+                {
+                    string column = form.Column(property);
+                    (form.IsLocale(column) ? local : main).Add(new SqlParam(column, KDDbType.String, obj[property]));
+                }
+                Upsert(ctx, form.Table, main, string.Format("{0}=@{0}", form.Pk));
+                if (local.Count > 0)
+                {
+                    local.Add(new SqlParam(form.Pk, KDDbType.Int64, id));
+                    local.Add(new SqlParam("FLOCALEID", KDDbType.Int32, ctx.UserLocale.LCID));
+                    if (DBUtils.ExecuteScalar(ctx, string.Format("SELECT COUNT(1) FROM {0}_L WHERE {1}=@{1} AND FLOCALEID=@FLOCALEID", form.Table, form.Pk), 0, local.ToArray()) == 0)
+                    {
+                        local.Add(new SqlParam("FPKID", KDDbType.Int64, SequenceReader.Next(ctx, form.Table + "_L", 1)[0]));
+                    }
+                    Upsert(ctx, form.Table + "_L", local, string.Format("{0}=@{0} AND FLOCALEID=@FLOCALEID", form.Pk));
+                }
+                result.SuccessDataEnity.Add(obj);
+            }
+            return result;
+        }
+
+        private static void Upsert(Context ctx, string table, List<SqlParam> values, string key)
+        {
+            string update = string.Format("UPDATE {0} SET {1} WHERE {2}", table, string.Join(",", values.Select(v => v.Name + "=@" + v.Name)), key);
+            if (DBUtils.Execute(ctx, update, values) == 0)
+            {
+                DBUtils.Execute(ctx, string.Format("INSERT INTO {0} ({1}) VALUES ({2})", table, string.Join(",", values.Select(v => v.Name)), string.Join(",", values.Select(v => "@" + v.Name))), values);
+            }
+        }
+    }
+
+    public class ViewService : IViewService
+    {
+        public DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selectItems, OQLFilter filter)
+        {
+            var form = FormRegistry.Get(formId);
+            string where = filter == null || string.IsNullOrWhiteSpace(filter.HeadFilter) ? "" : " WHERE " + filter.HeadFilter;
+            var rows = DBUtils.ExecuteDynamicObject(ctx, "SELECT * FROM " + form.Source(ctx) + " V" + where);
+            foreach (var row in rows)
+            {
+                foreach (var property in form.Properties)
+                {
+                    row[property.Key] = row[property.Value];
+                }
+            }
+            return rows.ToArray();
+        }
+    }
+
+    public class DBService : IDBService, ITemporaryTableService
+    {
+        public IEnumerable<long> GetSequenceInt64(Context ctx, string tableName, int count)
+        {
+            return SequenceReader.Next(ctx, tableName, count);
+        }
+
+        public string CreateTemporaryTableName(Context ctx)
+        {
+            return "TMP" + Guid.NewGuid().ToString("N").Substring(0, 27).ToUpperInvariant();
+        }
+
+        public void DeleteTemporaryTableName(Context ctx, string[] tableNames)
+        {
+            foreach (var name in tableNames)
+            {
+                DBUtils.Execute(ctx, "DROP TABLE IF EXISTS " + name);
+            }
+        }
+
+        public void DropTable(Context ctx, HashSet<string> tableNames)
+        {
+            DeleteTemporaryTableName(ctx, tableNames.ToArray());
+        }
+    }
+
+    public class TimeService : ITimeService
+    {
+        public DateTime GetSystemDateTime(Context ctx)
+        {
+            return DateTime.Now;
+        }
+    }
+}
+
+namespace Kingdee.BOS.App.Core.Query
+{
+    public class QueryService : IQueryService
+    {
+        public DataTable GetDataTable(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList)
+        {
+            var table = new DataTable();
+            var rows = GetDynamicObjectCollection(ctx, para, paramList);
+            foreach (var item in para.SelectItems)
+            {
+                table.Columns.Add(item.Key, typeof(object));
+            }
+            foreach (var row in rows)
+            {
+                table.Rows.Add(para.SelectItems.Select(i => row[i.Key] ?? DBNull.Value).ToArray());
+            }
+            return table;
+        }
+
+        public DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList)
+        {
+            var form = FormRegistry.Get(para.FormId);
+            string columns = string.Join(",", para.SelectItems.Select(i => form.Column(i.Key) + " AS " + i.Key));
+            string where = string.IsNullOrWhiteSpace(para.FilterClauseWihtKey) ? "" : " WHERE " + para.FilterClauseWihtKey;
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT " + columns + " FROM " + form.Source(ctx) + " V" + where, null, null, CommandType.Text, (paramList ?? new List<SqlParam>()).ToArray());
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.Permission
+{
+    public class BusinessObject
+    {
+        public string Id { get; set; }
+        public int PermissionControl { get; set; }
+    }
+
+    public class Role
+    {
+        public long Id { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.App.Security.Permission
+{
+    /// <summary>Answers from the users' role and organisation grants stored in the database.</summary>
+    public class PermissionService : IPermissionService
+    {
+        public List<Role> GetUserRole(Context ctx, bool isCache)
+        {
+            return DBUtils.ExecuteEnumerable(ctx, "SELECT FROLEID FROM T_SEC_ROLEUSER WHERE FUSERID=@U", CommandType.Text, new SqlParam("@U", KDDbType.Int64, ctx.UserId))
+                .Select(r => new Role { Id = DBReaderUtils.GetValue<long>(r, 0) }).ToList();
+        }
+
+        public List<long> GetPermissionOrg(Context ctx, BusinessObject businessObject, string permissionItemId)
+        {
+            return DBUtils.ExecuteEnumerable(ctx, "SELECT DISTINCT FORGID FROM T_SEC_USERPERMISSIONORG WHERE FUSERID=@U AND FFORMID=@F AND FPERMISSIONITEMID=@P", CommandType.Text,
+                    new SqlParam("@U", KDDbType.Int64, ctx.UserId), new SqlParam("@F", KDDbType.String, businessObject.Id), new SqlParam("@P", KDDbType.String, permissionItemId))
+                .Select(r => DBReaderUtils.GetValue<long>(r, 0)).ToList();
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.Log
+{
+    public enum OperatingEnvironment
+    {
+        WinForm = 1,
+        FI = 2,
+    }
+
+    public class LogObject
+    {
+        public string Description { get; set; }
+        public OperatingEnvironment Environment { get; set; }
+        public string ObjectTypeId { get; set; }
+        public string OperateName { get; set; }
+        public string SubSystemId { get; set; }
+    }
+}
+
+namespace Kingdee.BOS.App.LogService
+{
+    /// <summary>The operation log, kept in T_BAS_OPERATELOG.</summary>
+    public class Log
+    {
+        public void WriteLog(Context ctx, LogObject log)
+        {
+            DBUtils.Execute(ctx, "INSERT INTO T_BAS_OPERATELOG (FUSERID,FDATETIME,FSUBSYSTEMID,FOBJECTTYPEID,FOPERATENAME,FDESCRIPTION,FENVIRONMENT) VALUES (@U,@D,@S,@O,@N,@DESC,@E)", new List<SqlParam>
+            {
+                new SqlParam("@U", KDDbType.Int64, ctx.UserId),
+                new SqlParam("@D", KDDbType.DateTime, DateTime.Now),
+                new SqlParam("@S", KDDbType.String, log.SubSystemId),
+                new SqlParam("@O", KDDbType.String, log.ObjectTypeId),
+                new SqlParam("@N", KDDbType.String, log.OperateName),
+                new SqlParam("@DESC", KDDbType.String, log.Description),
+                new SqlParam("@E", KDDbType.Int32, log.Environment),
+            });
+        }
+    }
+}

@@ -1,0 +1,163 @@
+// Stand-in for the platform's utility classes, with only the members the service layer calls.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using Kingdee.BOS.Core;
+
+namespace Kingdee.BOS.Util
+{
+    public static class ObjectUtils
+    {
+        public static bool IsNullOrEmptyOrWhiteSpace(object value)
+        {
+            return value == null || value is DBNull || string.IsNullOrWhiteSpace(value.ToString());
+        }
+    }
+
+    public static class StringUtils
+    {
+        /// <summary>
+        /// The table expression over an array parameter: type 1 numbers, 2 strings, 3 unicode
+        /// strings; the single column is FID.
+        /// </summary>
+        public static string GetSqlWithCardinality(int count, string paramName, int type, bool distinct)
+        {
+            return string.Format("(SELECT /*+ cardinality(b {0}) */ {1}FID FROM TABLE(fn_StrSplit({2},',',{3})) b)", count, distinct ? "DISTINCT " : "", paramName, type);
+        }
+
+        public static string SubStr(string value, int start, int length)
+        {
+            if (string.IsNullOrEmpty(value) || start >= value.Length)
+            {
+                return string.Empty;
+            }
+            return value.Substring(start, Math.Min(length, value.Length - start));
+        }
+
+        public static bool IsInt(string value)
+        {
+            int result;
+            return int.TryParse(value, out result);
+        }
+    }
+
+    public static class DateTimeFormatUtils
+    {
+        public static DateTime ToDateTime(string value)
+        {
+            return DateTime.Parse(value, CultureInfo.InvariantCulture);
+        }
+
+        public static DateTime ToDateTime(string value, string format)
+        {
+            return DateTime.ParseExact(value, format, CultureInfo.InvariantCulture);
+        }
+    }
+
+    public static class CommonUtil
+    {
+        public static string GetTypeKeyConfig(string key)
+        {
+            return HostConfig.Get(key);
+        }
+    }
+
+    public static class PathUtils
+    {
+        /// <summary>The folder a key names (setting TempFilePath for the temp-file folder), with the path appended.</summary>
+        public static string GetPhysicalPath(string key, string path)
+        {
+            string root = HostConfig.Get(key) ?? Path.Combine(Path.GetTempPath(), "kds-" + key);
+            Directory.CreateDirectory(root);
+            return string.IsNullOrEmpty(path) ? root : Path.Combine(root, path);
+        }
+    }
+
+    public static class CultureInfoUtils
+    {
+        public static void SetCurrentLanguage(Context ctx)
+        {
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo(ctx.UserLocale.LCID);
+        }
+    }
+
+    public static class ListUtils
+    {
+        public static bool IsEmpty(IEnumerable list)
+        {
+            return list == null || !list.GetEnumerator().MoveNext();
+        }
+    }
+
+    public static class CacheUtil
+    {
+        private static readonly Dictionary<string, object> cache = new Dictionary<string, object>();
+
+        public static object GetCache(string dbId, string region, string key)
+        {
+            lock (cache)
+            {
+                object value;
+                return cache.TryGetValue(dbId + "/" + region + "/" + key, out value) ? value : null;
+            }
+        }
+
+        public static void SetCache(string dbId, string region, string key, object value)
+        {
+            lock (cache)
+            {
+                cache[dbId + "/" + region + "/" + key] = value;
+            }
+        }
+    }
+
+    /// <summary>Deflate compression of stored contents.</summary>
+    public class KDZipLib
+    {
+        public byte[] Zip(byte[] data)
+        {
+            using (var output = new MemoryStream())
+            {
+                using (var zip = new DeflateStream(output, CompressionMode.Compress))
+                {
+                    zip.Write(data, 0, data.Length);
+                }
+                return output.ToArray();
+            }
+        }
+
+        public byte[] UnZip(byte[] data)
+        {
+            using (var input = new DeflateStream(new MemoryStream(data), CompressionMode.Decompress))
+            using (var output = new MemoryStream())
+            {
+                input.CopyTo(output);
+                return output.ToArray();
+            }
+        }
+    }
+
+    public static class EnumExtensions
+    {
+        public static string GetDescription(this Enum value)
+        {
+            var field = value.GetType().GetField(value.ToString());
+            var attr = field == null ? null : field.GetCustomAttributes(typeof(DescriptionAttribute), false).OfType<DescriptionAttribute>().FirstOrDefault();
+            return attr == null ? value.ToString() : attr.Description;
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core
+{
+    public static class KeyConst
+    {
+        public const string TEMPFILEPATH = "TempFilePath";
+    }
+}
