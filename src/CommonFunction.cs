@@ -849,7 +849,7 @@ namespace Kingdee.BOS.App.KDSService
             {
                 Description = description,
                 Environment = OperatingEnvironment.WinForm,
-                ObjectTypeId = CommonHelper.GetFormIdByRptType(report.FRptType),
+                ObjectTypeId = GetFormIdByRptType(report.FRptType),
                 OperateName = opName,
                 SubSystemId = subSystemId
             };

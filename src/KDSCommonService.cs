@@ -1,4 +1,3 @@
-using Kingdee.BOS.App.Core.KDSUpGrade;
 using Kingdee.BOS.App.Core.Query;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.App.KDSCaculateService;
@@ -8,12 +7,9 @@ using Kingdee.BOS.App.Security.Permission;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm;
-using Kingdee.BOS.Core.KDSUpGrade;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Permission;
-using Kingdee.BOS.Core.Permission.PermissionCheckor;
-using Kingdee.BOS.Core.Session;
 using Kingdee.BOS.Core.SqlBuilder;
 using Kingdee.BOS.KDSReportCommon.Enums;
 using Kingdee.BOS.KDSReportEntity;

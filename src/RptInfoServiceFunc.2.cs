@@ -6,23 +6,15 @@ using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.KDSReportEntity.Entity;
 using System.Data;
-using Kingdee.BOS.BusinessEntity;
 using Kingdee.BOS;
 using FarPoint.Win.Spread;
-using Kingdee.BOS.BusinessEntity.BusinessImportExport;
-using Kingdee.BOS.ExcelToolHelper.Import;
 using System.IO;
 using FarPoint.Win.Spread.Model;
 using Kingdee.BOS.JSON;
 using System.Runtime.CompilerServices;
 using System.Xml;
-using FarPoint.Win.Spread.CellType;
-using FarPoint.Win.Spread.UndoRedo;
-using FarPoint.Win.Spread.Design;
 using Kingdee.BOS.App;
-using Kingdee.BOS.ExcelToolHelper.Export;
 using FarPoint.Win;
-using Kingdee.BOS.KDSReportBusiness.Biz;
 using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.App.KDSService

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using Kingdee.BOS;
-using Kingdee.BOS.DataEntity;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Orm.DataEntity;

@@ -1,32 +1,16 @@
-using Kingdee.BOS.App.Core.BusinessFlow.ConvertService;
-using Kingdee.BOS.App.Core.FeatureService;
-using Kingdee.BOS.App.Core.MessageQueue;
 using Kingdee.BOS.App.Core.Query;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Contracts.KDSReport;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm;
-using Kingdee.BOS.Core.DynamicForm.Operation;
-using Kingdee.BOS.Core.EntityElement;
-using Kingdee.BOS.Core.KDSReport;
 using Kingdee.BOS.Core.Metadata;
-using Kingdee.BOS.Core.Metadata.ElementService;
-using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
-using Kingdee.BOS.Core.Metadata.SchemaElement;
-using Kingdee.BOS.Core.Report;
-using Kingdee.BOS.Core.Report.PlugIn;
-using Kingdee.BOS.Core.Report.PlugIn.ListMerge;
-using Kingdee.BOS.Core.Report.ReportFilter;
 using Kingdee.BOS.Core.SqlBuilder;
-using Kingdee.BOS.KDSReportCommon.Args;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.KDSReportEntity.Expressions;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 using System;
 using System.Collections.Generic;
@@ -261,8 +245,7 @@ namespace Kingdee.BOS.App.KDSService
                     case Kingdee.BOS.KDSReportCommon.Enums.KDSEnums.enuReportType.FINANALYSEREPORT:
                         {
                             strSQLInfo.Append(" AND FRPTID=@FRptID ");
-                            // A null report ID is sent as an empty string, not DBNull.
-                            lstSqlParams.Add(new SqlParam("@FRptID", KDDbType.String, report.FRptID ?? string.Empty));
+                            lstSqlParams.Add(new SqlParam("@FRptID", KDDbType.String, report.FRptID.ToString()));
                         }
                         break;
                     default:

@@ -7,20 +7,14 @@ using Kingdee.BOS.KDSReportCommon;
 
 using Kingdee.BOS;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.KDSReportEntity.Model;
 using Kingdee.BOS.KDSReportEntity.Expressions;
 using Kingdee.BOS.KDSReportEntity;
-using Kingdee.BOS.DataManagement;
 using Kingdee.BOS.KDSReportEntity.Entity;
-using Kingdee.BOS.KDSReportEntity.SpreadGenerater;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
-using Kingdee.BOS.Result;
 using Kingdee.BOS.Orm;
-using Kingdee.BOS.KDSReportEntity.SpreadGenerater;
 using Kingdee.BOS.App.Data;
 
 namespace Kingdee.BOS.App.KDSService

@@ -16,6 +16,12 @@ namespace Kingdee.BOS.Core.Metadata
         public string[] LocaleColumns = new string[0];
         /// <summary>ORM property name to column, for properties whose name is not the column's.</summary>
         public Dictionary<string, string> Properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The type an ORM property is read as (text when not given).</summary>
+        public Dictionary<string, Type> Types = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Entry (child) tables, read into a collection under the entry's form id.</summary>
+        public List<FormDef> Entries = new List<FormDef>();
+        /// <summary>For an entry: the column holding the parent's key.</summary>
+        public string ParentColumn;
 
         public string Column(string property)
         {
@@ -50,6 +56,34 @@ namespace Kingdee.BOS.Core.Metadata
             new FormDef { FormId = "BD_Currency", Table = "T_BD_CURRENCY", Pk = "FCURRENCYID", LocaleColumns = new[] { "FNAME" } },
             new FormDef { FormId = "KDS_AmountUnit", Table = "T_BD_AMOUNTUNIT", Pk = "FID", LocaleColumns = new[] { "FNAME" } },
             new FormDef { FormId = "BD_AccountBook", Table = "T_BD_ACCOUNTBOOK", Pk = "FBOOKID", LocaleColumns = new[] { "FNAME" } },
+            new FormDef { FormId = "KDS_RptItem", Table = "T_BD_RPTITEM", Pk = "FITEMID" },
+            new FormDef { FormId = "KDS_RptItemDataType", Table = "T_BD_RPTITEMDATATYPE", Pk = "FDATATYPEID" },
+            new FormDef
+            {
+                FormId = "KDS_LoadRptData", Table = "T_KDS_RPT", Pk = "FRPTID",
+                Properties = Map("Id=FRPTID,Number=FNUMBER,Name=FNAME,CycleId=FCYCLEID,RptType=FRPTTYPE,RptStyleType=FRPTSTYLETYPE,AcctSystemID_Id=FACCTSYSTEMID,"
+                    + "CurrencyID_Id=FCURRENCYID,CurrUnitID_Id=FCURRUNITID,SampleID=FSAMPLEID,Description=FDESCRIPTION,DocumentStatus=FDOCUMENTSTATUS,ForbidStatus=FFORBIDSTATUS,"
+                    + "OrgId_Id=FORGID,ProfitCenterId_Id=FPROFITCENTERID,Year=FYEAR,Period=FPERIOD,Day=FDAY,CreateOrgId_Id=FCREATEORGID,UseOrgId_Id=FUSEORGID,"
+                    + "CreatorId_Id=FCREATORID,CreateDate=FCREATEDATE,ModifierId_Id=FMODIFIERID,FModifyDate=FMODIFYDATE,VerifyStatus=FVERIFYSTATUS,CreateStyle=FCREATESTYLE,"
+                    + "PolicyId_Id=FPOLICYID,IsSample=FISSAMPLE,IsAutoCreate=FISAUTOCREATE,FISMAIN=FISMAIN,SourceId=FSOURCEID,FVersion=FVERSION,FRptStyle=FRPTSTYLE,"
+                    + "PREOPENTYPE=FPREOPENTYPE,JSONCONTENT=FJSONCONTENT,EXTPROPERTY=FEXTPROPERTY,RelateRptId_Id=FRELATERPTID,IsAdjustBackup=FISADJUSTBACKUP"),
+                Types = TypeMap("CycleId,RptType,RptStyleType,Year,Period,CreateStyle,PREOPENTYPE", typeof(int),
+                    "AcctSystemID_Id,CurrencyID_Id,CurrUnitID_Id,OrgId_Id,ProfitCenterId_Id,CreateOrgId_Id,UseOrgId_Id,CreatorId_Id,ModifierId_Id,PolicyId_Id", typeof(long),
+                    "Day,CreateDate,FModifyDate", typeof(DateTime), "VerifyStatus,IsSample,IsAutoCreate,FISMAIN,IsAdjustBackup", typeof(bool),
+                    "FRptStyle,JSONCONTENT,EXTPROPERTY", typeof(byte[])),
+                Entries = new List<FormDef>
+                {
+                    new FormDef
+                    {
+                        FormId = "KDS_Sheet", Table = "T_KDS_SHEET", Pk = "FSHEETID", ParentColumn = "FRPTID",
+                        Properties = Map("Id=FSHEETID,Index=FINDEX,SheetCurrID_Id=FSHEETCURRID,SheetCurrUnit_Id=FSHEETCURRUNIT,SheetCycleID=FSHEETCYCLEID,SheetYear=FSHEETYEAR,"
+                            + "SheetPeriod=FSHEETPERIOD,SheetDay=FSHEETDAY,SheetName=FSHEETNAME,RptContent=FRPTCONTENT,SheetType=FSHEETTYPE,SheetSampleSheetId=FSHEETSAMPLESHEETID,"
+                            + "IsVisible=FISVISIBLE,IsLocked=FISLOCKED,SheetSampleID=FSHEETSAMPLEID"),
+                        Types = TypeMap("Index,SheetCycleID,SheetYear,SheetPeriod,SheetType", typeof(int), "SheetCurrID_Id,SheetCurrUnit_Id", typeof(long),
+                            "SheetDay", typeof(DateTime), "IsVisible,IsLocked", typeof(bool), "RptContent", typeof(byte[])),
+                    },
+                },
+            },
             new FormDef
             {
                 FormId = "KDS_KPIDefinition", Table = "T_KDS_KPIDEFINITION", Pk = "FID", LocaleColumns = new[] { "FNAME" },
@@ -62,6 +96,24 @@ namespace Kingdee.BOS.Core.Metadata
                 },
             },
         }.ToDictionary(f => f.FormId, StringComparer.OrdinalIgnoreCase);
+
+        private static Dictionary<string, string> Map(string pairs)
+        {
+            return pairs.Split(',').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1], StringComparer.OrdinalIgnoreCase);
+        }
+
+        private static Dictionary<string, Type> TypeMap(params object[] namesAndTypes)
+        {
+            var map = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < namesAndTypes.Length; i += 2)
+            {
+                foreach (var name in ((string)namesAndTypes[i]).Split(','))
+                {
+                    map[name] = (Type)namesAndTypes[i + 1];
+                }
+            }
+            return map;
+        }
 
         public static FormDef Get(string formId)
         {
@@ -116,9 +168,27 @@ namespace Kingdee.BOS.Core.Metadata
 
     public class QueryBuilderParemeter
     {
+        public enum JoinOption
+        {
+            INNER_JOIN = 0,
+            RelationIn = 1,
+        }
+
         public string FormId { get; set; }
         public List<SelectorItemInfo> SelectItems { get; set; } = new List<SelectorItemInfo>();
         public string FilterClauseWihtKey { get; set; }
+        public List<ExtJoinTableDescription> ExtJoinTables { get; set; } = new List<ExtJoinTableDescription>();
+        public List<SqlParam> SqlParams { get; set; } = new List<SqlParam>();
+    }
+
+    /// <summary>A table joined to the form's rows: TableNameAs.FieldName = the form's ScourceKey.</summary>
+    public class ExtJoinTableDescription
+    {
+        public string FieldName { get; set; }
+        public QueryBuilderParemeter.JoinOption JoinOption { get; set; }
+        public string ScourceKey { get; set; }
+        public string TableName { get; set; }
+        public string TableNameAs { get; set; }
     }
 
     public class QuickLookupParemeter : QueryBuilderParemeter
@@ -138,6 +208,27 @@ namespace Kingdee.BOS.Core.SqlBuilder
         public static OQLFilter CreateHeadEntityFilter(string filter)
         {
             return new OQLFilter { HeadFilter = filter };
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.Metadata.FieldElement
+{
+    /// <summary>How a base-data type is shared between organisations.</summary>
+    public enum Enu_BaseDataStrategyType
+    {
+        None = 0,
+        Share = 1,
+        Assign = 2,
+        Private = 3,
+    }
+
+    public static class BaseDataField
+    {
+        /// <summary>True for the strategies that keep data apart per organisation.</summary>
+        public static bool CheckOrgSeprStrategyType(Enu_BaseDataStrategyType type)
+        {
+            return type == Enu_BaseDataStrategyType.Assign || type == Enu_BaseDataStrategyType.Private;
         }
     }
 }

@@ -86,6 +86,16 @@ namespace Kingdee.BOS
         }
     }
 
+    public class KDExceptionDatabase : KDException
+    {
+        public string Sql { get; private set; }
+
+        public KDExceptionDatabase(string code, string sql, string message) : base(code, message)
+        {
+            Sql = sql;
+        }
+    }
+
     public class KDBusinessException : KDException
     {
         public KDBusinessException(string code, string message) : base(code, message)
@@ -127,6 +137,8 @@ namespace Kingdee.BOS
         udt_stringtable,
         udt_nvarchartable,
         udt_varchartable,
+        udt_guid_table,
+        Udt_IdSkip,
     }
 
     public class SqlParam

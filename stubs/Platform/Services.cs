@@ -13,6 +13,7 @@ using Kingdee.BOS.Core.Permission;
 using Kingdee.BOS.Core.SqlBuilder;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Orm.Metadata.DataEntity;
 
 namespace Kingdee.BOS.App.Core
 {
@@ -70,6 +71,61 @@ namespace Kingdee.BOS.App.Core
             {
                 DBUtils.Execute(ctx, string.Format("INSERT INTO {0} ({1}) VALUES ({2})", table, string.Join(",", values.Select(v => v.Name)), string.Join(",", values.Select(v => "@" + v.Name))), values);
             }
+        }
+    }
+
+    /// <summary>Reads whole business objects of a form (with their entries) by primary key.</summary>
+    public class BusinessDataReader
+    {
+        private readonly Context ctx;
+
+        public BusinessDataReader(Context ctx)
+        {
+            this.ctx = ctx;
+        }
+
+        public DynamicObject LoadSingle(object pk, DynamicObjectType type, bool loadReferenceData)
+        {
+            return Load(new[] { pk }, type, loadReferenceData).FirstOrDefault();
+        }
+
+        public DynamicObject[] Load(object[] pks, DynamicObjectType type, bool loadReferenceData)
+        {
+            var form = FormRegistry.Get(type.Name);
+            var keys = pks.Select((pk, i) => new SqlParam("@PK" + i, KDDbType.String, pk)).ToArray();
+            if (keys.Length == 0)
+            {
+                return new DynamicObject[0];
+            }
+            string sql = string.Format("SELECT * FROM {0} V WHERE {1} IN ({2})", form.Source(ctx), form.Pk, string.Join(",", keys.Select(k => k.Name)));
+            return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, keys).Select(row => Read(form, row)).ToArray();
+        }
+
+        private DynamicObject Read(FormDef form, DynamicObject row)
+        {
+            var obj = new DynamicObject(new DynamicObjectType(form.FormId));
+            foreach (var property in form.Properties)
+            {
+                Type type;
+                form.Types.TryGetValue(property.Key, out type);
+                obj[property.Key] = Convert(row[property.Value], type ?? typeof(string));
+            }
+            foreach (var entry in form.Entries)
+            {
+                var rows = DBUtils.ExecuteDynamicObject(ctx, string.Format("SELECT * FROM {0} WHERE {1}=@P", entry.Table, entry.ParentColumn), null, null, CommandType.Text,
+                    new SqlParam("@P", KDDbType.String, row[form.Pk]));
+                obj[entry.FormId] = new DynamicObjectCollection(rows.Select(r => Read(entry, r)));
+            }
+            return obj;
+        }
+
+        private static object Convert(object value, Type type)
+        {
+            if (value == null)
+            {
+                return type == typeof(string) ? string.Empty : type.IsValueType ? Activator.CreateInstance(type) : null;
+            }
+            return DbValue.ChangeType(value, type);
         }
     }
 
@@ -148,9 +204,11 @@ namespace Kingdee.BOS.App.Core.Query
         public DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList)
         {
             var form = FormRegistry.Get(para.FormId);
-            string columns = string.Join(",", para.SelectItems.Select(i => form.Column(i.Key) + " AS " + i.Key));
+            string columns = string.Join(",", para.SelectItems.Select(i => "V." + form.Column(i.Key) + " AS " + i.Key));
+            string joins = string.Concat(para.ExtJoinTables.Select(j => string.Format(" INNER JOIN {0} {1} ON V.{2}={1}.{3}", j.TableName, j.TableNameAs, form.Column(j.ScourceKey), j.FieldName)));
             string where = string.IsNullOrWhiteSpace(para.FilterClauseWihtKey) ? "" : " WHERE " + para.FilterClauseWihtKey;
-            return DBUtils.ExecuteDynamicObject(ctx, "SELECT " + columns + " FROM " + form.Source(ctx) + " V" + where, null, null, CommandType.Text, (paramList ?? new List<SqlParam>()).ToArray());
+            var parameters = (paramList ?? new List<SqlParam>()).Concat(para.SqlParams).ToArray();
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT " + columns + " FROM " + form.Source(ctx) + " V" + joins + where, null, null, CommandType.Text, parameters);
         }
     }
 }

@@ -31,6 +31,16 @@ namespace Kingdee.BOS.Util
             return string.Format("(SELECT /*+ cardinality(b {0}) */ {1}FID FROM TABLE(fn_StrSplit({2},',',{3})) b)", count, distinct ? "DISTINCT " : "", paramName, type);
         }
 
+        public static bool EqualsIgnoreCase(string a, string b)
+        {
+            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static string GetSqlWithCardinality(int count, string paramName, WrapType wrapType, bool distinct)
+        {
+            return GetSqlWithCardinality(count, paramName, 2, distinct);
+        }
+
         public static string SubStr(string value, int start, int length)
         {
             if (string.IsNullOrEmpty(value) || start >= value.Length)
@@ -44,6 +54,32 @@ namespace Kingdee.BOS.Util
         {
             int result;
             return int.TryParse(value, out result);
+        }
+    }
+
+    public enum WrapType
+    {
+        Bracket = 1,
+    }
+
+    public static class StringExtensions
+    {
+        public static bool IsNullOrEmptyOrWhiteSpace(this string value)
+        {
+            return string.IsNullOrWhiteSpace(value);
+        }
+    }
+
+    public enum RoundMode
+    {
+        MidpointRounding = 0,
+    }
+
+    public static class MathUtil
+    {
+        public static decimal Round(decimal value, int decimals, RoundMode mode)
+        {
+            return Math.Round(value, decimals, MidpointRounding.AwayFromZero);
         }
     }
 

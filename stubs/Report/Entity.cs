@@ -1,36 +1,206 @@
 // Stand-in for the report module's entity model (another assembly of the report module): plain
-// classes with the members the service layer uses.
+// classes with the members the service layer uses. A report's sheets hold their content as the
+// zipped XML of the spreadsheet stand-in; cells tagged "Item(number,...,dataType)" are its items.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using FarPoint.Win.Spread;
+using FarPoint.Win.Spread.Model;
 using Kingdee.BOS.KDSReportCommon.Enums;
+using Kingdee.BOS.KDSReportEntity.BusinessClass;
+using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.KDSReportEntity.Entity
 {
     public class EKDReport
     {
+        private FormulaDefaultParams formulaDefaultParams = new FormulaDefaultParams();
+
+        public Guid FRptID { get; set; }
         public string FNumber { get; set; }
         public string FName { get; set; }
         public KDSEnums.enuReportType FRptType { get; set; }
+        public KDSEnums.enuRptStyleType FRptStyleType { get; set; }
         public KDSEnums.enuCycle FCycleID { get; set; }
+        public KDSEnums.KDSCreateStyle FCreateStyle { get; set; }
+        public KDSEnums.RptOpenType FRptOpenType { get; set; }
         public long FAcctSystemId { get; set; }
+        public long FAcctPolicyId { get; set; }
         public long FOrgId { get; set; }
         public long FProfitCenterId { get; set; }
+        public long FCreateOrgId { get; set; }
+        public long FUseOrgId { get; set; }
+        public long FCurrencyID { get; set; }
+        public long FCurrUnitID { get; set; }
+        public int FYear { get; set; }
+        public int FPeriod { get; set; }
+        public DateTime FDay { get; set; }
+        public Guid FSampleID { get; set; }
+        public Guid FRelateRptID { get; set; }
+        public string FDescription { get; set; }
+        public string FDocumentStatus { get; set; }
+        public string FForbidStatus { get; set; }
+        public bool FChecked { get; set; }
+        public bool FDeleted { get; set; }
+        public long FCreatorId { get; set; }
+        public DateTime FCreateDate { get; set; }
+        public long FModifierId { get; set; }
+        public DateTime FModifyDate { get; set; }
+        public bool VerifyStatus { get; set; }
         public bool FIsSample { get; set; }
+        public bool FIsAutoCreate { get; set; }
+        public bool FIsMain { get; set; }
+        public bool FIsAdjustBackup { get; set; }
+        public string FSourceId { get; set; }
+        public string FVersion { get; set; }
+        public string FMultOrg { get; set; }
+        public string FMultScope { get; set; }
+        public byte[] FRptStyle { get; set; }
+        public byte[] FJsonContent { get; set; }
+        public byte[] FExtProperty { get; set; }
         public string TitleInfo { get; set; }
         public List<EKDSheet> Sheets { get; set; } = new List<EKDSheet>();
+
+        /// <summary>The workbook of the report's sheets, as the spreadsheet holds them.</summary>
+        public FpSpread TurnToSpread()
+        {
+            var spread = new FpSpread();
+            var zip = new KDZipLib();
+            foreach (var sheet in Sheets)
+            {
+                if (sheet.FRptContent != null && sheet.FRptContent.Length > 0)
+                {
+                    var part = new FpSpread();
+                    SpreadSerializer.LoadXml(part, new MemoryStream(zip.UnZip(sheet.FRptContent)));
+                    foreach (var view in part.Sheets)
+                    {
+                        spread.Sheets.Add(view);
+                    }
+                }
+                else
+                {
+                    spread.Sheets.Add(new SheetView { SheetName = sheet.FName });
+                }
+            }
+            return spread;
+        }
+
+        /// <summary>Gives the workbook's sheets the report's sheet names where they have none.</summary>
+        public void InitKDSStyle(FpSpread spread)
+        {
+            for (int i = 0; i < spread.Sheets.Count && i < Sheets.Count; i++)
+            {
+                if (string.IsNullOrEmpty(spread.Sheets[i].SheetName))
+                {
+                    spread.Sheets[i].SheetName = Sheets[i].FName;
+                }
+            }
+        }
+
+        public KDSWorkBook WorkBook
+        {
+            get { return new KDSWorkBook(TurnToSpread()); }
+        }
+
+        /// <summary>The report's item cells, keyed by sheet, row and column.</summary>
+        public Dictionary<string, EKDItem> GetEKDReportItemList()
+        {
+            var items = new Dictionary<string, EKDItem>();
+            using (var spread = TurnToSpread())
+            {
+                for (int index = 0; index < spread.Sheets.Count && index < Sheets.Count; index++)
+                {
+                    var view = spread.Sheets[index];
+                    var sheet = Sheets[index];
+                    foreach (var pair in view.UsedCells)
+                    {
+                        string tag = pair.Value.Tag as string;
+                        if (tag == null || !tag.StartsWith("Item(", StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
+                        string[] parts = tag.Substring(5).TrimEnd(')').Split(',');
+                        items[string.Format("{0}|{1}|{2}", index, pair.Key.Item1, pair.Key.Item2)] = new EKDItem
+                        {
+                            FItemNumber = parts[0].Trim(),
+                            FItemDataTypeNumber = parts[parts.Length - 1].Trim(),
+                            FYear = sheet.FYear,
+                            FPeriod = sheet.FPeriod,
+                            FRptDimension = " ",
+                            FAmount = pair.Value.Value == null ? 0m : Convert.ToDecimal(pair.Value.Value, CultureInfo.InvariantCulture),
+                            FRptTitle = TitleInfo,
+                            FRptID = FRptID,
+                            FSheetID = sheet.FSheetID,
+                            FSheetName = sheet.FName,
+                            FRowIndex = pair.Key.Item1,
+                            FColumnIndex = pair.Key.Item2,
+                        };
+                    }
+                }
+            }
+            return items;
+        }
+
+        public FormulaDefaultParams GetEKDReportFormulaDefaultParams()
+        {
+            return formulaDefaultParams;
+        }
     }
 
     public class EKDSheet
     {
+        public Guid FSheetID { get; set; }
+        public Guid FRptID { get; set; }
+        public Guid FSampleID { get; set; }
+        public Guid FSampleSheetID { get; set; }
+        public int FIndex { get; set; }
+        public string FName { get; set; }
+        public KDSEnums.enuSheetType FSheetType { get; set; }
+        public KDSEnums.enuCycle FCycleID { get; set; }
         public long FCurrencyID { get; set; }
         public long FCurrUnit { get; set; }
         public int FYear { get; set; }
         public int FPeriod { get; set; }
+        public DateTime FDay { get; set; }
+        public bool FIsVisible { get; set; }
+        public bool FIsLocked { get; set; }
+        public byte[] FRptContent { get; set; }
+    }
+
+    /// <summary>One item cell of a report.</summary>
+    public class EKDItem
+    {
+        public long FItemID { get; set; }
+        public string FItemNumber { get; set; }
+        public long FItemDataTypeID { get; set; }
+        public string FItemDataTypeNumber { get; set; }
+        public int FYear { get; set; }
+        public int FPeriod { get; set; }
+        public string FRptDimension { get; set; }
+        public decimal FAmount { get; set; }
+        public string FRptTitle { get; set; }
+        public Guid FRptID { get; set; }
+        public Guid FSheetID { get; set; }
+        public string FSheetName { get; set; }
+        public int FRowIndex { get; set; }
+        public int FColumnIndex { get; set; }
+    }
+
+    public class KDSEKDSReport : EKDReport
+    {
+    }
+
+    public class KDSEKDSheet : EKDSheet
+    {
     }
 
     public class CREKDReport : EKDReport
     {
+        public long FScopeTypeId { get; set; }
         public long FScopeId { get; set; }
+        public string FReportStatus { get; set; }
     }
 
     public class CloseAccountEntry
@@ -39,6 +209,27 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public int FCYCLEID { get; set; }
         public int FCLOSEYEAR { get; set; }
         public int FCLOSEPERIOD { get; set; }
+    }
+
+    /// <summary>The report's workbook as the report module sees it: sheets with their tags.</summary>
+    public class KDSWorkBook
+    {
+        private readonly FpSpread spread;
+
+        public KDSWorkBook(FpSpread spread)
+        {
+            this.spread = spread;
+        }
+
+        public KDSWorkSheet GetSheet(int index)
+        {
+            return new KDSWorkSheet { SheetTag = spread.Sheets[index].Tag };
+        }
+    }
+
+    public class KDSWorkSheet
+    {
+        public object SheetTag { get; set; }
     }
 }
 
@@ -51,9 +242,13 @@ namespace Kingdee.BOS.KDSReportEntity.BusinessClass
         {
             string suffix = fiscalYear > 0 ? "_" + fiscalYear : string.Empty;
             KDS_RptItemData = "T_KDS_RPTITEMDATA" + suffix;
+            KDS_ItemInRpt = "T_KDS_ITEMINRPT" + suffix;
+            CR_RptItemData = "T_CR_RPTITEMDATA" + suffix;
         }
 
         public string KDS_RptItemData { get; private set; }
+        public string KDS_ItemInRpt { get; private set; }
+        public string CR_RptItemData { get; private set; }
     }
 
     public class AdjustEntry
@@ -70,8 +265,40 @@ namespace Kingdee.BOS.KDSReportEntity.BusinessClass
     public class AdjustEntryCollection : List<AdjustEntry>
     {
     }
-}
 
+    public class FormulaDefaultParams
+    {
+        public bool RecalWithItemSum { get; set; }
+    }
+
+    /// <summary>An item whose stored amount differs from the report's cell.</summary>
+    public class CauseRecalItem
+    {
+        public string ItemNumber { get; set; }
+        public string ItemDataTypeNumber { get; set; }
+        public string RptDimension { get; set; }
+        public int Year { get; set; }
+        public int Period { get; set; }
+        public decimal DiffAmount { get; set; }
+        public string ItemFormulaAdrr { get; set; }
+    }
+
+    public class CauseRecalItemCollection : List<CauseRecalItem>
+    {
+    }
+
+    /// <summary>An item formula that stands more than once.</summary>
+    public class RepeatItemData
+    {
+        public string rptName { get; set; }
+        public string rptNumber { get; set; }
+        public string sheetName { get; set; }
+        public int row { get; set; }
+        public int column { get; set; }
+        public long kdsItemDataId { get; set; }
+        public long crItemDataId { get; set; }
+    }
+}
 namespace Kingdee.BOS.App.KDSService.Master
 {
     /// <summary>One main statement's item data, as the common service hands it to outside callers.</summary>

@@ -19,6 +19,48 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
             SummaryRpt = 12,
             WorkingPaperRpt = 13,
             ParallelReport = 18,
+            Summary = 12,
+            CA = 11,
+            SU = 30,
+            RP = 31,
+            FINREPORTREAL = 32,
+            FINREPORTSTD = 33,
+            EXCELREPORT = 34,
+            FINANALYSEREPORT = 35,
+            MANAGEREPORT = 36,
+        }
+
+        public enum enuRptStyleType
+        {
+            ACC = 0,
+            CUSTOMIZE = 1,
+            Dynamic = 2,
+            SUMMARY = 3,
+            OutPut = 4,
+            Old = 5,
+        }
+
+        /// <summary>How a report was made; FCREATESTYLE 5 is the EDW style.</summary>
+        public enum KDSCreateStyle
+        {
+            None = 0,
+            K = 1,
+            COpy = 2,
+            Share = 3,
+            AutoTask = 4,
+            EDW = 5,
+            ShangKai = 6,
+            tmpCreate = 7,
+        }
+
+        public enum enuSheetType
+        {
+            Normal = 0,
+        }
+
+        public enum RptOpenType
+        {
+            Default = 0,
         }
 
         /// <summary>Report cycles; FCYCLEID 4 is the monthly (accounting period) cycle.</summary>

@@ -206,6 +206,21 @@ namespace Kingdee.BOS.App.Data
             return DbValue.To(table.Rows[0][0], defaultValue);
         }
 
+        public static T ExecuteScalar<T>(Context ctx, string sql)
+        {
+            return ExecuteScalar(ctx, sql, default(T));
+        }
+
+        public static object ExecuteScalar(Context ctx, string sql, List<SqlParam> paramList)
+        {
+            var table = Query(ctx, sql, paramList);
+            if (table == null || table.Rows.Count == 0 || table.Columns.Count == 0 || table.Rows[0][0] is DBNull)
+            {
+                return null;
+            }
+            return table.Rows[0][0];
+        }
+
         public static IDataReader ExecuteReader(Context ctx, string sql)
         {
             return Query(ctx, sql, null).CreateDataReader();
@@ -255,6 +270,11 @@ namespace Kingdee.BOS.App.Data
             return set;
         }
 
+        public static DataSet ExecuteDataSet(Context ctx, string sql, params SqlParam[] paramList)
+        {
+            return ExecuteDataSet(ctx, sql, paramList.ToList());
+        }
+
         public static int Execute(Context ctx, string sql)
         {
             return NonQuery(ctx, sql, null);
@@ -301,10 +321,44 @@ namespace Kingdee.BOS.App.Data
             }
         }
 
+        public static void BulkInserts(Context ctx, DataTable dt)
+        {
+            BulkInserts(ctx, string.Empty, string.Empty, dt);
+        }
+
+        /// <summary>Creates a table for this session from a column list "( ... )"; its name starts with the prefix.</summary>
+        public static string CreateSessionTemplateTable(Context ctx, string prefix, string fields)
+        {
+            string name = prefix + "_" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+            NonQuery(ctx, "CREATE TABLE " + name + " " + fields, null);
+            return name;
+        }
+
+        public static void CreateSessionTemplateTableIndex(Context ctx, string sql)
+        {
+            NonQuery(ctx, Regex.Replace(sql, @"CREATE\s+INDEX\s+(\w+)", m => m.Value + "_" + Guid.NewGuid().ToString("N").Substring(0, 8), RegexOptions.IgnoreCase), null);
+        }
+
+        public static void DropSessionTemplateTable(Context ctx, string tableName)
+        {
+            if (!string.IsNullOrWhiteSpace(tableName))
+            {
+                NonQuery(ctx, "DROP TABLE IF EXISTS " + tableName, null);
+            }
+        }
+
         public static bool IsExistTableField(Context ctx, string tableName, string fieldName)
         {
             var table = Query(ctx, "PRAGMA table_info(" + tableName + ")", null);
             return table.Rows.Cast<DataRow>().Any(r => string.Equals(Convert.ToString(r["name"]), fieldName, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    /// <summary>A database session: its tables live on the connection of the context, so it holds nothing of its own.</summary>
+    public class SessionScope : IDisposable
+    {
+        public void Dispose()
+        {
         }
     }
 

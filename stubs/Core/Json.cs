@@ -1,0 +1,41 @@
+// Stand-in for the platform's JSON objects: an ordered name/value map and an array, written out
+// as JSON text.
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace Kingdee.BOS.JSON
+{
+    public class JSONObject : Dictionary<string, object>
+    {
+        public override string ToString()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
+    }
+
+    public class JSONArray : List<object>
+    {
+        public override string ToString()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.Metadata.ControlElement
+{
+    using Kingdee.BOS.JSON;
+
+    /// <summary>A panel of a form's layout; CreateControl gives its client description.</summary>
+    public class PanelAppearance
+    {
+        public string Id { get; set; }
+        public string Key { get; set; }
+        public int Dock { get; set; }
+
+        public JSONObject CreateControl()
+        {
+            return new JSONObject { { "xtype", "kdpanel" }, { "id", Id }, { "key", Key }, { "dock", Dock.ToString() } };
+        }
+    }
+}

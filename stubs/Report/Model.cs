@@ -1,0 +1,285 @@
+// Stand-in for the report module's dynamic-range model, formula parser and helpers (another
+// assembly of the report module), with the members the service layer uses.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
+
+namespace Kingdee.BOS.KDSReportEntity.Model
+{
+    /// <summary>A dynamic sheet's range schemes.</summary>
+    public class KDDynamicRangeSchemeGroup : List<KDDynamicRangeScheme>
+    {
+    }
+
+    public class KDDynamicRangeScheme
+    {
+        public List<KDDynamicReportItem> Items { get; set; } = new List<KDDynamicReportItem>();
+        public List<KDDynamicDimensionItem> Dimensions { get; set; } = new List<KDDynamicDimensionItem>();
+    }
+
+    /// <summary>An item of a range scheme; Year and Period are offsets from the report's.</summary>
+    public class KDDynamicReportItem
+    {
+        public long ItemID { get; set; }
+        public long ItemDataTypeID { get; set; }
+        public int Year { get; set; }
+        public int Period { get; set; }
+    }
+
+    public class KDDynamicDimensionItem
+    {
+        public KDDynamicDimensionItem(int dimensionId, string dimensionNumber, string dimensionTitle)
+        {
+            DimensionId = dimensionId;
+            DimensionNumber = dimensionNumber;
+            DimensionTitle = dimensionTitle;
+        }
+
+        public int DimensionId { get; private set; }
+        public string DimensionNumber { get; private set; }
+        public string DimensionTitle { get; private set; }
+        public int ColumnRelativePosition { get; set; }
+    }
+
+    /// <summary>One dimension value (a base-data row) of a dynamic range.</summary>
+    public class KDDynamicDimensionData
+    {
+        public KDDynamicDimensionData(KDDynamicDimensionItem dimension, string id, string number, string name)
+        {
+            Dimension = dimension;
+            ID = id;
+            Number = number;
+            Name = name;
+        }
+
+        public KDDynamicDimensionItem Dimension { get; private set; }
+        public string ID { get; private set; }
+        public string Number { get; private set; }
+        public string Name { get; private set; }
+    }
+
+    /// <summary>The values of every dimension for one combination.</summary>
+    public class KDDynamicDimensionDataGroup : List<KDDynamicDimensionData>
+    {
+    }
+}
+
+namespace Kingdee.BOS.KDSReportEntity.Expressions
+{
+    /// <summary>
+    /// A node of a parsed formula: a token (no children), or a run of operands and operators of
+    /// one precedence level.
+    /// </summary>
+    public class ExpressionTree
+    {
+        public ExpressionTree(string text)
+        {
+            Text = text;
+        }
+
+        public string Text { get; set; }
+        public List<ExpressionTree> Children { get; } = new List<ExpressionTree>();
+
+        public int ChildCount
+        {
+            get { return Children.Count; }
+        }
+    }
+
+    /// <summary>Parses and evaluates formulas of numbers, quoted names, + - * / and parentheses.</summary>
+    public class Expression
+    {
+        private readonly List<string> tokens = new List<string>();
+        private int position;
+
+        public Expression(string text)
+        {
+            Tokenize(text);
+            ParsedTree = ParseSum();
+            if (position != tokens.Count)
+            {
+                throw new FormatException("Unexpected '" + tokens[position] + "' in formula: " + text);
+            }
+        }
+
+        public ExpressionTree ParsedTree { get; private set; }
+
+        public object Evaluate()
+        {
+            return Evaluate(ParsedTree);
+        }
+
+        private static decimal Evaluate(ExpressionTree node)
+        {
+            if (node.ChildCount == 0)
+            {
+                return decimal.Parse(node.Text, NumberStyles.Number, CultureInfo.InvariantCulture);
+            }
+            int i = 0;
+            decimal value;
+            if (node.Children[0].ChildCount == 0 && node.Children[0].Text == "-")
+            {
+                value = -Evaluate(node.Children[1]);
+                i = 2;
+            }
+            else
+            {
+                value = Evaluate(node.Children[0]);
+                i = 1;
+            }
+            for (; i + 1 < node.ChildCount; i += 2)
+            {
+                decimal right = Evaluate(node.Children[i + 1]);
+                switch (node.Children[i].Text)
+                {
+                    case "+": value += right; break;
+                    case "-": value -= right; break;
+                    case "*": value *= right; break;
+                    default: value /= right; break;
+                }
+            }
+            return value;
+        }
+
+        private void Tokenize(string text)
+        {
+            for (int i = 0; i < text.Length;)
+            {
+                char c = text[i];
+                if (char.IsWhiteSpace(c))
+                {
+                    i++;
+                }
+                else if (c == '"')
+                {
+                    int end = text.IndexOf('"', i + 1);
+                    if (end < 0)
+                    {
+                        throw new FormatException("Unclosed quote in formula: " + text);
+                    }
+                    tokens.Add(text.Substring(i, end - i + 1));
+                    i = end + 1;
+                }
+                else if ("+-*/()".IndexOf(c) >= 0)
+                {
+                    tokens.Add(c.ToString());
+                    i++;
+                }
+                else
+                {
+                    var word = new StringBuilder();
+                    while (i < text.Length && !char.IsWhiteSpace(text[i]) && "+-*/()\"".IndexOf(text[i]) < 0)
+                    {
+                        word.Append(text[i++]);
+                    }
+                    tokens.Add(word.ToString());
+                }
+            }
+        }
+
+        private string Peek()
+        {
+            return position < tokens.Count ? tokens[position] : null;
+        }
+
+        private ExpressionTree ParseSum()
+        {
+            return ParseLevel(ParseProduct, "+", "-");
+        }
+
+        private ExpressionTree ParseProduct()
+        {
+            return ParseLevel(ParseFactor, "*", "/");
+        }
+
+        private ExpressionTree ParseLevel(Func<ExpressionTree> operand, string op1, string op2)
+        {
+            var node = new ExpressionTree(string.Empty);
+            node.Children.Add(operand());
+            while (Peek() == op1 || Peek() == op2)
+            {
+                node.Children.Add(new ExpressionTree(tokens[position++]));
+                node.Children.Add(operand());
+            }
+            if (node.ChildCount == 1)
+            {
+                return node.Children[0];
+            }
+            node.Text = string.Join("", node.Children.ConvertAll(c => c.Text));
+            return node;
+        }
+
+        private ExpressionTree ParseFactor()
+        {
+            string token = Peek();
+            if (token == null)
+            {
+                throw new FormatException("Formula ends too early");
+            }
+            position++;
+            if (token == "-")
+            {
+                var negative = new ExpressionTree("-" + Peek());
+                negative.Children.Add(new ExpressionTree("-"));
+                negative.Children.Add(ParseFactor());
+                return negative;
+            }
+            if (token == "(")
+            {
+                var inner = ParseSum();
+                if (Peek() != ")")
+                {
+                    throw new FormatException("Missing ')' in formula");
+                }
+                position++;
+                return inner;
+            }
+            return new ExpressionTree(token);
+        }
+    }
+}
+
+namespace Kingdee.BOS.KDSReportCommon.Util
+{
+    public static class Tools
+    {
+        /// <summary>The column letters of a 0-based column index: 0 is A, 26 is AA.</summary>
+        public static string ConvertFrom26(int column)
+        {
+            var letters = new StringBuilder();
+            for (int n = column + 1; n > 0; n = (n - 1) / 26)
+            {
+                letters.Insert(0, (char)('A' + (n - 1) % 26));
+            }
+            return letters.ToString();
+        }
+    }
+}
+
+namespace Kingdee.BOS.KDSReportCommon
+{
+    /// <summary>How a consolidation item's data is fetched (FRPTTYPE of the item data).</summary>
+    public enum RptTypeEnum
+    {
+        通过关联公式取数 = 1,
+        通过取数公式取数 = 2,
+    }
+
+    public enum ItemType
+    {
+        ItemInRpt = 1,
+        ItemBalance = 2,
+    }
+
+    /// <summary>FITEMFORMULATYPE of the item data.</summary>
+    public enum ItemFormulaTypeEnum
+    {
+        合计表达式 = 2,
+    }
+
+    public enum ItemFormulaType
+    {
+        ItemFormula_2 = 2,
+    }
+}
