@@ -3,11 +3,15 @@
 // by their type names, the platform's own to the stand-ins in this assembly.
 using System;
 using System.Collections.Generic;
+using System.Data;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Permission;
 using Kingdee.BOS.Core.SqlBuilder;
+using Kingdee.BOS.JSON;
+using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using Kingdee.BOS.KDSReportEntity.Entity;
+using Kingdee.BOS.KDSReportEntity.Model;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
 
@@ -84,7 +88,50 @@ namespace Kingdee.BOS.Contracts
 
     public interface IKDSReportInfoService
     {
+        DynamicObjectCollection GetSampleList(Context ctx, KDSContext kdsContext);
+        DynamicObjectCollection GetAccountSystemList(Context ctx);
+        DynamicObjectCollection GetOrganizationList(Context ctx);
+        DynamicObjectCollection GetSummaryRptOrg(Context ctx, string rptId);
+        bool SampleUsed(Context ctx, KDSContext kdsContext, Guid rptid);
+        bool SampleUsed(Context ctx, KDSContext kdsContext, string rptid);
+        DynamicObjectCollection GetSampleSheetList(Context ctx, KDSContext kdsContext);
+        bool CheckReportExistsById(Context ctx, KDSContext kdsContext, Guid reportId);
+        Guid CheckReportExistsByNumber(Context ctx, KDSContext kdsContext, string reportNumber, int reportType);
         EKDReport GetReportDetail(Context ctx, KDSContext kdsContext, Guid greportid, bool hasData = true);
+        JSONObject GetReportJSON(Context ctx, KDSContext kdsContext, Guid greportid);
+        IList<EKDReport> GetReportDetail(Context ctx, KDSContext kdsContext, IList<Guid> lstRptIds, bool hasContent = true);
+        EKDReport GetSheetDetail(Context ctx, KDSContext kdsContext, Guid gsheetid);
+        List<object> GetDeleteItemDataInfo(Context ctx, KDSContext kdsContext, Dictionary<string, EKDItem> dctItems, EKDReport report);
+        Guid CheckSingleExist(Context ctx, KDSContext kdsContext, EKDReport report);
+        Guid CheckSampleExist(Context ctx, KDSContext kdsContext, EKDReport report);
+        Guid CheckCustReportExist(Context ctx, KDSContext kdsContext, EKDReport report);
+        Guid CheckNewSampleExist(Context ctx, KDSContext kdsContext, Guid rptid);
+        DynamicObjectCollection GetOrgIDByAcctSystemId(Context ctx, long acctSystemId);
+        string GetReprotShowInformation(Context ctx, KDSContext kdsContext, Guid rptId);
+        DynamicObjectCollection GetReportAttachment(Context ctx, KDSContext kdsContext, Guid rptId);
+        byte[] GetReportAttachmentBody(Context ctx, KDSContext kdsContext, Guid fileId);
+        string GetSampleLockPwd(Context ctx, KDSContext kdsContext, string rptId);
+        bool SetSampleLockPwd(Context ctx, KDSContext kdsContext, string rptId, string pwd, string salt);
+        Dictionary<string, bool> GetOwnerPermission(Context ctx, KDSContext kdsContext, string formId);
+        string GetAuditorByRptId(Context ctx, KDSContext kdsContext, string rptId);
+        Dictionary<string, long> GetRptInfo(Context ctx, KDSContext kdsContext, string rptId);
+        Dictionary<int, KDDynamicRangeSchemeGroup> GetDynamicReportSchemes(EKDReport report);
+        DataTable GetReportVerification(Context ctx, KDSContext kdsContext, Guid rptId);
+        DataTable GetReportVerification(Context ctx, KDSContext kdsContext, string rptId, string controlNode);
+        bool CheckSheetVerificationCode(Context ctx, KDSContext kdsContext, Guid rptId, Guid sheetId, string verifyCode);
+        DataTable GetReportItemRelations(Context ctx, KDSContext kdsContext, Guid rptId);
+        DataTable GetReportItemRelation(Context ctx, KDSContext kdsContext, string rptId, string controlNode);
+        DataTable GetItemData(Context ctx, KDSContext kdsContext, EKDReport report);
+        DataTable GetItemData(Context ctx, KDSContext kdsContext, EKDReport report, int sheetIndex);
+        DataTable GetItemRelationData(Context ctx, KDSContext kdsContext, EKDReport report);
+        bool IsNeedRecalcItem(Context ctx, KDSContext kdsContext, Guid rptId);
+        Dictionary<string, List<KDDynamicDimensionDataGroup>> GetDynamicReportSummaryDimensionData(Context ctx, KDSContext kdsContext, EKDReport report);
+        Dictionary<string, List<KDDynamicDimensionDataGroup>> GetDynamicReportSummaryDimensionData(Context ctx, KDSContext kdsContext, EKDReport report, int sheetIndex);
+        Dictionary<string, string> GetRptDimensionAndFlexItemNumberMap(Context ctx, int[] dimensionIds);
+        bool IsReportHasBeforeAdjustEntry(Context ctx, Guid rptId);
+        CauseRecalItemCollection GetCauseRptRecalItems(Context ctx, KDSContext kdsContext, Guid rptId);
+        DataTable CheckItemFormula(Context ctx, KDSContext kdsContext, EKDReport report);
+        IList<RepeatItemData> CheckItemFormula(Context ctx, IList<string> lstRptId);
     }
 
     public interface IMetaDataService
