@@ -583,7 +583,7 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 			{
 				text = $@"({text} {((text.Length > 0) ? "OR" : "")} EXISTS( SELECT * FROM 
                                             (SELECT FSAMPLEID FROM T_KDS_RPTDATARULEMAPPING T  WHERE FRULEID IN ({string.Join(",", userPermitedRuleIds)})) T_PERM 
-                                            WHERE FRPTID=T_PERM.FSAMPLEID)))";
+                                            WHERE FRPTID=T_PERM.FSAMPLEID))";
 			}
 			text = ((text.Length <= 0) ? " 1=2" : text);
 			return text;

@@ -1,26 +1,13 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App.Core;
-using Kingdee.BOS.App.Core.Utils;
-using Kingdee.BOS.App.Core.Validation;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.BusinessEntity.BusinessFlow;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core;
-using Kingdee.BOS.Core.CommonFilter.InDictionary;
-using Kingdee.BOS.Core.Enums;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.ControlElement;
-using Kingdee.BOS.Core.Metadata.DataEntity;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
-using Kingdee.BOS.Core.Metadata.FormElement;
-using Kingdee.BOS.Core.Metadata.MulBaseDataElement;
-using Kingdee.BOS.Core.Metadata.MultiLanguageText;
-using Kingdee.BOS.Core.Metadata.StatusBar;
-using Kingdee.BOS.Core.Metadata.ValidationElement;
 using Kingdee.BOS.Core.Permission;
-using Kingdee.BOS.Core.Permission.PermissionService;
-using Kingdee.BOS.Core.Util;
 using Kingdee.BOS.KDSReportCommon.Enums;
 using Kingdee.BOS.KDSReportCommon.Util;
 using Kingdee.BOS.KDSReportEntity;
@@ -33,7 +20,6 @@ using Kingdee.BOS.Util;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using Kingdee.BOS.Metadata.DataEntity.ElementExtend;
 using enuReportType = Kingdee.BOS.KDSReportCommon.Enums.KDSEnums.enuReportType;
 
 namespace Kingdee.BOS.App.KDSService

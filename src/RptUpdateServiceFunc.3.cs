@@ -13,23 +13,11 @@ using System.Data;
 using System.Linq;
 using System.Transactions;
 using Kingdee.BOS.Orm.Metadata.DataEntity;
-using Kingdee.BOS.ProductModel;
-using Kingdee.BOS.ProductModel.CorporateMatrix;
 using Kingdee.BOS.App.KDSCaculateService;
-using Kingdee.BOS.BusinessEntity.CorporateMatrix;
 using Kingdee.BOS.Resource;
-using Kingdee.BOS.Util.Regions;
 using System.Text;
-using Kingdee.BOS.Service.CostCenter;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.ServiceHelper;
-using Kingdee.BOS.BusinessEntity.Validation;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
-using Kingdee.BOS.ProductModel.FormKFC;
-using Kingdee.BOS.Orm.Metadata.DataEntity.FormElement;
-using Kingdee.BOS.Orm.Metadata.FormElement;
-using Kingdee.BOS.ServiceHelper.BusinessEntity.BusinessPeriod;
-using Kingdee.BOS.Core.BusinessPeriod;
 
 namespace Kingdee.BOS.App.KDSService
 {

@@ -10,9 +10,6 @@ using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.ControlElement;
-using Kingdee.BOS.Core.Metadata.Operation;
-using Kingdee.BOS.Core.Metadata.OperationElement;
-using Kingdee.BOS.Core.OrmUtil;
 using Kingdee.BOS.Core.SqlBuilder;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.KDSReportCommon;
@@ -22,12 +19,8 @@ using Kingdee.BOS.KDSReportEntity.Util;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.BusinessObjectServiceRole;
 using Kingdee.BOS.Orm.Metadata.DataEntity;
-using Kingdee.BOS.Orm.Metadata.QueryElement;
 using Kingdee.BOS.Resource;
-using Kingdee.BOS.Service;
-using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.App.KDSService

@@ -4,13 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Kingdee.BOS.Util;
-using Kingdee.BOS.AlgoService;
-using Kingdee.BOS.Server;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.App.Data;
 using System.Data;
-using Kingdee.BOS.ObjectValidation;
-using Kingdee.BOS.BusinessEntity.BusinessCatalog;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.App.Core;
 using Kingdee.BOS.KDSReportEntity.Model;
@@ -25,10 +21,7 @@ using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
 using System.Web.Hosting;
-using Kingdee.BOS.KDSReportEntity.BizEntity;
 using Kingdee.BOS.Core.SqlBuilder;
-using Kingdee.BOS.KDSReportCommon.ExtProperty;
-using Kingdee.BOS.KDSReportEntity.Service;
 
 
 namespace Kingdee.BOS.App.KDSService

@@ -1,14 +1,10 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App.Core;
-using Kingdee.BOS.App.Core.KDSBatTaskService;
-using Kingdee.BOS.App.Core.Utils;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.App.Security;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.SqlBuilder;
-using Kingdee.BOS.Core.Sqlites;
-using Kingdee.BOS.Core.Sqlites.Kingdee.BOS.Core.Sqlites;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.KDSReportCommon.Enums;
 using Kingdee.BOS.KDSReportCommon.Util;
@@ -25,7 +21,6 @@ using System.Data;
 using System.Linq;
 using System.Xml.Serialization;
 using Kingdee.BOS.Util;
-using static Kingdee.BOS.KDSReportEntity.Sqlites.KDSSqlCommands;
 using Kingdee.BOS.Contracts;
 
 namespace Kingdee.BOS.App.KDSService

@@ -1,18 +1,11 @@
 using Kingdee.BOS.KDSReportCommon;
-using Kingdee.BOS.KDSReportCommon.Instance;
-using Kingdee.BOS.KDSLogService;
 
 using Kingdee.BOS.KDSReportCommon.Enums;
 
 using Kingdee.BOS.KDSReportEntity.Model;
-using Kingdee.BOS.KDSReportEntity.Core;
 using Kingdee.BOS.KDSReportEntity;
 using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
-using Kingdee.BOS.KDSReportEntity.BusinessModel;
-using Kingdee.BOS.KDSReportEntity.BusinessTemplet;
-using Kingdee.BOS.KDSReportEntity.Core.BusinessTemplet;
-using Kingdee.BOS.KDSReportEntity.Core.Formula;
 namespace Kingdee.BOS.App.KDSService.OperationService
 {
     /// <summary>

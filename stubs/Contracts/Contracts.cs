@@ -14,6 +14,7 @@ using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.KDSReportEntity.Model;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Orm.Metadata.DataEntity;
 
 namespace Kingdee.BOS.Contracts
 {
@@ -26,6 +27,8 @@ namespace Kingdee.BOS.Contracts
         {
             { typeof(IKDSCommonService).FullName, "Kingdee.BOS.App.KDSService.KDSCommonService" + Project },
             { typeof(IKDSReportInfoService).FullName, "Kingdee.BOS.App.KDSService.KDSReportInfoService" + Project },
+            { typeof(IKDSReportUpdateService).FullName, "Kingdee.BOS.App.KDSService.KDSReportUpdateService" + Project },
+            { typeof(IDeleteService).FullName, "Kingdee.BOS.App.Core.SaveService" + Platform },
             { typeof(IMetaDataService).FullName, "Kingdee.BOS.App.Core.MetaDataService" + Platform },
             { typeof(ISaveService).FullName, "Kingdee.BOS.App.Core.SaveService" + Platform },
             { typeof(IViewService).FullName, "Kingdee.BOS.App.Core.ViewService" + Platform },
@@ -59,6 +62,26 @@ namespace Kingdee.BOS.Contracts
         public static IKDSReportInfoService GetKDSReportInfoService(Context ctx)
         {
             return GetService<IKDSReportInfoService>(ctx);
+        }
+
+        public static IKDSReportUpdateService GetKDSReportUpdateService(Context ctx)
+        {
+            return GetService<IKDSReportUpdateService>(ctx);
+        }
+
+        public static ISaveService GetSaveService(Context ctx)
+        {
+            return GetService<ISaveService>(ctx);
+        }
+
+        public static IDeleteService GetDeleteService(Context ctx)
+        {
+            return GetService<IDeleteService>(ctx);
+        }
+
+        public static IDBService GetDBService(Context ctx)
+        {
+            return GetService<IDBService>(ctx);
         }
 
         public static IMetaDataService GetMetaDataService(Context ctx)
@@ -134,6 +157,35 @@ namespace Kingdee.BOS.Contracts
         IList<RepeatItemData> CheckItemFormula(Context ctx, IList<string> lstRptId);
     }
 
+    public interface IKDSReportUpdateService
+    {
+        Guid Save(Context ctx, KDSContext kdsContext, Kingdee.BOS.KDSReportEntity.Entity.EKDReport report);
+        void Delete(Context ctx, KDSContext kdsContext, Guid reportid);
+        IOperationResult BatchDelete(Context ctx, KDSContext kdsContext, string[] reportids, bool isSample);
+        void DeleteSheetsInRelation(Context ctx, KDSContext kdsContext, Guid[] sheetIds);
+        void DeletePageSetting(Context ctx, KDSContext kdsContext, string sheetId);
+        IOperationResult Share(Context ctx, KDSContext kdsContext, string[] sourceRptIds, Int64 acctSysId, IList<DynamicObject> lstOrgs);
+        IOperationResult Share(Context ctx, KDSContext kdsContext, string[] sourceRptIds, IList<DynamicObject> lstProfitCenters);
+        IOperationResult Share(Context ctx, KDSContext kdsContext, string[] sourceRptIds, Int64 acctSysId, Int64 orgId, IList<DynamicObject> lstProfitCenters);
+        void ClearFormula(Context ctx, KDSContext kdsContext, Guid reportId);
+        void UpdateCreateStyle(Context ctx, KDSContext kdsContext, Guid reportId, int style);
+        string CheckUpSharedSample(Context ctx, KDSContext kdsContext, Guid reportId);
+        void UpdateVerifyStatus(Context ctx, KDSContext kdsContext, Guid reportid, bool strNewStatus);
+        void UpdateRptVerifyResult(Context ctx, KDSContext kdsContext, Guid reportId, bool isSuccess);
+        bool UpdateVerificationFromSample(Context ctx, KDSContext kdsContext, Kingdee.BOS.KDSReportEntity.Entity.EKDReport report);
+        int UpdateShowInformation(Context ctx, KDSContext kdsContext, Guid rptId, string info);
+        bool SaveReportAttachments(Context ctx, KDSContext kdsContext, List<EKDAttachment> entitys);
+        bool SaveReportAttachment(Context ctx, KDSContext kdsContext, EKDAttachment entity);
+        void DeleteReportAttachment(Context ctx, KDSContext kdsContext, Guid fileId);
+        void DeleteReportAttachments(Context ctx, KDSContext kdsContext, Guid reportId);
+        Int64 UpdateOpenMode(Context ctx, KDSContext kdsContext, Guid rptId, Int64 openUserId, int openMode);
+        void DeleteOpenMode(Context ctx, KDSContext kdsContext, Guid rptId, Int64 openUserId);
+        Int64 CheckOpenMode(Context ctx, KDSContext kdsContext, Guid rptId, Int64 openUserId, int openMode);
+        void DeleteAdjustEntryInRpt(Context ctx, KDSContext kdsContext, Guid rptId);
+        bool UpdateStyle(Context ctx, KDSContext kdsContext, string rptId, byte[] styleData, Dictionary<string, byte[]> sheetContent);
+        void SaveReportBeforeAdjust(Context ctx, KDSContext kdsContext, Guid rptId);
+    }
+
     public interface IMetaDataService
     {
         object Load(Context ctx, string formId, bool isCache);
@@ -141,17 +193,25 @@ namespace Kingdee.BOS.Contracts
 
     public interface ISaveService
     {
-        IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataObjects, OperateOption option, string operationNumber);
+        IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataObjects, OperateOption option, string operationNumber = "");
+        DynamicObject[] Save(Context ctx, DynamicObject[] dataObjects);
+    }
+
+    public interface IDeleteService
+    {
+        IOperationResult Delete(Context ctx, string formId, object[] pkValues);
     }
 
     public interface IViewService
     {
         DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selectItems, OQLFilter filter);
+        DynamicObject[] Load(Context ctx, object[] pkValues, DynamicObjectType type);
+        DynamicObject[] LoadFromCache(Context ctx, DynamicObjectType type, QueryBuilderParemeter para);
     }
 
     public interface IQueryService
     {
-        DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList);
+        DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null);
     }
 
     public interface IDBService

@@ -28,12 +28,30 @@ namespace Kingdee.BOS.Core.DynamicForm
     {
         bool IsSuccess { get; set; }
         List<DynamicObject> SuccessDataEnity { get; }
+        List<OperateResult> OperateResult { get; }
+        List<ValidationErrorInfo> ValidationErrors { get; }
     }
 
     public class OperationResult : IOperationResult
     {
         public bool IsSuccess { get; set; } = true;
         public List<DynamicObject> SuccessDataEnity { get; } = new List<DynamicObject>();
+        public List<OperateResult> OperateResult { get; } = new List<OperateResult>();
+        public List<ValidationErrorInfo> ValidationErrors { get; } = new List<ValidationErrorInfo>();
+    }
+
+    /// <summary>The outcome of an operation on one object.</summary>
+    public class OperateResult
+    {
+        public object PKValue { get; set; }
+        public string Name { get; set; }
+        public string Message { get; set; }
+        public bool SuccessStatus { get; set; }
+    }
+
+    public class ValidationErrorInfo
+    {
+        public string Message { get; set; }
     }
 
     public static class OperateOptionUtils

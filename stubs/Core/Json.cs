@@ -13,6 +13,14 @@ namespace Kingdee.BOS.JSON
         }
     }
 
+    public static class JSONExtensions
+    {
+        public static JSONObject ToJSONObject(this string json)
+        {
+            return JsonConvert.DeserializeObject<JSONObject>(json);
+        }
+    }
+
     public class JSONArray : List<object>
     {
         public override string ToString()

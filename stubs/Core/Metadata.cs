@@ -137,7 +137,30 @@ namespace Kingdee.BOS.Core.Metadata
 
         public DynamicObjectType GetDynamicObjectType()
         {
-            return new DynamicObjectType(Form.FormId);
+            return TypeOf(Form);
+        }
+
+        private static DynamicObjectType TypeOf(FormDef form)
+        {
+            var type = new DynamicObjectType(form.FormId);
+            type.Entries.AddRange(form.Entries.Select(TypeOf));
+            return type;
+        }
+
+        /// <summary>The header entity, then each entry, as the form lays them out.</summary>
+        public List<Kingdee.BOS.Core.Metadata.EntityElement.Entity> Entrys
+        {
+            get
+            {
+                var list = new List<Kingdee.BOS.Core.Metadata.EntityElement.Entity> { new Kingdee.BOS.Core.Metadata.EntityElement.Entity(Form.FormId, GetDynamicObjectType()) };
+                list.AddRange(GetDynamicObjectType().Entries.Select(e => new Kingdee.BOS.Core.Metadata.EntityElement.Entity(e.Name, e)));
+                return list;
+            }
+        }
+
+        public Kingdee.BOS.Core.Metadata.EntityElement.Entity GetEntryEntity(string key)
+        {
+            return Entrys.First(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
         }
     }
 
@@ -166,17 +189,35 @@ namespace Kingdee.BOS.Core.Metadata
         }
     }
 
+    public class OQLFilter
+    {
+        public string HeadFilter { get; private set; }
+
+        public static OQLFilter CreateHeadEntityFilter(string filter)
+        {
+            return new OQLFilter { HeadFilter = filter };
+        }
+    }
+}
+
+namespace Kingdee.BOS.Core.SqlBuilder
+{
+    using System.Collections.Generic;
+    using Kingdee.BOS.Core.Metadata;
+
     public class QueryBuilderParemeter
     {
         public enum JoinOption
         {
             INNER_JOIN = 0,
+            InnerJoin = 0,
             RelationIn = 1,
         }
 
         public string FormId { get; set; }
         public List<SelectorItemInfo> SelectItems { get; set; } = new List<SelectorItemInfo>();
         public string FilterClauseWihtKey { get; set; }
+        public string OrderByClauseWihtKey { get; set; }
         public List<ExtJoinTableDescription> ExtJoinTables { get; set; } = new List<ExtJoinTableDescription>();
         public List<SqlParam> SqlParams { get; set; } = new List<SqlParam>();
     }
@@ -199,19 +240,6 @@ namespace Kingdee.BOS.Core.Metadata
     }
 }
 
-namespace Kingdee.BOS.Core.SqlBuilder
-{
-    public class OQLFilter
-    {
-        public string HeadFilter { get; private set; }
-
-        public static OQLFilter CreateHeadEntityFilter(string filter)
-        {
-            return new OQLFilter { HeadFilter = filter };
-        }
-    }
-}
-
 namespace Kingdee.BOS.Core.Metadata.FieldElement
 {
     /// <summary>How a base-data type is shared between organisations.</summary>
@@ -230,5 +258,23 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         {
             return type == Enu_BaseDataStrategyType.Assign || type == Enu_BaseDataStrategyType.Private;
         }
+    }
+}
+
+namespace Kingdee.BOS.Core.Metadata.EntityElement
+{
+    using Kingdee.BOS.Orm.Metadata.DataEntity;
+
+    /// <summary>A form's header or one of its entries.</summary>
+    public class Entity
+    {
+        public Entity(string key, DynamicObjectType type)
+        {
+            Key = key;
+            DynamicObjectType = type;
+        }
+
+        public string Key { get; private set; }
+        public DynamicObjectType DynamicObjectType { get; private set; }
     }
 }

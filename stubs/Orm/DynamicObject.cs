@@ -18,6 +18,10 @@ namespace Kingdee.BOS.Orm.DataEntity
         public DynamicObject(DynamicObjectType type)
         {
             DynamicObjectType = type;
+            foreach (var entry in type.Entries)
+            {
+                this[entry.Name] = new DynamicObjectCollection(entry, this);
+            }
         }
 
         public DynamicObjectType DynamicObjectType { get; private set; }
@@ -65,6 +69,14 @@ namespace Kingdee.BOS.Orm.DataEntity
         public DynamicObjectCollection(IEnumerable<DynamicObject> items) : base(items)
         {
         }
+
+        public DynamicObjectCollection(DynamicObjectType itemType, object parent)
+        {
+            DynamicCollectionItemPropertyType = itemType;
+        }
+
+        /// <summary>The type of the collection's items (an entry's type).</summary>
+        public DynamicObjectType DynamicCollectionItemPropertyType { get; private set; }
     }
 
     public class LocaleValue : Dictionary<int, string>
@@ -82,6 +94,8 @@ namespace Kingdee.BOS.Orm.DataEntity
 
 namespace Kingdee.BOS.Orm.Metadata.DataEntity
 {
+    using System.Collections.Generic;
+
     /// <summary>The type of a form's dynamic entity: the form it belongs to.</summary>
     public class DynamicObjectType
     {
@@ -92,9 +106,32 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
 
         public string Name { get; private set; }
 
+        /// <summary>The types of the entries (child collections) an object of this type holds.</summary>
+        public List<DynamicObjectType> Entries { get; } = new List<DynamicObjectType>();
+
         public object CreateInstance()
         {
             return new Kingdee.BOS.Orm.DataEntity.DynamicObject(this);
+        }
+    }
+}
+
+namespace Kingdee.BOS.Orm.DataEntity
+{
+    public static class OrmUtils
+    {
+        /// <summary>A copy of the object's values (entries copied too when deep).</summary>
+        public static object Clone(DynamicObject source, bool onlyDbProperty, bool deep)
+        {
+            var copy = source.DynamicObjectType == null ? new DynamicObject() : new DynamicObject(source.DynamicObjectType);
+            foreach (var name in source.PropertyNames)
+            {
+                var entries = source[name] as DynamicObjectCollection;
+                copy[name] = entries != null && deep
+                    ? new DynamicObjectCollection(entries.ConvertAll(e => (DynamicObject)Clone(e, onlyDbProperty, true)))
+                    : source[name];
+            }
+            return copy;
         }
     }
 }

@@ -15,6 +15,7 @@ namespace Kingdee.BOS
     public enum DatabaseType
     {
         MS_SQL_Server = 1,
+        MsSqlServer = 1,
         Oracle = 2,
     }
 
@@ -115,6 +116,7 @@ namespace Kingdee.BOS
         FORM,
         GL,
         KDS,
+        KDSSERVICE,
         CR,
         REPORT,
         STM,
@@ -139,6 +141,7 @@ namespace Kingdee.BOS
         udt_varchartable,
         udt_guid_table,
         Udt_IdSkip,
+        Udt,
     }
 
     public class SqlParam
@@ -171,6 +174,10 @@ namespace Kingdee.BOS
         {
             Sql = sql;
             Param = param;
+        }
+
+        public SqlObject(string sql, SqlParam param) : this(sql, new List<SqlParam> { param })
+        {
         }
     }
 }

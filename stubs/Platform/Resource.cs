@@ -9,3 +9,15 @@ namespace Kingdee.BOS.Resource
         }
     }
 }
+
+namespace Kingdee.BOS.Log
+{
+    /// <summary>The platform's trace log, written to the console's error stream.</summary>
+    public static class Logger
+    {
+        public static void Info(string category, string message)
+        {
+            System.Console.Error.WriteLine("[" + category + "] " + message);
+        }
+    }
+}

@@ -14,6 +14,7 @@ using Kingdee.BOS.Core.SqlBuilder;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Orm.Metadata.DataEntity;
+using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.App.Core
 {
@@ -25,43 +26,89 @@ namespace Kingdee.BOS.App.Core
         }
     }
 
-    public class SaveService : ISaveService
+    public class SaveService : ISaveService, IDeleteService
     {
-        /// <summary>Writes each object to its form's table (and TABLE_L for language columns); a new object gets its key.</summary>
-        public IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataObjects, OperateOption option, string operationNumber)
+        public DynamicObject[] Save(Context ctx, DynamicObject[] dataObjects)
         {
-            var form = businessInfo.Form;
+            foreach (var group in dataObjects.GroupBy(o => o.DynamicObjectType.Name))
+            {
+                Save(ctx, new BusinessInfo(FormRegistry.Get(group.Key)), group.ToArray(), OperateOption.Create());
+            }
+            return dataObjects;
+        }
+
+        /// <summary>Removes the objects and their entry rows.</summary>
+        public IOperationResult Delete(Context ctx, string formId, object[] pkValues)
+        {
+            var form = FormRegistry.Get(formId);
+            var result = new OperationResult();
+            foreach (var pk in pkValues)
+            {
+                var key = new List<SqlParam> { new SqlParam("@PK", KDDbType.String, pk) };
+                foreach (var entry in form.Entries)
+                {
+                    DBUtils.Execute(ctx, string.Format("DELETE FROM {0} WHERE {1}=@PK", entry.Table, entry.ParentColumn), key);
+                }
+                if (form.LocaleColumns.Length > 0)
+                {
+                    DBUtils.Execute(ctx, string.Format("DELETE FROM {0}_L WHERE {1}=@PK", form.Table, form.Pk), key);
+                }
+                DBUtils.Execute(ctx, string.Format("DELETE FROM {0} WHERE {1}=@PK", form.Table, form.Pk), key);
+                result.OperateResult.Add(new OperateResult { PKValue = pk, SuccessStatus = true });
+            }
+            return result;
+        }
+
+        /// <summary>Writes each object to its form's table (and TABLE_L for language columns, entry tables for entries); a new object gets its key.</summary>
+        public IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataObjects, OperateOption option, string operationNumber = "")
+        {
             var result = new OperationResult();
             foreach (var obj in dataObjects)
             {
-                string pkProperty = obj.PropertyNames.FirstOrDefault(p => string.Equals(form.Column(p), form.Pk, StringComparison.OrdinalIgnoreCase)) ?? "Id";
-                long id = DbValue.To(obj[pkProperty], 0L);
-                if (id == 0)
-                {
-                    id = SequenceReader.Next(ctx, form.Table, 1)[0];
-                    obj[pkProperty] = id;
-                }
-                var main = new List<SqlParam> { new SqlParam(form.Pk, KDDbType.Int64, id) };
-                var local = new List<SqlParam>();
-                foreach (var property in obj.PropertyNames.Where(p => p != pkProperty))
-                {
-                    string column = form.Column(property);
-                    (form.IsLocale(column) ? local : main).Add(new SqlParam(column, KDDbType.String, obj[property]));
-                }
-                Upsert(ctx, form.Table, main, string.Format("{0}=@{0}", form.Pk));
-                if (local.Count > 0)
-                {
-                    local.Add(new SqlParam(form.Pk, KDDbType.Int64, id));
-                    local.Add(new SqlParam("FLOCALEID", KDDbType.Int32, ctx.UserLocale.LCID));
-                    if (DBUtils.ExecuteScalar(ctx, string.Format("SELECT COUNT(1) FROM {0}_L WHERE {1}=@{1} AND FLOCALEID=@FLOCALEID", form.Table, form.Pk), 0, local.ToArray()) == 0)
-                    {
-                        local.Add(new SqlParam("FPKID", KDDbType.Int64, SequenceReader.Next(ctx, form.Table + "_L", 1)[0]));
-                    }
-                    Upsert(ctx, form.Table + "_L", local, string.Format("{0}=@{0} AND FLOCALEID=@FLOCALEID", form.Pk));
-                }
+                Write(ctx, businessInfo.Form, obj, null);
                 result.SuccessDataEnity.Add(obj);
             }
             return result;
+        }
+
+        private static void Write(Context ctx, FormDef form, DynamicObject obj, SqlParam parent)
+        {
+            string pkProperty = obj.PropertyNames.FirstOrDefault(p => string.Equals(form.Column(p), form.Pk, StringComparison.OrdinalIgnoreCase)) ?? "Id";
+            object id = obj[pkProperty];
+            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(id) || id.ToString() == "0")
+            {
+                id = SequenceReader.Next(ctx, form.Table, 1)[0];
+                obj[pkProperty] = id;
+            }
+            var main = new List<SqlParam> { new SqlParam(form.Pk, KDDbType.String, id) };
+            var local = new List<SqlParam>();
+            if (parent != null)
+            {
+                main.Add(new SqlParam(form.ParentColumn, KDDbType.String, parent.Value));
+            }
+            foreach (var property in obj.PropertyNames.Where(p => p != pkProperty && !(obj[p] is DynamicObjectCollection) && !(obj[p] is DynamicObject)))
+            {
+                string column = form.Column(property);
+                (form.IsLocale(column) ? local : main).Add(new SqlParam(column, KDDbType.String, obj[property]));
+            }
+            Upsert(ctx, form.Table, main, string.Format("{0}=@{0}", form.Pk));
+            if (local.Count > 0)
+            {
+                local.Add(new SqlParam(form.Pk, KDDbType.String, id));
+                local.Add(new SqlParam("FLOCALEID", KDDbType.Int32, ctx.UserLocale.LCID));
+                if (DBUtils.ExecuteScalar(ctx, string.Format("SELECT COUNT(1) FROM {0}_L WHERE {1}=@{1} AND FLOCALEID=@FLOCALEID", form.Table, form.Pk), 0, local.ToArray()) == 0)
+                {
+                    local.Add(new SqlParam("FPKID", KDDbType.Int64, SequenceReader.Next(ctx, form.Table + "_L", 1)[0]));
+                }
+                Upsert(ctx, form.Table + "_L", local, string.Format("{0}=@{0} AND FLOCALEID=@FLOCALEID", form.Pk));
+            }
+            foreach (var entry in form.Entries)
+            {
+                foreach (var item in (obj[entry.FormId] as DynamicObjectCollection) ?? new DynamicObjectCollection())
+                {
+                    Write(ctx, entry, item, new SqlParam(entry.ParentColumn, KDDbType.String, id));
+                }
+            }
         }
 
         private static void Upsert(Context ctx, string table, List<SqlParam> values, string key)
@@ -97,13 +144,20 @@ namespace Kingdee.BOS.App.Core
             {
                 return new DynamicObject[0];
             }
-            string sql = string.Format("SELECT * FROM {0} V WHERE {1} IN ({2})", form.Source(ctx), form.Pk, string.Join(",", keys.Select(k => k.Name)));
-            return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, keys).Select(row => Read(form, row)).ToArray();
+            return Select(form, string.Format("{0} IN ({1})", form.Pk, string.Join(",", keys.Select(k => k.Name))), null, keys);
+        }
+
+        /// <summary>The form's objects whose rows meet the condition.</summary>
+        internal DynamicObject[] Select(FormDef form, string where, string orderBy, SqlParam[] parameters)
+        {
+            string sql = "SELECT * FROM " + form.Source(ctx) + " V" + (string.IsNullOrWhiteSpace(where) ? "" : " WHERE " + where)
+                + (string.IsNullOrWhiteSpace(orderBy) ? "" : " ORDER BY " + orderBy);
+            return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, parameters).Select(row => Read(form, row)).ToArray();
         }
 
         private DynamicObject Read(FormDef form, DynamicObject row)
         {
-            var obj = new DynamicObject(new DynamicObjectType(form.FormId));
+            var obj = new DynamicObject(new BusinessInfo(form).GetDynamicObjectType());
             foreach (var property in form.Properties)
             {
                 Type type;
@@ -131,6 +185,16 @@ namespace Kingdee.BOS.App.Core
 
     public class ViewService : IViewService
     {
+        public DynamicObject[] Load(Context ctx, object[] pkValues, DynamicObjectType type)
+        {
+            return new BusinessDataReader(ctx).Load(pkValues, type, true);
+        }
+
+        public DynamicObject[] LoadFromCache(Context ctx, DynamicObjectType type, QueryBuilderParemeter para)
+        {
+            return new BusinessDataReader(ctx).Select(FormRegistry.Get(type.Name), para.FilterClauseWihtKey, para.OrderByClauseWihtKey, para.SqlParams.ToArray());
+        }
+
         public DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selectItems, OQLFilter filter)
         {
             var form = FormRegistry.Get(formId);

@@ -14,6 +14,18 @@ namespace Kingdee.BOS.Util
 {
     public static class ObjectUtils
     {
+        /// <summary>A deep copy of a serializable object.</summary>
+        public static object CreateCopy(object source)
+        {
+            using (var stream = new MemoryStream())
+            {
+                var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                formatter.Serialize(stream, source);
+                stream.Position = 0;
+                return formatter.Deserialize(stream);
+            }
+        }
+
         public static bool IsNullOrEmptyOrWhiteSpace(object value)
         {
             return value == null || value is DBNull || string.IsNullOrWhiteSpace(value.ToString());
@@ -68,6 +80,12 @@ namespace Kingdee.BOS.Util
         {
             return string.IsNullOrWhiteSpace(value);
         }
+
+        public static bool IsNumeric(this string value)
+        {
+            decimal number;
+            return decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out number);
+        }
     }
 
     public enum RoundMode
@@ -85,6 +103,12 @@ namespace Kingdee.BOS.Util
 
     public static class DateTimeFormatUtils
     {
+        /// <summary>A date the database can hold (not the empty default).</summary>
+        public static bool IsValidDate(DateTime value)
+        {
+            return value > new DateTime(1753, 1, 1);
+        }
+
         public static DateTime ToDateTime(string value)
         {
             return DateTime.Parse(value, CultureInfo.InvariantCulture);

@@ -14,9 +14,11 @@ using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.KDSReportEntity.Entity
 {
+    [Serializable]
     public class EKDReport
     {
         private FormulaDefaultParams formulaDefaultParams = new FormulaDefaultParams();
+        private WorkBookExtProperty workBookExtProperty = new WorkBookExtProperty();
 
         public Guid FRptID { get; set; }
         public string FNumber { get; set; }
@@ -60,8 +62,42 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public byte[] FRptStyle { get; set; }
         public byte[] FJsonContent { get; set; }
         public byte[] FExtProperty { get; set; }
+        public string FKeyword { get; set; }
+        public DateTime? FRecalTime { get; set; }
+        public bool IsFileMode { get; set; }
+        public bool IsFillDimensionData { get; set; }
         public string TitleInfo { get; set; }
         public List<EKDSheet> Sheets { get; set; } = new List<EKDSheet>();
+
+        /// <summary>The sheet of that name, or null.</summary>
+        public EKDSheet this[string sheetName]
+        {
+            get { return Sheets.FirstOrDefault(s => s.FName == sheetName); }
+        }
+
+        /// <summary>The whole workbook as the spreadsheet's XML.</summary>
+        public byte[] Blob
+        {
+            get
+            {
+                using (var spread = TurnToSpread())
+                using (var stream = new MemoryStream())
+                {
+                    SpreadSerializer.SaveXml(spread, stream, false);
+                    return stream.ToArray();
+                }
+            }
+        }
+
+        public WorkBookExtProperty GetEKDReportWorkBookExtProperty()
+        {
+            return workBookExtProperty;
+        }
+
+        public void SetWorkBookExtProperty(WorkBookExtProperty property)
+        {
+            workBookExtProperty = property;
+        }
 
         /// <summary>The workbook of the report's sheets, as the spreadsheet holds them.</summary>
         public FpSpread TurnToSpread()
@@ -107,6 +143,12 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         /// <summary>The report's item cells, keyed by sheet, row and column.</summary>
         public Dictionary<string, EKDItem> GetEKDReportItemList()
         {
+            return GetEKDReportItemList(false);
+        }
+
+        /// <summary>The item cells; with notSaveZeroValue, those holding zero are left out.</summary>
+        public Dictionary<string, EKDItem> GetEKDReportItemList(bool notSaveZeroValue)
+        {
             var items = new Dictionary<string, EKDItem>();
             using (var spread = TurnToSpread())
             {
@@ -122,6 +164,11 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
                             continue;
                         }
                         string[] parts = tag.Substring(5).TrimEnd(')').Split(',');
+                        decimal amount = pair.Value.Value == null ? 0m : Convert.ToDecimal(pair.Value.Value, CultureInfo.InvariantCulture);
+                        if (notSaveZeroValue && amount == 0m)
+                        {
+                            continue;
+                        }
                         items[string.Format("{0}|{1}|{2}", index, pair.Key.Item1, pair.Key.Item2)] = new EKDItem
                         {
                             FItemNumber = parts[0].Trim(),
@@ -129,7 +176,7 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
                             FYear = sheet.FYear,
                             FPeriod = sheet.FPeriod,
                             FRptDimension = " ",
-                            FAmount = pair.Value.Value == null ? 0m : Convert.ToDecimal(pair.Value.Value, CultureInfo.InvariantCulture),
+                            FAmount = amount,
                             FRptTitle = TitleInfo,
                             FRptID = FRptID,
                             FSheetID = sheet.FSheetID,
@@ -149,6 +196,7 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         }
     }
 
+    [Serializable]
     public class EKDSheet
     {
         public Guid FSheetID { get; set; }
@@ -167,9 +215,59 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public bool FIsVisible { get; set; }
         public bool FIsLocked { get; set; }
         public byte[] FRptContent { get; set; }
+
+        /// <summary>The sheet's cells as a data model.</summary>
+        public KDDefaultSheetDataModel GetDefaultDataModel()
+        {
+            var spread = new FpSpread();
+            if (FRptContent != null && FRptContent.Length > 0)
+            {
+                SpreadSerializer.LoadXml(spread, new MemoryStream(new KDZipLib().UnZip(FRptContent)));
+            }
+            return new KDDefaultSheetDataModel(spread.Sheets.Count > 0 ? spread.Sheets[0] : new SheetView { SheetName = FName });
+        }
+
+        /// <summary>Stores the model's cells as the sheet's content.</summary>
+        public void SetDefaultDataModel(KDDefaultSheetDataModel model)
+        {
+            var spread = new FpSpread();
+            spread.Sheets.Add(model.Sheet);
+            using (var stream = new MemoryStream())
+            {
+                SpreadSerializer.SaveXml(spread, stream, false);
+                FRptContent = new KDZipLib().Zip(stream.ToArray());
+            }
+        }
+    }
+
+    /// <summary>One sheet's cells: sizes and formulas.</summary>
+    public class KDDefaultSheetDataModel
+    {
+        public KDDefaultSheetDataModel(SheetView sheet)
+        {
+            Sheet = sheet;
+        }
+
+        public SheetView Sheet { get; private set; }
+
+        public int RowCount
+        {
+            get { return Sheet.RowCount; }
+        }
+
+        public int ColumnCount
+        {
+            get { return Sheet.ColumnCount; }
+        }
+
+        public void SetFormula(int row, int column, string formula)
+        {
+            Sheet.GetCell(row, column).Formula = formula;
+        }
     }
 
     /// <summary>One item cell of a report.</summary>
+    [Serializable]
     public class EKDItem
     {
         public long FItemID { get; set; }
@@ -179,6 +277,11 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public int FYear { get; set; }
         public int FPeriod { get; set; }
         public string FRptDimension { get; set; }
+        public string FRptDimensionIds { get; set; }
+        public string FRptDimensionValueIds { get; set; }
+        public string FRptDimensionValueNumbers { get; set; }
+        public string FRptDimensionValueNames { get; set; }
+        public int FItemFormulaType { get; set; }
         public decimal FAmount { get; set; }
         public string FRptTitle { get; set; }
         public Guid FRptID { get; set; }
@@ -188,19 +291,47 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public int FColumnIndex { get; set; }
     }
 
+    [Serializable]
     public class KDSEKDSReport : EKDReport
     {
     }
 
+    [Serializable]
     public class KDSEKDSheet : EKDSheet
     {
     }
 
+    [Serializable]
     public class CREKDReport : EKDReport
     {
         public long FScopeTypeId { get; set; }
         public long FScopeId { get; set; }
         public string FReportStatus { get; set; }
+    }
+
+    /// <summary>A file attached to a report.</summary>
+    public class EKDAttachment
+    {
+        public Guid RptID { get; set; }
+        public Guid FileID { get; set; }
+        public string FileName { get; set; }
+        public decimal FileSize { get; set; }
+        public string FileExtend { get; set; }
+        public string FileDesc { get; set; }
+        public byte[] FileBody { get; set; }
+        public long CreatorID { get; set; }
+        public DateTime CreateDate { get; set; }
+        public long ModifierID { get; set; }
+        public DateTime ModifyDate { get; set; }
+    }
+
+    /// <summary>What a workbook carries beside its sheets: the adjusting entries made on it.</summary>
+    [Serializable]
+    public class WorkBookExtProperty
+    {
+        public bool HasSetNewAdjustEntryByRecalItem { get; set; }
+        public AdjustEntryCollection NewAdjustEntryInRpt { get; set; }
+        public ManualAdjustEntryCollection ManualAdjustEntryCollection { get; set; }
     }
 
     public class CloseAccountEntry
@@ -251,6 +382,7 @@ namespace Kingdee.BOS.KDSReportEntity.BusinessClass
         public string CR_RptItemData { get; private set; }
     }
 
+    [Serializable]
     public class AdjustEntry
     {
         public long RptItemId { get; set; }
@@ -262,7 +394,21 @@ namespace Kingdee.BOS.KDSReportEntity.BusinessClass
         public decimal TotalAdjustAmount { get; set; }
     }
 
+    [Serializable]
     public class AdjustEntryCollection : List<AdjustEntry>
+    {
+    }
+
+    [Serializable]
+    public class ManualAdjustEntry
+    {
+        public string RptItemNumber { get; set; }
+        public string RptItemDataTypeNumber { get; set; }
+        public decimal FAmount { get; set; }
+    }
+
+    [Serializable]
+    public class ManualAdjustEntryCollection : List<ManualAdjustEntry>
     {
     }
 

@@ -17,6 +17,17 @@ namespace Kingdee.BOS.App
         {
             return operNumber.GetDescription();
         }
+
+        /// <summary>Cuts a list into consecutive batches of at most size items.</summary>
+        public static List<List<T>> SpliteSourceBySize<T>(List<T> source, int size)
+        {
+            var batches = new List<List<T>>();
+            for (int i = 0; i < source.Count; i += size)
+            {
+                batches.Add(source.GetRange(i, Math.Min(size, source.Count - i)));
+            }
+            return batches;
+        }
     }
 }
 
@@ -43,6 +54,11 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static string GetRptSampleId(Context ctx, string rptSampleInfo)
         {
             return DBUtils.ExecuteScalar(ctx, "SELECT FRPTID FROM T_KDS_RPT WHERE FISSAMPLE='1' AND FNUMBER=@NUMBER", string.Empty, new SqlParam("@NUMBER", KDDbType.String, rptSampleInfo));
+        }
+
+        public static string GetScopeTypeNumberByID(Context ctx, long scopeTypeId)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FNUMBER FROM T_CR_SCOPETYPE WHERE FID=@ID", string.Empty, new SqlParam("@ID", KDDbType.Int64, scopeTypeId));
         }
 
         public static long GetMaterialMasterIdByNumber(Context ctx, string number)

@@ -28,6 +28,28 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
             EXCELREPORT = 34,
             FINANALYSEREPORT = 35,
             MANAGEREPORT = 36,
+            CUSTOM = 0,
+            REAL = 1,
+            SINGLESAMPLE = 37,
+            SINGLESAMPLE_CP = 38,
+            CONSOLIDATION_CP = 39,
+            SYNTHESIZE = 40,
+            BalanceReport = 41,
+            BalanceSubReport = 42,
+            BalanceReportByRecalItem = 43,
+            IncomeStatement = 44,
+            SummaryRptDetail = 45,
+            TransWriteReport = 46,
+            SQLREPORT = 47,
+            DYNAMICDATA = 48,
+            WorkingPaper = 16,
+            ExtendRpt = 49,
+        }
+
+        public enum DataItemDirection
+        {
+            Horizontal = 0,
+            Vertical = 1,
         }
 
         public enum enuRptStyleType

@@ -14,6 +14,15 @@ namespace Kingdee.BOS.KDSReportEntity.Model
 
     public class KDDynamicRangeScheme
     {
+        public int StartRowIndex { get; set; }
+        public int EndRowIndex { get; set; }
+        public int StartColumnIndex { get; set; }
+        public int EndColumnIndex { get; set; }
+        public int TitleCount { get; set; }
+        public bool ExistsSummary { get; set; }
+        public int DataItemDirection { get; set; }
+        public long EliminationTypeID { get; set; }
+        public long TransactionTypeID { get; set; }
         public List<KDDynamicReportItem> Items { get; set; } = new List<KDDynamicReportItem>();
         public List<KDDynamicDimensionItem> Dimensions { get; set; } = new List<KDDynamicDimensionItem>();
     }
@@ -25,6 +34,9 @@ namespace Kingdee.BOS.KDSReportEntity.Model
         public long ItemDataTypeID { get; set; }
         public int Year { get; set; }
         public int Period { get; set; }
+        public Kingdee.BOS.KDSReportCommon.Enums.KDSEnums.DataItemDirection DataDirection { get; set; }
+        public int RowRelativePosition { get; set; }
+        public int ColumnRelativePosition { get; set; }
     }
 
     public class KDDynamicDimensionItem
@@ -40,6 +52,7 @@ namespace Kingdee.BOS.KDSReportEntity.Model
         public string DimensionNumber { get; private set; }
         public string DimensionTitle { get; private set; }
         public int ColumnRelativePosition { get; set; }
+        public int RowRelativePosition { get; set; }
     }
 
     /// <summary>One dimension value (a base-data row) of a dynamic range.</summary>
@@ -281,5 +294,40 @@ namespace Kingdee.BOS.KDSReportCommon
     public enum ItemFormulaType
     {
         ItemFormula_2 = 2,
+    }
+
+    public enum FillDataDirectionEnum
+    {
+        Horizontal = 0,
+        Vertical = 1,
+    }
+}
+
+namespace Kingdee.BOS.KDSReportEntity.Util
+{
+    using System.IO;
+    using System.Xml;
+    using FarPoint.Win.Spread;
+    using FarPoint.Win.Spread.Model;
+
+    /// <summary>Reads the sheets of a workbook's XML.</summary>
+    public class Xml2Sheet
+    {
+        public Dictionary<int, SheetView> GetSheetViews(XmlDocument doc)
+        {
+            var spread = new FpSpread();
+            using (var stream = new MemoryStream())
+            {
+                doc.Save(stream);
+                stream.Position = 0;
+                SpreadSerializer.LoadXml(spread, stream);
+            }
+            var sheets = new Dictionary<int, SheetView>();
+            for (int i = 0; i < spread.Sheets.Count; i++)
+            {
+                sheets[i] = spread.Sheets[i];
+            }
+            return sheets;
+        }
     }
 }

@@ -285,6 +285,11 @@ namespace Kingdee.BOS.App.Data
             return NonQuery(ctx, sql, paramList);
         }
 
+        public static int Execute(Context ctx, string sql, params SqlParam[] paramList)
+        {
+            return NonQuery(ctx, sql, paramList);
+        }
+
         public static int ExecuteWithTime(Context ctx, string sql, IEnumerable<SqlParam> paramList, int timeout)
         {
             return NonQuery(ctx, sql, paramList);
@@ -351,6 +356,15 @@ namespace Kingdee.BOS.App.Data
         {
             var table = Query(ctx, "PRAGMA table_info(" + tableName + ")", null);
             return table.Rows.Cast<DataRow>().Any(r => string.Equals(Convert.ToString(r["name"]), fieldName, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    public static class DataManagerUtils
+    {
+        /// <summary>The number of statements sent to the database at once.</summary>
+        public static int GetBatchSize(Kingdee.BOS.Orm.OperateOption option)
+        {
+            return 1000;
         }
     }
 
