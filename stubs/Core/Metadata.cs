@@ -18,6 +18,8 @@ namespace Kingdee.BOS.Core.Metadata
         public Dictionary<string, string> Properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>The type an ORM property is read as (text when not given).</summary>
         public Dictionary<string, Type> Types = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Reference properties: the property (its column holds the key) to the form of the referenced object.</summary>
+        public Dictionary<string, string> References = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Entry (child) tables, read into a collection under the entry's form id.</summary>
         public List<FormDef> Entries = new List<FormDef>();
         /// <summary>For an entry: the column holding the parent's key.</summary>
@@ -56,8 +58,25 @@ namespace Kingdee.BOS.Core.Metadata
             new FormDef { FormId = "BD_Currency", Table = "T_BD_CURRENCY", Pk = "FCURRENCYID", LocaleColumns = new[] { "FNAME" } },
             new FormDef { FormId = "KDS_AmountUnit", Table = "T_BD_AMOUNTUNIT", Pk = "FID", LocaleColumns = new[] { "FNAME" } },
             new FormDef { FormId = "BD_AccountBook", Table = "T_BD_ACCOUNTBOOK", Pk = "FBOOKID", LocaleColumns = new[] { "FNAME" } },
-            new FormDef { FormId = "KDS_RptItem", Table = "T_BD_RPTITEM", Pk = "FITEMID" },
-            new FormDef { FormId = "KDS_RptItemDataType", Table = "T_BD_RPTITEMDATATYPE", Pk = "FDATATYPEID" },
+            new FormDef
+            {
+                FormId = "KDS_RptItem", Table = "T_BD_RPTITEM", Pk = "FITEMID", Properties = Map("Id=FITEMID,Number=FNUMBER,ParentId=FPARENTID"),
+                References = Map("ParentId=KDS_RptItem"),
+            },
+            new FormDef { FormId = "KDS_RptItemDataType", Table = "T_BD_RPTITEMDATATYPE", Pk = "FDATATYPEID", Properties = Map("Id=FDATATYPEID,Number=FNUMBER") },
+            new FormDef
+            {
+                FormId = "CR_AdjustEntryInRpt", Table = "T_CR_ADJUSTENTRYINRPT", Pk = "FID", Properties = Map("Id=FID,RptId=FRPTID"),
+                Entries = new List<FormDef>
+                {
+                    new FormDef
+                    {
+                        FormId = "CR_AdjustEntryInRptEntry", Table = "T_CR_ADJUSTENTRYINRPTENTRY", Pk = "FENTRYID", ParentColumn = "FID",
+                        Properties = Map("Id=FENTRYID,RptItemId=FRPTITEMID,ItemDataTypeId=FITEMDATATYPEID,TotalAmount=FTOTALAMOUNT"),
+                        References = Map("RptItemId=KDS_RptItem,ItemDataTypeId=KDS_RptItemDataType"),
+                    },
+                },
+            },
             new FormDef
             {
                 FormId = "KDS_LoadRptData", Table = "T_KDS_RPT", Pk = "FRPTID",

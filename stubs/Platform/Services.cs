@@ -202,12 +202,39 @@ namespace Kingdee.BOS.App.Core
             var rows = DBUtils.ExecuteDynamicObject(ctx, "SELECT * FROM " + form.Source(ctx) + " V" + where);
             foreach (var row in rows)
             {
-                foreach (var property in form.Properties)
-                {
-                    row[property.Key] = row[property.Value];
-                }
+                Fill(ctx, form, row, 0);
             }
             return rows.ToArray();
+        }
+
+        /// <summary>Adds the form's properties to a row, its referenced objects (a few levels deep) and its entries.</summary>
+        private static void Fill(Context ctx, FormDef form, DynamicObject row, int depth)
+        {
+            foreach (var property in form.Properties)
+            {
+                row[property.Key] = row[property.Value];
+            }
+            foreach (var reference in form.References)
+            {
+                var target = FormRegistry.Get(reference.Value);
+                var found = depth > 3 ? null : DBUtils.ExecuteDynamicObject(ctx, string.Format("SELECT * FROM {0} V WHERE {1}=@K", target.Source(ctx), target.Pk), null, null,
+                    CommandType.Text, new SqlParam("@K", KDDbType.String, row[form.Column(reference.Key)])).FirstOrDefault();
+                if (found != null)
+                {
+                    Fill(ctx, target, found, depth + 1);
+                }
+                row[reference.Key] = found;
+            }
+            foreach (var entry in form.Entries)
+            {
+                var entryRows = DBUtils.ExecuteDynamicObject(ctx, string.Format("SELECT * FROM {0} WHERE {1}=@P", entry.Table, entry.ParentColumn), null, null, CommandType.Text,
+                    new SqlParam("@P", KDDbType.String, row[form.Pk]));
+                foreach (var entryRow in entryRows)
+                {
+                    Fill(ctx, entry, entryRow, depth);
+                }
+                row[entry.FormId] = entryRows;
+            }
         }
     }
 

@@ -8,10 +8,12 @@ using System.Text;
 namespace Kingdee.BOS.KDSReportEntity.Model
 {
     /// <summary>A dynamic sheet's range schemes.</summary>
+    [Serializable]
     public class KDDynamicRangeSchemeGroup : List<KDDynamicRangeScheme>
     {
     }
 
+    [Serializable]
     public class KDDynamicRangeScheme
     {
         public int StartRowIndex { get; set; }
@@ -28,6 +30,7 @@ namespace Kingdee.BOS.KDSReportEntity.Model
     }
 
     /// <summary>An item of a range scheme; Year and Period are offsets from the report's.</summary>
+    [Serializable]
     public class KDDynamicReportItem
     {
         public long ItemID { get; set; }
@@ -39,6 +42,7 @@ namespace Kingdee.BOS.KDSReportEntity.Model
         public int ColumnRelativePosition { get; set; }
     }
 
+    [Serializable]
     public class KDDynamicDimensionItem
     {
         public KDDynamicDimensionItem(int dimensionId, string dimensionNumber, string dimensionTitle)

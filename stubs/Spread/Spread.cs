@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Linq;
 
 namespace FarPoint.Win.Spread
@@ -114,10 +115,20 @@ namespace FarPoint.Win.Spread.Model
             int index = 0;
             foreach (var sheet in spread.Sheets)
             {
-                settings.Add(new XElement("Sheet", new XAttribute("index", index),
+                var sheetSettings = new XElement("Sheet", new XAttribute("index", index),
                     new XElement("SheetName", sheet.SheetName),
                     new XElement("Categories", new XElement("Layout",
-                        new XElement("RowCount", sheet.RowCount), new XElement("ColumnCount", sheet.ColumnCount)))));
+                        new XElement("RowCount", sheet.RowCount), new XElement("ColumnCount", sheet.ColumnCount))));
+                if (sheet.Tag != null)
+                {
+                    // The sheet's tag object is kept in its serialized form.
+                    using (var buffer = new MemoryStream())
+                    {
+                        new BinaryFormatter().Serialize(buffer, sheet.Tag);
+                        sheetSettings.Add(new XElement("Tag", Convert.ToBase64String(buffer.ToArray())));
+                    }
+                }
+                settings.Add(sheetSettings);
                 var cells = new XElement("Cells");
                 foreach (var pair in sheet.UsedCells)
                 {
@@ -168,6 +179,11 @@ namespace FarPoint.Win.Spread.Model
                     RowCount = (int)layout.Element("RowCount"),
                     ColumnCount = (int)layout.Element("ColumnCount"),
                 };
+                string tag = (string)settings[i].Element("Tag");
+                if (tag != null)
+                {
+                    sheet.Tag = new BinaryFormatter().Deserialize(new MemoryStream(Convert.FromBase64String(tag)));
+                }
                 foreach (var element in i < data.Count ? data[i].Descendants("Cell") : Enumerable.Empty<XElement>())
                 {
                     var cell = sheet.GetCell((int)element.Attribute("row"), (int)element.Attribute("column"));

@@ -24,6 +24,8 @@ namespace Kingdee.BOS.App.Data
             sql = Regex.Replace(sql, @"^\s*DELETE\s+(?!FROM\b)(\w+)\s+WHERE\b", "DELETE FROM $1 WHERE", Opt);
             sql = Regex.Replace(sql, @"ALTER\s+TABLE\s+(\w+)\s+ADD\s+CONSTRAINT\s+(\w+)\s+PRIMARY\s+KEY\s+(?:CLUSTERED|NONCLUSTERED)?\s*\(([^)]*)\)", "CREATE UNIQUE INDEX $2 ON $1 ($3)", Opt);
             sql = Regex.Replace(sql, @"\bnvarchar\s*\(\s*max\s*\)", "TEXT", Opt);
+            // INSERT INTO t(cols) (SELECT ...): SQLite takes the SELECT without the parentheses.
+            sql = Regex.Replace(sql, @"^(\s*INSERT\s+INTO\s+\w+\s*\([^)]*\))\s*\(\s*(SELECT\b.*)\)\s*;?\s*$", "$1 $2", Opt);
             var top = Regex.Match(sql, @"^\s*SELECT\s+TOP\s+(\d+)\s+", Opt);
             if (top.Success)
             {
