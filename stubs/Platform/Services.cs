@@ -164,6 +164,17 @@ namespace Kingdee.BOS.App.Core
                 form.Types.TryGetValue(property.Key, out type);
                 obj[property.Key] = Convert(row[property.Value], type ?? typeof(string));
             }
+            // A reference (X_Id) also gives the referenced object X when its key is set, as loading with reference data does.
+            foreach (var key in form.Properties.Keys.Where(k => k.EndsWith("_Id", StringComparison.OrdinalIgnoreCase)).ToList())
+            {
+                string id = System.Convert.ToString(obj[key]);
+                if (!string.IsNullOrWhiteSpace(id) && id != "0" && id != Guid.Empty.ToString())
+                {
+                    var reference = new DynamicObject();
+                    reference["Id"] = obj[key];
+                    obj[key.Substring(0, key.Length - 3)] = reference;
+                }
+            }
             foreach (var entry in form.Entries)
             {
                 var rows = DBUtils.ExecuteDynamicObject(ctx, string.Format("SELECT * FROM {0} WHERE {1}=@P", entry.Table, entry.ParentColumn), null, null, CommandType.Text,
