@@ -76,6 +76,7 @@ namespace KDSService.Tests
                 Assert.False(Svc(allowed).HaveReportPermission(allowed, "NOSUCH"));
 
                 Assert.Equal(new[] { SampleC.ToString() }, VisibleSamples(db, refused));
+                Assert.Equal(new[] { SampleA.ToString(), SampleC.ToString() }.OrderBy(s => s), VisibleSamples(db, allowed));
             }
         }
 
