@@ -4,12 +4,9 @@ using Kingdee.BOS.App.KDSCaculateService.Function;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.KDSReportCommon.Enums;
-using Kingdee.BOS.KDSReportCommon.Enums.KDSEnums;
+using static Kingdee.BOS.KDSReportCommon.Enums.KDSEnums;
 using Kingdee.BOS.KDSReportEntity.Entity;
-using Kingdee.BOS.KDSReportEntity.KDSReports;
 using Kingdee.BOS.KDSReportEntity.Model;
-using Kingdee.BOS.KDSReportEntity.OuterFunc;
-using Kingdee.BOS.KDSReportEntity.OuterFunc.CustomFunc;
 using Kingdee.BOS.KDSReportEntity.Verify;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Orm.Metadata.DataEntity;
@@ -242,7 +239,7 @@ namespace Kingdee.BOS.App.KDSService
         /// <returns>返回任务的序列号，如果任务已经在队列中了，重复添加会直接返回，而不会建立新的任务。</returns>
         public string AddRecalculateSheetComputeTask(Context ctx, KDSContext kdsContext, EKDReport report, int sheetIndex)
         {
-            IKDSCaculateService svc = new KDSCaculateService();
+            IKDSCaculateService svc = new KDSCaculateService.KDSCaculateService();
             return svc.AddRecalculateSheetComputeTask(ctx, kdsContext, report, sheetIndex);
         }
 
@@ -257,7 +254,7 @@ namespace Kingdee.BOS.App.KDSService
         /// <returns>结果序列化的字符串</returns>
         public Dictionary<string, EKDSheet> GetRecalculateSheetByComputeIds(Context ctx, KDSContext kdsContext, List<string> sComputeTaskIds)
         {
-            IKDSCaculateService svc = new KDSCaculateService();
+            IKDSCaculateService svc = new KDSCaculateService.KDSCaculateService();
             return svc.GetRecalculateSheetByComputeIds(ctx, kdsContext, sComputeTaskIds);
         }
 
@@ -271,7 +268,7 @@ namespace Kingdee.BOS.App.KDSService
         public Dictionary<string, string> AddRecalculateReportComputeTask(Context ctx,
             KDSContext kdsContext, EKDReport report)
         {
-            IKDSCaculateService svc = new KDSCaculateService();
+            IKDSCaculateService svc = new KDSCaculateService.KDSCaculateService();
             return svc.AddRecalculateReportComputeTask(ctx, kdsContext, report);
         }
 
@@ -483,7 +480,7 @@ namespace Kingdee.BOS.App.KDSService
             KDSCommonService kdsCommonService = new KDSCommonService();
 
             // 新增结果对象
-            KDSCaculateService kdsCalcSvc = new KDSCaculateService();
+            KDSCaculateService.KDSCaculateService kdsCalcSvc = new KDSCaculateService.KDSCaculateService();
             Guid rptId = report.FRptID;
             // 报表表头信息
             string strRptHeaderData = kdsCommonService.GetReportTitleInfo(ctx, report);

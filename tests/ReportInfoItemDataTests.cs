@@ -359,11 +359,11 @@ namespace KDSService.Tests
                 var all = Service(db).GetDynamicReportSummaryDimensionData(db.Ctx, Kds(), report);
 
                 Assert.Equal(new[] { "2,5", "7" }, all.Keys.OrderBy(k => k));
-                Assert.Equal(new[] { "c1|s1", "c2|s2" }, all["2,5"].Select(g => string.Join("|", g.OrderBy(d => d.Dimension.ColumnRelativePosition).Select(d => d.ID))).OrderBy(s => s));
+                Assert.Equal(new[] { "c1|s1", "c2|s2" }, all["2,5"].Select(g => string.Join("|", g.OrderBy(d => d.DimensionItem.ColumnRelativePosition).Select(d => d.ID))).OrderBy(s => s));
                 var supplier = all["2,5"].SelectMany(g => g).First(d => d.ID == "s1");
-                Assert.Equal(1, supplier.Dimension.ColumnRelativePosition);
-                Assert.Equal("D05", supplier.Dimension.DimensionNumber);
-                Assert.Equal("供应商", supplier.Dimension.DimensionTitle);
+                Assert.Equal(1, supplier.DimensionItem.ColumnRelativePosition);
+                Assert.Equal("D05", supplier.DimensionItem.DimensionNumber);
+                Assert.Equal("供应商", supplier.DimensionItem.DimensionTitle);
                 Assert.Equal("Supp1", supplier.Name);
                 Assert.Equal("Dept1", Assert.Single(Assert.Single(all["7"])).Name);
 

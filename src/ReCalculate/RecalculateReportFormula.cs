@@ -5,22 +5,13 @@ using System.Windows.Forms;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.KDSReportCommon;
 using Kingdee.BOS.KDSReportCommon.Enums;
-using Kingdee.BOS.KDSReportCommon.Exceptions;
-using Kingdee.BOS.KDSReportCommon.Instance;
-using Kingdee.BOS.KDSLogService;
 
 using Kingdee.BOS.KDSReportEntity.Model;
-using Kingdee.BOS.KDSReportEntity.Core;
 using Kingdee.BOS.KDSReportEntity;
 using Kingdee.BOS.KDSReportEntity.Entity;
-using Kingdee.BOS.KDSReportEntity.BusinessTemplet;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using System.Runtime.Remoting.Messaging;
 using Kingdee.BOS.App.KDSCaculateService;
-using Kingdee.BOS.KDSReportEntity.Service;
-using Kingdee.BOS.Contracts.Report.KDSReportCommon;
-using Kingdee.BOS.KDSReportEntity.Core.BusinessTemplet;
-using Kingdee.BOS.KDSReportEntity.BusinessModel;
 
 namespace Kingdee.BOS.App.KDSService.ReCalculate
 {

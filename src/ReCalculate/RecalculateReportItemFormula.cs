@@ -4,23 +4,13 @@ using System.Data;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.KDSReportCommon;
 using Kingdee.BOS.KDSReportCommon.Enums;
-using Kingdee.BOS.KDSReportCommon.Exceptions;
-using Kingdee.BOS.KDSReportCommon.Instance;
-using Kingdee.BOS.KDSLogService;
 
 using Kingdee.BOS.KDSReportEntity.Model;
-using Kingdee.BOS.KDSReportEntity.Core;
 using Kingdee.BOS.KDSReportEntity;
 using Kingdee.BOS.KDSReportEntity.Entity;
-using Kingdee.BOS.KDSReportEntity.BusinessTemplet;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
-using Kingdee.BOS.KDSReportEntity.BusinessModel;
-using Kingdee.BOS.KDSReportEntity.Core.BusinessTemplet;
-using Kingdee.BOS.KDSReportEntity.Core.Formula;
 using System.Runtime.Remoting.Messaging;
 using Kingdee.BOS.App.KDSCaculateService;
-using Kingdee.BOS.KDSReportEntity.Service;
-using Kingdee.BOS.Contracts.Report.KDSReportCommon;
 
 namespace Kingdee.BOS.App.KDSService.ReCalculate
 {

@@ -8,7 +8,9 @@ using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Permission;
 using Kingdee.BOS.Core.SqlBuilder;
+using Kingdee.BOS.App.KDSCaculateService.Function;
 using Kingdee.BOS.JSON;
+using Kingdee.BOS.KDSReportCommon.Enums;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.KDSReportEntity.Model;
@@ -29,6 +31,9 @@ namespace Kingdee.BOS.Contracts
             { typeof(IKDSReportInfoService).FullName, "Kingdee.BOS.App.KDSService.KDSReportInfoService" + Project },
             { typeof(IKDSReportUpdateService).FullName, "Kingdee.BOS.App.KDSService.KDSReportUpdateService" + Project },
             { typeof(IDeleteService).FullName, "Kingdee.BOS.App.Core.SaveService" + Platform },
+            { typeof(IKDSFunctionInfoService).FullName, "Kingdee.BOS.App.KDSService.KDSFunctionInfoService" + Project },
+            { typeof(IComputeService).FullName, "Kingdee.BOS.App.Core.ComputeService" + Platform },
+            { typeof(Kingdee.BOS.Contracts.Computing.IBackAppService).FullName, "Kingdee.BOS.App.Core.ComputeService" + Platform },
             { typeof(IMetaDataService).FullName, "Kingdee.BOS.App.Core.MetaDataService" + Platform },
             { typeof(ISaveService).FullName, "Kingdee.BOS.App.Core.SaveService" + Platform },
             { typeof(IViewService).FullName, "Kingdee.BOS.App.Core.ViewService" + Platform },
@@ -82,6 +87,16 @@ namespace Kingdee.BOS.Contracts
         public static IDBService GetDBService(Context ctx)
         {
             return GetService<IDBService>(ctx);
+        }
+
+        public static IKDSFunctionInfoService GetKDSFunctionInfoService(Context ctx)
+        {
+            return GetService<IKDSFunctionInfoService>(ctx);
+        }
+
+        public static ITimeService GetTimeService(Context ctx)
+        {
+            return GetService<ITimeService>(ctx);
         }
 
         public static IMetaDataService GetMetaDataService(Context ctx)
@@ -184,6 +199,48 @@ namespace Kingdee.BOS.Contracts
         void DeleteAdjustEntryInRpt(Context ctx, KDSContext kdsContext, Guid rptId);
         bool UpdateStyle(Context ctx, KDSContext kdsContext, string rptId, byte[] styleData, Dictionary<string, byte[]> sheetContent);
         void SaveReportBeforeAdjust(Context ctx, KDSContext kdsContext, Guid rptId);
+    }
+
+    public interface IKDSFunctionInfoService
+    {
+        string QueryFunctionInfo(Context ctx, KDSContext kdsContext, string functionName, int iParamCount, string[] args);
+        EKDSheet RecalculateSheet(Context ctx, KDSContext kdsContext, KDSRecalcType enuRecalcType, string reportId, int sheetIndex);
+        EKDSheet RecalculateSheet(Context ctx, KDSContext kdsContext, KDSRecalcType enuRecalcType, EKDReport report, int sheetIndex);
+        EKDReport RecalculateReport(Context ctx, KDSContext kdsContext, KDSRecalcType enuRecalcType, string reportId);
+        EKDReport RecalculateReport(Context ctx, KDSContext kdsContext, KDSRecalcType enuRecalcType, EKDReport report);
+        string AddRecalculateSheetComputeTask(Context ctx, KDSContext kdsContext, EKDReport report, int sheetIndex);
+        Dictionary<string, EKDSheet> GetRecalculateSheetByComputeIds(Context ctx, KDSContext kdsContext, List<string> sComputeTaskIds);
+        Dictionary<string, string> AddRecalculateReportComputeTask(Context ctx, KDSContext kdsContext, EKDReport report);
+        string VerifyRptRelations(Context ctx, KDSContext kdsApplicantContext, string scopeType, Guid reportId, bool isMonitor = false);
+        string VerifyRptRelations(Context ctx, KDSContext kdsContext, string strVerifyType, Guid rptId, string controlNode);
+        string VerifyRptRelation(Context ctx, KDSContext kdsContext, string strVerifyType, Guid rptId, string controlNode, bool isSourceReport = false);
+        string VerifyRptRelation(Context ctx, KDSContext kdsContext, string strVerifyType, EKDReport report, string controlNode, bool isSourceReport = false);
+        long GetDefaultAcctBookId(Context ctx, long acctSysId, long acctOrgId);
+        string GetDefaultAcctBookNumber(Context ctx, long acctSysId, long acctOrgId);
+        int GetBookMaxPeriod(Context ctx, string bookNumber, bool excludeAdjustVch, int year);
+        int GetDigitByCurrencyId(Context ctx, long currencyId);
+        bool IsRootScope(Context ctx, long scopeId);
+        bool IsDistributeRptAllowEdit(Context ctx, string rptSampleId);
+        Dictionary<string, string> GetFunctionGroups(Context ctx);
+        List<CustomFuncData> GetCustomFuncDatas(Context ctx);
+        List<FunctionElementAdpter> GetFunctionElementAdapters(Context ctx);
+        FunctionElementAdpter GetFunctionElementAdapter(Context ctx, string functionName);
+        DynamicObjectCollection GetCustomFormulas(Context ctx, string itemIds, string itemDataTypeIds, string useType, long orgIdOrPorfitCenterId);
+        int GetCustomFuncSourceType(Context ctx, string funcName);
+        ReportProperty GetReportProperty(Context ctx, EKDReport ekdReport);
+        ReportProperty GenReportProperty(Context ctx, ReportProperty rptProperty);
+        void RefreshFunctionObjectCache(Context ctx);
+        void UpdateFunctionObject(Context ctx, DynamicObject obj);
+        void DeleteFunctionObject(Context ctx, string functionName);
+        Dictionary<string, Dictionary<string, bool>> IsAuthorizeTemplate(Context ctx, long curUserId, string[] templateIds);
+        DynamicObjectCollection GetFormulaParaList(Context ctx);
+        DynamicObjectCollection GetQSLXParaList(Context ctx);
+        List<Tuple<string, string, string, string>> GetAccountYear(Context ctx, string rptId, int startYear, int endYear);
+        List<Tuple<string, string, string, string>> GetAccountPeriod(Context ctx, string rptId, int startYear, int startPeriod, int endYear, int endPeriod);
+        List<Tuple<string, string, string, string>> GetAccountQuarter(Context ctx, string rptId, int startYear, int startQuarter, int endYear, int endQuarter);
+        Dictionary<string, enuControlStrength> GetInReportVerfityControl(Context ctx, IList<string> rptIds, string controlNode);
+        Dictionary<string, enuControlStrength> GetItemReportVerfityControl(Context ctx, Dictionary<string, string> Ids, string controlNode);
+        Dictionary<string, string> GetRptSamples(Context ctx, IList<string> rptIds);
     }
 
     public interface IMetaDataService

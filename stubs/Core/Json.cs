@@ -13,11 +13,19 @@ namespace Kingdee.BOS.JSON
         }
     }
 
+    public static class KDObjectConverter
+    {
+        public static T DeserializeObject<T>(string json)
+        {
+            return JsonConvert.DeserializeObject<T>(json);
+        }
+    }
+
     public static class JSONExtensions
     {
         public static JSONObject ToJSONObject(this string json)
         {
-            return JsonConvert.DeserializeObject<JSONObject>(json);
+            return KDObjectConverter.DeserializeObject<JSONObject>(json);
         }
     }
 

@@ -35,6 +35,7 @@ namespace Kingdee.BOS
     {
         public long UserId { get; set; }
         public string UserName { get; set; }
+        public string ComputerName { get; set; } = Environment.MachineName;
         /// <summary>Names the database; DataCenter maps it to its SQLite file.</summary>
         public string DBId { get; set; }
         public string ContextId { get; set; } = Guid.NewGuid().ToString();
@@ -142,6 +143,8 @@ namespace Kingdee.BOS
         udt_guid_table,
         Udt_IdSkip,
         Udt,
+        Udt_ID,
+        Udt_String,
     }
 
     public class SqlParam

@@ -135,9 +135,10 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
             }
         }
 
+        /// <summary>The workbook of the report's sheets; its tag is the workbook's extra property.</summary>
         public KDSWorkBook WorkBook
         {
-            get { return new KDSWorkBook(TurnToSpread()); }
+            get { return new KDSWorkBook(TurnToSpread()) { Tag = workBookExtProperty }; }
         }
 
         /// <summary>The report's item cells, keyed by sheet, row and column.</summary>
@@ -215,6 +216,18 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public bool FIsVisible { get; set; }
         public bool FIsLocked { get; set; }
         public byte[] FRptContent { get; set; }
+        public EKDSheetRecalulateResult SheetRecalulateResult { get; set; }
+
+        /// <summary>The workbook of this sheet alone.</summary>
+        public KDSWorkBook WorkBook
+        {
+            get
+            {
+                var spread = new FpSpread();
+                spread.Sheets.Add(GetDefaultDataModel().Sheet);
+                return new KDSWorkBook(spread);
+            }
+        }
 
         /// <summary>The sheet's cells as a data model.</summary>
         public KDDefaultSheetDataModel GetDefaultDataModel()
@@ -238,6 +251,14 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
                 FRptContent = new KDZipLib().Zip(stream.ToArray());
             }
         }
+    }
+
+    /// <summary>How a sheet's last recalculation ended.</summary>
+    [Serializable]
+    public class EKDSheetRecalulateResult
+    {
+        public bool Scucess { get; set; }
+        public string ResultMessage { get; set; }
     }
 
     /// <summary>One sheet's cells: sizes and formulas.</summary>
@@ -351,6 +372,8 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         {
             this.spread = spread;
         }
+
+        public object Tag { get; set; }
 
         public KDSWorkSheet GetSheet(int index)
         {

@@ -18,6 +18,44 @@ namespace Kingdee.BOS.App
             return operNumber.GetDescription();
         }
 
+        public static long GetDefaultAcctSystemId(Context ctx)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FACCTSYSTEMID FROM T_ORG_ACCOUNTSYSTEM WHERE FISDEFAULT='1' AND FDOCUMENTSTATUS='C' AND FFORBIDSTATUS='A'", 0L);
+        }
+
+        public static string GetDefaultAcctBookNumber(Context ctx, long acctSystemId, long orgId)
+        {
+            return KDSCaculateService.KDSCalSvcCommonFunction.GetDefaultAcctBookNumber(ctx, acctSystemId, orgId);
+        }
+
+        public static Kingdee.BOS.KDSReportEntity.Model.ReportProperty GenReportProperty(Context ctx, Kingdee.BOS.KDSReportEntity.Entity.EKDReport report)
+        {
+            return GenReportProperty(ctx, new Kingdee.BOS.KDSReportEntity.Model.ReportProperty { OrgId = report.FOrgId, AcctSystemId = report.FAcctSystemId, Year = report.FYear, Period = report.FPeriod });
+        }
+
+        /// <summary>The property with the organisation's main book filled in.</summary>
+        public static Kingdee.BOS.KDSReportEntity.Model.ReportProperty GenReportProperty(Context ctx, Kingdee.BOS.KDSReportEntity.Model.ReportProperty property)
+        {
+            property.DefaultAcctBookNumber = GetDefaultAcctBookNumber(ctx, property.AcctSystemId, property.OrgId);
+            return property;
+        }
+
+        public static void RefreshFunctionObjectCache(Context ctx)
+        {
+            KDSCaculateService.Function.FunctionObjectCache.Instance.Refresh(ctx);
+        }
+
+        /// <summary>Takes a saved custom function (its FNumber or Number property) into the catalogue.</summary>
+        public static void UpdateFunctionObject(Context ctx, Kingdee.BOS.Orm.DataEntity.DynamicObject obj)
+        {
+            KDSCaculateService.Function.FunctionObjectCache.Instance.Update(ctx, Convert.ToString(obj["FNumber"] ?? obj["Number"]));
+        }
+
+        public static void DeleteFunctionObject(Context ctx, string functionName)
+        {
+            KDSCaculateService.Function.FunctionObjectCache.Instance.Delete(ctx, functionName);
+        }
+
         /// <summary>Cuts a list into consecutive batches of at most size items.</summary>
         public static List<List<T>> SpliteSourceBySize<T>(List<T> source, int size)
         {
@@ -54,6 +92,30 @@ namespace Kingdee.BOS.App.KDSCaculateService
         public static string GetRptSampleId(Context ctx, string rptSampleInfo)
         {
             return DBUtils.ExecuteScalar(ctx, "SELECT FRPTID FROM T_KDS_RPT WHERE FISSAMPLE='1' AND FNUMBER=@NUMBER", string.Empty, new SqlParam("@NUMBER", KDDbType.String, rptSampleInfo));
+        }
+
+        public static long GetDefaultAcctBookId(Context ctx, long acctSystemId, long orgId)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FBOOKID FROM T_BD_ACCOUNTBOOK WHERE FACCTSYSTEMID=@S AND FACCOUNTORGID=@O AND FBOOKTYPE='1'", 0L,
+                new SqlParam("@S", KDDbType.Int64, acctSystemId), new SqlParam("@O", KDDbType.Int64, orgId));
+        }
+
+        public static string GetDefaultAcctBookNumber(Context ctx, long acctSystemId, long orgId)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FNUMBER FROM T_BD_ACCOUNTBOOK WHERE FACCTSYSTEMID=@S AND FACCOUNTORGID=@O AND FBOOKTYPE='1'", string.Empty,
+                new SqlParam("@S", KDDbType.Int64, acctSystemId), new SqlParam("@O", KDDbType.Int64, orgId));
+        }
+
+        /// <summary>The last period of the book's calendar in the year.</summary>
+        public static int GetBookMaxPeriod(Context ctx, string bookNumber, bool includeAdjustPeriod, int year, bool fromCache)
+        {
+            return DBUtils.ExecuteScalar(ctx, @"SELECT MAX(P.FPERIOD) FROM T_BD_ACCOUNTBOOK B INNER JOIN T_BD_ACCOUNTPERIOD P ON P.FID=B.FPERIODID
+                WHERE B.FNUMBER=@N AND P.FYEAR=@Y", 0, new SqlParam("@N", KDDbType.String, bookNumber), new SqlParam("@Y", KDDbType.Int32, year));
+        }
+
+        /// <summary>The engine's display pass over zero cells: the stand-in keeps them as they are.</summary>
+        public static void ParseEKDReportZeroFormate(Kingdee.BOS.KDSReportEntity.Entity.EKDReport report)
+        {
         }
 
         public static string GetScopeTypeNumberByID(Context ctx, long scopeTypeId)

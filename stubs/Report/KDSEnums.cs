@@ -44,6 +44,10 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
             DYNAMICDATA = 48,
             WorkingPaper = 16,
             ExtendRpt = 49,
+            FormTemplateEDW = 50,
+            EDWRelationForm = 52,
+            FormTemplateZeroAccount = 53,
+            enuDEBTDEBIT = 54,
         }
 
         public enum DataItemDirection
@@ -120,5 +124,20 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
             Row = 0,
             Column = 1,
         }
+    }
+
+    /// <summary>Which formulas a recalculation runs.</summary>
+    public enum KDSRecalcType
+    {
+        Formula_BOS = 0,
+        Formula_KDS = 1,
+        FY = 2,
+    }
+
+    /// <summary>Whether a verification rule blocks the operation it is attached to.</summary>
+    public enum enuControlStrength
+    {
+        IsNoEffect = 0,
+        IsEffective = 1,
     }
 }

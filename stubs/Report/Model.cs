@@ -64,13 +64,13 @@ namespace Kingdee.BOS.KDSReportEntity.Model
     {
         public KDDynamicDimensionData(KDDynamicDimensionItem dimension, string id, string number, string name)
         {
-            Dimension = dimension;
+            DimensionItem = dimension;
             ID = id;
             Number = number;
             Name = name;
         }
 
-        public KDDynamicDimensionItem Dimension { get; private set; }
+        public KDDynamicDimensionItem DimensionItem { get; private set; }
         public string ID { get; private set; }
         public string Number { get; private set; }
         public string Name { get; private set; }
