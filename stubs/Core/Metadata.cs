@@ -105,6 +105,12 @@ namespace Kingdee.BOS.Core.Metadata
             },
             new FormDef
             {
+                FormId = "kds_rptopenmoderecord", Table = "T_KDS_RPTOPENMODERECORD", Pk = "FID",
+                Properties = Map("Id=FID,RptID=FRPTID,OpenerID_Id=FOPENERID,OpenMode=FOPENMODE,OpenTime=FOPENTIME"),
+                Types = TypeMap("OpenerID_Id", typeof(long), "OpenTime", typeof(DateTime)),
+            },
+            new FormDef
+            {
                 FormId = "KDS_KPIDefinition", Table = "T_KDS_KPIDEFINITION", Pk = "FID", LocaleColumns = new[] { "FNAME" },
                 Properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {

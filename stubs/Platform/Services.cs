@@ -310,7 +310,8 @@ namespace Kingdee.BOS.App.Core.Query
             string joins = string.Concat(para.ExtJoinTables.Select(j => string.Format(" INNER JOIN {0} {1} ON V.{2}={1}.{3}", j.TableName, j.TableNameAs, form.Column(j.ScourceKey), j.FieldName)));
             string where = string.IsNullOrWhiteSpace(para.FilterClauseWihtKey) ? "" : " WHERE " + para.FilterClauseWihtKey;
             var parameters = (paramList ?? new List<SqlParam>()).Concat(para.SqlParams).ToArray();
-            return DBUtils.ExecuteDynamicObject(ctx, "SELECT " + columns + " FROM " + form.Source(ctx) + " V" + joins + where, null, null, CommandType.Text, parameters);
+            string orderBy = string.IsNullOrWhiteSpace(para.OrderByClauseWihtKey) ? "" : " ORDER BY " + para.OrderByClauseWihtKey;
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT " + columns + " FROM " + form.Source(ctx) + " V" + joins + where + orderBy, null, null, CommandType.Text, parameters);
         }
     }
 }

@@ -134,6 +134,10 @@ namespace Kingdee.BOS.App.Data
             {
                 return value;
             }
+            if (value is char)
+            {
+                return value.ToString();
+            }
             var items = value as IEnumerable;
             if (items != null)
             {

@@ -22,6 +22,14 @@ namespace Kingdee.BOS.App.Data
             sql = Regex.Replace(sql, @"\bTO_CHAR\s*\(", "CAST_TEXT(", Opt);
             sql = ReplaceCall(sql, "CAST_TEXT", inner => "CAST(" + inner + " AS TEXT)");
             sql = Regex.Replace(sql, @"^\s*DELETE\s+(?!FROM\b)(\w+)\s+WHERE\b", "DELETE FROM $1 WHERE", Opt);
+            // DELETE alias FROM t1 a JOIN t2 b ON ... WHERE ...: the rows of the aliased table that the join finds.
+            var aliasDelete = Regex.Match(sql, @"^\s*DELETE\s+(?!FROM\b)(\w+)\s+FROM\s+(.*)$", Opt);
+            if (aliasDelete.Success)
+            {
+                string alias = aliasDelete.Groups[1].Value;
+                string table = Regex.Match(aliasDelete.Groups[2].Value, @"(\w+)\s+" + alias + @"\b", Opt).Groups[1].Value;
+                sql = string.Format("DELETE FROM {0} WHERE rowid IN (SELECT {1}.rowid FROM {2})", table, alias, aliasDelete.Groups[2].Value.TrimEnd().TrimEnd(';'));
+            }
             sql = Regex.Replace(sql, @"ALTER\s+TABLE\s+(\w+)\s+ADD\s+CONSTRAINT\s+(\w+)\s+PRIMARY\s+KEY\s+(?:CLUSTERED|NONCLUSTERED)?\s*\(([^)]*)\)", "CREATE UNIQUE INDEX $2 ON $1 ($3)", Opt);
             sql = Regex.Replace(sql, @"\bnvarchar\s*\(\s*max\s*\)", "TEXT", Opt);
             // INSERT INTO t(cols) (SELECT ...): SQLite takes the SELECT without the parentheses.
