@@ -5,7 +5,6 @@ using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Contracts.Computing;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm;
-using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Orm.Metadata;

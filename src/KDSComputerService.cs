@@ -8,7 +8,6 @@ using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Orm.DataEntity;
 
-using Kingdee.BOS.KDSReportCommon.ReportCalculate;
 using Kingdee.BOS;
 using Kingdee.BOS.KDSReportCommon.Enums;
 using static Kingdee.BOS.KDSReportCommon.Enums.KDSEnums;
@@ -161,7 +160,7 @@ namespace Kingdee.BOS.App.KDSService
 
         protected NetworkCtrlResult BeginNetCtrl(Context ctx, enuReportType rptType, FormOperationEnum operNumber, string strBillID, string strBillName)
         {
-            string formid = CommonHelper.GetFormIdByRptType(rptType);
+            string formid = CommonFunction.GetFormIdByRptType(rptType);
             BusinessInfo srcbusInfo = GetFormMetadata(ctx, formid).BusinessInfo;
             FormOperation formOperation = srcbusInfo.GetForm().GetOperation(operNumber.ToString());
             // No operation, or an operation with no network-control object, means there is nothing
@@ -172,7 +171,7 @@ namespace Kingdee.BOS.App.KDSService
             }
 
             //报表的单据类型对应konbase_metaobject的metaobjectid
-            string rptmetaid = CommonHelper.GetFormIdByRptType(rptType);
+            string rptmetaid = CommonFunction.GetFormIdByRptType(rptType);
             string formName = CommonHelper.GetFormNameByRptType(rptType);
 
             NetworkCtrlObject netCtrlObj = GetNetCtrl(ctx, rptmetaid, NetworkCtrlType.OPERATION, formOperation.NetworkCtrlObject.OperationId);

@@ -34,6 +34,8 @@ namespace Kingdee.BOS.Contracts
             { typeof(IKDSFunctionInfoService).FullName, "Kingdee.BOS.App.KDSService.KDSFunctionInfoService" + Project },
             { typeof(IComputeService).FullName, "Kingdee.BOS.App.Core.ComputeService" + Platform },
             { typeof(Kingdee.BOS.Contracts.Computing.IBackAppService).FullName, "Kingdee.BOS.App.Core.ComputeService" + Platform },
+            { typeof(IKDSBatchReportRecalService).FullName, "Kingdee.BOS.App.KDSService.KDSBatchReportRecalService" + Project },
+            { typeof(INetworkCtrlService).FullName, "Kingdee.BOS.App.Core.NetworkCtrlService" + Platform },
             { typeof(IMetaDataService).FullName, "Kingdee.BOS.App.Core.MetaDataService" + Platform },
             { typeof(ISaveService).FullName, "Kingdee.BOS.App.Core.SaveService" + Platform },
             { typeof(IViewService).FullName, "Kingdee.BOS.App.Core.ViewService" + Platform },
@@ -241,6 +243,21 @@ namespace Kingdee.BOS.Contracts
         Dictionary<string, enuControlStrength> GetInReportVerfityControl(Context ctx, IList<string> rptIds, string controlNode);
         Dictionary<string, enuControlStrength> GetItemReportVerfityControl(Context ctx, Dictionary<string, string> Ids, string controlNode);
         Dictionary<string, string> GetRptSamples(Context ctx, IList<string> rptIds);
+    }
+
+    public interface IKDSBatchReportRecalService
+    {
+        bool CreateBatchReportRecal(Context ctx, List<string> RptIdList);
+        bool CheckRecalRecords(Context ctx, string rpdId);
+        DynamicObjectCollection GetNoRecalReport(Context ctx, bool byUser = true);
+        IOperationResult CalculateReport(Context ctx, Guid rptId, KDSEnums.enuReportType fRptType);
+        bool SetCalCulateReportState(Context ctx, string rptId, int state, string errormessage="");
+        void DeleteQueueReport(Context ctx, List<string> fids);
+        void DeleteQueueReportByRptId(Context ctx, List<string> rptIds);
+        string GetErrorMsg(Context ctx, string frptid);
+        DynamicObjectCollection CheckDeleteReportsInRecalQueue(Context ctx, List<string> rptIds);
+        DynamicObjectCollection GetReportInfo(Context ctx, List<string> rptIds);
+        string SendBackAppService(Context ctx);
     }
 
     public interface IMetaDataService

@@ -28,7 +28,7 @@ namespace Kingdee.BOS.Core.DynamicForm
     {
         bool IsSuccess { get; set; }
         List<DynamicObject> SuccessDataEnity { get; }
-        List<OperateResult> OperateResult { get; }
+        OperateResultCollection OperateResult { get; }
         List<ValidationErrorInfo> ValidationErrors { get; }
     }
 
@@ -36,13 +36,24 @@ namespace Kingdee.BOS.Core.DynamicForm
     {
         public bool IsSuccess { get; set; } = true;
         public List<DynamicObject> SuccessDataEnity { get; } = new List<DynamicObject>();
-        public List<OperateResult> OperateResult { get; } = new List<OperateResult>();
+        public OperateResultCollection OperateResult { get; } = new OperateResultCollection();
         public List<ValidationErrorInfo> ValidationErrors { get; } = new List<ValidationErrorInfo>();
+    }
+
+    public enum MessageType
+    {
+        Normal = 0,
+        OperationResult = 1,
+    }
+
+    public class OperateResultCollection : List<OperateResult>
+    {
     }
 
     /// <summary>The outcome of an operation on one object.</summary>
     public class OperateResult
     {
+        public MessageType MessageType { get; set; }
         public object PKValue { get; set; }
         public string Name { get; set; }
         public string Message { get; set; }

@@ -11,6 +11,7 @@ namespace Kingdee.BOS.Core.Metadata
     public class FormDef
     {
         public string FormId;
+        public string Name;
         public string Table;
         public string Pk;
         public string[] LocaleColumns = new string[0];
@@ -52,6 +53,7 @@ namespace Kingdee.BOS.Core.Metadata
     {
         private static readonly Dictionary<string, FormDef> forms = new[]
         {
+            new FormDef { FormId = "KDS_Report", Name = "报表", Table = "T_KDS_RPT", Pk = "FRPTID" },
             new FormDef { FormId = "Org_AccountSystem", Table = "T_ORG_ACCOUNTSYSTEM", Pk = "FACCTSYSTEMID", LocaleColumns = new[] { "FNAME" } },
             new FormDef { FormId = "ORG_Organizations", Table = "T_ORG_ORGANIZATIONS", Pk = "FORGID", LocaleColumns = new[] { "FNAME" } },
             new FormDef { FormId = "BD_ProfitCenter", Table = "T_BD_PROFITCENTER", Pk = "FPROFITCENTERID", LocaleColumns = new[] { "FNAME" } },
@@ -183,6 +185,11 @@ namespace Kingdee.BOS.Core.Metadata
             }
         }
 
+        public Kingdee.BOS.Core.Metadata.FormElement.Form GetForm()
+        {
+            return new Kingdee.BOS.Core.Metadata.FormElement.Form(Form);
+        }
+
         public Kingdee.BOS.Core.Metadata.EntityElement.Entity GetEntryEntity(string key)
         {
             return Entrys.First(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
@@ -301,5 +308,42 @@ namespace Kingdee.BOS.Core.Metadata.EntityElement
 
         public string Key { get; private set; }
         public DynamicObjectType DynamicObjectType { get; private set; }
+    }
+}
+
+namespace Kingdee.BOS.Core.Metadata.FormElement
+{
+    using Kingdee.BOS.Core.NetworkCtrl;
+
+    public class Form
+    {
+        private readonly FormDef def;
+
+        public Form(FormDef def)
+        {
+            this.def = def;
+        }
+
+        public string Id
+        {
+            get { return def.FormId; }
+        }
+
+        public string Name
+        {
+            get { return def.Name ?? def.FormId; }
+        }
+
+        /// <summary>Every operation of a form is under network control, by its own name.</summary>
+        public FormOperation GetOperation(string operationName)
+        {
+            return new FormOperation { OperationName = operationName, NetworkCtrlObject = new NetworkCtrlObject { OperationId = operationName } };
+        }
+    }
+
+    public class FormOperation
+    {
+        public string OperationName { get; set; }
+        public NetworkCtrlObject NetworkCtrlObject { get; set; }
     }
 }

@@ -57,6 +57,12 @@ namespace Kingdee.BOS.Computing
     public class ComputeContext
     {
         public ComputeTask Task { get; set; }
+
+        /// <summary>Stops the task: it ends as failed.</summary>
+        public void CancelTask()
+        {
+            Task.Status = ComputeStatus.Failed;
+        }
     }
 
     public interface IComputeTaskExecutor
@@ -77,7 +83,10 @@ namespace Kingdee.BOS.Computing
             try
             {
                 ((IComputeTaskExecutor)Activator.CreateInstance(task.ExecutorType)).Execute(new ComputeContext { Task = task });
-                task.Status = ComputeStatus.Completed;
+                if (task.Status == ComputeStatus.Running)
+                {
+                    task.Status = ComputeStatus.Completed;
+                }
             }
             catch (Exception e)
             {

@@ -43,6 +43,7 @@ namespace Kingdee.BOS
         public DatabaseType DatabaseType { get; set; } = DatabaseType.MS_SQL_Server;
         public OrganizationInfo CurrentOrganizationInfo { get; set; } = new OrganizationInfo();
         public LocaleInfo UserLocale { get; set; } = new LocaleInfo();
+        public LocaleInfo LogLocale { get; set; }
     }
 
     /// <summary>The data centres the host knows: database id to SQLite file.</summary>

@@ -12,6 +12,23 @@ using Kingdee.BOS.Core;
 
 namespace Kingdee.BOS.Util
 {
+    /// <summary>Guids that sort in the order they are made.</summary>
+    public static class SequentialGuid
+    {
+        private static long last;
+
+        public static Guid NewGuid()
+        {
+            long ticks = Math.Max(DateTime.UtcNow.Ticks, System.Threading.Interlocked.Increment(ref last));
+            System.Threading.Interlocked.Exchange(ref last, ticks);
+            byte[] bytes = Guid.NewGuid().ToByteArray();
+            byte[] stamp = BitConverter.GetBytes(ticks);
+            Array.Reverse(stamp);
+            Array.Copy(stamp, 0, bytes, 10, 6);
+            return new Guid(bytes);
+        }
+    }
+
     public static class ObjectUtils
     {
         /// <summary>A deep copy of a serializable object.</summary>

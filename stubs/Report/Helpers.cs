@@ -56,6 +56,25 @@ namespace Kingdee.BOS.App
             KDSCaculateService.Function.FunctionObjectCache.Instance.Delete(ctx, functionName);
         }
 
+        /// <summary>The type's name, as messages show it.</summary>
+        public static string GetFormNameByRptType(KDSEnums.enuReportType rptType)
+        {
+            return rptType.ToString();
+        }
+
+        /// <summary>The report context of a type: the consolidation types belong to CR, the rest to KDS.</summary>
+        public static KDSContext GetKDSContextByRptType(KDSEnums.enuReportType rptType)
+        {
+            bool cr = rptType == KDSEnums.enuReportType.AmendReport || rptType == KDSEnums.enuReportType.SummaryRpt || rptType == KDSEnums.enuReportType.WorkingPaperRpt;
+            return new KDSContext { SubSystemName = cr ? "CR" : "KDS" };
+        }
+
+        /// <summary>The formulas a type recalculates with: the general ones.</summary>
+        public static KDSRecalcType GetKDSRecalcType(KDSEnums.enuReportType rptType)
+        {
+            return KDSRecalcType.Formula_BOS;
+        }
+
         /// <summary>Cuts a list into consecutive batches of at most size items.</summary>
         public static List<List<T>> SpliteSourceBySize<T>(List<T> source, int size)
         {
@@ -134,5 +153,14 @@ namespace Kingdee.BOS.App.KDSCaculateService
             return DBUtils.ExecuteScalar(ctx, "SELECT MAX(FNUMBER) FROM T_BD_ACCOUNT WHERE FNUMBER=@NUMBER OR FNUMBER LIKE @CHILDREN", number,
                 new SqlParam("@NUMBER", KDDbType.String, number), new SqlParam("@CHILDREN", KDDbType.String, number + ".%"));
         }
+    }
+}
+
+namespace Kingdee.BOS.KDSReportCommon
+{
+    /// <summary>Where the batch recalculation queue is kept.</summary>
+    public static class K3BatchReportRecalDBInfo
+    {
+        public const string EN_TableName = "T_KDS_BATCHRPTRECAL";
     }
 }

@@ -50,6 +50,15 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
             enuDEBTDEBIT = 54,
         }
 
+        /// <summary>The state of a report in the recalculation queue.</summary>
+        public enum enuRecalStatus
+        {
+            未重算 = 0,
+            正在重算 = 1,
+            重算成功 = 2,
+            重算失败 = 3,
+        }
+
         public enum DataItemDirection
         {
             Horizontal = 0,
@@ -139,5 +148,14 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
     {
         IsNoEffect = 0,
         IsEffective = 1,
+    }
+
+    /// <summary>The recalculation queue's states, as BatchReportRecalService writes them.</summary>
+    public enum BatchReportCalStateEnum
+    {
+        Waiting = 0,
+        Calculating = 1,
+        Success = 2,
+        Failed = 3,
     }
 }
