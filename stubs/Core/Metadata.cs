@@ -113,6 +113,13 @@ namespace Kingdee.BOS.Core.Metadata
             },
             new FormDef
             {
+                FormId = "kds_rptverification", Table = "T_KDS_RPTVERIFYFUNC", Pk = "FID",
+                Properties = Map("Id=FID,ReportID=FRPTID,SheetID=FSHEETID,Code=FCODE,Name=FNAME,Formula=FFORMULA,Message=FMESSAGE,IsGroupSetting=FGROUPSETTING,"
+                    + "CONTROLNODE=FCONTROLNODE,CONTROLSTRENGTH=FCONTROLSTRENGTH,CreatorId_ID=FCREATORID,CreateDate=FCREATEDATE,ModifierId_ID=FMODIFIERID,"
+                    + "ModifyDate=FMODIFYDATE,CreateOrgId_ID=FCREATEORGID,UseOrgId_ID=FUSEORGID"),
+            },
+            new FormDef
+            {
                 FormId = "KDS_KPIDefinition", Table = "T_KDS_KPIDEFINITION", Pk = "FID", LocaleColumns = new[] { "FNAME" },
                 Properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {

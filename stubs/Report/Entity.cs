@@ -435,6 +435,7 @@ namespace Kingdee.BOS.KDSReportEntity.BusinessClass
     {
     }
 
+    [Serializable]
     public class FormulaDefaultParams
     {
         public bool RecalWithItemSum { get; set; }
