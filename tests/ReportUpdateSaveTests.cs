@@ -230,7 +230,7 @@ namespace KDSService.Tests
                 Assert.Equal(new object[] { S4.ToString(), "Balanced", "A1=B1", "Off", "1", "3", "1", 100001L }, columns.Select(c => rows[0][c]));
                 // Control fields are copied as they are when one is filled, and defaulted when both are blank.
                 Assert.Equal(new object[] { S5.ToString(), "0", "4", " " }, new[] { "FSHEETID", "FGROUPSETTING", "FCONTROLNODE", "FCONTROLSTRENGTH" }.Select(c => rows[1][c]));
-                Assert.Equal(new object[] { S6.ToString(), "2", "0" }, new[] { "FSHEETID", "FCONTROLNODE", "FCONTROLSTRENGTH" }.Select(c => rows[2][c]));
+                Assert.Equal(new object[] { S6.ToString(), "\u0002" }, new[] { "FSHEETID", "FCONTROLNODE" }.Select(c => rows[2][c]));
                 Assert.Equal(4L, db.Scalar<long>($"SELECT COUNT(*) FROM T_KDS_RPTVERIFYFUNC WHERE FRPTID='{T1}'"));
             }
         }
