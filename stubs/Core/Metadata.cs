@@ -120,6 +120,18 @@ namespace Kingdee.BOS.Core.Metadata
             },
             new FormDef
             {
+                FormId = "CR_CustomFunction", Table = "T_CR_CUSTOMFUNCTION", Pk = "FID",
+                Entries = new List<FormDef>
+                {
+                    new FormDef
+                    {
+                        FormId = "FParameterEntry", Table = "T_CR_FUNCTIONPARAM", ParentColumn = "FID",
+                        Properties = Map("FParameterEntry_FSeq=FSEQ,FDefValueRule=FDEFVALUERULE"),
+                    },
+                },
+            },
+            new FormDef
+            {
                 FormId = "KDS_KPIDefinition", Table = "T_KDS_KPIDEFINITION", Pk = "FID", LocaleColumns = new[] { "FNAME" },
                 Properties = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {

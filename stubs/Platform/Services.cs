@@ -306,12 +306,19 @@ namespace Kingdee.BOS.App.Core.Query
         public DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList)
         {
             var form = FormRegistry.Get(para.FormId);
+            // Selected fields of an entry bring its rows in: one row per entry row, the field under its key.
+            var entryFields = para.SelectItems.Where(i => !form.Properties.ContainsKey(i.Key))
+                .SelectMany(i => form.Entries.Where(e => e.Properties.ContainsKey(i.Key)).Take(1).Select(e => new { i.Key, Entry = e })).ToList();
+            var entries = entryFields.Select(f => f.Entry).Distinct().ToList();
+            string source = entries.Count == 0 ? form.Source(ctx) : string.Format("(SELECT H.*{0} FROM {1} H{2})",
+                string.Concat(entryFields.Select(f => string.Format(",E{0}.{1} AS {2}", entries.IndexOf(f.Entry), f.Entry.Column(f.Key), f.Key))), form.Source(ctx),
+                string.Concat(entries.Select((e, n) => string.Format(" LEFT JOIN {0} E{1} ON E{1}.{2}=H.{3}", e.Table, n, e.ParentColumn, form.Pk))));
             string columns = string.Join(",", para.SelectItems.Select(i => "V." + form.Column(i.Key) + " AS " + i.Key));
             string joins = string.Concat(para.ExtJoinTables.Select(j => string.Format(" INNER JOIN {0} {1} ON V.{2}={1}.{3}", j.TableName, j.TableNameAs, form.Column(j.ScourceKey), j.FieldName)));
             string where = string.IsNullOrWhiteSpace(para.FilterClauseWihtKey) ? "" : " WHERE " + para.FilterClauseWihtKey;
             var parameters = (paramList ?? new List<SqlParam>()).Concat(para.SqlParams).ToArray();
             string orderBy = string.IsNullOrWhiteSpace(para.OrderByClauseWihtKey) ? "" : " ORDER BY " + para.OrderByClauseWihtKey;
-            return DBUtils.ExecuteDynamicObject(ctx, "SELECT " + columns + " FROM " + form.Source(ctx) + " V" + joins + where + orderBy, null, null, CommandType.Text, parameters);
+            return DBUtils.ExecuteDynamicObject(ctx, "SELECT " + columns + " FROM " + source + " V" + joins + where + orderBy, null, null, CommandType.Text, parameters);
         }
     }
 }
