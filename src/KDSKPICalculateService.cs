@@ -21,15 +21,15 @@ namespace Kingdee.BOS.App.KDSService
     public class KDSKPICalculateService : IKDSKPICalculateService
     {
         //重载方法，供后台计划定时自动计算
-        public Core.DynamicForm.IOperationResult AutoCalculate(Context ctx)
+        public IOperationResult AutoCalculate(Context ctx)
         {
             DateTime excuteTime = ServiceHelper.GetService<ITimeService>().GetSystemDateTime(ctx);
             return AutoCalculate(ctx, excuteTime);
         }
-        public Core.DynamicForm.IOperationResult AutoCalculate(Context ctx, DateTime excuteTime)
+        public IOperationResult AutoCalculate(Context ctx, DateTime excuteTime)
         {
 
-            Core.DynamicForm.IOperationResult result = new Core.DynamicForm.OperationResult();
+            IOperationResult result = new OperationResult();
             Dictionary<string, BaseExpression> expDic = new Dictionary<string, BaseExpression>();
             foreach (IDataRecord rd in GetAllExpression(ctx))
             {

@@ -8,7 +8,7 @@ namespace Kingdee.BOS.App.KDSService.Schedule
         /// <summary>
         /// Each scheduled run builds a fresh report service, so no state carries over between runs.
         /// </summary>
-        public void Run(Context ctx, Core.Schedule.Schedule schedule)
+        public void Run(Context ctx, Kingdee.BOS.Core.Schedule schedule)
         {
             BaseBgService bgService = new AutoCreateReportBgService(ctx, schedule);
             bgService.Excuete();

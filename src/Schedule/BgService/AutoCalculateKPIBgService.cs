@@ -1,6 +1,5 @@
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Core.Schedule;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +8,7 @@ namespace Kingdee.BOS.App.KDSService.Schedule.BgService
 {
     public class AutoCalculateKPIBgService : BaseBgService
     {
-        public AutoCalculateKPIBgService(Context ctx, Core.Schedule.Schedule schedule) : base(ctx, schedule)
+        public AutoCalculateKPIBgService(Context ctx, Kingdee.BOS.Core.Schedule schedule) : base(ctx, schedule)
         {
         }
 

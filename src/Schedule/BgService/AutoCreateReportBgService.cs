@@ -46,7 +46,7 @@ namespace Kingdee.BOS.App.KDSService.Schedule.BgService
         /// </summary>
         private IDictionary<long, Tuple<int, int, DateTime, int>> _LastCldYearPeriod;
 
-        public AutoCreateReportBgService(Context ctx, Core.Schedule.Schedule schedule) : base(ctx, schedule)
+        public AutoCreateReportBgService(Context ctx, Kingdee.BOS.Core.Schedule schedule) : base(ctx, schedule)
         {
 
         }
