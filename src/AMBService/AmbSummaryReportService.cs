@@ -278,13 +278,10 @@ namespace Kingdee.BOS.App.KDSService.AMBService
 
             if (param.IsShowDimension)
             {
-                // This increment changes only the local value, after the dimension rows are
-                // already inserted, so nothing later uses it.
-                maxProfitID += 1;
+                // maxLevel was read before the dimension rows went in at leaf level+1, so the
+                // roll-up starts one level deeper to sum them into their leaves.
+                maxLevel += 1;
             }
-            // maxLevel is read before any dimension rows are added at maxLevel+1. Those rows are
-            // then not rolled up as a level of their own; their amounts stay on the leaf rows
-            // through the MERGE-free insert path.
             UpdateParentProfitCenterItemData(ctx, tmpTable, maxLevel);
 
             return tmpTable;
@@ -503,7 +500,7 @@ WHEN MATCHED THEN
             List<string> sqls = new List<string>();
             // The loop runs from the deepest level up to 1, so each parent is summed only after
             // its own children have their totals. Level 1 then fills the organisation rows at
-            // level 0. Dimension rows at maxLevel+1 are outside this loop.
+            // level 0.
             for (int i = maxLevel; i > 0; i--)
             {
                 sqls.Add($@"MERGE INTO {tmpTable} L USING 

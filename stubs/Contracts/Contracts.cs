@@ -44,6 +44,7 @@ namespace Kingdee.BOS.Contracts
             { typeof(ITemporaryTableService).FullName, "Kingdee.BOS.App.Core.DBService" + Platform },
             { typeof(ITimeService).FullName, "Kingdee.BOS.App.Core.TimeService" + Platform },
             { typeof(IPermissionService).FullName, "Kingdee.BOS.App.Security.Permission.PermissionService" + Platform },
+            { typeof(IKDSAmbService).FullName, "Kingdee.BOS.App.KDSService.AmbService" + Project },
         };
 
         public static T GetService<T>(Context ctx)
@@ -258,6 +259,12 @@ namespace Kingdee.BOS.Contracts
         DynamicObjectCollection CheckDeleteReportsInRecalQueue(Context ctx, List<string> rptIds);
         DynamicObjectCollection GetReportInfo(Context ctx, List<string> rptIds);
         string SendBackAppService(Context ctx);
+    }
+
+    public interface IKDSAmbService
+    {
+        DynamicObjectCollection GetSummaryReportData(Context ctx, DynamicObjectType dynType, Dictionary<string, Tuple<long, long>> columnAndItemMap, AmbSummaryReportParam param);
+        DataTable GetSummaryReportData(Context ctx, AmbSummaryReportParam param);
     }
 
     public interface IMetaDataService

@@ -70,7 +70,7 @@ namespace Kingdee.BOS.Orm.DataEntity
         {
         }
 
-        public DynamicObjectCollection(DynamicObjectType itemType, object parent)
+        public DynamicObjectCollection(DynamicObjectType itemType, object parent = null)
         {
             DynamicCollectionItemPropertyType = itemType;
         }
@@ -109,9 +109,55 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
         /// <summary>The types of the entries (child collections) an object of this type holds.</summary>
         public List<DynamicObjectType> Entries { get; } = new List<DynamicObjectType>();
 
+        /// <summary>The properties an object of this type holds.</summary>
+        public List<DynamicProperty> Properties { get; } = new List<DynamicProperty>();
+
+        public DynamicSimpleProperty RegisterSimpleProperty(string name, System.Type propertyType)
+        {
+            var property = new DynamicSimpleProperty(name, propertyType);
+            Properties.Add(property);
+            return property;
+        }
+
         public object CreateInstance()
         {
             return new Kingdee.BOS.Orm.DataEntity.DynamicObject(this);
+        }
+    }
+}
+
+namespace Kingdee.BOS.Orm.Metadata.DataEntity
+{
+    public class DynamicProperty
+    {
+        public DynamicProperty(string name, System.Type propertyType)
+        {
+            Name = name;
+            PropertyType = propertyType;
+        }
+
+        public string Name { get; private set; }
+        public System.Type PropertyType { get; private set; }
+    }
+
+    public interface ISimpleProperty
+    {
+        string Name { get; }
+        void SetValueFast(Kingdee.BOS.Orm.DataEntity.DynamicObject dataEntity, object value);
+    }
+
+    /// <summary>A property of a plain value; a stored value is converted to the property's type.</summary>
+    public class DynamicSimpleProperty : DynamicProperty, ISimpleProperty
+    {
+        public DynamicSimpleProperty(string name, System.Type propertyType) : base(name, propertyType)
+        {
+        }
+
+        public void SetValueFast(Kingdee.BOS.Orm.DataEntity.DynamicObject dataEntity, object value)
+        {
+            dataEntity[Name] = value == null || value is System.DBNull
+                ? (PropertyType.IsValueType ? System.Activator.CreateInstance(PropertyType) : null)
+                : Kingdee.BOS.App.Data.DbValue.ChangeType(value, PropertyType);
         }
     }
 }

@@ -60,6 +60,12 @@ namespace Kingdee.BOS.Util
             return string.Format("(SELECT /*+ cardinality(b {0}) */ {1}FID FROM TABLE(fn_StrSplit({2},',',{3})) b)", count, distinct ? "DISTINCT " : "", paramName, type);
         }
 
+        /// <summary>The table expression over an array parameter of numbers.</summary>
+        public static string GetSqlWithCardinality(int count, string paramName)
+        {
+            return GetSqlWithCardinality(count, paramName, 1, false);
+        }
+
         public static bool EqualsIgnoreCase(string a, string b)
         {
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);

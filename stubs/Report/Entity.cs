@@ -405,6 +405,23 @@ namespace Kingdee.BOS.KDSReportEntity.BusinessClass
         public string CR_RptItemData { get; private set; }
     }
 
+    /// <summary>The choice of an adjustment-table summary: organisations, items, data types and periods.</summary>
+    public class AmbSummaryReportParam
+    {
+        public long AcctSystemId { get; set; }
+        public List<long> OrgIds { get; set; }
+        public List<long> RptItemIds { get; set; }
+        public List<long> ItemDataTypeIds { get; set; }
+        public long AcctPolicyId { get; set; }
+        public long CurrencyId { get; set; }
+        public long CurrencyUnitId { get; set; }
+        public int ReportCycle { get; set; }
+        public int Year { get; set; }
+        public int StartPeriod { get; set; }
+        public int EndPeriod { get; set; }
+        public bool IsShowDimension { get; set; }
+    }
+
     [Serializable]
     public class AdjustEntry
     {

@@ -227,17 +227,17 @@ namespace Kingdee.BOS.App.Data
 
         public static IDataReader ExecuteReader(Context ctx, string sql)
         {
-            return Query(ctx, sql, null).CreateDataReader();
+            return new RecordReader(Query(ctx, sql, null));
         }
 
         public static IDataReader ExecuteReader(Context ctx, string sql, List<SqlParam> paramList)
         {
-            return Query(ctx, sql, paramList).CreateDataReader();
+            return new RecordReader(Query(ctx, sql, paramList));
         }
 
         public static IDataReader ExecuteReader(Context ctx, string sql, params SqlParam[] paramList)
         {
-            return Query(ctx, sql, paramList).CreateDataReader();
+            return new RecordReader(Query(ctx, sql, paramList));
         }
 
         public static IEnumerable<IDataRecord> ExecuteEnumerable(Context ctx, string sql)
@@ -356,6 +356,19 @@ namespace Kingdee.BOS.App.Data
             }
         }
 
+        /// <summary>Creates a temp table of the session (it lives on the connection) from its column definitions.</summary>
+        public static string CreateDynamicSessionTempTable(Context ctx, Kingdee.BOS.App.Data.Object.KDTempTable table)
+        {
+            string name = "TMP" + Guid.NewGuid().ToString("N").Substring(0, 24).ToUpperInvariant();
+            NonQuery(ctx, "CREATE TEMP TABLE " + name + " (" + string.Join(", ", table.Columns.Select(c => c.ToSql())) + ")", null);
+            return name;
+        }
+
+        public static void DropDynamicSessionTemplateTable(Context ctx, string tableName)
+        {
+            DropSessionTemplateTable(ctx, tableName);
+        }
+
         public static bool IsExistTableField(Context ctx, string tableName, string fieldName)
         {
             var table = Query(ctx, "PRAGMA table_info(" + tableName + ")", null);
@@ -378,6 +391,54 @@ namespace Kingdee.BOS.App.Data
         public void Dispose()
         {
         }
+    }
+
+    /// <summary>A result read row by row; the typed getters convert the stored value as the platform's reader does.</summary>
+    internal class RecordReader : IDataReader
+    {
+        private readonly DataTable table;
+        private int index = -1;
+
+        public RecordReader(DataTable table)
+        {
+            this.table = table;
+        }
+
+        private DataRowRecord Row { get { return new DataRowRecord(table.Rows[index]); } }
+
+        public bool Read() { return ++index < table.Rows.Count; }
+        public bool NextResult() { return false; }
+        public int Depth { get { return 0; } }
+        public bool IsClosed { get; private set; }
+        public int RecordsAffected { get { return -1; } }
+        public void Close() { IsClosed = true; }
+        public void Dispose() { Close(); }
+        public DataTable GetSchemaTable() { return table.CreateDataReader().GetSchemaTable(); }
+        public int FieldCount { get { return table.Columns.Count; } }
+        public string GetName(int i) { return table.Columns[i].ColumnName; }
+        public Type GetFieldType(int i) { return table.Columns[i].DataType; }
+        public string GetDataTypeName(int i) { return GetFieldType(i).Name; }
+        public int GetOrdinal(string name) { return Row.GetOrdinal(name); }
+        public object this[int i] { get { return Row[i]; } }
+        public object this[string name] { get { return Row[name]; } }
+        public object GetValue(int i) { return Row.GetValue(i); }
+        public int GetValues(object[] values) { return Row.GetValues(values); }
+        public bool IsDBNull(int i) { return Row.IsDBNull(i); }
+        public bool GetBoolean(int i) { return Row.GetBoolean(i); }
+        public byte GetByte(int i) { return Row.GetByte(i); }
+        public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length) { return Row.GetBytes(i, fieldOffset, buffer, bufferoffset, length); }
+        public char GetChar(int i) { return Row.GetChar(i); }
+        public long GetChars(int i, long fieldoffset, char[] buffer, int bufferoffset, int length) { return Row.GetChars(i, fieldoffset, buffer, bufferoffset, length); }
+        public IDataReader GetData(int i) { return Row.GetData(i); }
+        public DateTime GetDateTime(int i) { return Row.GetDateTime(i); }
+        public decimal GetDecimal(int i) { return Row.GetDecimal(i); }
+        public double GetDouble(int i) { return Row.GetDouble(i); }
+        public float GetFloat(int i) { return Row.GetFloat(i); }
+        public Guid GetGuid(int i) { return Row.GetGuid(i); }
+        public short GetInt16(int i) { return Row.GetInt16(i); }
+        public int GetInt32(int i) { return Row.GetInt32(i); }
+        public long GetInt64(int i) { return Row.GetInt64(i); }
+        public string GetString(int i) { return Row.GetString(i); }
     }
 
     /// <summary>One row of a result, read as a data record.</summary>
