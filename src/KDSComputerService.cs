@@ -93,6 +93,10 @@ namespace Kingdee.BOS.App.KDSService
                             batchReportRecalService.SetCalCulateReportState(ctx.Task.BOSContext, rptid, (int)enuRecalStatus.重算失败, errormsg);
                         }
                     }
+                    else
+                    {
+                        batchReportRecalService.SetCalCulateReportState(ctx.Task.BOSContext, rptid, (int)enuRecalStatus.重算失败, ResManager.LoadKDString("报表不存在", "002011000004566", SubSystemType.KDS));
+                    }
 
                     //去掉已经处理的报表。
                     rptlistdatas = batchReportRecalService.GetNoRecalReport(ctx.Task.BOSContext, true).Where(e => (Convert.ToInt32(e["FSTATE"].ToString()) != (int)enuRecalStatus.重算失败)).ToList();

@@ -111,7 +111,7 @@ namespace Kingdee.BOS.App.KDSService.ReCalculate
                 // Add throws if the key already exists, for example when the summary path of
                 // RecalculateReport calls this once per sheet; the catch then marks that sheet as
                 // failed.
-                kdsContext.CustomParams.Add("IsGetAdjustEntryForReCalcuItem", true);//KDSCaculateService中取得Entry取到AdjustEntry变化后的情况
+                kdsContext.CustomParams["IsGetAdjustEntryForReCalcuItem"] = true;//KDSCaculateService中取得Entry取到AdjustEntry变化后的情况
 
                 // Only summary debit-credit reports fetch item data for this sheet alone; every
                 // other report fetches data for the whole report.

@@ -36,6 +36,9 @@ namespace Kingdee.BOS.Contracts
             { typeof(Kingdee.BOS.Contracts.Computing.IBackAppService).FullName, "Kingdee.BOS.App.Core.ComputeService" + Platform },
             { typeof(IKDSBatchReportRecalService).FullName, "Kingdee.BOS.App.KDSService.KDSBatchReportRecalService" + Project },
             { typeof(INetworkCtrlService).FullName, "Kingdee.BOS.App.Core.NetworkCtrlService" + Platform },
+            { typeof(IRptExportService).FullName, "Kingdee.BOS.App.KDSService.RptExportService" + Project },
+            { typeof(IUserParameterService).FullName, "Kingdee.BOS.App.Core.UserParameterService" + Platform },
+            { typeof(Kingdee.BOS.App.KDSCaculateService.IKDSCaculateService).FullName, "Kingdee.BOS.App.KDSCaculateService.KDSCaculateService" + Platform },
             { typeof(IMetaDataService).FullName, "Kingdee.BOS.App.Core.MetaDataService" + Platform },
             { typeof(ISaveService).FullName, "Kingdee.BOS.App.Core.SaveService" + Platform },
             { typeof(IViewService).FullName, "Kingdee.BOS.App.Core.ViewService" + Platform },
@@ -95,6 +98,16 @@ namespace Kingdee.BOS.Contracts
         public static IKDSFunctionInfoService GetKDSFunctionInfoService(Context ctx)
         {
             return GetService<IKDSFunctionInfoService>(ctx);
+        }
+
+        public static IUserParameterService GetUserParameterService(Context ctx)
+        {
+            return GetService<IUserParameterService>(ctx);
+        }
+
+        public static Kingdee.BOS.App.KDSCaculateService.IKDSCaculateService GetKDSCaculateService(Context ctx)
+        {
+            return GetService<Kingdee.BOS.App.KDSCaculateService.IKDSCaculateService>(ctx);
         }
 
         public static ITimeService GetTimeService(Context ctx)
@@ -267,6 +280,24 @@ namespace Kingdee.BOS.Contracts
         DataTable GetSummaryReportData(Context ctx, AmbSummaryReportParam param);
     }
 
+    public interface IRptExportService
+    {
+        List<string> ExportRpt(Context ctx, string[] rptIds, KDSEnums.RptExportType exportType, string suffix);
+        List<string> ExportToExcelFile(Context ctx, string[] rptIds, string suffix);
+        List<string> ExportToExcelFile(Context ctx, string[] rptIds, string suffix, bool isKeepFormulas = false);
+        List<string> ExportToExcelFile(Context ctx, string[] rptIds, string suffix, bool isKeepFormulas = false, bool dataOnly = false);
+        List<string> ExportToFmlFile(Context ctx, string[] rptIds);
+        List<KDSReportPdfFileInfo> ExportToPdfFile(Context ctx, List<string> lstTemplateId, long acctBookId, int year, int period);
+        List<string> ExportFixLocalTemplateToExcel(Context ctx, string[] rptIds);
+        List<string> ExportRptItemTemplateToExcel(Context ctx, string[] rptIds);
+        IOperationResult InputRpt(Context ctx, List<Tuple<string, string>> lstFileInfo, KDSEnums.enuReportType[] filterRptTypes);
+    }
+
+    public interface IUserParameterService
+    {
+        string Load(Context ctx, string parameterObjectId, long userId, string key);
+    }
+
     public interface IMetaDataService
     {
         object Load(Context ctx, string formId, bool isCache);
@@ -274,7 +305,7 @@ namespace Kingdee.BOS.Contracts
 
     public interface ISaveService
     {
-        IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataObjects, OperateOption option, string operationNumber = "");
+        IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataObjects, OperateOption option = null, string operationNumber = "");
         DynamicObject[] Save(Context ctx, DynamicObject[] dataObjects);
     }
 
@@ -287,6 +318,7 @@ namespace Kingdee.BOS.Contracts
     {
         DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selectItems, OQLFilter filter);
         DynamicObject[] Load(Context ctx, object[] pkValues, DynamicObjectType type);
+        DynamicObject[] Load(Context ctx, BusinessInfo businessInfo, List<SelectorItemInfo> selectItems, OQLFilter filter);
         DynamicObject[] LoadFromCache(Context ctx, DynamicObjectType type, QueryBuilderParemeter para);
     }
 

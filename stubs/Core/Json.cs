@@ -7,6 +7,11 @@ namespace Kingdee.BOS.JSON
 {
     public class JSONObject : Dictionary<string, object>
     {
+        public string ToJSONString()
+        {
+            return ToString();
+        }
+
         public override string ToString()
         {
             return JsonConvert.SerializeObject(this);
@@ -31,6 +36,11 @@ namespace Kingdee.BOS.JSON
 
     public class JSONArray : List<object>
     {
+        public string ToJSONString()
+        {
+            return ToString();
+        }
+
         public override string ToString()
         {
             return JsonConvert.SerializeObject(this);

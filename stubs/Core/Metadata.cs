@@ -353,6 +353,21 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
             get { return def.Name ?? def.FormId; }
         }
 
+        public string PkFieldName
+        {
+            get { return def.Pk; }
+        }
+
+        public string NumberFieldKey
+        {
+            get { return "FNumber"; }
+        }
+
+        public string NameFieldKey
+        {
+            get { return "FName"; }
+        }
+
         /// <summary>Every operation of a form is under network control, by its own name.</summary>
         public FormOperation GetOperation(string operationName)
         {

@@ -162,8 +162,10 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
     }
 }
 
-namespace Kingdee.BOS.Orm.DataEntity
+namespace Kingdee.BOS.Orm
 {
+    using Kingdee.BOS.Orm.DataEntity;
+
     public static class OrmUtils
     {
         /// <summary>A copy of the object's values (entries copied too when deep).</summary>
@@ -178,6 +180,18 @@ namespace Kingdee.BOS.Orm.DataEntity
                     : source[name];
             }
             return copy;
+        }
+    }
+}
+
+namespace Kingdee.BOS.Orm.DataEntity
+{
+    /// <summary>The same helper as Kingdee.BOS.Orm.OrmUtils, under the namespace some callers import.</summary>
+    public static class OrmUtils
+    {
+        public static object Clone(DynamicObject source, bool onlyDbProperty, bool deep)
+        {
+            return Kingdee.BOS.Orm.OrmUtils.Clone(source, onlyDbProperty, deep);
         }
     }
 }

@@ -87,6 +87,16 @@ namespace Kingdee.BOS
         {
             Code = code;
         }
+
+        public KDException(string code, string message, Exception inner) : base(message, inner)
+        {
+            Code = code;
+        }
+
+        public KDException(string code, string message, Exception inner, bool isBusiness) : base(message, inner)
+        {
+            Code = code;
+        }
     }
 
     public class KDExceptionDatabase : KDException

@@ -60,7 +60,7 @@ namespace Kingdee.BOS.App.Core
         }
 
         /// <summary>Writes each object to its form's table (and TABLE_L for language columns, entry tables for entries); a new object gets its key.</summary>
-        public IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataObjects, OperateOption option, string operationNumber = "")
+        public IOperationResult Save(Context ctx, BusinessInfo businessInfo, DynamicObject[] dataObjects, OperateOption option = null, string operationNumber = "")
         {
             var result = new OperationResult();
             foreach (var obj in dataObjects)
@@ -201,6 +201,12 @@ namespace Kingdee.BOS.App.Core
             return new BusinessDataReader(ctx).Load(pkValues, type, true);
         }
 
+        /// <summary>The form's objects (with their entries) whose rows meet the filter.</summary>
+        public DynamicObject[] Load(Context ctx, BusinessInfo businessInfo, List<SelectorItemInfo> selectItems, OQLFilter filter)
+        {
+            return new BusinessDataReader(ctx).Select(businessInfo.Form, filter == null ? null : filter.HeadFilter, null, new SqlParam[0]);
+        }
+
         public DynamicObject[] LoadFromCache(Context ctx, DynamicObjectType type, QueryBuilderParemeter para)
         {
             return new BusinessDataReader(ctx).Select(FormRegistry.Get(type.Name), para.FilterClauseWihtKey, para.OrderByClauseWihtKey, para.SqlParams.ToArray());
@@ -275,6 +281,16 @@ namespace Kingdee.BOS.App.Core
         }
     }
 
+    /// <summary>User parameters, kept in T_BAS_USERPARAMETER (user 0: everyone's).</summary>
+    public class UserParameterService : IUserParameterService
+    {
+        public string Load(Context ctx, string parameterObjectId, long userId, string key)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FPARAMETERS FROM T_BAS_USERPARAMETER WHERE FPARAMETEROBJID=@O AND FUSERID=@U AND FKEY=@K", string.Empty,
+                new SqlParam("@O", KDDbType.String, parameterObjectId), new SqlParam("@U", KDDbType.Int64, userId), new SqlParam("@K", KDDbType.String, key));
+        }
+    }
+
     public class TimeService : ITimeService
     {
         public DateTime GetSystemDateTime(Context ctx)
@@ -303,7 +319,7 @@ namespace Kingdee.BOS.App.Core.Query
             return table;
         }
 
-        public DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList)
+        public DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null)
         {
             var form = FormRegistry.Get(para.FormId);
             // Selected fields of an entry bring its rows in: one row per entry row, the field under its key.

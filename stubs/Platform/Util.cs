@@ -153,6 +153,12 @@ namespace Kingdee.BOS.Util
 
     public static class PathUtils
     {
+        /// <summary>The name with the characters a file name may not hold replaced by '_'.</summary>
+        public static string GetValidFileName(string name)
+        {
+            return string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+        }
+
         /// <summary>The folder a key names (setting TempFilePath for the temp-file folder), with the path appended.</summary>
         public static string GetPhysicalPath(string key, string path)
         {
@@ -167,6 +173,18 @@ namespace Kingdee.BOS.Util
         public static void SetCurrentLanguage(Context ctx)
         {
             Thread.CurrentThread.CurrentUICulture = new CultureInfo(ctx.UserLocale.LCID);
+        }
+    }
+
+    public static class RecursionLimitUtils
+    {
+        /// <summary>Counts one more level of a recursion and stops it past the limit.</summary>
+        public static void Run(ref int depth, int limit, string name)
+        {
+            if (++depth > limit)
+            {
+                throw new InvalidOperationException(name + " recursed deeper than " + limit);
+            }
         }
     }
 
@@ -213,6 +231,12 @@ namespace Kingdee.BOS.Util
                 }
                 return output.ToArray();
             }
+        }
+
+        /// <summary>Unzips base64 text that Zip wrote.</summary>
+        public byte[] UnZipText(string text)
+        {
+            return UnZip(Convert.FromBase64String(text));
         }
 
         public byte[] UnZip(byte[] data)

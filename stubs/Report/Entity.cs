@@ -75,7 +75,7 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
             get { return Sheets.FirstOrDefault(s => s.FName == sheetName); }
         }
 
-        /// <summary>The whole workbook as the spreadsheet's XML.</summary>
+        /// <summary>The whole workbook as the spreadsheet's XML; set, it gives each sheet its part.</summary>
         public byte[] Blob
         {
             get
@@ -87,6 +87,69 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
                     return stream.ToArray();
                 }
             }
+            set
+            {
+                var spread = new FpSpread();
+                SpreadSerializer.LoadXml(spread, new MemoryStream(value));
+                for (int i = 0; i < spread.Sheets.Count && i < Sheets.Count; i++)
+                {
+                    Sheets[i].SetDefaultDataModel(new KDDefaultSheetDataModel(spread.Sheets[i]));
+                }
+            }
+        }
+
+        public long FAuditorId { get; set; }
+
+        public string CycleName
+        {
+            get { return FCycleID.ToString(); }
+        }
+
+        public void SetEKDReportFormulaDefaultParams(FormulaDefaultParams defaultParams, bool isNew)
+        {
+            formulaDefaultParams = defaultParams;
+        }
+
+        /// <summary>The report as the web client's JSON: its heading and each sheet's item cells.</summary>
+        public Kingdee.BOS.JSON.JSONObject GetJSON()
+        {
+            var sheets = new Kingdee.BOS.JSON.JSONArray();
+            foreach (var group in GetEKDReportItemList().Values.GroupBy(i => i.FSheetName))
+            {
+                var items = new Kingdee.BOS.JSON.JSONArray();
+                items.AddRange(group.Select(i => new Kingdee.BOS.JSON.JSONObject { { "ItemNumber", i.FItemNumber }, { "ItemDataTypeNumber", i.FItemDataTypeNumber }, { "Row", i.FRowIndex }, { "Column", i.FColumnIndex }, { "Amount", i.FAmount } }));
+                sheets.Add(new Kingdee.BOS.JSON.JSONObject { { "SheetName", group.Key }, { "Items", items } });
+            }
+            return new Kingdee.BOS.JSON.JSONObject { { "RptID", FRptID.ToString() }, { "Number", FNumber }, { "Name", FName }, { "Year", FYear }, { "Period", FPeriod }, { "Sheets", sheets } };
+        }
+
+        /// <summary>
+        /// One table a sheet ("index#sheet name"): row 0 the column keys, row 1 their captions, then
+        /// one row an item cell with its names from the dictionaries.
+        /// </summary>
+        public System.Data.DataSet GetRptItemToDataSet(Dictionary<string, string> itemNames, Dictionary<string, string> dataTypeNames, Dictionary<string, string> dimensionNames)
+        {
+            var keys = new[] { "ItemDataNumber", "ItemDataName", "DataTypeNumber", "DataTypeName", "DimensionNumbers", "DimensionValueNumbers", "Amount" };
+            var set = new System.Data.DataSet();
+            var items = GetEKDReportItemList().Values.ToList();
+            for (int i = 0; i < Sheets.Count; i++)
+            {
+                var table = new System.Data.DataTable((i + 1) + "#" + Sheets[i].FName);
+                foreach (var key in keys)
+                {
+                    table.Columns.Add(key, typeof(object));
+                }
+                table.Rows.Add(keys);
+                table.Rows.Add(keys);
+                string name;
+                foreach (var item in items.Where(t => t.FSheetID == Sheets[i].FSheetID))
+                {
+                    table.Rows.Add(item.FItemNumber, itemNames.TryGetValue(item.FItemNumber, out name) ? name : "", item.FItemDataTypeNumber,
+                        dataTypeNames.TryGetValue(item.FItemDataTypeNumber, out name) ? name : "", item.FRptDimensionNumbers, item.FRptDimensionValueNumbers, item.FAmount);
+                }
+                set.Tables.Add(table);
+            }
+            return set;
         }
 
         public WorkBookExtProperty GetEKDReportWorkBookExtProperty()
@@ -147,6 +210,12 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
             return GetEKDReportItemList(false);
         }
 
+        /// <summary>The item cells of the sheet of that name (the part after '#').</summary>
+        public Dictionary<string, EKDItem> GetEKDReportItemList(string sheetName)
+        {
+            return GetEKDReportItemList(false).Where(p => p.Value.FSheetName == sheetName).ToDictionary(p => p.Key, p => p.Value);
+        }
+
         /// <summary>The item cells; with notSaveZeroValue, those holding zero are left out.</summary>
         public Dictionary<string, EKDItem> GetEKDReportItemList(bool notSaveZeroValue)
         {
@@ -182,6 +251,7 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
                             FRptID = FRptID,
                             FSheetID = sheet.FSheetID,
                             FSheetName = sheet.FName,
+                            ItemFormulaExpression = tag,
                             FRowIndex = pair.Key.Item1,
                             FColumnIndex = pair.Key.Item2,
                         };
@@ -299,6 +369,8 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public int FPeriod { get; set; }
         public string FRptDimension { get; set; }
         public string FRptDimensionIds { get; set; }
+        public string FRptDimensionNumbers { get; set; }
+        public string ItemFormulaExpression { get; set; }
         public string FRptDimensionValueIds { get; set; }
         public string FRptDimensionValueNumbers { get; set; }
         public string FRptDimensionValueNames { get; set; }
@@ -346,13 +418,42 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public DateTime ModifyDate { get; set; }
     }
 
-    /// <summary>What a workbook carries beside its sheets: the adjusting entries made on it.</summary>
+    /// <summary>What a workbook carries beside its sheets: options, print settings, rules and the adjusting entries made on it.</summary>
     [Serializable]
     public class WorkBookExtProperty
     {
+        public string RptOptions { get; set; }
+        public Dictionary<int, string> RptPrintInfo { get; set; }
+        public RptVerificationCollection RptVerificationCollection { get; set; }
         public bool HasSetNewAdjustEntryByRecalItem { get; set; }
         public AdjustEntryCollection NewAdjustEntryInRpt { get; set; }
         public ManualAdjustEntryCollection ManualAdjustEntryCollection { get; set; }
+    }
+
+    [Serializable]
+    public class RptVerificationEntry
+    {
+        public int CONTROLNODE { get; set; }
+        public int CONTROLSTRENGTH { get; set; }
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public string Formula { get; set; }
+        public string Message { get; set; }
+        public int SheetIndex { get; set; }
+    }
+
+    [Serializable]
+    public class RptVerificationCollection : List<RptVerificationEntry>
+    {
+    }
+
+    /// <summary>A PDF written for one sheet.</summary>
+    public class KDSReportPdfFileInfo
+    {
+        public string FileName { get; set; }
+        public string FileFullPath { get; set; }
+        public KDSEnums.enuCycle ReportCycle { get; set; }
+        public string ReportName { get; set; }
     }
 
     public class CloseAccountEntry
@@ -455,6 +556,11 @@ namespace Kingdee.BOS.KDSReportEntity.BusinessClass
     [Serializable]
     public class FormulaDefaultParams
     {
+        public int Year { get; set; }
+        public int StartPeriod { get; set; }
+        public int EndPeriod { get; set; }
+        public DateTime StartDate { get; set; }
+        public DateTime EndDate { get; set; }
         public bool RecalWithItemSum { get; set; }
     }
 

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.KDSReportCommon.Enums;
 using Kingdee.BOS.Util;
@@ -56,6 +57,12 @@ namespace Kingdee.BOS.App
             KDSCaculateService.Function.FunctionObjectCache.Instance.Delete(ctx, functionName);
         }
 
+        /// <summary>The report type a template type makes: the same number.</summary>
+        public static KDSEnums.enuReportType GetRptTypeBySampleType(KDSEnums.enuReportType sampleType)
+        {
+            return sampleType;
+        }
+
         /// <summary>The type's name, as messages show it.</summary>
         public static string GetFormNameByRptType(KDSEnums.enuReportType rptType)
         {
@@ -92,6 +99,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
 {
     public static class CommonHelper
     {
+        /// <summary>Which custom formulas a report type uses: "3" (profit centre) for the profit-centre types, "1" (organisation) for the rest.</summary>
+        public static string GetCustomFunctionUseType(KDSEnums.enuReportType rptType)
+        {
+            return rptType == KDSEnums.enuReportType.ProfitCenter || rptType == KDSEnums.enuReportType.ProfitCenterBalance ? "3" : "1";
+        }
+
         /// <summary>The accounting year and period of the policy's calendar that hold the date; null outside it.</summary>
         public static Tuple<int, int> GetGLPeriodByPolicyAndDate(Context ctx, long policyId, DateTime date)
         {
@@ -137,6 +150,61 @@ namespace Kingdee.BOS.App.KDSCaculateService
         {
         }
 
+        /// <summary>The accounting policy of the organisation's main book: its number and name.</summary>
+        public static Kingdee.BOS.Orm.DataEntity.DynamicObject GetDefAcctPolicy4Kds(Context ctx, long acctSystemId, long orgId)
+        {
+            return DBUtils.ExecuteDynamicObject(ctx, @"SELECT P.FNUMBER FAcctPolicyNumber, P.FNAME FAcctPolicyName FROM T_BD_ACCOUNTBOOK B INNER JOIN T_FA_ACCTPOLICY P ON P.FACCTPOLICYID=B.FACCTPOLICYID
+                WHERE B.FACCTSYSTEMID=@S AND B.FACCOUNTORGID=@O AND B.FBOOKTYPE='1'", null, null, CommandType.Text,
+                new SqlParam("@S", KDDbType.Int64, acctSystemId), new SqlParam("@O", KDDbType.Int64, orgId)).FirstOrDefault();
+        }
+
+        /// <summary>The accounting policy of a consolidation scope type.</summary>
+        public static Kingdee.BOS.Orm.DataEntity.DynamicObject GetDefAcctPolicy4CR(Context ctx, long scopeTypeId)
+        {
+            return DBUtils.ExecuteDynamicObject(ctx, @"SELECT P.FNUMBER FAcctPolicyNumber, P.FNAME FAcctPolicyName FROM T_CR_SCOPETYPE S INNER JOIN T_FA_ACCTPOLICY P ON P.FACCTPOLICYID=S.FACCTPOLICYID
+                WHERE S.FID=@S", null, null, CommandType.Text, new SqlParam("@S", KDDbType.Int64, scopeTypeId)).FirstOrDefault();
+        }
+
+        /// <summary>The stand-in keeps no look-up cache, so there is nothing to clear.</summary>
+        public static void ClearCache(Context ctx)
+        {
+        }
+
+        public static long GetAcctPolicyIdByNumber(Context ctx, string number)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FACCTPOLICYID FROM T_FA_ACCTPOLICY WHERE FNUMBER=@N", 0L, new SqlParam("@N", KDDbType.String, number));
+        }
+
+        public static long GetCurrencyIDByNumber(Context ctx, string number)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FCURRENCYID FROM T_BD_CURRENCY WHERE FNUMBER=@N", 0L, new SqlParam("@N", KDDbType.String, number));
+        }
+
+        public static long GetCurrUnitIDByNumber(Context ctx, string number)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FID FROM T_BD_AMOUNTUNIT WHERE FNUMBER=@N", 0L, new SqlParam("@N", KDDbType.String, number));
+        }
+
+        public static Kingdee.BOS.Orm.DataEntity.DynamicObjectCollection GetDyCollectionWithQueryService(Context ctx, string formId, string selectKeys, string filter)
+        {
+            return new Kingdee.BOS.App.Core.Query.QueryService().GetDynamicObjectCollection(ctx, new Kingdee.BOS.Core.SqlBuilder.QueryBuilderParemeter
+            {
+                FormId = formId, SelectItems = Kingdee.BOS.Core.Metadata.SelectorItemInfo.CreateItems(selectKeys), FilterClauseWihtKey = filter,
+            });
+        }
+
+        /// <summary>The wizard schemes (form CR_WizardScheme with its items) by id.</summary>
+        public static Dictionary<long, Kingdee.BOS.Orm.DataEntity.DynamicObject> GetWizardSchemeData(Context ctx, List<long> schemeIds)
+        {
+            var type = new Kingdee.BOS.Core.Metadata.BusinessInfo(Kingdee.BOS.Core.Metadata.FormRegistry.Get("CR_WizardScheme")).GetDynamicObjectType();
+            var result = new Dictionary<long, Kingdee.BOS.Orm.DataEntity.DynamicObject>();
+            foreach (var scheme in new Kingdee.BOS.App.Core.BusinessDataReader(ctx).Load(schemeIds.Cast<object>().ToArray(), type, true))
+            {
+                result[Convert.ToInt64(scheme["Id"])] = scheme;
+            }
+            return result;
+        }
+
         public static string GetScopeTypeNumberByID(Context ctx, long scopeTypeId)
         {
             return DBUtils.ExecuteScalar(ctx, "SELECT FNUMBER FROM T_CR_SCOPETYPE WHERE FID=@ID", string.Empty, new SqlParam("@ID", KDDbType.Int64, scopeTypeId));
@@ -162,5 +230,25 @@ namespace Kingdee.BOS.KDSReportCommon
     public static class K3BatchReportRecalDBInfo
     {
         public const string EN_TableName = "T_KDS_BATCHRPTRECAL";
+    }
+}
+
+namespace Kingdee.BOS.KDSReportCommon.Const
+{
+    public static class KDSCommConst
+    {
+        public static readonly System.Drawing.Color LockedCellBackColor = System.Drawing.Color.FromArgb(242, 242, 242);
+    }
+}
+
+namespace Kingdee.BOS.ExcelToolHelper
+{
+    public static class ExcelHelper
+    {
+        /// <summary>The colour of an HTML colour text such as "#C5D9F1".</summary>
+        public static System.Drawing.Color String2Color(string color)
+        {
+            return System.Drawing.ColorTranslator.FromHtml(color);
+        }
     }
 }

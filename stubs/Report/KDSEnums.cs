@@ -48,6 +48,18 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
             EDWRelationForm = 52,
             FormTemplateZeroAccount = 53,
             enuDEBTDEBIT = 54,
+            Unknow = -1,
+            rtCustmStatement = 60,
+            rtContrastStatement = 61,
+            rtStandardCapStat = 62,
+            rtCustmSummaryStat = 63,
+            rtSummaryStatement = 64,
+            rtCostPartial = 65,
+            rtProfitCenter = 66,
+            rtFlowStatement = 67,
+            rtInvestStatement = 68,
+            rtAmortCalc = 69,
+            rtPresetStatement = 70,
         }
 
         /// <summary>The state of a report in the recalculation queue.</summary>
@@ -57,6 +69,34 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
             正在重算 = 1,
             重算成功 = 2,
             重算失败 = 3,
+        }
+
+        public enum RptExportType
+        {
+            Excel = 0,
+            MetaFile = 1,
+            FixLocalTemplateExport = 2,
+            RptItemTemplateExport = 3,
+            Json = 4,
+            JsonRptItem = 5,
+            ExcelData = 6,
+            ExcelDataOnly = 7,
+            ItemData = 8,
+        }
+
+        /// <summary>Excel formats; the name is written as the file's extension.</summary>
+        public enum ExcelType
+        {
+            xls = 0,
+            xlsx = 1,
+            Ex2003 = 2,
+            V2007 = 3,
+        }
+
+        /// <summary>The resource subsystems of the report module's texts.</summary>
+        public static class ResSubSystemType
+        {
+            public const SubSystemType CR = SubSystemType.CR;
         }
 
         public enum DataItemDirection
@@ -118,6 +158,9 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
             YEAR = 7,
             Period = 8,
             DATETIMEEXTENDVALUE = 9,
+            ctMonthCycle = 4,
+            ctQuarterCycle = 5,
+            ctYearCycle = 7,
         }
 
         public enum KDOperNumber

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 
 namespace Kingdee.BOS.KDSReportEntity.Model
@@ -25,14 +26,35 @@ namespace Kingdee.BOS.KDSReportEntity.Model
         public int DataItemDirection { get; set; }
         public long EliminationTypeID { get; set; }
         public long TransactionTypeID { get; set; }
-        public List<KDDynamicReportItem> Items { get; set; } = new List<KDDynamicReportItem>();
+        public KDDynamicReportItemGroup Items { get; set; } = new KDDynamicReportItemGroup();
+        public List<long> SourceSchemeIds { get; set; } = new List<long>();
         public List<KDDynamicDimensionItem> Dimensions { get; set; } = new List<KDDynamicDimensionItem>();
+    }
+
+    [Serializable]
+    public class KDDynamicReportItemGroup : List<KDDynamicReportItem>
+    {
     }
 
     /// <summary>An item of a range scheme; Year and Period are offsets from the report's.</summary>
     [Serializable]
     public class KDDynamicReportItem
     {
+        public string ItemNumber { get; set; }
+        public string ItemDataTypeNumber { get; set; }
+
+        /// <summary>The cell formula that reads the item for the dimension values.</summary>
+        public string GetAccessFormulaExpression(KDDynamicDimensionDataGroup dimensionData)
+        {
+            return string.Format("Item(\"{0}\",\"{1}\",\"{2}\")", ItemNumber, ItemDataTypeNumber, string.Join(";", dimensionData.Select(d => d.Number)));
+        }
+
+        /// <summary>The item tag of the cell: Item(number,dimension values,data type).</summary>
+        public string GetItemFormulaExpression(Kingdee.BOS.KDSReportCommon.Enums.KDSEnums.enuCycle cycle, Kingdee.BOS.KDSReportCommon.Enums.KDSEnums.enuReportType reportType, KDDynamicDimensionDataGroup dimensionData, int offset = 0)
+        {
+            return string.Format("Item({0},{1},{2})", ItemNumber, string.Join(";", dimensionData.Select(d => d.Number)), ItemDataTypeNumber);
+        }
+
         public long ItemID { get; set; }
         public long ItemDataTypeID { get; set; }
         public int Year { get; set; }
@@ -71,9 +93,26 @@ namespace Kingdee.BOS.KDSReportEntity.Model
         }
 
         public KDDynamicDimensionItem DimensionItem { get; private set; }
+        public List<KDDynamicFlexItem> FlexItems { get; set; } = new List<KDDynamicFlexItem>();
+        public object ExtendPropertyData { get; set; } = new Dictionary<string, object>();
         public string ID { get; private set; }
         public string Number { get; private set; }
         public string Name { get; private set; }
+    }
+
+    /// <summary>A flex item of a dimension value, with its value number range.</summary>
+    [Serializable]
+    public class KDDynamicFlexItem
+    {
+        public KDDynamicFlexItem(string number)
+        {
+            Number = number;
+        }
+
+        public string Number { get; private set; }
+        public string Name { get; set; }
+        public string ValueNumber1 { get; set; }
+        public string ValueNumber2 { get; set; }
     }
 
     /// <summary>The values of every dimension for one combination.</summary>
@@ -261,6 +300,12 @@ namespace Kingdee.BOS.KDSReportCommon.Util
 {
     public static class Tools
     {
+        /// <summary>Centimetres as screen pixels (96 a inch).</summary>
+        public static int CentimetreToPixelsWidth(decimal centimetres)
+        {
+            return (int)Math.Round(centimetres * 96m / 2.54m);
+        }
+
         /// <summary>The column letters of a 0-based column index: 0 is A, 26 is AA.</summary>
         public static string ConvertFrom26(int column)
         {
