@@ -45,7 +45,7 @@ namespace Example
                 if (args[i] == "call")
                 {
                     object result = Call(ctx, args[i + 1], args[i + 2], args.Length > i + 3 ? args[i + 3] : "[]");
-                    Console.WriteLine(JsonConvert.SerializeObject(result, Formatting.Indented));
+                    Console.WriteLine(JsonConvert.SerializeObject(result, Formatting.Indented, new DynamicObjectConverter()));
                 }
                 else if (args[i] == "schedule")
                 {
@@ -56,6 +56,26 @@ namespace Example
             finally
             {
                 DBUtils.CloseAll();
+            }
+        }
+
+        /// <summary>Writes a dynamic object as its properties.</summary>
+        private class DynamicObjectConverter : JsonConverter
+        {
+            public override bool CanConvert(Type objectType)
+            {
+                return typeof(Kingdee.BOS.Orm.DataEntity.DynamicObject).IsAssignableFrom(objectType);
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                var obj = (Kingdee.BOS.Orm.DataEntity.DynamicObject)value;
+                serializer.Serialize(writer, obj.PropertyNames.ToDictionary(n => n, n => obj[n]));
+            }
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                throw new NotSupportedException();
             }
         }
 
