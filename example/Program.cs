@@ -120,7 +120,7 @@ namespace Example
         {
             var type = Assembly.Load("Kingdee.BOS.App.KDSService").GetTypes()
                 .First(t => typeof(IScheduleService).IsAssignableFrom(t) && !t.IsInterface && (t.Name == className || t.FullName == className));
-            ((IScheduleService)Activator.CreateInstance(type)).Run(ctx, new Kingdee.BOS.Core.Schedule { Id = type.Name, Name = type.Name });
+            ((IScheduleService)Activator.CreateInstance(type)).Run(ctx, new Kingdee.BOS.Core.Schedule { Id = type.Name, Name = type.Name, ExecuteTime = DateTime.Now });
             Console.WriteLine("ran " + type.FullName);
         }
     }

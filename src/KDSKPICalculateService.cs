@@ -331,15 +331,15 @@ namespace Kingdee.BOS.App.KDSService
                             item.Text = excuteTime.Month.ToString();
                             item.Text = (item.ExpressionType == ValueExpressionType.String) ? "\"" + item.Text + "\"" : item.Text;
                         }
-                        //计算时，按参数决定是否加上未过账凭证
-                        if (fun.Name == "ACCT")
-                        {
-                            var kpiParam = ServiceFactory.GetSystemParameterService(ctx).Load(ctx, 0L, 0L, "KDS_KPIAutoCalculateParam", 0L, true);
-                            
-                            bool IncludeUnPost = Convert.ToBoolean(kpiParam["FAcctIncludeUnPostVch"]);
-                            fun.Expressions.Add(new ValueExpression(IncludeUnPost ? "1" : "0", ValueExpressionType.Decimal));
-                        }
                     }
+                }
+                //计算时，按参数决定是否加上未过账凭证
+                if (fun.Name == "ACCT")
+                {
+                    var kpiParam = ServiceFactory.GetSystemParameterService(ctx).Load(ctx, 0L, 0L, "KDS_KPIAutoCalculateParam", 0L, true);
+                            
+                    bool IncludeUnPost = Convert.ToBoolean(kpiParam["FAcctIncludeUnPostVch"]);
+                    fun.Expressions.Add(new ValueExpression(IncludeUnPost ? "1" : "0", ValueExpressionType.Decimal));
                 }
             }
             return datasourceExp;

@@ -48,6 +48,8 @@ namespace Kingdee.BOS.Contracts
             { typeof(ITimeService).FullName, "Kingdee.BOS.App.Core.TimeService" + Platform },
             { typeof(IPermissionService).FullName, "Kingdee.BOS.App.Security.Permission.PermissionService" + Platform },
             { typeof(IKDSAmbService).FullName, "Kingdee.BOS.App.KDSService.AmbService" + Project },
+            { typeof(IKDSKPICalculateService).FullName, "Kingdee.BOS.App.KDSService.KDSKPICalculateService" + Project },
+            { typeof(ISystemParameterService).FullName, "Kingdee.BOS.App.Core.SystemParameterService" + Platform },
         };
 
         public static T GetService<T>(Context ctx)
@@ -128,6 +130,11 @@ namespace Kingdee.BOS.Contracts
         public static IViewService GetViewService(Context ctx)
         {
             return GetService<IViewService>(ctx);
+        }
+
+        public static ISystemParameterService GetSystemParameterService(Context ctx)
+        {
+            return GetService<ISystemParameterService>(ctx);
         }
 
         public static void CloseService(object service)
@@ -320,6 +327,7 @@ namespace Kingdee.BOS.Contracts
         DynamicObject[] Load(Context ctx, object[] pkValues, DynamicObjectType type);
         DynamicObject[] Load(Context ctx, BusinessInfo businessInfo, List<SelectorItemInfo> selectItems, OQLFilter filter);
         DynamicObject[] LoadFromCache(Context ctx, DynamicObjectType type, QueryBuilderParemeter para);
+        DynamicObject[] Load(Context ctx, DynamicObjectType type, QueryBuilderParemeter para);
     }
 
     public interface IQueryService
@@ -348,6 +356,20 @@ namespace Kingdee.BOS.Contracts
     {
         List<long> GetPermissionOrg(Context ctx, BusinessObject businessObject, string permissionItemId);
     }
+
+    public interface ISystemParameterService
+    {
+        DynamicObject Load(Context ctx, long orgId, long acctBookId, string parameterObjectId, long userId, bool isCache);
+    }
+
+    public interface IKDSKPICalculateService
+    {
+        IOperationResult AutoCalculate(Context ctx);
+        IOperationResult AutoCalculate(Context ctx, DateTime excuteTime);
+        List<KPIHtml5Item> GetKPITop(Context ctx, List<int> KPIID, int TOP, long acctSystemID, bool recaculate, int queryType, DateTime queryTime);
+        List<KPIHtml5Item> GetKPIOrg(Context ctx, List<int> KPIID, List<long> orgID, long acctSystemID, bool recaculate, int queryType, DateTime queryTime);
+        AcctCheckOutHtml5Item GetAcctCheckOutDate(Context ctx, List<long> acctBookID, long calendarID);
+    }
 }
 
 namespace Kingdee.BOS.App
@@ -368,6 +390,8 @@ namespace Kingdee.BOS.Core
     {
         public string Id { get; set; }
         public string Name { get; set; }
+        /// <summary>The time the scheduler runs the job.</summary>
+        public DateTime ExecuteTime { get; set; }
     }
 }
 

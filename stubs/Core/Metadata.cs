@@ -141,6 +141,18 @@ namespace Kingdee.BOS.Core.Metadata
                     { "DocumentStatus", "FDOCUMENTSTATUS" }, { "ForbidStatus", "FFORBIDSTATUS" },
                 },
             },
+            new FormDef
+            {
+                FormId = "KPI_KPICalculateValueList", Table = "T_KPI_KPICALCULATEVALUELIST", Pk = "FID",
+                Properties = Map("Id=FID,KPISchemeID_id=FKPISCHEMEID,KPIID_id=FKPIID,Value=FVALUE,MODIFYDATE=FMODIFYDATE,ACCTSYSTEMID_id=FACCTSYSTEMID,YEAR=FYEAR,PERIOD=FPERIOD"),
+                Types = TypeMap("Id,KPISchemeID_id,KPIID_id,ACCTSYSTEMID_id", typeof(long), "YEAR,PERIOD", typeof(int), "Value", typeof(decimal), "MODIFYDATE", typeof(DateTime)),
+            },
+            // A parameter form: its fields are rows of T_BAS_SYSTEMPROFILE (FCATEGORY the form id, FKEY the field).
+            new FormDef
+            {
+                FormId = "KDS_KPIAutoCalculateParam", Table = "T_BAS_SYSTEMPROFILE", Pk = "FKEY",
+                Types = TypeMap("FFrequency,FDay,FHour,FMinute,FSecond", typeof(int), "FAutoPriorPeriodKPI,FContainUnpostVch,FAcctIncludeUnPostVch", typeof(bool)),
+            },
         }.ToDictionary(f => f.FormId, StringComparer.OrdinalIgnoreCase);
 
         private static Dictionary<string, string> Map(string pairs)
@@ -266,6 +278,7 @@ namespace Kingdee.BOS.Core.SqlBuilder
         }
 
         public string FormId { get; set; }
+        public BusinessInfo BusinessInfo { get; set; }
         public List<SelectorItemInfo> SelectItems { get; set; } = new List<SelectorItemInfo>();
         public string FilterClauseWihtKey { get; set; }
         public string OrderByClauseWihtKey { get; set; }

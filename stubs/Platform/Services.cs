@@ -1,5 +1,6 @@
 // Stand-ins for the platform's own services (metadata, save, view, query, DB sequences and temp
-// tables, time, permissions, operation log), each working on the SQLite database of the context.
+// tables, time, system parameters, permissions, operation log), each working on the SQLite
+// database of the context.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -147,10 +148,12 @@ namespace Kingdee.BOS.App.Core
             return Select(form, string.Format("{0} IN ({1})", form.Pk, string.Join(",", keys.Select(k => k.Name))), null, keys);
         }
 
-        /// <summary>The form's objects whose rows meet the condition.</summary>
-        internal DynamicObject[] Select(FormDef form, string where, string orderBy, SqlParam[] parameters)
+        /// <summary>The form's objects whose rows meet the condition (and have a match in each joined table).</summary>
+        internal DynamicObject[] Select(FormDef form, string where, string orderBy, SqlParam[] parameters, IEnumerable<ExtJoinTableDescription> joins = null)
         {
-            string sql = "SELECT * FROM " + form.Source(ctx) + " V" + (string.IsNullOrWhiteSpace(where) ? "" : " WHERE " + where)
+            string sql = "SELECT V.* FROM " + form.Source(ctx) + " V"
+                + string.Concat((joins ?? new ExtJoinTableDescription[0]).Select(j => string.Format(" INNER JOIN {0} {1} ON V.{2}={1}.{3}", j.TableName, j.TableNameAs, form.Column(j.ScourceKey), j.FieldName)))
+                + (string.IsNullOrWhiteSpace(where) ? "" : " WHERE " + where)
                 + (string.IsNullOrWhiteSpace(orderBy) ? "" : " ORDER BY " + orderBy);
             return DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, parameters).Select(row => Read(form, row)).ToArray();
         }
@@ -209,7 +212,12 @@ namespace Kingdee.BOS.App.Core
 
         public DynamicObject[] LoadFromCache(Context ctx, DynamicObjectType type, QueryBuilderParemeter para)
         {
-            return new BusinessDataReader(ctx).Select(FormRegistry.Get(type.Name), para.FilterClauseWihtKey, para.OrderByClauseWihtKey, para.SqlParams.ToArray());
+            return Load(ctx, type, para);
+        }
+
+        public DynamicObject[] Load(Context ctx, DynamicObjectType type, QueryBuilderParemeter para)
+        {
+            return new BusinessDataReader(ctx).Select(FormRegistry.Get(type.Name), para.FilterClauseWihtKey, para.OrderByClauseWihtKey, para.SqlParams.ToArray(), para.ExtJoinTables);
         }
 
         public DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selectItems, OQLFilter filter)
@@ -288,6 +296,36 @@ namespace Kingdee.BOS.App.Core
         {
             return DBUtils.ExecuteScalar(ctx, "SELECT FPARAMETERS FROM T_BAS_USERPARAMETER WHERE FPARAMETEROBJID=@O AND FUSERID=@U AND FKEY=@K", string.Empty,
                 new SqlParam("@O", KDDbType.String, parameterObjectId), new SqlParam("@U", KDDbType.Int64, userId), new SqlParam("@K", KDDbType.String, key));
+        }
+    }
+
+    /// <summary>
+    /// A parameter form's values for an organisation and book: one row a field in
+    /// T_BAS_SYSTEMPROFILE (FCATEGORY the form id, FKEY the field), read as the form's field types;
+    /// a field without a row has its type's default.
+    /// </summary>
+    public class SystemParameterService : ISystemParameterService
+    {
+        public DynamicObject Load(Context ctx, long orgId, long acctBookId, string parameterObjectId, long userId, bool isCache)
+        {
+            var form = FormRegistry.Get(parameterObjectId);
+            var values = new DynamicObject(new BusinessInfo(form).GetDynamicObjectType());
+            foreach (var field in form.Types)
+            {
+                values[field.Key] = field.Value.IsValueType ? Activator.CreateInstance(field.Value) : null;
+            }
+            foreach (var row in DBUtils.ExecuteEnumerable(ctx, "SELECT FKEY,FVALUE FROM T_BAS_SYSTEMPROFILE WHERE FCATEGORY=@F AND IFNULL(FORGID,0)=@O AND IFNULL(FACCOUNTBOOKID,0)=@B",
+                CommandType.Text, new SqlParam("@F", KDDbType.String, parameterObjectId), new SqlParam("@O", KDDbType.Int64, orgId), new SqlParam("@B", KDDbType.Int64, acctBookId)))
+            {
+                Type type;
+                string key = DBReaderUtils.GetString(row, "FKEY");
+                object value = row["FVALUE"];
+                if (!(value is DBNull))
+                {
+                    values[key] = form.Types.TryGetValue(key, out type) ? DbValue.ChangeType(value, type) : value;
+                }
+            }
+            return values;
         }
     }
 

@@ -122,6 +122,11 @@ namespace Kingdee.BOS.Util
         {
             return Math.Round(value, decimals, MidpointRounding.AwayFromZero);
         }
+
+        public static double Round(double value, int decimals)
+        {
+            return Math.Round(value, decimals, MidpointRounding.AwayFromZero);
+        }
     }
 
     public static class DateTimeFormatUtils

@@ -1,8 +1,9 @@
 // Stand-in for the report module's calculation engine and function catalogue (another assembly of
 // the report module). The engine is a plain stand-in: item formulas take the stored item amounts,
 // other recalculations hand the report back with its result set, verification compares the rules'
-// two sides; asynchronous recalculations go through the compute queue stand-in. The catalogue is a
-// small replacement over the custom-function tables.
+// two sides, expression sets (CalculateExpressions) are evaluated with their function calls taken
+// from the function catalogue; asynchronous recalculations go through the compute queue stand-in.
+// The catalogue is a small replacement over the custom-function tables.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -33,6 +34,17 @@ namespace Kingdee.BOS.KDSReportEntity.Model
         public string DefaultAcctBookNumber { get; set; }
         public int Year { get; set; }
         public int Period { get; set; }
+    }
+
+    /// <summary>The session a calculation runs in.</summary>
+    public class CalculateAppContext
+    {
+        public CalculateAppContext(Context ctx)
+        {
+            Context = ctx;
+        }
+
+        public Context Context { get; private set; }
     }
 }
 
@@ -171,6 +183,88 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 }
             }
             return result;
+        }
+
+        /// <summary>
+        /// The value of each expression, by key: numbers and + - * /, a function call taking its value
+        /// from the function catalogue. A value that cannot be had is an error text: #NAME? for a
+        /// function the catalogue lacks, #DIV/0! for a division by zero, #VALUE! otherwise. The
+        /// further options are not used by the stand-in.
+        /// </summary>
+        public IDictionary<string, object> CalculateExpressions(CalculateAppContext cac, IDictionary<string, BaseExpression> expressions, object option1, object option2, object option3, bool option4)
+        {
+            var values = new Dictionary<string, object>();
+            foreach (var expression in expressions)
+            {
+                try
+                {
+                    values[expression.Key] = Calculate(cac.Context, expression.Value);
+                }
+                catch (DivideByZeroException)
+                {
+                    values[expression.Key] = "#DIV/0!";
+                }
+                catch (MissingMemberException)
+                {
+                    values[expression.Key] = "#NAME?";
+                }
+                catch (Exception)
+                {
+                    values[expression.Key] = "#VALUE!";
+                }
+            }
+            return values;
+        }
+
+        private static decimal Calculate(Context ctx, BaseExpression expression)
+        {
+            var value = expression as ValueExpression;
+            if (value != null)
+            {
+                return decimal.Parse(value.Text.Trim('"'), NumberStyles.Number, CultureInfo.InvariantCulture);
+            }
+            var call = expression as FunctionExpression;
+            if (call != null)
+            {
+                return CallFunction(ctx, call);
+            }
+            var operation = (OperationExpression)expression;
+            decimal result = Calculate(ctx, operation.Expressions[0]);
+            for (int i = 0; i < operation.Operators.Count; i++)
+            {
+                decimal right = Calculate(ctx, operation.Expressions[i + 1]);
+                switch (operation.Operators[i])
+                {
+                    case "+": result += right; break;
+                    case "-": result -= right; break;
+                    case "*": result *= right; break;
+                    default: result /= right; break;
+                }
+            }
+            return result;
+        }
+
+        /// <summary>A catalogue function on its arguments' texts (constants without quotes, other arguments calculated).</summary>
+        private static decimal CallFunction(Context ctx, FunctionExpression call)
+        {
+            string[] args = call.Expressions.Select(e => e is ValueExpression ? ((ValueExpression)e).Text.Trim('"') : Calculate(ctx, e).ToString(CultureInfo.InvariantCulture)).ToArray();
+            var service = new KDSFunctionServiceFactory().GetFunctionService(ctx, call.Name, args);
+            if (service.FunctionElement == null)
+            {
+                throw new MissingMemberException(call.Name);
+            }
+            var custom = service as AbstractCustomServicePlugIn;
+            if (custom != null)
+            {
+                if (args.Length < custom.MinArgs || args.Length > custom.MaxArgs)
+                {
+                    throw new ArgumentException("Wrong number of arguments for " + call.Name);
+                }
+                custom.Context = ctx;
+                custom.SetDefaultValue(args);
+                custom.Validate(args);
+            }
+            return Convert.ToDecimal(service.GetFunctionValue(ctx, null, args) ?? 0m, CultureInfo.InvariantCulture);
         }
 
         private static object CellValue(SheetView view, string column, int row)

@@ -2,7 +2,8 @@
 // small replacement over the custom-function tables. A custom function (T_CR_CUSTOMFUNCTION, its
 // parameters in T_CR_FUNCTIONPARAM, its data settings in T_CR_FUNCTIONDATASETTING) sums the stored
 // item amounts of its items and data types in the year (parameter id 3) and period (4 or 5) that
-// its arguments give, for the report's organisation.
+// its arguments give, for the organisation of the account book its arguments name (parameter id
+// 18), else for the report's organisation.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -209,11 +210,17 @@ namespace Kingdee.BOS.App.KDSCaculateService.Function
             }
             var ids = FunctionElement.Data.ParameterIds;
             Func<int[], int> arg = parameterIds => Enumerable.Range(0, ids.Count).Where(i => parameterIds.Contains(ids[i])).Select(i => int.Parse(args[i])).FirstOrDefault();
+            long orgId = ReportProperty == null ? 0 : ReportProperty.OrgId;
+            int book = ids.IndexOf(18);
+            if (book >= 0 && book < args.Length && !string.IsNullOrWhiteSpace(args[book]))
+            {
+                orgId = DBUtils.ExecuteScalar(ctx, "SELECT FACCOUNTORGID FROM T_BD_ACCOUNTBOOK WHERE FNUMBER=@B", -1L, new SqlParam("@B", KDDbType.String, args[book]));
+            }
             return DBUtils.ExecuteScalar(ctx, @"SELECT SUM(D.FAMOUNT) FROM T_KDS_RPTITEMDATA D
                 INNER JOIN T_CR_FUNCTIONDATASETTING S ON S.FITEMID=D.FRPTITEMID AND S.FITEMDATATYPE=D.FITEMDATATYPEID
                 WHERE S.FID=@F AND D.FYEAR=@Y AND D.FPERIOD=@P AND (@O=0 OR D.FORGID=@O)", 0m,
                 new SqlParam("@F", KDDbType.Int64, FunctionElement.Data.Id), new SqlParam("@Y", KDDbType.Int32, arg(new[] { 3 })),
-                new SqlParam("@P", KDDbType.Int32, arg(new[] { 4, 5 })), new SqlParam("@O", KDDbType.Int64, ReportProperty == null ? 0 : ReportProperty.OrgId));
+                new SqlParam("@P", KDDbType.Int32, arg(new[] { 4, 5 })), new SqlParam("@O", KDDbType.Int64, orgId));
         }
     }
 

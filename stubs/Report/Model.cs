@@ -1,5 +1,6 @@
-// Stand-in for the report module's dynamic-range model, formula parser and helpers (another
-// assembly of the report module), with the members the service layer uses.
+// Stand-in for the report module's dynamic-range model, formula parser and its formula model,
+// KPI and check-out views and helpers (another assembly of the report module), with the members
+// the service layer uses.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -119,6 +120,33 @@ namespace Kingdee.BOS.KDSReportEntity.Model
     public class KDDynamicDimensionDataGroup : List<KDDynamicDimensionData>
     {
     }
+
+    /// <summary>One KPI as the dashboard shows it: its value per organisation name and the total.</summary>
+    public class KPIHtml5Item
+    {
+        public long KPIID { get; set; }
+        public string KPIName { get; set; }
+        public string KPIType { get; set; }
+        public Dictionary<string, float> KPIValues { get; set; } = new Dictionary<string, float>();
+        public List<long> OrgIDs { get; set; } = new List<long>();
+        public long AcctSystemID { get; set; }
+        public string AcctSystemName { get; set; }
+        public float Amount { get; set; }
+    }
+
+    /// <summary>The books' check-out state: each book's current period by book name, and the current period.</summary>
+    public class AcctCheckOutHtml5Item
+    {
+        public List<KeyValuePair<string, AcctBookCheckOutItem>> CheckOutItems { get; set; } = new List<KeyValuePair<string, AcctBookCheckOutItem>>();
+        public int CurrentYear { get; set; }
+        public int CurrentPeriod { get; set; }
+
+        public class AcctBookCheckOutItem
+        {
+            public int Year { get; set; }
+            public int Period { get; set; }
+        }
+    }
 }
 
 namespace Kingdee.BOS.KDSReportEntity.Expressions
@@ -143,7 +171,53 @@ namespace Kingdee.BOS.KDSReportEntity.Expressions
         }
     }
 
-    /// <summary>Parses and evaluates formulas of numbers, quoted names, + - * / and parentheses.</summary>
+    /// <summary>A node of the formula model: a value, a function call or an operation.</summary>
+    public abstract class BaseExpression
+    {
+        internal ExpressionTree Tree { get; set; }
+    }
+
+    public enum ValueExpressionType
+    {
+        Decimal = 0,
+        String = 1,
+        /// <summary>An unquoted word that is not a number (an item number or a name).</summary>
+        Name = 2,
+    }
+
+    /// <summary>A constant; Text is as written (a string keeps its quotes).</summary>
+    public class ValueExpression : BaseExpression
+    {
+        public ValueExpression(string text, ValueExpressionType type)
+        {
+            Text = text;
+            ExpressionType = type;
+        }
+
+        public string Text { get; set; }
+        public ValueExpressionType ExpressionType { get; private set; }
+    }
+
+    /// <summary>A call NAME(arg, ...).</summary>
+    public class FunctionExpression : BaseExpression
+    {
+        public FunctionExpression(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; private set; }
+        public List<BaseExpression> Expressions { get; } = new List<BaseExpression>();
+    }
+
+    /// <summary>Operands of one precedence level; Operators[i] stands between Expressions[i] and Expressions[i + 1].</summary>
+    public class OperationExpression : BaseExpression
+    {
+        public List<BaseExpression> Expressions { get; } = new List<BaseExpression>();
+        public List<string> Operators { get; } = new List<string>();
+    }
+
+    /// <summary>Parses formulas of numbers, quoted names, function calls, + - * / and parentheses; evaluates those of numbers.</summary>
     public class Expression
     {
         private readonly List<string> tokens = new List<string>();
@@ -152,14 +226,22 @@ namespace Kingdee.BOS.KDSReportEntity.Expressions
         public Expression(string text)
         {
             Tokenize(text);
-            ParsedTree = ParseSum();
+            ParsedExpression = ParseSum();
             if (position != tokens.Count)
             {
                 throw new FormatException("Unexpected '" + tokens[position] + "' in formula: " + text);
             }
         }
 
-        public ExpressionTree ParsedTree { get; private set; }
+        public BaseExpression ParsedExpression { get; private set; }
+
+        public ExpressionTree ParsedTree
+        {
+            get { return ParsedExpression.Tree; }
+        }
+
+        /// <summary>Every function call of the formula, outer calls before the calls in their arguments.</summary>
+        public List<FunctionExpression> ListFunctions { get; } = new List<FunctionExpression>();
 
         public object Evaluate()
         {
@@ -217,7 +299,7 @@ namespace Kingdee.BOS.KDSReportEntity.Expressions
                     tokens.Add(text.Substring(i, end - i + 1));
                     i = end + 1;
                 }
-                else if ("+-*/()".IndexOf(c) >= 0)
+                else if ("+-*/(),".IndexOf(c) >= 0)
                 {
                     tokens.Add(c.ToString());
                     i++;
@@ -225,7 +307,7 @@ namespace Kingdee.BOS.KDSReportEntity.Expressions
                 else
                 {
                     var word = new StringBuilder();
-                    while (i < text.Length && !char.IsWhiteSpace(text[i]) && "+-*/()\"".IndexOf(text[i]) < 0)
+                    while (i < text.Length && !char.IsWhiteSpace(text[i]) && "+-*/(),\"".IndexOf(text[i]) < 0)
                     {
                         word.Append(text[i++]);
                     }
@@ -239,34 +321,38 @@ namespace Kingdee.BOS.KDSReportEntity.Expressions
             return position < tokens.Count ? tokens[position] : null;
         }
 
-        private ExpressionTree ParseSum()
+        private BaseExpression ParseSum()
         {
             return ParseLevel(ParseProduct, "+", "-");
         }
 
-        private ExpressionTree ParseProduct()
+        private BaseExpression ParseProduct()
         {
             return ParseLevel(ParseFactor, "*", "/");
         }
 
-        private ExpressionTree ParseLevel(Func<ExpressionTree> operand, string op1, string op2)
+        private BaseExpression ParseLevel(Func<BaseExpression> operand, string op1, string op2)
         {
-            var node = new ExpressionTree(string.Empty);
-            node.Children.Add(operand());
+            var operation = new OperationExpression { Tree = new ExpressionTree(string.Empty) };
+            var node = operation.Tree;
+            operation.Expressions.Add(operand());
+            node.Children.Add(operation.Expressions[0].Tree);
             while (Peek() == op1 || Peek() == op2)
             {
+                operation.Operators.Add(tokens[position]);
                 node.Children.Add(new ExpressionTree(tokens[position++]));
-                node.Children.Add(operand());
+                operation.Expressions.Add(operand());
+                node.Children.Add(operation.Expressions[operation.Expressions.Count - 1].Tree);
             }
             if (node.ChildCount == 1)
             {
-                return node.Children[0];
+                return operation.Expressions[0];
             }
             node.Text = string.Join("", node.Children.ConvertAll(c => c.Text));
-            return node;
+            return operation;
         }
 
-        private ExpressionTree ParseFactor()
+        private BaseExpression ParseFactor()
         {
             string token = Peek();
             if (token == null)
@@ -276,22 +362,65 @@ namespace Kingdee.BOS.KDSReportEntity.Expressions
             position++;
             if (token == "-")
             {
-                var negative = new ExpressionTree("-" + Peek());
-                negative.Children.Add(new ExpressionTree("-"));
-                negative.Children.Add(ParseFactor());
+                var negative = new OperationExpression { Tree = new ExpressionTree("-" + Peek()) };
+                negative.Tree.Children.Add(new ExpressionTree("-"));
+                negative.Expressions.Add(new ValueExpression("0", ValueExpressionType.Decimal) { Tree = new ExpressionTree("0") });
+                negative.Operators.Add("-");
+                negative.Expressions.Add(ParseFactor());
+                negative.Tree.Children.Add(negative.Expressions[1].Tree);
                 return negative;
             }
             if (token == "(")
             {
                 var inner = ParseSum();
-                if (Peek() != ")")
-                {
-                    throw new FormatException("Missing ')' in formula");
-                }
-                position++;
+                Expect(")");
                 return inner;
             }
-            return new ExpressionTree(token);
+            if (token == ")" || token == "," || "+*/".Contains(token))
+            {
+                throw new FormatException("Unexpected '" + token + "' in formula");
+            }
+            if (token[0] != '"' && Peek() == "(")
+            {
+                return ParseCall(token);
+            }
+            decimal number;
+            var type = token[0] == '"' ? ValueExpressionType.String
+                : decimal.TryParse(token, NumberStyles.Number, CultureInfo.InvariantCulture, out number) ? ValueExpressionType.Decimal : ValueExpressionType.Name;
+            return new ValueExpression(token, type) { Tree = new ExpressionTree(token) };
+        }
+
+        /// <summary>NAME(arg, ...): an empty argument is an empty string.</summary>
+        private BaseExpression ParseCall(string name)
+        {
+            var call = new FunctionExpression(name);
+            ListFunctions.Add(call);
+            position++;
+            var text = new List<string>();
+            bool more = Peek() != ")";
+            while (more)
+            {
+                var argument = Peek() == "," || Peek() == ")" ? new ValueExpression(string.Empty, ValueExpressionType.String) { Tree = new ExpressionTree(string.Empty) } : ParseSum();
+                call.Expressions.Add(argument);
+                text.Add(argument.Tree.Text);
+                more = Peek() == ",";
+                if (more)
+                {
+                    position++;
+                }
+            }
+            Expect(")");
+            call.Tree = new ExpressionTree(name + "(" + string.Join(",", text) + ")");
+            return call;
+        }
+
+        private void Expect(string token)
+        {
+            if (Peek() != token)
+            {
+                throw new FormatException("Missing '" + token + "' in formula");
+            }
+            position++;
         }
     }
 }

@@ -34,10 +34,14 @@ namespace Kingdee.BOS.App.Data
             sql = Regex.Replace(sql, @"\bnvarchar\s*\(\s*max\s*\)", "TEXT", Opt);
             // INSERT INTO t(cols) (SELECT ...): SQLite takes the SELECT without the parentheses.
             sql = Regex.Replace(sql, @"^(\s*INSERT\s+INTO\s+\w+\s*\([^)]*\))\s*\(\s*(SELECT\b.*)\)\s*;?\s*$", "$1 $2", Opt);
-            var top = Regex.Match(sql, @"^\s*SELECT\s+TOP\s+(\d+)\s+", Opt);
-            if (top.Success)
+            // SELECT TOP n (or TOP(n)): LIMIT n at the end of that SELECT, the statement or the parenthesised subquery it opens.
+            Match top;
+            while ((top = Regex.Match(sql, @"\bSELECT\s+TOP\s*\(?\s*(\d+)\s*\)?\s+", Opt)).Success)
             {
-                sql = "SELECT " + sql.Substring(top.Length).TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[1].Value;
+                string before = sql.Substring(0, top.Index).TrimEnd();
+                int end = before.EndsWith("(") ? FindClose(sql, before.Length - 1) : sql.TrimEnd().TrimEnd(';').Length;
+                sql = sql.Substring(0, top.Index) + "SELECT " + sql.Substring(top.Index + top.Length, end - top.Index - top.Length).TrimEnd()
+                    + " LIMIT " + top.Groups[1].Value + sql.Substring(end).TrimEnd().TrimEnd(';');
             }
             if (Regex.IsMatch(sql, @"^\s*MERGE\s+INTO\b", Opt))
             {
