@@ -7,6 +7,7 @@ using System.Data;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Permission;
+using Kingdee.BOS.Core.Permission.Objects;
 using Kingdee.BOS.Core.SqlBuilder;
 using Kingdee.BOS.App.KDSCaculateService.Function;
 using Kingdee.BOS.JSON;
@@ -50,6 +51,7 @@ namespace Kingdee.BOS.Contracts
             { typeof(IKDSAmbService).FullName, "Kingdee.BOS.App.KDSService.AmbService" + Project },
             { typeof(IKDSKPICalculateService).FullName, "Kingdee.BOS.App.KDSService.KDSKPICalculateService" + Project },
             { typeof(ISystemParameterService).FullName, "Kingdee.BOS.App.Core.SystemParameterService" + Platform },
+            { typeof(IKDSReportAPIService).FullName, "Kingdee.BOS.App.KDSService.KDSReportAPIService" + Project },
         };
 
         public static T GetService<T>(Context ctx)
@@ -355,6 +357,14 @@ namespace Kingdee.BOS.Contracts
     public interface IPermissionService
     {
         List<long> GetPermissionOrg(Context ctx, BusinessObject businessObject, string permissionItemId);
+        List<UserType> GetUserTypes(Context ctx, bool isCache);
+        PermissionAuthResult FuncPermissionAuth(Context ctx, BusinessObject businessObject, string permissionItemId);
+        DataRuleFilterObject LoadDataRuleFilter(Context ctx, DataRuleFilterParamenter parameter);
+    }
+
+    public interface IKDSReportAPIService
+    {
+        string GetReportData(Context ctx, string strApiParam);
     }
 
     public interface ISystemParameterService

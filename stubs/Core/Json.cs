@@ -7,6 +7,31 @@ namespace Kingdee.BOS.JSON
 {
     public class JSONObject : Dictionary<string, object>
     {
+        public static JSONObject Parse(string json)
+        {
+            return JsonConvert.DeserializeObject<JSONObject>(json);
+        }
+
+        /// <summary>The value under the key as T; the default when it is missing or does not convert.</summary>
+        public bool TryGetValue<T>(string key, T defaultValue, out T value)
+        {
+            object raw;
+            value = defaultValue;
+            if (!TryGetValue(key, out raw) || raw == null)
+            {
+                return false;
+            }
+            try
+            {
+                value = raw is T ? (T)raw : (T)System.Convert.ChangeType(raw, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+                return true;
+            }
+            catch (System.Exception e) when (e is System.FormatException || e is System.InvalidCastException || e is System.OverflowException)
+            {
+                return false;
+            }
+        }
+
         public string ToJSONString()
         {
             return ToString();

@@ -12,6 +12,7 @@ namespace Kingdee.BOS.Core.Metadata
     {
         public string FormId;
         public string Name;
+        public string SubsysId;
         public string Table;
         public string Pk;
         public string[] LocaleColumns = new string[0];
@@ -364,6 +365,11 @@ namespace Kingdee.BOS.Core.Metadata.FormElement
         public string Name
         {
             get { return def.Name ?? def.FormId; }
+        }
+
+        public string SubsysId
+        {
+            get { return def.SubsysId; }
         }
 
         public string PkFieldName

@@ -39,11 +39,19 @@ namespace Kingdee.BOS
         /// <summary>Names the database; DataCenter maps it to its SQLite file.</summary>
         public string DBId { get; set; }
         public string ContextId { get; set; } = Guid.NewGuid().ToString();
+        /// <summary>The session's token, which links handed out to the user carry.</summary>
+        public string UserToken { get; set; } = Guid.NewGuid().ToString("N");
         public ClientType ClientType { get; set; } = ClientType.Form;
         public DatabaseType DatabaseType { get; set; } = DatabaseType.MS_SQL_Server;
         public OrganizationInfo CurrentOrganizationInfo { get; set; } = new OrganizationInfo();
         public LocaleInfo UserLocale { get; set; } = new LocaleInfo();
         public LocaleInfo LogLocale { get; set; }
+
+        /// <summary>The cache area of the session's database.</summary>
+        public string GetAreaCacheKey()
+        {
+            return DBId;
+        }
     }
 
     /// <summary>The data centres the host knows: database id to SQLite file.</summary>

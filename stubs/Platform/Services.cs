@@ -379,10 +379,29 @@ namespace Kingdee.BOS.App.Core.Query
 
 namespace Kingdee.BOS.Core.Permission
 {
+    /// <summary>The object a permission is checked on: a form, its subsystem and (when above 0) the organisation.</summary>
     public class BusinessObject
     {
+        public BusinessObject()
+        {
+        }
+
+        public BusinessObject(long orgId)
+        {
+            OrgId = orgId;
+        }
+
         public string Id { get; set; }
+        public long OrgId { get; set; }
+        public string SubSystemId { get; set; }
         public int PermissionControl { get; set; }
+    }
+
+    /// <summary>Kinds of user; T_SEC_USER.FUSERTYPE holds the number.</summary>
+    public enum UserType
+    {
+        Ordinary = 0,
+        Administrator = 1,
     }
 
     public class Role
@@ -391,8 +410,36 @@ namespace Kingdee.BOS.Core.Permission
     }
 }
 
+namespace Kingdee.BOS.Core.Permission.Objects
+{
+    public class PermissionAuthResult
+    {
+        public bool Passed { get; set; }
+    }
+
+    /// <summary>Asks for the data rule of a form for a user.</summary>
+    public class DataRuleFilterParamenter
+    {
+        public DataRuleFilterParamenter(string formId)
+        {
+            FormId = formId;
+        }
+
+        public string FormId { get; private set; }
+        public long UserId { get; set; }
+    }
+
+    /// <summary>A data rule as a filter on the form's columns; FilterString is null when no rule applies.</summary>
+    public class DataRuleFilterObject
+    {
+        public string FilterString { get; set; }
+    }
+}
+
 namespace Kingdee.BOS.App.Security.Permission
 {
+    using Kingdee.BOS.Core.Permission.Objects;
+
     /// <summary>Answers from the users' role and organisation grants stored in the database.</summary>
     public class PermissionService : IPermissionService
     {
@@ -407,6 +454,30 @@ namespace Kingdee.BOS.App.Security.Permission
             return DBUtils.ExecuteEnumerable(ctx, "SELECT DISTINCT FORGID FROM T_SEC_USERPERMISSIONORG WHERE FUSERID=@U AND FFORMID=@F AND FPERMISSIONITEMID=@P", CommandType.Text,
                     new SqlParam("@U", KDDbType.Int64, ctx.UserId), new SqlParam("@F", KDDbType.String, businessObject.Id), new SqlParam("@P", KDDbType.String, permissionItemId))
                 .Select(r => DBReaderUtils.GetValue<long>(r, 0)).ToList();
+        }
+
+        /// <summary>The user's kind from T_SEC_USER.FUSERTYPE.</summary>
+        public List<UserType> GetUserTypes(Context ctx, bool isCache)
+        {
+            return DBUtils.ExecuteEnumerable(ctx, "SELECT FUSERTYPE FROM T_SEC_USER WHERE FUSERID=@U", CommandType.Text, new SqlParam("@U", KDDbType.Int64, ctx.UserId))
+                .Select(r => (UserType)DBReaderUtils.GetValue<int>(r, 0)).ToList();
+        }
+
+        /// <summary>Passed when T_SEC_FUNCPERMISSION grants the item on the form to the user or to one of the user's roles.</summary>
+        public PermissionAuthResult FuncPermissionAuth(Context ctx, BusinessObject businessObject, string permissionItemId)
+        {
+            int count = DBUtils.ExecuteScalar(ctx, "SELECT COUNT(1) FROM T_SEC_FUNCPERMISSION WHERE FFORMID=@F AND FPERMISSIONITEMID=@P AND (FUSERID=@U OR FROLEID IN (SELECT FROLEID FROM T_SEC_ROLEUSER WHERE FUSERID=@U))", 0,
+                new SqlParam("@F", KDDbType.String, businessObject.Id), new SqlParam("@P", KDDbType.String, permissionItemId), new SqlParam("@U", KDDbType.Int64, ctx.UserId));
+            return new PermissionAuthResult { Passed = count > 0 };
+        }
+
+        /// <summary>The user's data rules on the form from T_SEC_DATARULE, joined with AND; null when there is none.</summary>
+        public DataRuleFilterObject LoadDataRuleFilter(Context ctx, DataRuleFilterParamenter parameter)
+        {
+            var rules = DBUtils.ExecuteEnumerable(ctx, "SELECT FFILTER FROM T_SEC_DATARULE WHERE FFORMID=@F AND FUSERID=@U", CommandType.Text,
+                    new SqlParam("@F", KDDbType.String, parameter.FormId), new SqlParam("@U", KDDbType.Int64, parameter.UserId))
+                .Select(r => DBReaderUtils.GetString(r, "FFILTER")).Where(f => !string.IsNullOrWhiteSpace(f)).ToList();
+            return new DataRuleFilterObject { FilterString = rules.Count == 0 ? null : string.Join(" AND ", rules.Select(f => "(" + f + ")")) };
         }
     }
 }

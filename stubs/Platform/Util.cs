@@ -158,6 +158,17 @@ namespace Kingdee.BOS.Util
 
     public static class PathUtils
     {
+        /// <summary>The site-relative path of a file under a folder of the web server.</summary>
+        public static string GetServerPath(string folder, string file)
+        {
+            return folder.TrimEnd('/') + "/" + file.TrimStart('/');
+        }
+
+        public static string UrlEncode(string text)
+        {
+            return Uri.EscapeDataString(text ?? string.Empty);
+        }
+
         /// <summary>The name with the characters a file name may not hold replaced by '_'.</summary>
         public static string GetValidFileName(string name)
         {
@@ -205,12 +216,31 @@ namespace Kingdee.BOS.Util
     {
         private static readonly Dictionary<string, object> cache = new Dictionary<string, object>();
 
+        private static readonly Dictionary<string, DateTime> expiries = new Dictionary<string, DateTime>();
+
         public static object GetCache(string dbId, string region, string key)
         {
             lock (cache)
             {
                 object value;
-                return cache.TryGetValue(dbId + "/" + region + "/" + key, out value) ? value : null;
+                DateTime expiry;
+                string id = dbId + "/" + region + "/" + key;
+                if (expiries.TryGetValue(id, out expiry) && expiry <= DateTime.Now)
+                {
+                    cache.Remove(id);
+                    expiries.Remove(id);
+                }
+                return cache.TryGetValue(id, out value) ? value : null;
+            }
+        }
+
+        /// <summary>Keeps the value for the given time.</summary>
+        public static void SetCache(string dbId, string region, string key, object value, TimeSpan lifetime)
+        {
+            lock (cache)
+            {
+                cache[dbId + "/" + region + "/" + key] = value;
+                expiries[dbId + "/" + region + "/" + key] = DateTime.Now + lifetime;
             }
         }
 
@@ -219,6 +249,7 @@ namespace Kingdee.BOS.Util
             lock (cache)
             {
                 cache[dbId + "/" + region + "/" + key] = value;
+                expiries.Remove(dbId + "/" + region + "/" + key);
             }
         }
     }

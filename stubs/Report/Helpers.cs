@@ -185,6 +185,32 @@ namespace Kingdee.BOS.App.KDSCaculateService
             return DBUtils.ExecuteScalar(ctx, "SELECT FID FROM T_BD_AMOUNTUNIT WHERE FNUMBER=@N", 0L, new SqlParam("@N", KDDbType.String, number));
         }
 
+        public static long GetAcctSystemIdByNumber(Context ctx, string number)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FACCTSYSTEMID FROM T_ORG_ACCOUNTSYSTEM WHERE FNUMBER=@N", 0L, new SqlParam("@N", KDDbType.String, number));
+        }
+
+        public static long GetOrgIdByNumber(Context ctx, string number)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FORGID FROM T_ORG_ORGANIZATIONS WHERE FNUMBER=@N", 0L, new SqlParam("@N", KDDbType.String, number));
+        }
+
+        public static long GetProfitCenterIdByNumber(Context ctx, string number)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FPROFITCENTERID FROM T_BD_PROFITCENTER WHERE FNUMBER=@N", 0L, new SqlParam("@N", KDDbType.String, number));
+        }
+
+        public static long GetScopeTypeIdByNumber(Context ctx, string number)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FID FROM T_CR_SCOPETYPE WHERE FNUMBER=@N", 0L, new SqlParam("@N", KDDbType.String, number));
+        }
+
+        /// <summary>A scope node (T_CR_SCOPE.FENTRYID) by its number.</summary>
+        public static long GetScopeIdByNumber(Context ctx, string number)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FENTRYID FROM T_CR_SCOPE WHERE FNUMBER=@N", 0L, new SqlParam("@N", KDDbType.String, number));
+        }
+
         public static Kingdee.BOS.Orm.DataEntity.DynamicObjectCollection GetDyCollectionWithQueryService(Context ctx, string formId, string selectKeys, string filter)
         {
             return new Kingdee.BOS.App.Core.Query.QueryService().GetDynamicObjectCollection(ctx, new Kingdee.BOS.Core.SqlBuilder.QueryBuilderParemeter

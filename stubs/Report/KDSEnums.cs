@@ -60,6 +60,20 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
             rtInvestStatement = 68,
             rtAmortCalc = 69,
             rtPresetStatement = 70,
+            Org = 1,
+            OrgIFRS = 17,
+            CreditRating = 14,
+            CreditRatingCfs = 15,
+            CreditRatingWorkBook = 16,
+            CREliminate = 19,
+            AmbCompare = 20,
+            OrgSample = 21,
+            OrgIFRSSample = 22,
+            CreditRatingSample = 23,
+            CreditRatingCfsSample = 24,
+            CreditRatingWorkBookSample = 25,
+            CREliminateSample = 26,
+            AmbCompareSample = 27,
         }
 
         /// <summary>The state of a report in the recalculation queue.</summary>
