@@ -63,10 +63,11 @@ namespace Kingdee.BOS.Core.Metadata
             new FormDef { FormId = "BD_AccountBook", Table = "T_BD_ACCOUNTBOOK", Pk = "FBOOKID", LocaleColumns = new[] { "FNAME" } },
             new FormDef
             {
-                FormId = "KDS_RptItem", Table = "T_BD_RPTITEM", Pk = "FITEMID", Properties = Map("Id=FITEMID,Number=FNUMBER,ParentId=FPARENTID"),
+                FormId = "KDS_RptItem", Table = "T_BD_RPTITEM", Pk = "FITEMID", LocaleColumns = new[] { "FITEMNAME" }, Properties = Map("Id=FITEMID,Number=FNUMBER,ParentId=FPARENTID,FName=FITEMNAME"),
                 References = Map("ParentId=KDS_RptItem"),
             },
-            new FormDef { FormId = "KDS_RptItemDataType", Table = "T_BD_RPTITEMDATATYPE", Pk = "FDATATYPEID", Properties = Map("Id=FDATATYPEID,Number=FNUMBER") },
+            new FormDef { FormId = "KDS_RptItemDataType", Table = "T_BD_RPTITEMDATATYPE", Pk = "FDATATYPEID", LocaleColumns = new[] { "FNAME" }, Properties = Map("Id=FDATATYPEID,Number=FNUMBER") },
+            new FormDef { FormId = "CR_DynamicRptData", Table = "T_CR_DYNAMICRPTDATA", Pk = "FID", Properties = Map("Id=FID,RptID_Id=FRPTID,SheetID=FSHEETID") },
             new FormDef
             {
                 FormId = "CR_AdjustEntryInRpt", Table = "T_CR_ADJUSTENTRYINRPT", Pk = "FID", Properties = Map("Id=FID,RptId=FRPTID"),

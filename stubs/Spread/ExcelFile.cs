@@ -1,6 +1,7 @@
 // Stand-in for the spreadsheet control's Excel and PDF output: Excel files are read and written
-// through NPOI (real .xls/.xlsx files); printing to PDF is a renderer, so its stand-in writes a
-// plain PDF listing the sheet's cells to the file the print settings name.
+// through NPOI (real .xls/.xlsx files, with the sheets' print header and footer); printing to PDF
+// is a renderer, so its stand-in writes a plain PDF listing the sheet's cells to the file the
+// print settings name.
 using System;
 using System.Globalization;
 using System.IO;
@@ -43,9 +44,75 @@ namespace FarPoint.Win.Spread
                 {
                     sheet.CreateFreezePane(view.FrozenColumnCount, view.FrozenRowCount);
                 }
+                if (view.PrintInfo != null)
+                {
+                    WriteHeaderFooter(view.PrintInfo.Header, sheet.Header);
+                    WriteHeaderFooter(view.PrintInfo.Footer, sheet.Footer);
+                }
             }
             book.Write(stream, true);
             return true;
+        }
+
+        /// <summary>
+        /// Writes print codes (/l /c /r sections, /p /pc /ds /ts, /fn"" /fz"" /fb /fi /fk /fu, // a slash)
+        /// as the Excel header or footer codes of the three parts.
+        /// </summary>
+        private static void WriteHeaderFooter(string codes, IHeaderFooter target)
+        {
+            if (string.IsNullOrEmpty(codes))
+            {
+                return;
+            }
+            var parts = new[] { new StringBuilder(), new StringBuilder(), new StringBuilder() };
+            int part = 1;
+            for (int i = 0; i < codes.Length; i++)
+            {
+                char c = codes[i];
+                char next = i + 1 < codes.Length ? codes[i + 1] : '\0';
+                if (c != '/' || next == '/')
+                {
+                    parts[part].Append(c == '&' ? "&&" : c.ToString());
+                    i += c == '/' ? 1 : 0;
+                    continue;
+                }
+                string rest = codes.Substring(i + 1);
+                if ("lcr".IndexOf(next) >= 0)
+                {
+                    part = "lcr".IndexOf(next);
+                    i++;
+                }
+                else if (rest.StartsWith("pc") || rest.StartsWith("ds") || rest.StartsWith("ts"))
+                {
+                    parts[part].Append(rest.StartsWith("pc") ? "&N" : rest.StartsWith("ds") ? "&D" : "&T");
+                    i += 2;
+                }
+                else if (next == 'p')
+                {
+                    parts[part].Append("&P");
+                    i++;
+                }
+                else if ((rest.StartsWith("fn\"") || rest.StartsWith("fz\"")) && rest.IndexOf('"', 3) > 0)
+                {
+                    string value = rest.Substring(3, rest.IndexOf('"', 3) - 3);
+                    decimal size;
+                    parts[part].Append(rest[1] == 'n' ? "&\"" + value + "\""
+                        : "&" + (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out size) ? Math.Round(size).ToString("0", CultureInfo.InvariantCulture) : value));
+                    i += value.Length + 4;
+                }
+                else if (rest.Length > 2 && rest[0] == 'f' && "biku".IndexOf(rest[1]) >= 0)
+                {
+                    parts[part].Append(rest[2] == '1' ? "&" + "BISU"["biku".IndexOf(rest[1])] : "");
+                    i += 3;
+                }
+                else
+                {
+                    parts[part].Append(c);
+                }
+            }
+            target.Left = parts[0].ToString();
+            target.Center = parts[1].ToString();
+            target.Right = parts[2].ToString();
         }
 
         public static bool Open(FpSpread spread, string path)
