@@ -88,6 +88,7 @@ namespace Kingdee.BOS.App.KDSService
                         case KDSEnums.RptExportType.Json:
                             lstResultFiles.AddRange(ExportToJsonFile(ctx, splitedRptIds.ToArray()));
                             break;
+                        case KDSEnums.RptExportType.ItemData:
                         case KDSEnums.RptExportType.JsonRptItem:
                             lstResultFiles.AddRange(ExportRptItemToJsonFile(ctx, splitedRptIds.ToArray()));
                             break;

@@ -59,7 +59,7 @@ namespace KDSService.Tests
         }
 
         /// <summary>The zipped content of a sheet: A1..A3 labels, B1 item 1001 (first), B2 item 1002 (200), B3 their sum as formula; with custom, D1 a custom-function formula.</summary>
-        private static byte[] Content(string name, decimal first, bool custom)
+        internal static byte[] Content(string name, decimal first, bool custom)
         {
             var spread = new FpSpread();
             var sheet = new SheetView { SheetName = name };

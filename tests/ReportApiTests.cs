@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Web;
 using Kingdee.BOS;
+using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Util;
 using Newtonsoft.Json.Linq;
@@ -66,6 +69,9 @@ namespace KDSService.Tests
                 var rpt = JObject.Parse((string)text["result"]);
                 Assert.Equal(Report, (string)rpt["RptID"]);
                 Assert.Equal("Balance15", (string)rpt["Name"]);
+                DBUtils.Execute(db.Ctx, "UPDATE T_KDS_SHEET SET FRPTCONTENT=@C", new List<SqlParam> { new SqlParam("@C", KDDbType.Binary, ExportTests.Content("First", 7m, false)) });
+                var items = JArray.Parse((string)Call(db, dataType: "ItemData")["result"]);
+                Assert.Equal(new[] { "1001", "1002" }, items.Select(i => (string)i["ItemNumber"]));
 
                 HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/k3cloud/x.do", ""), new HttpResponse(new StringWriter()));
                 var link = Call(db, resultType: "1");
