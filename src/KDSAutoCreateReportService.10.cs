@@ -11,32 +11,21 @@ using System.Threading.Tasks;
 using System.Transactions;
 using System.Web;
 
-using Kingdee.BOS.Authentication;
 using Kingdee.BOS.Computing;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Contracts.Report;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.DynamicForm;
-using Kingdee.BOS.Core.DynamicParameter;
-using Kingdee.BOS.DataEntity;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.EntityAttribute;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.VerificationHelper;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using Kingdee.BOS.KDSReportCommon;
 using Kingdee.BOS.KDSReportEntity.Entity;
-using Kingdee.BOS.App.ServicePlugIn.KDS;
-using Kingdee.BOS.App.ServicePlugIn.KDS.Util;
 using Kingdee.BOS.App.Data;
-using Kingdee.BOS.Core.FormOperation;
 using Kingdee.BOS.App.Core;
-using Kingdee.BOS.Serialization;
-using Kingdee.BOS.KDSReportCommon.BusinessClass;
-using Kingdee.BOS.Core.BusinessService;
 
 namespace Kingdee.BOS.App.KDSService
 {
@@ -592,7 +581,7 @@ namespace Kingdee.BOS.App.KDSService
 
 				AddOperationResult(operationResult, schemeIndex,
 						string.Format(ResManager.LoadKDString("成功生成报表：{0}。",
-						"002408030020605", SubSystemType.KDS), detail.GetCreatedRptFullName()), flag: true);
+						"002408030020605", SubSystemType.KDS), detail.GetCreatedRptFullName()), successStatus: true);
 				rptLog.RptId = report.FRptID.ToString();
 				rptLog.CreateStatus = RptCreateStatus.Sucess;
 				LoggerWithContext.Info(detail.Context, "KDS", "Kingdee.BOS.App.KDSService.KDSAutoCreateReportService.Step.DoCreateAndSave;End" + schemeIndex);

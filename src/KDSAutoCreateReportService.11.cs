@@ -1,17 +1,13 @@
 using Kingdee.BOS;
 using Kingdee.BOS.App.Core;
-using Kingdee.BOS.App.Core.KDSReport;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Computing;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.KDSReportCommon;
 using Kingdee.BOS.KDSReportCommon.Enums;
-using Kingdee.BOS.KDSReportCommon.Exceptions;
 using Kingdee.BOS.KDSReportCommon.Util;
-using Kingdee.BOS.KDSReportCommon.Util.Constants;
 using Kingdee.BOS.KDSReportEntity;
 using Kingdee.BOS.KDSReportEntity.Entity;
-using Kingdee.BOS.KDSReportEntity.Enums;
 using Kingdee.BOS.KDSReportEntity.Model;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.Resource;
@@ -21,9 +17,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Kingdee.BOS.App;
-using Kingdee.BOS.App.Core.KDSReport;
-using Kingdee.BOS.App.Core.KDSReport;
-using Kingdee.BOS.App.Core.KDSReport;
 using System.Transactions;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.App.Data;
@@ -139,7 +132,7 @@ namespace Kingdee.BOS.App.KDSService
                 bool verifySuccess = GetVerifySuccessStatus(xmlResult);
                 detail.VerifySuccess = verifySuccess;
                 detail.VerifyMessage = GetVerifyErrorMsg(xmlResult);
-                fcheckSuccess = verifySuccess ? RptAuditCheck.PASS : RptAuditCheck.NotPASS;
+                fcheckSuccess = verifySuccess ? RptAuditCheck.Pass : RptAuditCheck.UnPass;
                 fcheckMessage = detail.VerifyMessage;
                 // The tuple is replaced only when checking is enabled. Otherwise the caller gets
                 // UnCheck and an empty message.

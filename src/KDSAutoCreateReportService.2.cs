@@ -87,7 +87,7 @@ namespace Kingdee.BOS.App.KDSService
                     dynamicSubObject["CreateStatus"] = (int)log.CreateStatus;
                     // Every status other than Fail counts as a success. RptCount therefore always
                     // equals SucessCount plus ErrorCount.
-                    if ((int)log.CreateStatus == (int)RptCreateStatus.Fail)
+                    if ((int)log.CreateStatus == (int)RptCreateStatus.Error)
                     {
                         errCount++;
                     }

@@ -1,22 +1,15 @@
 using FarPoint.Win.Spread;
 using FarPoint.Win.Spread.Model;
-using Kingdee.BOS.App.Core.KDSCommon;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.App.KDSCaculateService;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Computing;
 using Kingdee.BOS.Contracts;
-using Kingdee.BOS.Contracts.KDS;
 using Kingdee.BOS.Core;
-using Kingdee.BOS.Core.Bill;
-using Kingdee.BOS.Core.KDSReport;
-using Kingdee.BOS.Core.KDSReport.CalSVC;
-using Kingdee.BOS.Core.KDSReport.Subscription;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.KDSReportCommon;
 using Kingdee.BOS.KDSReportCommon.Const;
 using Kingdee.BOS.KDSReportCommon.Enums;
-using Kingdee.BOS.KDSReportCommon.Serialization;
 using Kingdee.BOS.KDSReportCommon.Util;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using Kingdee.BOS.KDSReportEntity.Entity;
@@ -25,9 +18,6 @@ using Kingdee.BOS.KDSReportEntity.Model;
 using Kingdee.BOS.KDSReportEntity.Util;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.ProductModel;
-using Kingdee.BOS.Services.Account;
-using Kingdee.BOS.Services.KDSReport.AutoTask;
 using Kingdee.BOS.Util;
 using System;
 using System.Collections.Concurrent;
@@ -270,9 +260,9 @@ namespace Kingdee.BOS.App.KDSService
                             }
                         }
 
-                        if (scheme.DataItemDirection == DataItemDirection.Horizontal)
+                        if (scheme.DataItemDirection == (int)KDSEnums.DataItemDirection.Horizontal)
                         {
-                            bool summaryInHeader = scheme.ExistsSummary && scheme.SummaryPosition == SummaryPosition.Header;
+                            bool summaryInHeader = scheme.ExistsSummary && scheme.SummaryPosition == KDSEnums.SummaryPosition.Header;
                             // Horizontal items begin after TitleCount title rows. A header summary
                             // takes that first slot and pushes the items down one row.
                             int itemInsertPos = scheme.StartRowIndex + scheme.TitleCount;
@@ -328,7 +318,7 @@ namespace Kingdee.BOS.App.KDSService
                         }
                         else
                         {
-                            bool summaryInHeader = scheme.ExistsSummary && scheme.SummaryPosition == SummaryPosition.Header;
+                            bool summaryInHeader = scheme.ExistsSummary && scheme.SummaryPosition == KDSEnums.SummaryPosition.Header;
                             // Vertical schemes treat only the first column as the title, whatever
                             // TitleCount holds, so items begin one column past StartColumnIndex.
                             int itemInsertPos = scheme.StartColumnIndex + 1;
@@ -444,9 +434,9 @@ namespace Kingdee.BOS.App.KDSService
                         KDSEnums.enuReportType rptType = GetRptTypeBySample(detail.SampleEntity.FRptType);
                         GetFormulaInfos(ctx, itemGroup, reportCtl, rptType, detail.ProfitCenterId, detail.SampleEntity.FOrgId, out allFormulaInfos, out allCustomFuncs);
 
-                        bool summaryInHeader = scheme.ExistsSummary && scheme.SummaryPosition == SummaryPosition.Header;
+                        bool summaryInHeader = scheme.ExistsSummary && scheme.SummaryPosition == KDSEnums.SummaryPosition.Header;
 
-                        if (scheme.DataItemDirection == DataItemDirection.Horizontal)
+                        if (scheme.DataItemDirection == (int)KDSEnums.DataItemDirection.Horizontal)
                         {
                             if (detail.AdditionalRefresh && IsHaveFilledHorizontal(sheet, scheme))
                             {
@@ -483,7 +473,7 @@ namespace Kingdee.BOS.App.KDSService
                                 // summary takes one extra row after it, while a header summary
                                 // sits above the items and does not extend the range.
                                 scheme.EndRowIndex = rowInsertPos + dimCols.Count - 1;
-                                if (scheme.ExistsSummary && scheme.SummaryPosition != SummaryPosition.Header)
+                                if (scheme.ExistsSummary && scheme.SummaryPosition != KDSEnums.SummaryPosition.Header)
                                 {
                                     scheme.EndRowIndex += 1;
                                 }
@@ -540,7 +530,7 @@ namespace Kingdee.BOS.App.KDSService
 
                                 AppendDimensionDataHorizontal(dimCols, itemGroup, reportCtl, rptType, detail.SampleEntity.FCycleID, sheet, samplePos, scheme.StartColumnIndex, scheme.EndRowIndex, scheme.EndColumnIndex, detail.ProfitCenterId, detail.SampleEntity.FOrgId, allFormulaInfos, allCustomFuncs, scheme.IsFillItemFormula);
                                 scheme.EndRowIndex = samplePos + dimCols.Count - 1;
-                                if (scheme.ExistsSummary && scheme.SummaryPosition != SummaryPosition.Header)
+                                if (scheme.ExistsSummary && scheme.SummaryPosition != KDSEnums.SummaryPosition.Header)
                                 {
                                     scheme.EndRowIndex += 1;
                                 }
@@ -590,7 +580,7 @@ namespace Kingdee.BOS.App.KDSService
 
                                 AppendDimensionDataVertical(dimCols, itemGroup, reportCtl, rptType, detail.SampleEntity.FCycleID, sheet, scheme.StartRowIndex, columnInsertPos, scheme.EndRowIndex, scheme.EndColumnIndex, detail.ProfitCenterId, detail.SampleEntity.FOrgId, allFormulaInfos, allCustomFuncs, scheme.IsFillItemFormula);
                                 scheme.EndColumnIndex = columnInsertPos + dimCols.Count - 1;
-                                if (scheme.ExistsSummary && scheme.SummaryPosition == SummaryPosition.Footer)
+                                if (scheme.ExistsSummary && scheme.SummaryPosition == KDSEnums.SummaryPosition.Footer)
                                 {
                                     scheme.EndColumnIndex += 1;
                                 }
@@ -785,7 +775,7 @@ namespace Kingdee.BOS.App.KDSService
         {
             // Custom formula details are resolved for each item's id and formula id. The custom
             // function ids from all of them are then loaded in one call.
-            customFormulaInfos = GetCusotmFormulaInfos(ctx, reportItemGroup.Select(r => r.ItemId), reportItemGroup.Select(r => r.ItemFormulaId), reportCtl, rptType, ProfitCenterId, orgId);
+            customFormulaInfos = GetCusotmFormulaInfos(ctx, reportItemGroup.Select(r => r.ItemID), reportItemGroup.Select(r => r.ItemDataTypeID), reportCtl, rptType, ProfitCenterId, orgId);
             List<long> allCustomFuncIds = new List<long>();
             foreach (CustomFormulaInfo fi in customFormulaInfos)
             {

@@ -1,19 +1,13 @@
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.App.Security;
-using Kingdee.BOS.Cache;
 using Kingdee.BOS.Computing;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.Core;
-using Kingdee.BOS.Core.Bill;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
-using Kingdee.BOS.Core.Organization;
-using Kingdee.BOS.KDSAppDomain.Enums;
 using Kingdee.BOS.KDSReportCommon;
-using Kingdee.BOS.KDSReportCommon.Abstract;
 using Kingdee.BOS.KDSReportCommon.Enums;
-using Kingdee.BOS.KDSReportCommon.ExcelHelper;
 using Kingdee.BOS.KDSReportEntity.BusinessClass;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Msg;
@@ -22,7 +16,6 @@ using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.VerificationService;
-using Kingdee.BOS.VerificationService.Enum;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -32,8 +25,6 @@ using System.Net.Mail;
 using System.Text;
 using System.Threading.Tasks;
 using Kingdee.BOS.KDSReportEntity;
-using Kingdee.BOS.Business.Bill.VerifyPerspective;
-using Kingdee.BOS.Business.KDS;
 
 namespace Kingdee.BOS.App.KDSService
 {

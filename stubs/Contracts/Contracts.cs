@@ -48,6 +48,8 @@ namespace Kingdee.BOS.Contracts
             { typeof(ITemporaryTableService).FullName, "Kingdee.BOS.App.Core.DBService" + Platform },
             { typeof(ITimeService).FullName, "Kingdee.BOS.App.Core.TimeService" + Platform },
             { typeof(IPermissionService).FullName, "Kingdee.BOS.App.Security.Permission.PermissionService" + Platform },
+            { typeof(IKDSAutoCreateReportService).FullName, "Kingdee.BOS.App.KDSService.KDSAutoCreateReportService" + Project },
+            { typeof(IOrganizationService).FullName, "Kingdee.BOS.App.Core.OrganizationService" + Platform },
             { typeof(IKDSAmbService).FullName, "Kingdee.BOS.App.KDSService.AmbService" + Project },
             { typeof(IKDSKPICalculateService).FullName, "Kingdee.BOS.App.KDSService.KDSKPICalculateService" + Project },
             { typeof(ISystemParameterService).FullName, "Kingdee.BOS.App.Core.SystemParameterService" + Platform },
@@ -112,6 +114,11 @@ namespace Kingdee.BOS.Contracts
         public static Kingdee.BOS.App.KDSCaculateService.IKDSCaculateService GetKDSCaculateService(Context ctx)
         {
             return GetService<Kingdee.BOS.App.KDSCaculateService.IKDSCaculateService>(ctx);
+        }
+
+        public static IKDSAutoCreateReportService GetKDSAutoCreateReportService(Context ctx)
+        {
+            return GetService<IKDSAutoCreateReportService>(ctx);
         }
 
         public static ITimeService GetTimeService(Context ctx)
@@ -283,6 +290,14 @@ namespace Kingdee.BOS.Contracts
         string SendBackAppService(Context ctx);
     }
 
+    public interface IKDSAutoCreateReportService
+    {
+        IOperationResult CreateReport(Context ctx, KDSContext kdsContext, IList<AutoCreateReportParameter> lstSchemeParam, bool isManul);
+        string CreateReportWithProgress(Context ctx, KDSContext kdsContext, IList<AutoCreateReportParameter> lstSchemeParam);
+        List<int> GetProfitCenterIdByRptId(Context ctx, string RptId);
+        void UpdateAutoCreateRptScheme(Context ctx);
+    }
+
     public interface IKDSAmbService
     {
         DynamicObjectCollection GetSummaryReportData(Context ctx, DynamicObjectType dynType, Dictionary<string, Tuple<long, long>> columnAndItemMap, AmbSummaryReportParam param);
@@ -300,6 +315,11 @@ namespace Kingdee.BOS.Contracts
         List<string> ExportFixLocalTemplateToExcel(Context ctx, string[] rptIds);
         List<string> ExportRptItemTemplateToExcel(Context ctx, string[] rptIds);
         IOperationResult InputRpt(Context ctx, List<Tuple<string, string>> lstFileInfo, KDSEnums.enuReportType[] filterRptTypes);
+    }
+
+    public interface IOrganizationService
+    {
+        int GetBaseDataType(Context ctx, string formId);
     }
 
     public interface IUserParameterService
@@ -325,6 +345,7 @@ namespace Kingdee.BOS.Contracts
 
     public interface IViewService
     {
+        DynamicObject[] LoadFromCache(Context ctx, string formId, List<SelectorItemInfo> selectItems, OQLFilter filter);
         DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selectItems, OQLFilter filter);
         DynamicObject[] Load(Context ctx, object[] pkValues, DynamicObjectType type);
         DynamicObject[] Load(Context ctx, BusinessInfo businessInfo, List<SelectorItemInfo> selectItems, OQLFilter filter);
@@ -334,6 +355,7 @@ namespace Kingdee.BOS.Contracts
 
     public interface IQueryService
     {
+        QueryObject GetQueryObject(Context ctx, QueryBuilderParemeter para);
         DynamicObjectCollection GetDynamicObjectCollection(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList = null);
     }
 
@@ -402,6 +424,8 @@ namespace Kingdee.BOS.Core
         public string Name { get; set; }
         /// <summary>The time the scheduler runs the job.</summary>
         public DateTime ExecuteTime { get; set; }
+        /// <summary>The session the job was scheduled in.</summary>
+        public Context Context { get; set; }
     }
 }
 

@@ -58,6 +58,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         public string Name { get; set; }
         public string Message { get; set; }
         public bool SuccessStatus { get; set; }
+        public int RowIndex { get; set; }
     }
 
     public class ValidationErrorInfo

@@ -26,6 +26,8 @@ namespace Kingdee.BOS.Core.Metadata
         public List<FormDef> Entries = new List<FormDef>();
         /// <summary>For an entry: the column holding the parent's key.</summary>
         public string ParentColumn;
+        /// <summary>For an entry: the key GetEntity finds it by, when not its form id.</summary>
+        public string EntityKey;
 
         public string Column(string property)
         {
@@ -149,6 +151,21 @@ namespace Kingdee.BOS.Core.Metadata
                 Properties = Map("Id=FID,KPISchemeID_id=FKPISCHEMEID,KPIID_id=FKPIID,Value=FVALUE,MODIFYDATE=FMODIFYDATE,ACCTSYSTEMID_id=FACCTSYSTEMID,YEAR=FYEAR,PERIOD=FPERIOD"),
                 Types = TypeMap("Id,KPISchemeID_id,KPIID_id,ACCTSYSTEMID_id", typeof(long), "YEAR,PERIOD", typeof(int), "Value", typeof(decimal), "MODIFYDATE", typeof(DateTime)),
             },
+            new FormDef
+            {
+                FormId = "KDS_AutoCreateReportLog", Table = "T_KDS_AUTORPTLOG", Pk = "FID",
+                Properties = Map("Id=FID,BillNo=FBILLNO,AutoCreateRptScheme_Id=FSCHEMEID,CreateType=FCREATETYPE,FCreatorId_Id=FCREATORID,BeginDatetime=FBEGINDATETIME,"
+                    + "EndDatetime=FENDDATETIME,RptCount=FRPTCOUNT,SucessCount=FSUCESSCOUNT,ErrorCount=FERRORCOUNT"),
+                Entries = new List<FormDef>
+                {
+                    new FormDef
+                    {
+                        FormId = "AUTORPTLOGENTRY", EntityKey = "FEntity", Table = "T_KDS_AUTORPTLOGENTRY", Pk = "FENTRYID", ParentColumn = "FID",
+                        Properties = Map("Id=FENTRYID,Seq=FSEQ,RptId=FRPTID,RPTNAME=FRPTNAME,CreateStatus=FCREATESTATUS,CostTime=FCOSTTIME,AuditCheck=FAUDITCHECK,"
+                            + "AuditCheckMsg=FAUDITCHECKMSG,ExceptionMsg=FEXCEPTIONMSG,TipMsg=FTIPMSG"),
+                    },
+                },
+            },
             // A parameter form: its fields are rows of T_BAS_SYSTEMPROFILE (FCATEGORY the form id, FKEY the field).
             new FormDef
             {
@@ -213,7 +230,7 @@ namespace Kingdee.BOS.Core.Metadata
             get
             {
                 var list = new List<Kingdee.BOS.Core.Metadata.EntityElement.Entity> { new Kingdee.BOS.Core.Metadata.EntityElement.Entity(Form.FormId, GetDynamicObjectType()) };
-                list.AddRange(GetDynamicObjectType().Entries.Select(e => new Kingdee.BOS.Core.Metadata.EntityElement.Entity(e.Name, e)));
+                list.AddRange(Form.Entries.Zip(GetDynamicObjectType().Entries, (d, e) => new Kingdee.BOS.Core.Metadata.EntityElement.Entity(d.EntityKey ?? e.Name, e)));
                 return list;
             }
         }
@@ -226,6 +243,29 @@ namespace Kingdee.BOS.Core.Metadata
         public Kingdee.BOS.Core.Metadata.EntityElement.Entity GetEntryEntity(string key)
         {
             return Entrys.First(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public Kingdee.BOS.Core.Metadata.EntityElement.Entity GetEntity(string key)
+        {
+            return GetEntryEntity(key);
+        }
+
+        /// <summary>The header's fields: the key and each mapped property, named by their columns.</summary>
+        public List<Kingdee.BOS.Core.Metadata.FieldElement.Field> GetFieldList()
+        {
+            var fields = new List<Kingdee.BOS.Core.Metadata.FieldElement.Field> { new Kingdee.BOS.Core.Metadata.FieldElement.Field { Key = Form.Pk, FieldName = Form.Pk } };
+            fields.AddRange(Form.Properties.Select(p => new Kingdee.BOS.Core.Metadata.FieldElement.Field { Key = p.Key, FieldName = p.Value }));
+            return fields;
+        }
+
+        public Kingdee.BOS.Core.Metadata.FieldElement.Field GetField(string key)
+        {
+            return GetFieldList().FirstOrDefault(f => string.Equals(f.Key, key, StringComparison.OrdinalIgnoreCase) || string.Equals(f.FieldName, key, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public Kingdee.BOS.Core.Metadata.FieldElement.Field GetBillNoField()
+        {
+            return new Kingdee.BOS.Core.Metadata.FieldElement.Field { Key = "FNumber", FieldName = Form.Column("FNumber") };
         }
     }
 
@@ -248,9 +288,33 @@ namespace Kingdee.BOS.Core.Metadata
 
         public string Key { get; private set; }
 
+        /// <summary>The name the selected column is given.</summary>
+        public string PropertyName { get; set; }
+
         public static List<SelectorItemInfo> CreateItems(string keys)
         {
             return keys.Split(',').Select(k => k.Trim()).Where(k => k.Length > 0).Select(k => new SelectorItemInfo(k)).ToList();
+        }
+
+        public static List<SelectorItemInfo> CreateItems(string[] keys)
+        {
+            return CreateItems(string.Join(",", keys));
+        }
+    }
+
+    /// <summary>A constant (an expression "value AS name") selected beside the form's columns.</summary>
+    public class SelectorConstItemInfo : SelectorItemInfo
+    {
+        public SelectorConstItemInfo(string key) : base(key)
+        {
+        }
+    }
+
+    /// <summary>A column of a referenced object ("Field.Column").</summary>
+    public class SelectorRefItemInfo : SelectorItemInfo
+    {
+        public SelectorRefItemInfo(string key) : base(key)
+        {
         }
     }
 
@@ -288,6 +352,14 @@ namespace Kingdee.BOS.Core.SqlBuilder
         public List<SqlParam> SqlParams { get; set; } = new List<SqlParam>();
     }
 
+    /// <summary>The parts of the SQL a query builds.</summary>
+    public class QueryObject
+    {
+        public string SQLSelect { get; set; }
+        public string SQLFrom { get; set; }
+        public string SQLWhere { get; set; }
+    }
+
     /// <summary>A table joined to the form's rows: TableNameAs.FieldName = the form's ScourceKey.</summary>
     public class ExtJoinTableDescription
     {
@@ -317,7 +389,18 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         Private = 3,
     }
 
-    public static class BaseDataField
+    /// <summary>A field of a form: its key and the column it is stored in.</summary>
+    public class Field
+    {
+        public string Key { get; set; }
+        public string FieldName { get; set; }
+    }
+
+    public class AssistantField : Field
+    {
+    }
+
+    public class BaseDataField : Field
     {
         /// <summary>True for the strategies that keep data apart per organisation.</summary>
         public static bool CheckOrgSeprStrategyType(Enu_BaseDataStrategyType type)

@@ -19,18 +19,21 @@ namespace Kingdee.BOS
         Oracle = 2,
     }
 
+    [Serializable]
     public class OrganizationInfo
     {
         public long ID { get; set; }
         public string Name { get; set; }
     }
 
+    [Serializable]
     public class LocaleInfo
     {
         public int LCID { get; set; } = 2052;
     }
 
-    /// <summary>One user's session on one database.</summary>
+    /// <summary>One user's session on one database; serializable, as schemes store it.</summary>
+    [Serializable]
     public class Context
     {
         public long UserId { get; set; }
@@ -84,6 +87,13 @@ namespace Kingdee.BOS
     public class KDSContext
     {
         public string SubSystemName { get; set; }
+
+        /// <summary>True for the consolidation subsystem's calls.</summary>
+        public bool IsFromCR
+        {
+            get { return string.Equals(SubSystemName, "CR", StringComparison.OrdinalIgnoreCase); }
+        }
+
         public Dictionary<string, object> CustomParams { get; set; } = new Dictionary<string, object>();
     }
 
@@ -129,19 +139,6 @@ namespace Kingdee.BOS
     {
     }
 
-    public enum SubSystemType
-    {
-        BOS,
-        FIN,
-        FORM,
-        GL,
-        KDS,
-        KDSSERVICE,
-        CR,
-        REPORT,
-        STM,
-    }
-
     public enum KDDbType
     {
         String,
@@ -164,6 +161,7 @@ namespace Kingdee.BOS
         Udt,
         Udt_ID,
         Udt_String,
+        Int64Array,
     }
 
     public class SqlParam
@@ -201,5 +199,21 @@ namespace Kingdee.BOS
         public SqlObject(string sql, SqlParam param) : this(sql, new List<SqlParam> { param })
         {
         }
+    }
+}
+
+namespace Kingdee.BOS.Resource
+{
+    public enum SubSystemType
+    {
+        BOS,
+        FIN,
+        FORM,
+        GL,
+        KDS,
+        KDSSERVICE,
+        CR,
+        REPORT,
+        STM,
     }
 }

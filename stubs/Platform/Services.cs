@@ -220,6 +220,11 @@ namespace Kingdee.BOS.App.Core
             return new BusinessDataReader(ctx).Select(FormRegistry.Get(type.Name), para.FilterClauseWihtKey, para.OrderByClauseWihtKey, para.SqlParams.ToArray(), para.ExtJoinTables);
         }
 
+        public DynamicObject[] LoadFromCache(Context ctx, string formId, List<SelectorItemInfo> selectItems, OQLFilter filter)
+        {
+            return Load(ctx, formId, selectItems, filter);
+        }
+
         public DynamicObject[] Load(Context ctx, string formId, List<SelectorItemInfo> selectItems, OQLFilter filter)
         {
             var form = FormRegistry.Get(formId);
@@ -338,10 +343,34 @@ namespace Kingdee.BOS.App.Core
     }
 }
 
+namespace Kingdee.BOS.App.Core
+{
+    /// <summary>Organisation service: how a base-data form is shared, from T_META_BASEDATATYPE (0 when not listed).</summary>
+    public class OrganizationService : IOrganizationService
+    {
+        public int GetBaseDataType(Context ctx, string formId)
+        {
+            return DBUtils.ExecuteScalar(ctx, "SELECT FSTRATEGYTYPE FROM T_META_BASEDATATYPE WHERE FBASEDATATYPEID=@F", 0, new SqlParam("@F", KDDbType.String, formId));
+        }
+    }
+}
+
 namespace Kingdee.BOS.App.Core.Query
 {
     public class QueryService : IQueryService
     {
+        /// <summary>The select list (each column under its property name), the form's rows and the filter.</summary>
+        public QueryObject GetQueryObject(Context ctx, QueryBuilderParemeter para)
+        {
+            var form = FormRegistry.Get(para.FormId);
+            return new QueryObject
+            {
+                SQLSelect = string.Join(",", para.SelectItems.Select(i => "T." + form.Column(i.Key) + " AS " + (i.PropertyName ?? i.Key))),
+                SQLFrom = form.Source(ctx) + " T",
+                SQLWhere = para.FilterClauseWihtKey,
+            };
+        }
+
         public DataTable GetDataTable(Context ctx, QueryBuilderParemeter para, List<SqlParam> paramList)
         {
             var table = new DataTable();

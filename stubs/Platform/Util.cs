@@ -43,9 +43,42 @@ namespace Kingdee.BOS.Util
             }
         }
 
-        public static bool IsNullOrEmptyOrWhiteSpace(object value)
+        /// <summary>Null, DBNull, blank text or an empty collection.</summary>
+        public static bool IsNullOrEmptyOrWhiteSpace(this object value)
         {
+            var collection = value as ICollection;
+            if (collection != null)
+            {
+                return collection.Count == 0;
+            }
             return value == null || value is DBNull || string.IsNullOrWhiteSpace(value.ToString());
+        }
+
+        /// <summary>Null, DBNull or empty text.</summary>
+        public static bool IsNullOrEmpty(object value)
+        {
+            return value == null || value is DBNull || value.ToString().Length == 0;
+        }
+
+        public static long Object2Int64(object value, long defaultValue)
+        {
+            long result;
+            return value != null && long.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Integer, CultureInfo.InvariantCulture, out result) ? result : defaultValue;
+        }
+
+        public static int Object2Int(object value, int defaultValue)
+        {
+            int result;
+            return value != null && int.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Integer, CultureInfo.InvariantCulture, out result) ? result : defaultValue;
+        }
+
+        /// <summary>The object a binary-serialized byte array holds.</summary>
+        public static object GetObject(byte[] data)
+        {
+            using (var stream = new MemoryStream(data))
+            {
+                return new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(stream);
+            }
         }
     }
 
@@ -66,7 +99,7 @@ namespace Kingdee.BOS.Util
             return GetSqlWithCardinality(count, paramName, 1, false);
         }
 
-        public static bool EqualsIgnoreCase(string a, string b)
+        public static bool EqualsIgnoreCase(this string a, string b)
         {
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
@@ -83,6 +116,42 @@ namespace Kingdee.BOS.Util
                 return string.Empty;
             }
             return value.Substring(start, Math.Min(length, value.Length - start));
+        }
+
+        public static bool IsEmpty(string value)
+        {
+            return string.IsNullOrEmpty(value);
+        }
+
+        /// <summary>JSON text as an array: inner arrays come back as object[], objects as dictionaries.</summary>
+        public static Kingdee.BOS.JSON.JSONArray ToJSONArray(this string json)
+        {
+            var array = new Kingdee.BOS.JSON.JSONArray();
+            foreach (var token in Newtonsoft.Json.Linq.JArray.Parse(json))
+            {
+                array.Add(FromToken(token));
+            }
+            return array;
+        }
+
+        private static object FromToken(Newtonsoft.Json.Linq.JToken token)
+        {
+            var jarray = token as Newtonsoft.Json.Linq.JArray;
+            if (jarray != null)
+            {
+                return jarray.Select(FromToken).ToArray();
+            }
+            var jobject = token as Newtonsoft.Json.Linq.JObject;
+            if (jobject != null)
+            {
+                return jobject.Properties().ToDictionary(p => p.Name, p => FromToken(p.Value));
+            }
+            return ((Newtonsoft.Json.Linq.JValue)token).Value;
+        }
+
+        public static T DeserializeObject<T>(this string json)
+        {
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json);
         }
 
         public static bool IsInt(string value)
@@ -135,6 +204,16 @@ namespace Kingdee.BOS.Util
         public static bool IsValidDate(DateTime value)
         {
             return value > new DateTime(1753, 1, 1);
+        }
+
+        public static DateTime BeginDateTimeOfDay(DateTime value)
+        {
+            return value.Date;
+        }
+
+        public static DateTime EndDateTimeOfDay(DateTime value)
+        {
+            return value.Date.AddDays(1).AddSeconds(-1);
         }
 
         public static DateTime ToDateTime(string value)

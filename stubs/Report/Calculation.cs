@@ -34,6 +34,13 @@ namespace Kingdee.BOS.KDSReportEntity.Model
         public string DefaultAcctBookNumber { get; set; }
         public int Year { get; set; }
         public int Period { get; set; }
+        /// <summary>The book the report's formulas read (its number is empty when the report names none).</summary>
+        public AcctParameter AcctParameter { get; set; } = new AcctParameter();
+    }
+
+    public class AcctParameter
+    {
+        public string AcctBookNumber { get; set; }
     }
 
     /// <summary>The session a calculation runs in.</summary>

@@ -99,13 +99,20 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         }
 
         public long FAuditorId { get; set; }
+        public DateTime FAuditDate { get; set; }
+
+        /// <summary>The report's accounting properties: its organisation, system and period (no book of its own).</summary>
+        public Kingdee.BOS.KDSReportEntity.Model.ReportProperty GetReportProperty()
+        {
+            return new Kingdee.BOS.KDSReportEntity.Model.ReportProperty { OrgId = FOrgId, AcctSystemId = FAcctSystemId, Year = FYear, Period = FPeriod };
+        }
 
         public string CycleName
         {
             get { return FCycleID.ToString(); }
         }
 
-        public void SetEKDReportFormulaDefaultParams(FormulaDefaultParams defaultParams, bool isNew)
+        public void SetEKDReportFormulaDefaultParams(FormulaDefaultParams defaultParams, bool isNew = false)
         {
             formulaDefaultParams = defaultParams;
         }
@@ -287,6 +294,7 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public bool FIsLocked { get; set; }
         public byte[] FRptContent { get; set; }
         public EKDSheetRecalulateResult SheetRecalulateResult { get; set; }
+        public FormulaDefaultParams SheetFormulaDefaultParams { get; set; }
 
         /// <summary>The workbook of this sheet alone.</summary>
         public KDSWorkBook WorkBook
@@ -354,6 +362,24 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
         public void SetFormula(int row, int column, string formula)
         {
             Sheet.GetCell(row, column).Formula = formula;
+        }
+
+        public object GetValue(int row, int column)
+        {
+            return Sheet.GetValue(row, column);
+        }
+
+        public void SetValue(int row, int column, object value)
+        {
+            Sheet.SetValue(row, column, value);
+        }
+
+        /// <summary>The cells as XML: one Cell element (row, column, value) per cell that holds a value.</summary>
+        public string GetXml()
+        {
+            var root = new System.Xml.Linq.XElement("Sheet", Sheet.UsedCells.Where(c => c.Value.Value != null)
+                .Select(c => new System.Xml.Linq.XElement("Cell", new System.Xml.Linq.XAttribute("row", c.Key.Item1), new System.Xml.Linq.XAttribute("column", c.Key.Item2), Convert.ToString(c.Value.Value))));
+            return root.ToString();
         }
     }
 
@@ -506,6 +532,16 @@ namespace Kingdee.BOS.KDSReportEntity.BusinessClass
         public string CR_RptItemData { get; private set; }
     }
 
+    /// <summary>One scheme (or one scheme entry) to auto-create reports for, and when.</summary>
+    [Serializable]
+    public class AutoCreateReportParameter
+    {
+        public long SchemeId { get; set; }
+        public long SchemeEntryId { get; set; }
+        public bool IsCreateByEntry { get; set; }
+        public DateTime ExecuteTime { get; set; }
+    }
+
     /// <summary>The choice of an adjustment-table summary: organisations, items, data types and periods.</summary>
     public class AmbSummaryReportParam
     {
@@ -562,6 +598,11 @@ namespace Kingdee.BOS.KDSReportEntity.BusinessClass
         public DateTime StartDate { get; set; }
         public DateTime EndDate { get; set; }
         public bool RecalWithItemSum { get; set; }
+        public string MultAcctBookID { get; set; }
+        public string AcctBookNumber { get; set; }
+        public bool IncludeUnPostVch { get; set; }
+        public bool IncludeUnAuditBill { get; set; }
+        public string CurrencyNumber { get; set; }
     }
 
     /// <summary>An item whose stored amount differs from the report's cell.</summary>

@@ -82,6 +82,28 @@ namespace Kingdee.BOS.App
             return KDSRecalcType.Formula_BOS;
         }
 
+        public static string GetCustomFunctionUseType(KDSEnums.enuReportType rptType)
+        {
+            return KDSCaculateService.CommonHelper.GetCustomFunctionUseType(rptType);
+        }
+
+        /// <summary>The engine's in-memory database is never used by the stand-in calculation.</summary>
+        public static bool IsUseMemoryDB(Context ctx)
+        {
+            return false;
+        }
+
+        public static string GetFileName(string path)
+        {
+            return System.IO.Path.GetFileName(path);
+        }
+
+        /// <summary>The file's content, read into memory.</summary>
+        public static System.IO.Stream GetFileStream(string path)
+        {
+            return new System.IO.MemoryStream(System.IO.File.ReadAllBytes(path));
+        }
+
         /// <summary>Cuts a list into consecutive batches of at most size items.</summary>
         public static List<List<T>> SpliteSourceBySize<T>(List<T> source, int size)
         {
@@ -136,6 +158,21 @@ namespace Kingdee.BOS.App.KDSCaculateService
         {
             return DBUtils.ExecuteScalar(ctx, "SELECT FNUMBER FROM T_BD_ACCOUNTBOOK WHERE FACCTSYSTEMID=@S AND FACCOUNTORGID=@O AND FBOOKTYPE='1'", string.Empty,
                 new SqlParam("@S", KDDbType.Int64, acctSystemId), new SqlParam("@O", KDDbType.Int64, orgId));
+        }
+
+        /// <summary>The organisations under the main organisation in the accounting system.</summary>
+        public static List<long> GetSubOrgIdList(Context ctx, long acctSystemId, long mainOrgId)
+        {
+            return DBUtils.ExecuteEnumerable(ctx, @"SELECT D.FSUBORGID FROM T_ORG_ACCTSYSDETAIL D INNER JOIN T_ORG_ACCTSYSENTRY E ON E.FENTRYID=D.FENTRYID
+                WHERE E.FACCTSYSTEMID=@S AND E.FMAINORGID=@O", CommandType.Text, new SqlParam("@S", KDDbType.Int64, acctSystemId), new SqlParam("@O", KDDbType.Int64, mainOrgId))
+                .Select(r => DBReaderUtils.GetValue<long>(r, 0)).ToList();
+        }
+
+        /// <summary>The organisations under the main organisation in the accounting system of the book with the number.</summary>
+        public static List<long> GetSubOrgIds(Context ctx, string bookNumber, long mainOrgId)
+        {
+            long acctSystemId = DBUtils.ExecuteScalar(ctx, "SELECT FACCTSYSTEMID FROM T_BD_ACCOUNTBOOK WHERE FNUMBER=@N", 0L, new SqlParam("@N", KDDbType.String, bookNumber));
+            return GetSubOrgIdList(ctx, acctSystemId, mainOrgId);
         }
 
         /// <summary>The last period of the book's calendar in the year.</summary>
@@ -264,6 +301,90 @@ namespace Kingdee.BOS.KDSReportCommon.Const
     public static class KDSCommConst
     {
         public static readonly System.Drawing.Color LockedCellBackColor = System.Drawing.Color.FromArgb(242, 242, 242);
+        public const string LetterStatus_A = "A";
+    }
+}
+
+namespace Kingdee.BOS.KDSReportCommon.Util
+{
+    public static class XmlUtil
+    {
+        /// <summary>Parses the XML text without resolving external entities.</summary>
+        public static System.Xml.XmlDocument LoadXmlSafely(string xml)
+        {
+            var doc = new System.Xml.XmlDocument { XmlResolver = null };
+            doc.LoadXml(xml);
+            return doc;
+        }
+    }
+}
+
+namespace Kingdee.BOS.KDSReportCommon
+{
+    /// <summary>How often a scheme's reports are recalculated (FFREQUENCY); Manual is never.</summary>
+    public enum RecalculateFrequencyEnum
+    {
+        Manual = 0,
+        EveryDay = 1,
+        EveryPeriod = 2,
+        EveryMonth = 3,
+    }
+}
+
+namespace Kingdee.BOS.Msg
+{
+    using System.Collections.Generic;
+    using System.IO;
+
+    public enum EmailSendType
+    {
+        Smtp = 0,
+        Exchange = 1,
+    }
+
+    public enum EmailProtocol
+    {
+        SMTP = 0,
+    }
+
+    public class EmailMessageInfo
+    {
+        public EmailSendType SendType { get; set; }
+        public EmailProtocol Protocol { get; set; }
+        public string From { get; set; }
+        public string FromName { get; set; }
+        public string SmtpHost { get; set; }
+        public int SmtpPort { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+        public bool EnableSSL { get; set; }
+        public List<string> To { get; set; }
+        public string Subject { get; set; }
+        public string Body { get; set; }
+        public List<KeyValuePair<string, Stream>> AttachmentStream { get; set; }
+    }
+
+    /// <summary>Mail stand-in (no mail server here): keeps each message it is asked to send, with its attachments' names.</summary>
+    public static class MailUtils
+    {
+        private static readonly List<EmailMessageInfo> sent = new List<EmailMessageInfo>();
+
+        public static IList<EmailMessageInfo> Sent
+        {
+            get { lock (sent) { return sent.ToList(); } }
+        }
+
+        public static void Sendmail(EmailMessageInfo message)
+        {
+            if (message.To == null || message.To.Count == 0 || message.To.Any(string.IsNullOrWhiteSpace))
+            {
+                throw new System.Net.Mail.SmtpFailedRecipientsException("No recipient");
+            }
+            lock (sent)
+            {
+                sent.Add(message);
+            }
+        }
     }
 }
 

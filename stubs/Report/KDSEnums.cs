@@ -1,6 +1,7 @@
 // Stand-in for the report module's enumerations (another assembly of the report module). One
 // numbering; where the files use one value under two names, both names carry it.
 using System.ComponentModel;
+using Kingdee.BOS.Resource;
 
 namespace Kingdee.BOS.KDSReportCommon.Enums
 {
@@ -74,6 +75,47 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
             CreditRatingWorkBookSample = 25,
             CREliminateSample = 26,
             AmbCompareSample = 27,
+            BD_MSEXCEL = 101,
+            BD_MSEXCELNEW = 102,
+            KDSEXCELR1 = 103,
+            KDSEXCELO2 = 104,
+            ExpenseTotalBudgetCompletionRatio = 105,
+            ExpenseItemBudgetCompletionRatio = 106,
+            SalesDailySummary = 107,
+            ApprovalSummary = 108,
+            AcctRpt = 109,
+            InternalElimination = 110,
+            BelongsSubject = 111,
+            SampleReport = 112,
+            NormalReport = 113,
+            TreeSampleReport = 114,
+            TreeReport = 115,
+            ProfitSysReport = 116,
+            ProfitSysTreeReport = 117,
+            ManagementSysReport = 118,
+            ManagementSysTreeReport = 119,
+            CapsuleReport = 120,
+            EliminationPlan = 121,
+            C = 122,
+            AMB = 123,
+        }
+
+        /// <summary>Where a dynamic range's summary line stands: before (Top, Header, FirstColumn) or after its items.</summary>
+        public enum SummaryPosition
+        {
+            Top = 0,
+            Header = 0,
+            FirstColumn = 0,
+            Bottom = 1,
+            Footer = 1,
+            LastColumn = 1,
+        }
+
+        /// <summary>Whether a mail was sent.</summary>
+        public enum SendStatus
+        {
+            Failed = 0,
+            Success = 1,
         }
 
         /// <summary>The state of a report in the recalculation queue.</summary>
@@ -133,7 +175,7 @@ namespace Kingdee.BOS.KDSReportCommon.Enums
         public enum KDSCreateStyle
         {
             None = 0,
-            K = 1,
+            K3Cloud = 1,
             COpy = 2,
             Share = 3,
             AutoTask = 4,

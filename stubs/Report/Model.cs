@@ -25,6 +25,10 @@ namespace Kingdee.BOS.KDSReportEntity.Model
         public int TitleCount { get; set; }
         public bool ExistsSummary { get; set; }
         public int DataItemDirection { get; set; }
+        public Kingdee.BOS.KDSReportCommon.Enums.KDSEnums.SummaryPosition SummaryPosition { get; set; }
+        public Guid RangeSchemeID { get; set; }
+        public long SourceSchemeID { get; set; }
+        public bool IsFillItemFormula { get; set; }
         public long EliminationTypeID { get; set; }
         public long TransactionTypeID { get; set; }
         public KDDynamicReportItemGroup Items { get; set; } = new KDDynamicReportItemGroup();
@@ -58,6 +62,13 @@ namespace Kingdee.BOS.KDSReportEntity.Model
 
         public long ItemID { get; set; }
         public long ItemDataTypeID { get; set; }
+        public bool IsInnerItem { get; set; }
+        /// <summary>Where the item's data comes from; "3" is a sum of other items (ItemExpression).</summary>
+        public string ItemDataResource { get; set; }
+        public string ItemExpression { get; set; }
+        public List<string> ItemExpressionTokens { get; set; } = new List<string>();
+        public string InnerItemFormula { get; set; }
+        public KDDynamicDimensionItemGroup DimensionItemGroup { get; set; } = new KDDynamicDimensionItemGroup();
         public int Year { get; set; }
         public int Period { get; set; }
         public Kingdee.BOS.KDSReportCommon.Enums.KDSEnums.DataItemDirection DataDirection { get; set; }
@@ -80,6 +91,13 @@ namespace Kingdee.BOS.KDSReportEntity.Model
         public string DimensionTitle { get; private set; }
         public int ColumnRelativePosition { get; set; }
         public int RowRelativePosition { get; set; }
+        public Dictionary<string, string> ExtendProperties { get; set; } = new Dictionary<string, string>();
+    }
+
+    /// <summary>The dimensions an item is split by.</summary>
+    [Serializable]
+    public class KDDynamicDimensionItemGroup : List<KDDynamicDimensionItem>
+    {
     }
 
     /// <summary>One dimension value (a base-data row) of a dynamic range.</summary>
@@ -95,7 +113,8 @@ namespace Kingdee.BOS.KDSReportEntity.Model
 
         public KDDynamicDimensionItem DimensionItem { get; private set; }
         public List<KDDynamicFlexItem> FlexItems { get; set; } = new List<KDDynamicFlexItem>();
-        public object ExtendPropertyData { get; set; } = new Dictionary<string, object>();
+        public Dictionary<string, object> ExtendPropertyData { get; set; } = new Dictionary<string, object>();
+        public List<List<KDDynamicFlexItem>> FlexItemsGroup { get; set; } = new List<List<KDDynamicFlexItem>>();
         public string ID { get; private set; }
         public string Number { get; private set; }
         public string Name { get; private set; }
@@ -114,11 +133,25 @@ namespace Kingdee.BOS.KDSReportEntity.Model
         public string Name { get; set; }
         public string ValueNumber1 { get; set; }
         public string ValueNumber2 { get; set; }
+
+        /// <summary>The value numbers as a range "from:to" (one number when they are equal).</summary>
+        public string GetValueNumberRange()
+        {
+            if (string.IsNullOrEmpty(ValueNumber2) || ValueNumber2 == ValueNumber1)
+            {
+                return ValueNumber1;
+            }
+            return ValueNumber1 + ":" + ValueNumber2;
+        }
     }
 
     /// <summary>The values of every dimension for one combination.</summary>
     public class KDDynamicDimensionDataGroup : List<KDDynamicDimensionData>
     {
+        public void Add(IEnumerable<KDDynamicDimensionData> datas)
+        {
+            AddRange(datas);
+        }
     }
 
     /// <summary>One KPI as the dashboard shows it: its value per organisation name and the total.</summary>
@@ -208,6 +241,20 @@ namespace Kingdee.BOS.KDSReportEntity.Expressions
 
         public string Name { get; private set; }
         public List<BaseExpression> Expressions { get; } = new List<BaseExpression>();
+
+        /// <summary>The arguments' texts (quotes removed), at least seven, empty where not given.</summary>
+        public string[] ParamerValue
+        {
+            get
+            {
+                var values = Expressions.Select(e => e is ValueExpression ? ((ValueExpression)e).Text.Trim('"') : string.Empty).ToList();
+                while (values.Count < 7)
+                {
+                    values.Add(string.Empty);
+                }
+                return values.ToArray();
+            }
+        }
     }
 
     /// <summary>Operands of one precedence level; Operators[i] stands between Expressions[i] and Expressions[i + 1].</summary>

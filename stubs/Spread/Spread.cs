@@ -108,6 +108,11 @@ namespace FarPoint.Win.Spread
         {
             Locked = true;
         }
+
+        public void ResetBackColor()
+        {
+            BackColor = Color.Empty;
+        }
     }
 
     /// <summary>The cells of a sheet by row and column.</summary>
@@ -139,6 +144,18 @@ namespace FarPoint.Win.Spread
     public class ColumnCollection
     {
         private readonly Dictionary<int, Column> columns = new Dictionary<int, Column>();
+        private readonly SheetView sheet;
+
+        public ColumnCollection(SheetView sheet)
+        {
+            this.sheet = sheet;
+        }
+
+        /// <summary>Inserts count empty columns before the column.</summary>
+        public void Add(int column, int count)
+        {
+            sheet.AddColumns(column, count);
+        }
 
         public Column this[int index]
         {
@@ -209,6 +226,7 @@ namespace FarPoint.Win.Spread
         {
             Cells = new CellCollection(this);
             Rows = new RowCollection(this);
+            Columns = new ColumnCollection(this);
         }
 
         public SheetView(string name) : this()
@@ -230,7 +248,7 @@ namespace FarPoint.Win.Spread
         public int FrozenTrailingRowCount { get; set; }
         public int FrozenTrailingColumnCount { get; set; }
         public StyleInfo DefaultStyle { get; } = new StyleInfo();
-        public ColumnCollection Columns { get; } = new ColumnCollection();
+        public ColumnCollection Columns { get; private set; }
         public CellCollection Cells { get; private set; }
         public RowCollection Rows { get; private set; }
 
@@ -274,6 +292,42 @@ namespace FarPoint.Win.Spread
         public void SetFormula(int row, int column, string formula)
         {
             GetCell(row, column).Formula = formula;
+        }
+
+        public string GetFormula(int row, int column)
+        {
+            Cell cell;
+            return cells.TryGetValue(Tuple.Create(row, column), out cell) ? cell.Formula : null;
+        }
+
+        /// <summary>Copies the cells of a range onto the range at (toRow, toColumn).</summary>
+        public void CopyRange(int fromRow, int fromColumn, int toRow, int toColumn, int rowCount, int columnCount, bool dataOnly)
+        {
+            var copies = cells.Where(c => c.Key.Item1 >= fromRow && c.Key.Item1 < fromRow + rowCount && c.Key.Item2 >= fromColumn && c.Key.Item2 < fromColumn + columnCount).ToList();
+            foreach (var pair in copies)
+            {
+                Cell source = pair.Value;
+                Cell target = GetCell(pair.Key.Item1 - fromRow + toRow, pair.Key.Item2 - fromColumn + toColumn);
+                target.Value = source.Value;
+                target.Formula = source.Formula;
+                if (!dataOnly)
+                {
+                    target.Tag = source.Tag;
+                    target.Note = source.Note;
+                    target.CellType = source.CellType;
+                    target.Border = source.Border;
+                    target.BackColor = source.BackColor;
+                    target.ForeColor = source.ForeColor;
+                    target.Locked = source.Locked;
+                }
+            }
+        }
+
+        /// <summary>Inserts count empty columns before the column; the columns right of it move right.</summary>
+        public void AddColumns(int column, int count)
+        {
+            cells = cells.ToDictionary(c => c.Key.Item2 >= column ? Tuple.Create(c.Key.Item1, c.Key.Item2 + count) : c.Key, c => c.Value);
+            ColumnCount += count;
         }
 
         /// <summary>The cells that hold anything, row by row.</summary>

@@ -278,7 +278,7 @@ namespace Kingdee.BOS.App.KDSService.Schedule.BgService
             LogService.Log log = new LogService.Log();
             LogObject logObject = new LogObject();
             logObject.Description = msg;
-            logObject.Environment = Core.Log.OperatingEnvironment.FI;
+            logObject.Environment = global::Kingdee.BOS.Core.Log.OperatingEnvironment.FI;
             logObject.ObjectTypeId = "KDS_AutoCreateRptScheme";
             logObject.OperateName = operateName;
             logObject.SubSystemId = "KDS";
