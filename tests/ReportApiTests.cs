@@ -73,11 +73,11 @@ namespace KDSService.Tests
                 var items = JArray.Parse((string)Call(db, dataType: "ItemData")["result"]);
                 Assert.Equal(new[] { "1001", "1002" }, items.Select(i => (string)i["ItemNumber"]));
 
-                HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/k3cloud/x.do", ""), new HttpResponse(new StringWriter()));
+                HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/site/x.do", ""), new HttpResponse(new StringWriter()));
                 var link = Call(db, resultType: "1");
                 Assert.Equal("0", (string)link["status"]);
                 var url = new Uri((string)link["result"]);
-                Assert.Equal("/k3cloud/FileUpLoadServices/DownloadExportFile.ashx", url.AbsolutePath);
+                Assert.Equal("/site/FileUpLoadServices/DownloadExportFile.ashx", url.AbsolutePath);
                 var query = HttpUtility.ParseQueryString(url.Query);
                 Assert.Equal(db.Ctx.UserToken, query["token"]);
                 Assert.StartsWith(db.Ctx.DBId, query["id"]);
