@@ -61,9 +61,7 @@ namespace KDSService.Tests
         /// <summary>The zipped content of a sheet: A1..A3 labels, B1 item 1001 (first), B2 item 1002 (200), B3 their sum as formula; with custom, D1 a custom-function formula.</summary>
         internal static byte[] Content(string name, decimal first, bool custom)
         {
-            var spread = new FpSpread();
             var sheet = new SheetView { SheetName = name };
-            spread.Sheets.Add(sheet);
             sheet.GetCell(0, 0).Value = "Cash";
             sheet.GetCell(0, 1).Value = first;
             sheet.GetCell(0, 1).Tag = "Item(1001,BAL)";
@@ -78,11 +76,7 @@ namespace KDSService.Tests
                 sheet.GetCell(0, 3).Value = 42m;
                 sheet.GetCell(0, 3).Formula = "ItemDataType(\"1001\",\"BAL\")";
             }
-            using (var stream = new MemoryStream())
-            {
-                SpreadSerializer.SaveXml(spread, stream, false);
-                return new KDZipLib().Zip(stream.ToArray());
-            }
+            return TestDb.SheetContent(sheet);
         }
 
         private static void Report(TestDb db, Guid id, string number, Guid sheetId, bool sample = false, int cycle = 4, int period = 3, long unit = 9904, decimal first = 100m, Guid? sampleSheetId = null, bool custom = false)

@@ -41,23 +41,7 @@ namespace KDSService.Tests
         }
 
         /// <summary>A zipped one-sheet workbook; cells are given as row, column, tag, value.</summary>
-        private static byte[] Sheet(params object[] cells)
-        {
-            var spread = new FpSpread();
-            var view = new SheetView { SheetName = "S" };
-            spread.Sheets.Add(view);
-            for (int i = 0; i < cells.Length; i += 4)
-            {
-                var cell = view.GetCell((int)cells[i], (int)cells[i + 1]);
-                cell.Tag = cells[i + 2];
-                cell.Value = cells[i + 3];
-            }
-            using (var stream = new MemoryStream())
-            {
-                SpreadSerializer.SaveXml(spread, stream, false);
-                return new KDZipLib().Zip(stream.ToArray());
-            }
-        }
+        private static byte[] Sheet(params object[] cells) => ReportInfoItemDataTests.Sheet("S", null, cells);
 
         /// <summary>B1 = item A01 (100), B2 = item A02 (250), B3 = 350 (a plain cell).</summary>
         private static byte[] Balance() => Sheet(0, 1, "Item(A01,BAL)", 100m, 1, 1, "Item(A02,BAL)", 250m, 2, 1, null, 350m);

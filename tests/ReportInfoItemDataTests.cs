@@ -45,22 +45,16 @@ namespace KDSService.Tests
         }
 
         /// <summary>A zipped one-sheet workbook; cells are given as row, column, tag, value.</summary>
-        private static byte[] Sheet(string name, object sheetTag, params object[] cells)
+        internal static byte[] Sheet(string name, object sheetTag, params object[] cells)
         {
-            var spread = new FpSpread();
             var view = new SheetView { SheetName = name, Tag = sheetTag };
-            spread.Sheets.Add(view);
             for (int i = 0; i < cells.Length; i += 4)
             {
                 var cell = view.GetCell((int)cells[i], (int)cells[i + 1]);
                 cell.Tag = cells[i + 2];
                 cell.Value = cells[i + 3];
             }
-            using (var stream = new MemoryStream())
-            {
-                SpreadSerializer.SaveXml(spread, stream, false);
-                return new KDZipLib().Zip(stream.ToArray());
-            }
+            return TestDb.SheetContent(view);
         }
 
         private static byte[] BalanceSheet()

@@ -63,15 +63,9 @@ namespace KDSService.Tests
         /// <summary>The zipped XML of a one-sheet workbook, as sheets are stored.</summary>
         private static byte[] Content(string sheetName, Action<SheetView> fill)
         {
-            var spread = new FpSpread();
             var sheet = new SheetView { SheetName = sheetName };
             fill(sheet);
-            spread.Sheets.Add(sheet);
-            using (var stream = new MemoryStream())
-            {
-                SpreadSerializer.SaveXml(spread, stream, false);
-                return new KDZipLib().Zip(stream.ToArray());
-            }
+            return TestDb.SheetContent(sheet);
         }
 
         private static byte[] BalanceContent()

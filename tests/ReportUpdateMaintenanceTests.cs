@@ -46,16 +46,10 @@ namespace KDSService.Tests
 
         private static byte[] FormulaContent()
         {
-            var spread = new FpSpread();
             var sheet = new SheetView { SheetName = "First" };
             sheet.GetCell(0, 0).Value = 1m;
             sheet.GetCell(1, 0).Formula = "A1*2";
-            spread.Sheets.Add(sheet);
-            using (var stream = new MemoryStream())
-            {
-                SpreadSerializer.SaveXml(spread, stream, false);
-                return new KDZipLib().Zip(stream.ToArray());
-            }
+            return TestDb.SheetContent(sheet);
         }
 
         private const string PrimaryMsg = "当前核算体系+核算组织关联主账簿的科目表与报表模板中的科目表不一致，是否清除报表模板中的取数公式？";

@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using FarPoint.Win.Spread;
+using FarPoint.Win.Spread.Model;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
+using Kingdee.BOS.Util;
 
 namespace KDSService.Tests
 {
@@ -38,6 +41,18 @@ namespace KDSService.Tests
         public T Scalar<T>(string sql)
         {
             return DBUtils.ExecuteScalar(Ctx, sql, default(T));
+        }
+
+        /// <summary>A one-sheet workbook as sheets are stored: its XML, zipped.</summary>
+        public static byte[] SheetContent(SheetView sheet)
+        {
+            var spread = new FpSpread();
+            spread.Sheets.Add(sheet);
+            using (var stream = new MemoryStream())
+            {
+                SpreadSerializer.SaveXml(spread, stream, false);
+                return new KDZipLib().Zip(stream.ToArray());
+            }
         }
 
         public void Dispose()
