@@ -85,7 +85,7 @@ namespace Kingdee.BOS.App.KDSService
                     dynamicSubObject["RptId"] = log.RptId;
                     dynamicSubObject["RPTNAME"] = log.RptName;
                     dynamicSubObject["CreateStatus"] = (int)log.CreateStatus;
-                    // Every status other than Fail counts as a success. RptCount therefore always
+                    // Every status other than Error counts as a success. RptCount therefore always
                     // equals SucessCount plus ErrorCount.
                     if ((int)log.CreateStatus == (int)RptCreateStatus.Error)
                     {

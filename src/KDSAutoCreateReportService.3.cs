@@ -773,7 +773,7 @@ namespace Kingdee.BOS.App.KDSService
 
         private void GetFormulaInfos(Context ctx, KDDynamicReportItemGroup reportItemGroup, FpSpread reportCtl, KDSEnums.enuReportType rptType, long ProfitCenterId, long orgId, out List<CustomFormulaInfo> customFormulaInfos, out List<CustomFunction> allCustomFuncs)
         {
-            // Custom formula details are resolved for each item's id and formula id. The custom
+            // Custom formula details are resolved for each item's id and data-type id. The custom
             // function ids from all of them are then loaded in one call.
             customFormulaInfos = GetCusotmFormulaInfos(ctx, reportItemGroup.Select(r => r.ItemID), reportItemGroup.Select(r => r.ItemDataTypeID), reportCtl, rptType, ProfitCenterId, orgId);
             List<long> allCustomFuncIds = new List<long>();

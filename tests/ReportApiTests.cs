@@ -69,6 +69,7 @@ namespace KDSService.Tests
                 var rpt = JObject.Parse((string)text["result"]);
                 Assert.Equal(Report, (string)rpt["RptID"]);
                 Assert.Equal("Balance15", (string)rpt["Name"]);
+                System.Threading.Thread.Sleep(20); // export files are named to the hundredth of a second
                 DBUtils.Execute(db.Ctx, "UPDATE T_KDS_SHEET SET FRPTCONTENT=@C", new List<SqlParam> { new SqlParam("@C", KDDbType.Binary, ExportTests.Content("First", 7m, false)) });
                 var items = JArray.Parse((string)Call(db, dataType: "ItemData")["result"]);
                 Assert.Equal(new[] { "1001", "1002" }, items.Select(i => (string)i["ItemNumber"]));

@@ -108,9 +108,8 @@ namespace Kingdee.BOS.App.KDSService.ReCalculate
             {
                 DataTable itemData = null;
                 KDSReportInfoService kdsReportInfoService = new KDSReportInfoService();
-                // Add throws if the key already exists, for example when the summary path of
-                // RecalculateReport calls this once per sheet; the catch then marks that sheet as
-                // failed.
+                // The indexer sets the flag again when the summary path of RecalculateReport calls
+                // this once per sheet.
                 kdsContext.CustomParams["IsGetAdjustEntryForReCalcuItem"] = true;//KDSCaculateService中取得Entry取到AdjustEntry变化后的情况
 
                 // Only summary debit-credit reports fetch item data for this sheet alone; every
