@@ -285,6 +285,7 @@ namespace Kingdee.BOS.App.KDSService
                     di["YEAR"] = excuteTime.Year;
                     di["PERIOD"] = excuteTime.Month;
                     di["KPIID_id"] = k.Key.Split('_')[1];
+                    di["MODIFYDATE"] = excuteTime;
                     newDys.Add(di);
                 }
             });

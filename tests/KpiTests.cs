@@ -67,8 +67,8 @@ namespace KDSService.Tests
                 INSERT INTO T_BAS_SYSTEMPROFILE (FCATEGORY,FORGID,FACCOUNTBOOKID,FKEY,FVALUE) VALUES ('KDS_KPIAutoCalculateParam',0,0,'FFrequency','{0}');
                 INSERT INTO T_BAS_SYSTEMPROFILE (FCATEGORY,FORGID,FACCOUNTBOOKID,FKEY,FVALUE) VALUES ('KDS_KPIAutoCalculateParam',0,0,'FDay','{1}');
                 INSERT INTO T_BAS_SYSTEMPROFILE (FCATEGORY,FORGID,FACCOUNTBOOKID,FKEY,FVALUE) VALUES ('KDS_KPIAutoCalculateParam',0,0,'FHour','{2}');
-                DELETE FROM T_KDS_KPIAUTOCALCULATEVALUE;
-                INSERT INTO T_KDS_KPIAUTOCALCULATEVALUE (FID,FMODIFYDATE) VALUES (1,'{3}')", frequency, day, hour, lastRun));
+                DELETE FROM T_KPI_KPICALCULATEVALUELIST WHERE FYEAR=2000;
+                INSERT INTO T_KPI_KPICALCULATEVALUELIST (FID,FKPISCHEMEID,FKPIID,FMODIFYDATE,FACCTSYSTEMID,FYEAR,FPERIOD) VALUES (0,501,71,'{3}',1,2000,1)", frequency, day, hour, lastRun));
         }
 
         /// <summary>Stored values as scheme_kpi=value for one month.</summary>
@@ -83,7 +83,7 @@ namespace KDSService.Tests
             new KPIScheduleService().Run(db.Ctx, new Schedule { Id = "KPI", ExecuteTime = executeTime });
         }
 
-        /// <summary>A daily schedule whose last run is old calculates every scheme's KPIs; a last run after today's time point leaves them.</summary>
+        /// <summary>A daily schedule with no calculation yet calculates every scheme's KPIs; a second run that day leaves them.</summary>
         [Fact]
         public void ScheduledRunCalculatesTheKpisWhenDue()
         {
@@ -92,14 +92,15 @@ namespace KDSService.Tests
                 var now = DateTime.Now;
                 db.Seed(KpiSeed);
                 SeedAmounts(db, now, 1234.5m, 246.9m, 400m, 100m);
-                SeedSchedule(db, 2, 0, 0, "2000-01-01 00:00:00");
+                db.Seed("INSERT INTO T_BAS_SYSTEMPROFILE (FCATEGORY,FORGID,FACCOUNTBOOKID,FKEY,FVALUE) VALUES ('KDS_KPIAutoCalculateParam',0,0,'FFrequency','2')");
                 RunSchedule(db, now);
                 Assert.Equal("501_71=12.345@1 501_72=20.0@1 502_71=4.0@1 502_72=25.0@1", Values(db, now));
+                string stamped = db.Scalar<string>("SELECT MAX(FMODIFYDATE) FROM T_KPI_KPICALCULATEVALUELIST");
 
                 SeedAmounts(db, now, 5000m, 500m, 400m, 100m);
-                SeedSchedule(db, 2, 0, 0, now.Date.AddSeconds(1).ToString("yyyy-MM-dd HH:mm:ss"));
-                RunSchedule(db, now);
+                RunSchedule(db, now.AddSeconds(1));
                 Assert.Equal("501_71=12.345@1 501_72=20.0@1 502_71=4.0@1 502_72=25.0@1", Values(db, now));
+                Assert.Equal(stamped, db.Scalar<string>("SELECT MAX(FMODIFYDATE) FROM T_KPI_KPICALCULATEVALUELIST"));
             }
         }
 
@@ -151,7 +152,7 @@ namespace KDSService.Tests
             }
         }
 
-        /// <summary>Top and per-org KPI views of the month (stored or recalculated first), and the books' check-out periods.</summary>
+        /// <summary>Top and per-org KPI views of the month (stored or recalculated first, after the month before was updated), and the books' check-out periods.</summary>
         [Fact]
         public void KpiViewsAndCheckOutDates()
         {
@@ -161,6 +162,8 @@ namespace KDSService.Tests
                 db.Seed(KpiSeed);
                 SeedAmounts(db, now, 1234.5m, 246.9m, 400m, 100m);
                 var svc = ServiceFactory.GetService<IKDSKPICalculateService>(db.Ctx);
+                svc.AutoCalculate(db.Ctx, now.AddMonths(-1));
+                svc.AutoCalculate(db.Ctx, now.AddMonths(-1));
                 svc.AutoCalculate(db.Ctx);
                 SeedAmounts(db, now, 200m, 100m, 400m, 100m);
 
