@@ -326,7 +326,34 @@ namespace KDSService.Tests
                 Assert.Equal(new[] { S1.ToString(), S2.ToString(), S3.ToString() }, rows.Select(r => r["FSheetID"]));
                 Assert.Equal("Template", rows[0]["FReportName"]);
                 Assert.Equal("tester", rows[0]["FLastUser"]);
+                Assert.Equal(new[] { "A", "B", "A" }, rows.Select(r => r["FSheetName"]));
                 Assert.Null(rows[2]["FLastUser"]);
+            }
+        }
+
+        [Fact]
+        public void GetSheetDetailGivesTheSheetUnderItsReport()
+        {
+            using (var db = new TestDb())
+            {
+                byte[] content = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+                Rpt(db, R1, "FNUMBER,FNAME,FRPTTYPE,FSAMPLEID,FDOCUMENTSTATUS", $"'R01','Balance',1,'{T1}','C'");
+                Sheet(db, R1, S1, 1, "First");
+                Sheet(db, R1, S2, 2, "Second", content);
+                db.Seed($"UPDATE T_KDS_SHEET SET FSHEETSAMPLEID='{T1}'");
+
+                var report = Svc(db).GetSheetDetail(db.Ctx, Kds, S2);
+
+                Assert.Equal("R01", report.FNumber);
+                Assert.Equal("Balance", report.FName);
+                Assert.Equal(KDSEnums.enuReportType.KDSRpt, report.FRptType);
+                Assert.True(report.FChecked);
+                var sheet = Assert.Single(report.Sheets);
+                Assert.Equal(S2, sheet.FSheetID);
+                Assert.Equal("Second", sheet.FName);
+                Assert.Equal(2, sheet.FIndex);
+                Assert.Equal(content, sheet.FRptContent);
+                Assert.Null(Svc(db).GetSheetDetail(db.Ctx, Kds, S3));
             }
         }
 

@@ -469,7 +469,17 @@ namespace Kingdee.BOS.App.Data
         public int GetValues(object[] values) { var a = row.ItemArray; Array.Copy(a, values, Math.Min(a.Length, values.Length)); return Math.Min(a.Length, values.Length); }
         public bool GetBoolean(int i) { return DbValue.To(row[i], false); }
         public byte GetByte(int i) { return Convert.ToByte(row[i]); }
-        public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length) { throw new NotSupportedException(); }
+        public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length)
+        {
+            byte[] data = row[i] as byte[] ?? new byte[0];
+            if (buffer == null)
+            {
+                return data.Length;
+            }
+            int n = (int)Math.Max(0, Math.Min(length, data.Length - fieldOffset));
+            Array.Copy(data, fieldOffset, buffer, bufferoffset, n);
+            return n;
+        }
         public char GetChar(int i) { return Convert.ToChar(row[i]); }
         public long GetChars(int i, long fieldoffset, char[] buffer, int bufferoffset, int length) { throw new NotSupportedException(); }
         public IDataReader GetData(int i) { throw new NotSupportedException(); }
