@@ -17,12 +17,6 @@ namespace KDSService.Tests
     {
         private const long Policy = 8801;
 
-        private sealed class FormView : IDynamicFormView
-        {
-            public IDynamicFormView ParentFormView { get; set; }
-            public OpenParameter OpenParameter { get; set; }
-        }
-
         private static string D(DateTime d)
         {
             return d.ToString("yyyy-MM-dd HH:mm:ss");
@@ -339,7 +333,7 @@ namespace KDSService.Tests
                            INSERT INTO T_SEC_USERPERMISSIONORG (FUSERID,FFORMID,FPERMISSIONITEMID,FORGID) VALUES (100001,'KDS_Report','{item}',300);
                            INSERT INTO T_SEC_USERPERMISSIONORG (FUSERID,FFORMID,FPERMISSIONITEMID,FORGID) VALUES (100001,'BD_AccountBook','other',300)");
                 var svc = Svc(db);
-                var view = new FormView { ParentFormView = new FormView { OpenParameter = new OpenParameter { FormId = "KDS_Report" } } };
+                var view = new DynamicFormView { ParentFormView = new DynamicFormView { OpenParameter = new OpenParameter { FormId = "KDS_Report" } } };
                 Assert.Empty(svc.GetPermissionOrgIdList(db.Ctx, "BD_AccountBook"));
                 Assert.Equal(0L, svc.GetRightAcctBookId(view, db.Ctx, 701));
                 db.Seed($@"INSERT INTO T_SEC_USERPERMISSIONORG (FUSERID,FFORMID,FPERMISSIONITEMID,FORGID) VALUES (100001,'BD_AccountBook','{item}',101);

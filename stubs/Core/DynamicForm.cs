@@ -89,4 +89,11 @@ namespace Kingdee.BOS.Core.DynamicForm
         IDynamicFormView ParentFormView { get; }
         OpenParameter OpenParameter { get; }
     }
+
+    /// <summary>A form's view: the view it was opened from and the parameter it was opened with.</summary>
+    public class DynamicFormView : IDynamicFormView
+    {
+        public IDynamicFormView ParentFormView { get; set; }
+        public OpenParameter OpenParameter { get; set; }
+    }
 }
