@@ -1,19 +1,24 @@
 // The host's part, and no more: opens the SQLite database named on the command line (made from
-// db/schema.sql when new), builds the session context, and either calls a contract method through
-// ServiceFactory or runs a schedule service once, as the host's scheduler does.
+// db/schema.sql when new), builds the session context as sign-in does, and either calls a contract
+// method through ServiceFactory within a web request, runs a schedule service once, as the host's
+// scheduler does, or stores the session in an auto-create scheme, as the scheme form does on save.
 //
-//   Example <db file> [--user ID] [--set Key=Value ...] call <Contract> <Method> <json arguments>
-//   Example <db file> [--user ID] [--set Key=Value ...] schedule <IScheduleService class>
+//   Example <db file> [--user ID] [--session ID] [--org ID] [--set Key=Value ...] call <Contract> <Method> <json arguments>
+//   Example <db file> [options] schedule <IScheduleService class>
+//   Example <db file> [options] scheme <scheme number>
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Web;
 using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 
 namespace Example
 {
@@ -23,7 +28,7 @@ namespace Example
         {
             if (args.Length < 3)
             {
-                Console.Error.WriteLine("usage: Example <db file> [--user ID] [--set Key=Value] call <Contract> <Method> <json arguments> | schedule <class>");
+                Console.Error.WriteLine("usage: Example <db file> [--user ID] [--session ID] [--org ID] [--set Key=Value] call <Contract> <Method> <json arguments> | schedule <class> | scheme <number>");
                 return 2;
             }
             var ctx = Open(args[0]);
@@ -34,6 +39,14 @@ namespace Example
                 {
                     ctx.UserId = long.Parse(args[i + 1]);
                 }
+                else if (args[i] == "--session")
+                {
+                    ctx.ContextId = args[i + 1];
+                }
+                else if (args[i] == "--org")
+                {
+                    ctx.CurrentOrganizationInfo = new OrganizationInfo { ID = long.Parse(args[i + 1]) };
+                }
                 else if (args[i] == "--set")
                 {
                     int eq = args[i + 1].IndexOf('=');
@@ -42,6 +55,7 @@ namespace Example
             }
             try
             {
+                ctx.UserName = DBUtils.ExecuteScalar(ctx, "SELECT FNAME FROM T_SEC_USER WHERE FUSERID=@ID", ctx.UserName, new SqlParam("@ID", KDDbType.Int64, ctx.UserId));
                 if (args[i] == "call")
                 {
                     object result = Call(ctx, args[i + 1], args[i + 2], args.Length > i + 3 ? args[i + 3] : "[]");
@@ -51,6 +65,16 @@ namespace Example
                 {
                     Schedule(ctx, args[i + 1]);
                 }
+                else if (args[i] == "scheme")
+                {
+                    using (var stream = new MemoryStream())
+                    {
+                        new BinaryFormatter().Serialize(stream, ctx);
+                        int count = DBUtils.Execute(ctx, "UPDATE T_KDS_AUTOCREATESCHEME SET FCONTEXT=@C WHERE FNUMBER=@N",
+                            new SqlParam("@C", KDDbType.Binary, stream.ToArray()), new SqlParam("@N", KDDbType.String, args[i + 1]));
+                        Console.WriteLine("session stored in " + count + " scheme(s)");
+                    }
+                }
                 return 0;
             }
             finally
@@ -59,7 +83,7 @@ namespace Example
             }
         }
 
-        /// <summary>Writes a dynamic object as its properties.</summary>
+        /// <summary>Writes a dynamic object as its properties and reads a JSON object into one (nested objects and arrays kept as JSON).</summary>
         private class DynamicObjectConverter : JsonConverter
         {
             public override bool CanConvert(Type objectType)
@@ -75,7 +99,70 @@ namespace Example
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
+                var obj = new Kingdee.BOS.Orm.DataEntity.DynamicObject();
+                foreach (var property in JObject.Load(reader).Properties())
+                {
+                    obj[property.Name] = property.Value is JValue value ? value.Value : property.Value;
+                }
+                return obj;
+            }
+        }
+
+        /// <summary>Reads a dynamic object type from its name and its simple properties: {"Name":"T","Properties":{"F1":"System.Int64"}}.</summary>
+        private class DynamicObjectTypeConverter : JsonConverter
+        {
+            public override bool CanWrite => false;
+
+            public override bool CanConvert(Type objectType)
+            {
+                return objectType == typeof(Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType);
+            }
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                var json = JObject.Load(reader);
+                var type = new Kingdee.BOS.Orm.Metadata.DataEntity.DynamicObjectType((string)json["Name"]);
+                foreach (var property in ((JObject)json["Properties"]).Properties())
+                {
+                    type.RegisterSimpleProperty(property.Name, Type.GetType((string)property.Value, true));
+                }
+                return type;
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
                 throw new NotSupportedException();
+            }
+        }
+
+        /// <summary>Reads a platform interface as the one stand-in class that implements it.</summary>
+        private class InterfaceConverter : JsonConverter
+        {
+            public override bool CanWrite => false;
+
+            public override bool CanConvert(Type objectType)
+            {
+                return objectType.IsInterface && objectType.Assembly == typeof(Context).Assembly;
+            }
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+            {
+                return serializer.Deserialize(reader, objectType.Assembly.GetTypes().Single(t => t.IsClass && !t.IsAbstract && objectType.IsAssignableFrom(t)));
+            }
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        /// <summary>Finds the type a "$type" property names by its name or full name among the stand-ins, else as Json.NET does.</summary>
+        private class StandInTypes : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                return typeof(Context).Assembly.GetTypes().FirstOrDefault(t => assemblyName == null && (t.Name == typeName || t.FullName == typeName))
+                    ?? base.BindToType(assemblyName, typeName);
             }
         }
 
@@ -96,23 +183,50 @@ namespace Example
             return ctx;
         }
 
-        /// <summary>Resolves the contract as the host does and calls the method whose parameters the JSON array fills.</summary>
+        /// <summary>
+        /// Resolves the contract as the host does and calls the first overload whose parameters the JSON array
+        /// converts to, within a web request on a local URL as the web host makes for each call.
+        /// </summary>
         public static object Call(Context ctx, string contract, string method, string json)
         {
             var contractType = typeof(ServiceFactory).Assembly.GetTypes().First(t => t.IsInterface && (t.Name == contract || t.FullName == contract));
             var service = typeof(ServiceFactory).GetMethod("GetService").MakeGenericMethod(contractType).Invoke(null, new object[] { ctx });
             var values = JArray.Parse(json);
-            var target = contractType.GetMethods().First(m => m.Name == method && m.GetParameters().Count(p => p.ParameterType != typeof(Context)) == values.Count);
-            int next = 0;
-            var arguments = target.GetParameters().Select(p => p.ParameterType == typeof(Context) ? ctx : values[next++].ToObject(p.ParameterType)).ToArray();
-            try
+            var serializer = JsonSerializer.Create(new JsonSerializerSettings
             {
-                return target.Invoke(service, arguments);
-            }
-            catch (TargetInvocationException e)
+                TypeNameHandling = TypeNameHandling.Auto,
+                SerializationBinder = new StandInTypes(),
+                Converters = { new DynamicObjectConverter(), new DynamicObjectTypeConverter(), new InterfaceConverter() },
+            });
+            Exception refused = new MissingMethodException(contract, method);
+            foreach (var target in contractType.GetMethods().Where(m => m.Name == method && m.GetParameters().Count(p => p.ParameterType != typeof(Context)) == values.Count))
             {
-                throw e.InnerException;
+                object[] arguments;
+                try
+                {
+                    int next = 0;
+                    arguments = target.GetParameters().Select(p => p.ParameterType == typeof(Context) ? ctx : values[next++].ToObject(p.ParameterType, serializer)).ToArray();
+                }
+                catch (Exception e)
+                {
+                    refused = e;
+                    continue;
+                }
+                HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/call", ""), new HttpResponse(TextWriter.Null));
+                try
+                {
+                    return target.Invoke(service, arguments);
+                }
+                catch (TargetInvocationException e)
+                {
+                    throw e.InnerException;
+                }
+                finally
+                {
+                    HttpContext.Current = null;
+                }
             }
+            throw refused;
         }
 
         /// <summary>Runs the named schedule service once, as the host's scheduler does.</summary>
