@@ -72,12 +72,13 @@ namespace Kingdee.BOS.App.KDSService
             using (var rtb = new RichTextBox())
             {
                 rtb.Rtf = rtf;
+                rtb.Select(0, 0);
 
                 string keywordReg = BuildKeywordReg();
 
                 var result = new RtfColorFontAndText();
                 result.Color = rtb.SelectionColor;
-                result.Font = rtb.SelectionFont;
+                result.Font = (Font)rtb.SelectionFont.Clone();
 
                 if (!string.IsNullOrWhiteSpace(rtb.Text))
                 {

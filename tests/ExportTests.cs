@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
+using System.Xml.Linq;
 using FarPoint.Win.Spread;
 using FarPoint.Win.Spread.Model;
 using ICSharpCode.SharpZipLib.Zip;
@@ -10,6 +12,7 @@ using Kingdee.BOS;
 using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Contracts;
 using Kingdee.BOS.KDSReportCommon.Enums;
+using Kingdee.BOS.KDSReportEntity.Entity;
 using Kingdee.BOS.Util;
 using NPOI.SS.UserModel;
 using Xunit;
@@ -167,7 +170,7 @@ namespace KDSService.Tests
                 Assert.Contains(entries, e => e.Contains("_R02_"));
             }
         }
-        /// <summary>The layout file holds the sheets' XML and each filled sheet is printed to a PDF beside it, unless IsTestOutputPdf is "true"; several reports give one zip.</summary>
+        /// <summary>The layout file holds the sheets' XML and, in the workbook's tag, the report's rules and print settings; each filled sheet is printed to a PDF beside it, unless IsTestOutputPdf is "true"; several reports give one zip.</summary>
         [Fact]
         public void FmlExportWritesTheLayoutAndItsSheetPdfs()
         {
@@ -175,6 +178,9 @@ namespace KDSService.Tests
             {
                 Report(db, R1, "R01", S1);
                 Report(db, R2, "R02", S2);
+                db.Seed($@"INSERT INTO T_KDS_RPTVERIFYFUNC (FID,FRPTID,FSHEETID,FCODE,FNAME,FFORMULA,FMESSAGE,FCONTROLNODE,FCONTROLSTRENGTH) VALUES (1,'{R1}','{S1}','V1','Rule1','B3=300','off','1','2');
+                    INSERT INTO T_KDS_RPTVERIFYFUNC (FID,FRPTID,FSHEETID,FCODE,FNAME,FFORMULA,FMESSAGE,FCONTROLNODE,FCONTROLSTRENGTH) VALUES (2,'{R1}','{S1}','V2','Rule2','B1>0','low','2','1');");
+                Print(db, S1, "DejaVu Serif", "<Orientation>Landscape</Orientation>");
 
                 var files = Svc(db).ExportToFmlFile(db.Ctx, new[] { R1.ToString() });
 
@@ -184,6 +190,10 @@ namespace KDSService.Tests
                 var layout = File.ReadAllText(Temp(files[0]));
                 Assert.Contains("<SheetName>BS</SheetName>", layout);
                 Assert.Contains("<Formula>B1+B2</Formula>", layout);
+                var tag = (string)XDocument.Parse(layout).Root.Element("Settings").Element("Tag");
+                var workBook = (WorkBookExtProperty)new BinaryFormatter().Deserialize(new MemoryStream(Convert.FromBase64String(tag)));
+                Assert.Equal(new[] { "V1:Rule1:B3=300:1:2:1", "V2:Rule2:B1>0:2:1:1" }, workBook.RptVerificationCollection.Select(v => $"{v.Code}:{v.Name}:{v.Formula}:{v.CONTROLNODE}:{v.CONTROLSTRENGTH}:{v.SheetIndex}"));
+                Assert.Contains("<Orientation>Landscape</Orientation>", Assert.Single(workBook.RptPrintInfo, p => p.Key == 1).Value);
                 Assert.Equal(".pdf", Path.GetExtension(files[1]));
                 var pdf = File.ReadAllText(Temp(files[1]));
                 Assert.StartsWith("%PDF", pdf);
@@ -342,7 +352,7 @@ namespace KDSService.Tests
             }
         }
 
-        private static string Rtf(string text) => "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Arial;}}\\f0\\fs24\\b " + text + "\\b0}";
+        private static string Rtf(string font, string text) => "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 " + font + ";}}\\f0\\fs24\\b " + text + "\\b0}";
 
         private static string Part(string left, string center, string right)
         {
@@ -350,25 +360,38 @@ namespace KDSService.Tests
             return Convert.ToBase64String(new KDZipLib().Zip(Encoding.Unicode.GetBytes(xml)));
         }
 
-        /// <summary>A stored RTF header and footer of the sheet become the print codes of the exported sheet (written as the Excel header and footer).</summary>
+        /// <summary>Stores for the sheet a print setting with an RTF header and footer in the font (the footer's right part blank), and the other settings given.</summary>
+        private static void Print(TestDb db, Guid sheet, string font, string settings = "")
+        {
+            var print = $"<KDPrintInfo><Header>{Part(Rtf(font, "Left"), Rtf(font, "Page &p of &pc"), Rtf(font, "A/B"))}</Header><Footer>{Part(Rtf(font, "x"), Rtf(font, "y"), Rtf(font, ""))}</Footer>{settings}</KDPrintInfo>";
+            DBUtils.Execute(db.Ctx, "INSERT INTO T_BAS_USERPARAMETER (FID,FUSERID,FKEY,FPARAMETEROBJID,FPARAMETERS) VALUES (@S,100001,'KDS_PrintInfo',@S,@P)", new List<SqlParam>
+            {
+                new SqlParam("@S", KDDbType.String, sheet.ToString()), new SqlParam("@P", KDDbType.String, print),
+            });
+        }
+
+        /// <summary>Stored RTF headers and footers of two reports exported in one call become the print codes of each exported sheet (written as the Excel header and footer), in each RTF's font; a blank part does not stop the next report.</summary>
         [Fact]
         public void StoredHeaderAndFooterBecomePrintCodesOfTheExportedSheet()
         {
             using (var db = NewDb())
             {
                 Report(db, R1, "R01", S1);
-                var print = $"<KDPrintInfo><Header>{Part(Rtf("Left"), Rtf("Page &p of &pc"), Rtf("A/B"))}</Header><Footer>{Part(Rtf("x"), Rtf("y"), Rtf("z"))}</Footer></KDPrintInfo>";
-                DBUtils.Execute(db.Ctx, "INSERT INTO T_BAS_USERPARAMETER (FID,FUSERID,FKEY,FPARAMETEROBJID,FPARAMETERS) VALUES ('p1',100001,'KDS_PrintInfo',@S,@P)", new List<SqlParam>
+                Report(db, R2, "R02", S2);
+                Print(db, S1, "DejaVu Serif");
+                Print(db, S2, "Nimbus Sans");
+                db.Seed("INSERT INTO T_CR_SYSPARAMETER (FID,FKEY,FVALUE) VALUES (1,'FBatchExportRptCount','1')");
+
+                var files = Svc(db).ExportRpt(db.Ctx, new[] { R1.ToString(), R2.ToString() }, KDSEnums.RptExportType.Excel, "xls");
+
+                Assert.Equal(2, files.Count);
+                var fonts = new[] { "DejaVu Serif", "Nimbus Sans" };
+                for (int i = 0; i < files.Count; i++)
                 {
-                    new SqlParam("@S", KDDbType.String, S1.ToString()), new SqlParam("@P", KDDbType.String, print),
-                });
-
-                var sheet = Book(Assert.Single(Svc(db).ExportRpt(db.Ctx, new[] { R1.ToString() }, KDSEnums.RptExportType.Excel, "xls"))).GetSheet("BS");
-
-                var parts = new[] { sheet.Header.Left, sheet.Header.Center, sheet.Header.Right, sheet.Footer.Left, sheet.Footer.Center, sheet.Footer.Right };
-                var font = parts[0].Substring(0, parts[0].Length - "Left".Length);
-                Assert.Matches("^&\"[^\"]+\"&[0-9]+$", font);
-                Assert.Equal(new[] { "Left", "Page &P of &N", "A/B", "x", "y", "z" }.Select(t => font + t), parts);
+                    var sheet = Book(files[i]).GetSheet("BS");
+                    Assert.Equal(new[] { "Left", "Page &P of &N", "A/B", "x", "y" }.Select(t => $"&\"{fonts[i]}\"&12&B{t}"),
+                        new[] { sheet.Header.Left, sheet.Header.Center, sheet.Header.Right, sheet.Footer.Left, sheet.Footer.Center });
+                }
             }
         }
     }

@@ -169,10 +169,10 @@ namespace Kingdee.BOS.KDSReportEntity.Entity
             workBookExtProperty = property;
         }
 
-        /// <summary>The workbook of the report's sheets, as the spreadsheet holds them.</summary>
+        /// <summary>The workbook of the report's sheets, as the spreadsheet holds them; its tag is the workbook's extra property.</summary>
         public FpSpread TurnToSpread()
         {
-            var spread = new FpSpread();
+            var spread = new FpSpread { Tag = workBookExtProperty };
             var zip = new KDZipLib();
             foreach (var sheet in Sheets)
             {

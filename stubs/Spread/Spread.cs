@@ -19,6 +19,7 @@ namespace FarPoint.Win.Spread
     {
         public SheetViewCollection Sheets { get; } = new SheetViewCollection();
         public Font Font { get; set; }
+        public object Tag { get; set; }
 
         public SheetView ActiveSheet
         {
@@ -576,12 +577,7 @@ namespace FarPoint.Win.Spread.Model
                         new XElement("RowCount", sheet.RowCount), new XElement("ColumnCount", sheet.ColumnCount))));
                 if (sheet.Tag != null)
                 {
-                    // The sheet's tag object is kept in its serialized form.
-                    using (var buffer = new MemoryStream())
-                    {
-                        new BinaryFormatter().Serialize(buffer, sheet.Tag);
-                        sheetSettings.Add(new XElement("Tag", Convert.ToBase64String(buffer.ToArray())));
-                    }
+                    sheetSettings.Add(TagElement(sheet.Tag));
                 }
                 settings.Add(sheetSettings);
                 var cells = new XElement("Cells");
@@ -612,11 +608,21 @@ namespace FarPoint.Win.Spread.Model
                 index++;
             }
             var doc = new XDocument(new XElement("Spread",
-                new XElement("Settings", settings),
+                new XElement("Settings", spread.Tag == null ? null : TagElement(spread.Tag), settings),
                 new XElement("Styles", new XElement("NamedStyles")),
                 new XElement("Data", data),
                 new XElement("Presentation", presentation)));
             doc.Save(stream);
+        }
+
+        /// <summary>A tag object (the workbook's or a sheet's) in its serialized form.</summary>
+        private static XElement TagElement(object tag)
+        {
+            using (var buffer = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(buffer, tag);
+                return new XElement("Tag", Convert.ToBase64String(buffer.ToArray()));
+            }
         }
 
         /// <summary>Adds the sheets of the XML to the workbook.</summary>
