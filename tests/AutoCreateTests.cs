@@ -94,7 +94,7 @@ namespace KDSService.Tests
 
                 string computeId = Svc(db).CreateReportWithProgress(db.Ctx, Kds, Param(9511));
 
-                var task = ComputeQueue.Find(computeId);
+                var task = ComputeQueue.Find(db.Ctx, computeId);
                 Assert.Equal(100, task.Progress);
                 Assert.Equal(ComputeStatus.Completed, task.Status);
                 Assert.Equal("IsSuccess=True|||Name=报表自动生成方案方案9511[S9511]第1分录###Message=" + SaveRefused, Assert.Single(task.Logs).Message.Split('\r', '\n')[0]);

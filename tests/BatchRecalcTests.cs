@@ -23,11 +23,11 @@ namespace KDSService.Tests
 
         private static IKDSBatchReportRecalService Svc(TestDb db) => ServiceFactory.GetService<IKDSBatchReportRecalService>(db.Ctx);
 
-        /// <summary>A monthly report of type 1 with one sheet, in the given document status.</summary>
-        private static void Rpt(TestDb db, string id, string number, string status = "A")
+        /// <summary>A monthly report of the type (1 unless given) with one sheet, in the given document status.</summary>
+        private static void Rpt(TestDb db, string id, string number, string status = "A", int type = 1)
         {
             db.Seed($@"INSERT INTO T_KDS_RPT (FRPTID,FNUMBER,FNAME,FRPTTYPE,FACCTSYSTEMID,FORGID,FCURRENCYID,FCYCLEID,FYEAR,FPERIOD,FDOCUMENTSTATUS)
-                VALUES ('{id}','{number}','Rpt {number}',1,9451,9452,9453,4,2024,3,'{status}');
+                VALUES ('{id}','{number}','Rpt {number}',{type},9451,9452,9453,4,2024,3,'{status}');
                 INSERT INTO T_KDS_SHEET (FSHEETID,FRPTID,FINDEX,FSHEETNAME,FSHEETCURRID) VALUES ('{Guid.NewGuid()}','{id}',1,'Sheet1',9453)");
         }
 
@@ -55,7 +55,7 @@ namespace KDSService.Tests
                 thread.Join(TimeSpan.FromSeconds(10));
             }
             Assert.True(finished, "the executor did not end");
-            return ComputeQueue.Find(computeId);
+            return ComputeQueue.Find(db.Ctx, computeId);
         }
 
         [Fact]
@@ -129,22 +129,28 @@ namespace KDSService.Tests
             }
         }
 
+        /// <summary>Two reports of type 1 and one of each other type that has a form of its own, each form's View under network control.</summary>
         [Fact]
         public void BackgroundRunRecalculatesEachQueuedReportAndRecordsTheSaveRefusal()
         {
             using (var db = new TestDb())
             {
                 Currency(db);
-                Rpt(db, R1, "B01");
-                Rpt(db, R2, "B02");
-                db.Seed("INSERT INTO T_BAS_NETWORKCTRL (FID,FMETAOBJECTID,FOPERATIONID,FTYPE,FSTART) VALUES (1,'KDS_Report','View',1,'1')");
-                Svc(db).CreateBatchReportRecal(db.Ctx, new List<string> { R1, R2 });
+                var types = new[] { 1, 1, 3, 10, 11, 12, 13, 18 };
+                var ids = types.Select((type, i) => $"d4100000-0000-0000-0000-00000000{i}{type:D3}").ToList();
+                for (int i = 0; i < types.Length; i++)
+                {
+                    Rpt(db, ids[i], "B" + i, type: types[i]);
+                }
+                var forms = new[] { "KDS_Report", "CR_SingleRpt", "CR_ConsolidatedRpt", "CR_SummaryRpt", "CR_WorkingPaperRpt", "KDS_AMBReport" };
+                db.Seed(string.Join(";", forms.Select((form, i) => $"INSERT INTO T_BAS_NETWORKCTRL (FID,FMETAOBJECTID,FOPERATIONID,FTYPE,FSTART) VALUES ({i},'{form}','View',1,'1')")));
+                Svc(db).CreateBatchReportRecal(db.Ctx, ids);
 
                 var task = Send(db);
 
                 Assert.Equal(ComputeStatus.Completed, task.Status);
                 Assert.Equal(typeof(Kingdee.BOS.App.KDSService.KDSComputerService), task.ExecutorType);
-                foreach (var id in new[] { R1, R2 })
+                foreach (var id in ids)
                 {
                     Assert.Equal(3L, State(db, id));
                     Assert.Contains(SaveRefused, Error(db, id));

@@ -46,6 +46,24 @@ namespace KDSService.Tests
         /// <summary>B1 = item A01 (100), B2 = item A02 (250), B3 = 350 (a plain cell).</summary>
         private static byte[] Balance() => Sheet(0, 1, "Item(A01,BAL)", 100m, 1, 1, "Item(A02,BAL)", 250m, 2, 1, null, 350m);
 
+        /// <summary>Catalogue function FSUM84(year, period): the amounts of A01 and A02.</summary>
+        private static readonly string Fsum = $@"INSERT INTO T_CR_CUSTOMFUNCTION (FID,FNUMBER,FGROUPNUMBER) VALUES (8491,'FSUM84','G1');
+            INSERT INTO T_CR_FUNCTIONPARAM (FID,FSEQ,FPARAMETERID) VALUES (8491,1,3); INSERT INTO T_CR_FUNCTIONPARAM (FID,FSEQ,FPARAMETERID) VALUES (8491,2,4);
+            INSERT INTO T_CR_FUNCTIONDATASETTING (FID,FITEMID,FITEMDATATYPE) VALUES (8491,{ItemA},{Bal}); INSERT INTO T_CR_FUNCTIONDATASETTING (FID,FITEMID,FITEMDATATYPE) VALUES (8491,{ItemB},{Bal});";
+
+        /// <summary>Balance() with formulas given as row, column, formula.</summary>
+        private static byte[] Formulas(params object[] cells)
+        {
+            var sheet = new EKDSheet { FRptContent = Balance() };
+            var model = sheet.GetDefaultDataModel();
+            for (int i = 0; i < cells.Length; i += 3)
+            {
+                model.SetFormula((int)cells[i], (int)cells[i + 1], (string)cells[i + 2]);
+            }
+            sheet.SetDefaultDataModel(model);
+            return sheet.FRptContent;
+        }
+
         private static Guid Report(TestDb db, int rptType, int styleType, params byte[][] sheets) => Report(db, rptType, styleType, 0, Guid.Empty, sheets);
 
         private static Guid Report(TestDb db, int rptType, int styleType, int createStyle, Guid sampleId, params byte[][] sheets)
@@ -95,10 +113,7 @@ namespace KDSService.Tests
         {
             using (var db = NewDb())
             {
-                db.Seed($@"INSERT INTO T_CR_CUSTOMFUNCTION (FID,FNUMBER,FGROUPNUMBER) VALUES (8491,'FSUM84','G1');
-                    INSERT INTO T_CR_FUNCTIONPARAM (FID,FSEQ,FPARAMETERID) VALUES (8491,1,3); INSERT INTO T_CR_FUNCTIONPARAM (FID,FSEQ,FPARAMETERID) VALUES (8491,2,4);
-                    INSERT INTO T_CR_FUNCTIONDATASETTING (FID,FITEMID,FITEMDATATYPE) VALUES (8491,{ItemA},{Bal}); INSERT INTO T_CR_FUNCTIONDATASETTING (FID,FITEMID,FITEMDATATYPE) VALUES (8491,{ItemB},{Bal});
-                    INSERT INTO T_BD_ACCOUNTBOOK (FBOOKID,FNUMBER,FACCTSYSTEMID,FACCOUNTORGID) VALUES (8466,'BK84',{AcctSys},{Org});"
+                db.Seed(Fsum + $@"INSERT INTO T_BD_ACCOUNTBOOK (FBOOKID,FNUMBER,FACCTSYSTEMID,FACCOUNTORGID) VALUES (8466,'BK84',{AcctSys},{Org});"
                     + Data(1, ItemA, 100m) + Data(2, ItemB, 250m) + Data(3, ItemA, 1000m, org: 8499) + Data(4, ItemA, 7m, period: 4));
                 db.Ctx.CurrentOrganizationInfo.ID = Org;
                 var property = new ReportProperty();
@@ -146,31 +161,46 @@ namespace KDSService.Tests
             }
         }
 
-        /// <summary>Any other type, and an EDW template whatever the type asked, recalculates through the report formulas, stamping the begin time; item cells are left to them.</summary>
+        /// <summary>Any other type, and an EDW template whatever the type asked, recalculates through the report formulas, stamping the begin time: formula cells are computed (catalogue functions for the report's organisation, references to the sheet's cells, a formula cell computed before the cell referring to it), item cells are left to them.</summary>
         [Fact]
         public void OtherTypesAndEdwTemplatesRecalculateThroughTheReportFormulas()
         {
             using (var db = NewDb())
             {
-                var id = Report(db, 10, 0, Balance());
-                var edw = Report(db, (int)KDSEnums.enuReportType.FormTemplateEDW, 0, (int)KDSEnums.KDSCreateStyle.EDW, Guid.Empty, Balance());
-                db.Seed(Data(1, ItemA, 40m) + Data(2, ItemA, 40m, rptType: (int)KDSEnums.enuReportType.FormTemplateEDW));
+                var formulas = Formulas(0, 2, "B4/(2*B1-100)", 3, 1, "FSUM84(2024,3)+B3-1");
+                var id = Report(db, 10, 0, formulas);
+                var edw = Report(db, (int)KDSEnums.enuReportType.FormTemplateEDW, 0, (int)KDSEnums.KDSCreateStyle.EDW, Guid.Empty, formulas);
+                db.Seed(Fsum + Data(1, ItemA, 40m) + Data(2, ItemB, 40m, rptType: (int)KDSEnums.enuReportType.FormTemplateEDW) + Data(3, ItemA, 900m, org: 8499));
                 var report = ServiceFactory.GetKDSReportInfoService(db.Ctx).GetReportDetail(db.Ctx, Kds(), id, true);
                 CallContext.FreeNamedDataSlot("RecalculateReportBeginTime");
 
                 var sheet = Svc(db).RecalculateSheet(db.Ctx, Kds(), KDSRecalcType.Formula_BOS, report, 0);
                 Assert.True(sheet.SheetRecalulateResult.Scucess);
-                Assert.Equal(100m, Cell(sheet, 0, 1));
+                Assert.Equal(new[] { 100m, 429m, 4.29m }, new[] { Cell(sheet, 0, 1), Cell(sheet, 3, 1), Cell(sheet, 0, 2) });
                 Assert.IsType<DateTime>(CallContext.GetData("RecalculateReportBeginTime"));
 
                 var fy = Svc(db).RecalculateReport(db.Ctx, Kds(), KDSRecalcType.FY, id.ToString());
                 Assert.True(fy.Sheets[0].SheetRecalulateResult.Scucess);
-                Assert.Equal(100m, Cell(fy.Sheets[0], 0, 1));
+                Assert.Equal(429m, Cell(fy.Sheets[0], 3, 1));
 
                 var forced = Svc(db).RecalculateReport(db.Ctx, Kds(), KDSRecalcType.Formula_KDS, edw.ToString());
                 Assert.True(forced.Sheets[0].SheetRecalulateResult.Scucess);
-                Assert.Equal(100m, Cell(forced.Sheets[0], 0, 1));
+                Assert.Equal(new[] { 100m, 429m }, new[] { Cell(forced.Sheets[0], 0, 1), Cell(forced.Sheets[0], 3, 1) });
                 Assert.Equal(100m, Cell(Svc(db).RecalculateSheet(db.Ctx, Kds(), KDSRecalcType.Formula_KDS, edw.ToString(), 0), 0, 1));
+            }
+        }
+
+        /// <summary>A formula cell without a value holds the error text: a division by zero, a function the catalogue lacks, a cell referring to itself or to a text.</summary>
+        [Fact]
+        public void FormulaCellsWithoutAValueHoldTheErrorText()
+        {
+            using (var db = NewDb())
+            {
+                var id = Report(db, 10, 0, Formulas(3, 1, "B1/(B2-250)", 3, 2, "NOSUCH84(1)+1", 4, 1, "B3+B5", 4, 2, "C4+1"));
+
+                var model = Svc(db).RecalculateSheet(db.Ctx, Kds(), KDSRecalcType.Formula_BOS, id.ToString(), 0).GetDefaultDataModel();
+
+                Assert.Equal(new object[] { "#DIV/0!", "#NAME?", "#VALUE!", "#VALUE!" }, new[] { model.GetValue(3, 1), model.GetValue(3, 2), model.GetValue(4, 1), model.GetValue(4, 2) });
             }
         }
 
@@ -192,13 +222,13 @@ namespace KDSService.Tests
             }
         }
 
-        /// <summary>Sheet and report recalculations submitted as compute tasks give back the finished sheets by compute id; unknown ids are left out.</summary>
+        /// <summary>Sheet and report recalculations submitted as compute tasks are kept in the task table and give back the finished sheets by compute id; unknown ids are left out.</summary>
         [Fact]
         public void ComputeTasksGiveBackTheRecalculatedSheets()
         {
             using (var db = NewDb())
             {
-                var id = Report(db, 10, 0, Balance(), Sheet(0, 0, "Item(A03,BAL)", 0m));
+                var id = Report(db, 10, 0, Formulas(3, 1, "B3*2"), Sheet(0, 0, "Item(A03,BAL)", 0m));
                 var report = ServiceFactory.GetKDSReportInfoService(db.Ctx).GetReportDetail(db.Ctx, Kds(), id, true);
 
                 string sheetTask = Svc(db).AddRecalculateSheetComputeTask(db.Ctx, Kds(), report, 1);
@@ -211,6 +241,8 @@ namespace KDSService.Tests
                 Assert.Equal("Sheet1", sheets[sheetTask].FName);
                 Assert.Equal("Sheet0", sheets[reportTasks["Sheet0"]].FName);
                 Assert.True(sheets[sheetTask].SheetRecalulateResult.Scucess);
+                Assert.Equal(700m, Cell(sheets[reportTasks["Sheet0"]], 3, 1));
+                Assert.Equal(3L, db.Scalar<long>("SELECT COUNT(*) FROM T_BAS_COMPUTETASK WHERE FSTATUS=3"));
             }
         }
 

@@ -57,6 +57,11 @@ namespace Kingdee.BOS.Core.Metadata
         private static readonly Dictionary<string, FormDef> forms = new[]
         {
             new FormDef { FormId = "KDS_Report", Name = "报表", Table = "T_KDS_RPT", Pk = "FRPTID" },
+            new FormDef { FormId = "CR_ConsolidatedRpt", Name = "合并报表", Table = "T_KDS_RPT", Pk = "FRPTID" },
+            new FormDef { FormId = "CR_SummaryRpt", Name = "汇总报表", Table = "T_KDS_RPT", Pk = "FRPTID" },
+            new FormDef { FormId = "CR_WorkingPaperRpt", Name = "工作底稿", Table = "T_KDS_RPT", Pk = "FRPTID" },
+            new FormDef { FormId = "CR_SingleRpt", Name = "个别报表", Table = "T_KDS_RPT", Pk = "FRPTID" },
+            new FormDef { FormId = "KDS_AMBReport", Name = "阿米巴报表", Table = "T_KDS_RPT", Pk = "FRPTID" },
             new FormDef { FormId = "Org_AccountSystem", Table = "T_ORG_ACCOUNTSYSTEM", Pk = "FACCTSYSTEMID", LocaleColumns = new[] { "FNAME" } },
             new FormDef { FormId = "ORG_Organizations", Table = "T_ORG_ORGANIZATIONS", Pk = "FORGID", LocaleColumns = new[] { "FNAME" } },
             new FormDef { FormId = "BD_ProfitCenter", Table = "T_BD_PROFITCENTER", Pk = "FPROFITCENTERID", LocaleColumns = new[] { "FNAME" } },

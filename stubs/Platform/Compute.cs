@@ -1,9 +1,13 @@
 // Stand-in for the platform's compute queue (background tasks): a submitted task's executor runs
-// at once, in process, and the task keeps its status, progress and logs for the caller to read.
+// at once, in process, and the task (status, progress, logs and the properties its executor leaves)
+// is kept in T_BAS_COMPUTETASK, where later calls find it.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using Kingdee.BOS.App.Data;
 using Kingdee.BOS.Computing;
+using Newtonsoft.Json;
 
 namespace Kingdee.BOS.Computing
 {
@@ -70,16 +74,19 @@ namespace Kingdee.BOS.Computing
         void Execute(ComputeContext ctx);
     }
 
-    /// <summary>The queue: runs each submitted task's executor and keeps the task by its id.</summary>
+    /// <summary>The queue: runs each submitted task's executor and keeps the task in T_BAS_COMPUTETASK, its logs and left properties as JSON.</summary>
     public static class ComputeQueue
     {
-        private static readonly ConcurrentDictionary<string, ComputeTask> tasks = new ConcurrentDictionary<string, ComputeTask>();
+        private static readonly JsonSerializerSettings json = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
 
-        public static void Run(ComputeTask task)
+        public static void Run(Context ctx, ComputeTask task)
         {
             task.ComputeId = Guid.NewGuid().ToString("N");
-            tasks[task.ComputeId] = task;
             task.Status = ComputeStatus.Running;
+            DBUtils.Execute(ctx, "INSERT INTO T_BAS_COMPUTETASK (FCOMPUTEID,FTITLE,FORIGINATORID,FEXECUTORTYPE,FSTATUS) VALUES (@ID,@T,@O,@E,@S)",
+                new SqlParam("@ID", KDDbType.String, task.ComputeId), new SqlParam("@T", KDDbType.String, task.Title), new SqlParam("@O", KDDbType.Int64, task.OriginatorId),
+                new SqlParam("@E", KDDbType.String, task.ExecutorType.AssemblyQualifiedName), new SqlParam("@S", KDDbType.Int32, (int)task.Status));
+            var given = new HashSet<string>(task.Properties.Keys);
             try
             {
                 ((IComputeTaskExecutor)Activator.CreateInstance(task.ExecutorType)).Execute(new ComputeContext { Task = task });
@@ -93,12 +100,30 @@ namespace Kingdee.BOS.Computing
                 task.Status = ComputeStatus.Failed;
                 task.Logs.Add(new ComputeLog(e.Message));
             }
+            DBUtils.Execute(ctx, "UPDATE T_BAS_COMPUTETASK SET FSTATUS=@S,FPROGRESS=@P,FLOGS=@L,FPROPERTIES=@R WHERE FCOMPUTEID=@ID",
+                new SqlParam("@S", KDDbType.Int32, (int)task.Status), new SqlParam("@P", KDDbType.Int32, task.Progress),
+                new SqlParam("@L", KDDbType.String, JsonConvert.SerializeObject(task.Logs.Select(l => l.Message))),
+                new SqlParam("@R", KDDbType.String, JsonConvert.SerializeObject(task.Properties.Where(p => !given.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value), json)),
+                new SqlParam("@ID", KDDbType.String, task.ComputeId));
         }
 
-        public static ComputeTask Find(string computeId)
+        /// <summary>The kept task, or null.</summary>
+        public static ComputeTask Find(Context ctx, string computeId)
         {
-            ComputeTask task;
-            return tasks.TryGetValue(computeId, out task) ? task : null;
+            var row = DBUtils.ExecuteDynamicObject(ctx, "SELECT FTITLE,FORIGINATORID,FEXECUTORTYPE,FSTATUS,FPROGRESS,FLOGS,FPROPERTIES FROM T_BAS_COMPUTETASK WHERE FCOMPUTEID=@ID",
+                null, null, CommandType.Text, new SqlParam("@ID", KDDbType.String, computeId)).FirstOrDefault();
+            if (row == null)
+            {
+                return null;
+            }
+            var task = new ComputeTask
+            {
+                ComputeId = computeId, Title = Convert.ToString(row["FTITLE"]), OriginatorId = Convert.ToInt64(row["FORIGINATORID"]), ExecutorType = Type.GetType(Convert.ToString(row["FEXECUTORTYPE"])),
+                Status = (ComputeStatus)Convert.ToInt32(row["FSTATUS"]), Progress = Convert.ToInt32(row["FPROGRESS"]),
+                Properties = JsonConvert.DeserializeObject<Dictionary<string, object>>(Convert.ToString(row["FPROPERTIES"]), json) ?? new Dictionary<string, object>(),
+            };
+            task.Logs.AddRange((JsonConvert.DeserializeObject<List<string>>(Convert.ToString(row["FLOGS"])) ?? new List<string>()).Select(m => new ComputeLog(m)));
+            return task;
         }
     }
 }
@@ -128,12 +153,12 @@ namespace Kingdee.BOS.App.Core
     {
         public void SubmitTask(Context ctx, ComputeTask task)
         {
-            ComputeQueue.Run(task);
+            ComputeQueue.Run(ctx, task);
         }
 
         public void SubmitTask(Context ctx, BackAppTask task)
         {
-            ComputeQueue.Run(task);
+            ComputeQueue.Run(ctx, task);
         }
     }
 }

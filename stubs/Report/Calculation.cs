@@ -1,8 +1,9 @@
 // Stand-in for the report module's calculation engine and function catalogue (another assembly of
 // the report module). The engine is a plain stand-in: item formulas take the stored item amounts,
-// other recalculations hand the report back with its result set, verification compares the rules'
-// two sides, expression sets (CalculateExpressions) are evaluated with their function calls taken
-// from the function catalogue; asynchronous recalculations go through the compute queue stand-in.
+// other recalculations compute each formula cell of the sheet as expression sets
+// (CalculateExpressions) are evaluated, with their function calls taken from the function catalogue
+// and cell references (A1) read from the sheet; verification compares the rules' two sides;
+// asynchronous recalculations go through the compute queue stand-in.
 // The catalogue is a small replacement over the custom-function tables.
 using System;
 using System.Collections.Generic;
@@ -79,9 +80,37 @@ namespace Kingdee.BOS.App.KDSCaculateService
             return report;
         }
 
+        /// <summary>Each formula cell of the sheet takes its value as CalculateExpressions gives it, a cell reference (A1) standing for that cell's value.</summary>
         public EKDSheet RecalculateSheet(Context ctx, KDSContext kdsContext, EKDReport report, int sheetIndex)
         {
             var sheet = report.Sheets[sheetIndex];
+            var model = sheet.GetDefaultDataModel();
+            var view = model.Sheet;
+            var formulas = view.UsedCells.Where(c => !string.IsNullOrEmpty(c.Value.Formula)).ToDictionary(c => c.Key, c => c.Value);
+            var done = new Dictionary<Tuple<int, int>, object>();
+            Func<Tuple<int, int>, object> compute = null;
+            Func<string, decimal> reference = address =>
+            {
+                var m = Regex.Match(address.ToUpperInvariant(), @"^([A-Z]+)(\d+)$");
+                var key = Tuple.Create(int.Parse(m.Groups[2].Value) - 1, m.Groups[1].Value.Aggregate(0, (n, c) => n * 26 + c - 'A' + 1) - 1);
+                return Convert.ToDecimal(formulas.ContainsKey(key) ? compute(key) : view.GetValue(key.Item1, key.Item2) ?? 0m, CultureInfo.InvariantCulture);
+            };
+            var property = report.GetReportProperty();
+            compute = key =>
+            {
+                object value;
+                if (!done.TryGetValue(key, out value))
+                {
+                    done[key] = "#VALUE!"; // what a cell referring back to itself finds
+                    done[key] = value = Value(() => Calculate(ctx, new Expression(formulas[key].Formula).ParsedExpression, reference, property));
+                }
+                return value;
+            };
+            foreach (var key in formulas.Keys)
+            {
+                formulas[key].Value = compute(key);
+            }
+            sheet.SetDefaultDataModel(model);
             sheet.SheetRecalulateResult = new EKDSheetRecalulateResult { Scucess = true, ResultMessage = string.Empty };
             return sheet;
         }
@@ -117,7 +146,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             task.Properties["Report"] = report;
             task.Properties["SheetIndex"] = sheetIndex;
             task.Properties["KDSContext"] = kdsContext;
-            ComputeQueue.Run(task);
+            ComputeQueue.Run(ctx, task);
             return task.ComputeId;
         }
 
@@ -138,7 +167,7 @@ namespace Kingdee.BOS.App.KDSCaculateService
             var sheets = new Dictionary<string, EKDSheet>();
             foreach (var id in computeIds)
             {
-                var task = ComputeQueue.Find(id);
+                var task = ComputeQueue.Find(ctx, id);
                 object sheet;
                 if (task != null && task.Status == ComputeStatus.Completed && task.Properties.TryGetValue("Result", out sheet))
                 {
@@ -200,46 +229,47 @@ namespace Kingdee.BOS.App.KDSCaculateService
         /// </summary>
         public IDictionary<string, object> CalculateExpressions(CalculateAppContext cac, IDictionary<string, BaseExpression> expressions, object option1, object option2, object option3, bool option4)
         {
-            var values = new Dictionary<string, object>();
-            foreach (var expression in expressions)
-            {
-                try
-                {
-                    values[expression.Key] = Calculate(cac.Context, expression.Value);
-                }
-                catch (DivideByZeroException)
-                {
-                    values[expression.Key] = "#DIV/0!";
-                }
-                catch (MissingMemberException)
-                {
-                    values[expression.Key] = "#NAME?";
-                }
-                catch (Exception)
-                {
-                    values[expression.Key] = "#VALUE!";
-                }
-            }
-            return values;
+            return expressions.ToDictionary(e => e.Key, e => Value(() => Calculate(cac.Context, e.Value, null, null)));
         }
 
-        private static decimal Calculate(Context ctx, BaseExpression expression)
+        private static object Value(Func<decimal> calculate)
+        {
+            try
+            {
+                return calculate();
+            }
+            catch (DivideByZeroException)
+            {
+                return "#DIV/0!";
+            }
+            catch (MissingMemberException)
+            {
+                return "#NAME?";
+            }
+            catch (Exception)
+            {
+                return "#VALUE!";
+            }
+        }
+
+        /// <summary>With cells given, a word such as B3 is the value of that cell; with a report property, functions are evaluated for that report.</summary>
+        private static decimal Calculate(Context ctx, BaseExpression expression, Func<string, decimal> cells, ReportProperty property)
         {
             var value = expression as ValueExpression;
             if (value != null)
             {
-                return decimal.Parse(value.Text.Trim('"'), NumberStyles.Number, CultureInfo.InvariantCulture);
+                return IsCell(value, cells) ? cells(value.Text) : decimal.Parse(value.Text.Trim('"'), NumberStyles.Number, CultureInfo.InvariantCulture);
             }
             var call = expression as FunctionExpression;
             if (call != null)
             {
-                return CallFunction(ctx, call);
+                return CallFunction(ctx, call, cells, property);
             }
             var operation = (OperationExpression)expression;
-            decimal result = Calculate(ctx, operation.Expressions[0]);
+            decimal result = Calculate(ctx, operation.Expressions[0], cells, property);
             for (int i = 0; i < operation.Operators.Count; i++)
             {
-                decimal right = Calculate(ctx, operation.Expressions[i + 1]);
+                decimal right = Calculate(ctx, operation.Expressions[i + 1], cells, property);
                 switch (operation.Operators[i])
                 {
                     case "+": result += right; break;
@@ -252,10 +282,12 @@ namespace Kingdee.BOS.App.KDSCaculateService
         }
 
         /// <summary>A catalogue function on its arguments' texts (constants without quotes, other arguments calculated).</summary>
-        private static decimal CallFunction(Context ctx, FunctionExpression call)
+        private static decimal CallFunction(Context ctx, FunctionExpression call, Func<string, decimal> cells, ReportProperty property)
         {
-            string[] args = call.Expressions.Select(e => e is ValueExpression ? ((ValueExpression)e).Text.Trim('"') : Calculate(ctx, e).ToString(CultureInfo.InvariantCulture)).ToArray();
+            string[] args = call.Expressions.Select(e => e is ValueExpression && !IsCell((ValueExpression)e, cells) ? ((ValueExpression)e).Text.Trim('"')
+                : Calculate(ctx, e, cells, property).ToString(CultureInfo.InvariantCulture)).ToArray();
             var service = new KDSFunctionServiceFactory().GetFunctionService(ctx, call.Name, args);
+            service.ReportProperty = property;
             if (service.FunctionElement == null)
             {
                 throw new MissingMemberException(call.Name);
@@ -272,6 +304,11 @@ namespace Kingdee.BOS.App.KDSCaculateService
                 custom.Validate(args);
             }
             return Convert.ToDecimal(service.GetFunctionValue(ctx, null, args) ?? 0m, CultureInfo.InvariantCulture);
+        }
+
+        private static bool IsCell(ValueExpression value, Func<string, decimal> cells)
+        {
+            return cells != null && value.ExpressionType == ValueExpressionType.Name && Regex.IsMatch(value.Text, @"^[A-Za-z]+\d+$");
         }
 
         private static object CellValue(SheetView view, string column, int row)
