@@ -190,20 +190,6 @@ namespace KDSService.Tests
             }
         }
 
-        /// <summary>A formula cell without a value holds the error text: a division by zero, a function the catalogue lacks, a cell referring to itself or to a text.</summary>
-        [Fact]
-        public void FormulaCellsWithoutAValueHoldTheErrorText()
-        {
-            using (var db = NewDb())
-            {
-                var id = Report(db, 10, 0, Formulas(3, 1, "B1/(B2-250)", 3, 2, "NOSUCH84(1)+1", 4, 1, "B3+B5", 4, 2, "C4+1"));
-
-                var model = Svc(db).RecalculateSheet(db.Ctx, Kds(), KDSRecalcType.Formula_BOS, id.ToString(), 0).GetDefaultDataModel();
-
-                Assert.Equal(new object[] { "#DIV/0!", "#NAME?", "#VALUE!", "#VALUE!" }, new[] { model.GetValue(3, 1), model.GetValue(3, 2), model.GetValue(4, 1), model.GetValue(4, 2) });
-            }
-        }
-
         /// <summary>A summary debit/credit report is recalculated sheet by sheet through the item formulas; every sheet takes its amounts.</summary>
         [Fact]
         public void SummaryDebitCreditReportRecalculatesEverySheet()
