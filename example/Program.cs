@@ -212,6 +212,7 @@ namespace Example
                     refused = e;
                     continue;
                 }
+                AppDomain.CurrentDomain.SetData(".appVPath", "/");
                 HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/call", ""), new HttpResponse(TextWriter.Null));
                 try
                 {
