@@ -873,7 +873,7 @@ namespace Kingdee.BOS.App.KDSService
             {
                 return 0;
             }
-            string sql = "select FENDYEAR from T_KDS_ITEMDATAFILE where FENDYEAR>=@FYEAR";
+            string sql = "select FENDYEAR from T_KDS_ITEMDATAFILE where FENDYEAR>=@FYEAR order by FENDYEAR";
             // The default of 0 is returned when no archive ends at or after the year.
             int startFileYear = DBUtils.ExecuteScalar<int>(ctx, sql, 0,
                new SqlParam("@FYEAR", KDDbType.Int32, startYear));
