@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 using System.Text;
@@ -206,7 +207,7 @@ namespace Kingdee.BOS.App.KDSService
         {
             var result = new StringBuilder();
 
-            foreach (var k in _keywords)
+            foreach (var k in _keywords.OrderByDescending(p => p.Key.Length))
             {
                 if (result.Length > 0)
                 {
