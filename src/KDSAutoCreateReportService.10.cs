@@ -461,9 +461,9 @@ namespace Kingdee.BOS.App.KDSService
 				// resolve bug:228831
 				parames.IncludeUnPostVch = detail.IncludeNotPostVch;
 				parames.IncludeUnAuditBill = detail.IncludeNotAudit;
-				var dctRptDateKey = string.Format("{0}_{1}_{2}", report.FAcctPolicyId, (int)report.FCycleID, report.FYear);
+				var dctRptDateKey = string.Format("{0}_{1}_{2}_{3}", report.FAcctPolicyId, (int)report.FCycleID, report.FYear, report.FPeriod);
 				Tuple<DateTime, DateTime> tempDate;
-				// Dates are looked up once per policy, cycle and year key and reused by later
+				// Dates are looked up once per policy, cycle, year and period key and reused by later
 				// entries in the same run.
 				if (!dctRptDate.TryGetValue(dctRptDateKey, out tempDate))
 				{
