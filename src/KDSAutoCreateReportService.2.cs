@@ -184,9 +184,8 @@ namespace Kingdee.BOS.App.KDSService
                     StringBuilder builder = new StringBuilder();
                     for (int row = startRowIndex; row < startRowIndex + realDimensionCount; row++)
                     {
-                        // Calls GetValue(col, row), with the column as the first argument. This is
-                        // the reverse of the (row, col) order used elsewhere in this file.
-                        builder.AppendFormat("{0}_", Convert.ToString(workSheet.GetValue(col, row)));
+                        // Calls GetValue(row, col), the same order used elsewhere in this file.
+                        builder.AppendFormat("{0}_", Convert.ToString(workSheet.GetValue(row, col)));
                     }
                     fullKeyList.Add(builder.ToString());
                 }
@@ -334,9 +333,9 @@ namespace Kingdee.BOS.App.KDSService
             #region 内部取数指标
             if (innerItemDic.Count > 0)
             {
-                // Passes startRowIndex + currentColumnIndex as the end row. currentColumnIndex
-                // counts the dimension columns filled, not rows.
-                SetInnerItemFormulaVertical(sheetView, startRowIndex, startColumnIndex, startRowIndex + currentColumnIndex, endColumnIndex, innerItemDic);
+                // Passes the range's end row and the last filled dimension column, so every item
+                // row of the new columns is scanned.
+                SetInnerItemFormulaVertical(sheetView, startRowIndex, startColumnIndex, endRowIndex, startColumnIndex + currentColumnIndex, innerItemDic);
             }
             #endregion
         }
@@ -372,7 +371,7 @@ namespace Kingdee.BOS.App.KDSService
                             // "(ItemNumber," and ",ItemDataTypeNumber," in that text. This is
                             // plain substring matching, so one item number that starts another's
                             // digits only matches when the comma follows.
-                            tag = tag.Substring(0, tag.IndexOf(")$"));
+                            tag = tag.IndexOf(")$") >= 0 ? tag.Substring(0, tag.IndexOf(")$")) : tag;
                             if (tag.Contains(string.Format("({0},", item.ItemNumber)) && tag.Contains(string.Format(",{0},", item.ItemDataTypeNumber)))
                             {
                                 var flexTag = tag.Substring(tag.LastIndexOf(','));
@@ -406,7 +405,7 @@ namespace Kingdee.BOS.App.KDSService
                             var tag = Worksheet.GetTag(rowIndex2, colIndex) as string;
                             if (!string.IsNullOrWhiteSpace(tag) && tag.Contains("Item("))
                             {
-                                tag = tag.Substring(0, tag.IndexOf(")$"));
+                                tag = tag.IndexOf(")$") >= 0 ? tag.Substring(0, tag.IndexOf(")$")) : tag;
                                 if (tag.Contains(string.Format("({0},", strParam[0])) && tag.Contains(string.Format(",{0},", strParam[1])))
                                 {
                                     // Builds an A1-style reference from zero-based indexes, so row
