@@ -343,7 +343,7 @@ namespace Kingdee.BOS.App.KDSService
                                 //添加完后，如果为空就清空合计和项目公式
                                 if (scheme.ExistsSummary)
                                 {
-                                    int sampleItemStartPos = itemInsertPos;
+                                    int sampleItemStartPos = scheme.StartColumnIndex + 1;
                                     int sampleItemEndPos = summaryInsertPos - 1;
                                     if (summaryInHeader)
                                     {
@@ -604,7 +604,7 @@ namespace Kingdee.BOS.App.KDSService
 
                                 sheet.ClearRange(scheme.StartRowIndex, scheme.StartColumnIndex + 1,
                                     scheme.EndRowIndex - scheme.StartRowIndex + 1,
-                                    scheme.EndColumnIndex - scheme.StartColumnIndex + 1, true); //清空
+                                    scheme.EndColumnIndex - scheme.StartColumnIndex, true); //清空
 
                                 int columnInsertPos = scheme.StartColumnIndex + 1;
                                 if (summaryInHeader)
