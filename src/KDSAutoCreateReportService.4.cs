@@ -379,9 +379,9 @@ namespace Kingdee.BOS.App.KDSService
             if (dyCompanyS == null) return dynDimesionDataCol;
             List<string> dycompanys = dyCompanyS.Select(p => Convert.ToString(p["FCOMPANYNUMBER"])).Distinct().ToList();
 
+            Dictionary<string, object> dicDatas = new Dictionary<string, object>();
             foreach (long schemeid in schemeIds)
             {
-                Dictionary<string, object> dicDatas = new Dictionary<string, object>();
                 // Stored scheme data is an XML document. Its Data node holds a JSON array. The
                 // array's shape is detected from its first element: a nested array marks the
                 // non-elimination layout.
@@ -446,6 +446,7 @@ namespace Kingdee.BOS.App.KDSService
                     }
                 }
 
+                if (schemeid != schemeIds.Last()) continue;
                 string colDimId = string.Empty;
                 string colDimNumber = string.Empty;
                 string colDimName = string.Empty;
