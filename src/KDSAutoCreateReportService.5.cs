@@ -402,9 +402,11 @@ namespace Kingdee.BOS.App.KDSService
                 }
 
                 string oldFormula = sbOldFormula.ToString().TrimEnd(',') + ")";
-                // Removes the trailing comma; with a zero-argument function this removes the "("
-                // instead, giving "NAME)".
-                sbNewFormula.Remove(sbNewFormula.Length - 1, 1);
+                // Removes the trailing comma; a zero-argument function keeps its "(" as is.
+                if (sbNewFormula[sbNewFormula.Length - 1] == ',')
+                {
+                    sbNewFormula.Remove(sbNewFormula.Length - 1, 1);
+                }
                 sbNewFormula.Append(")");
 
                 // String.Replace changes every occurrence of the rebuilt call, so identical calls
