@@ -265,16 +265,15 @@ namespace Kingdee.BOS.App.KDSService
                 string from = Convert.ToString(dyobj["FUSEREMAIL"]);
                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(from))
                 {
-                    // This is a return, not a continue: the first contact row with a blank sender
-                    // address or a blank recipient ends the whole method. The logs gathered so far
-                    // are not saved, and the remaining contacts are not mailed.
-                    return;
+                    // A contact row with a blank sender address or a blank recipient is skipped;
+                    // the remaining contacts are still mailed and the gathered logs are saved.
+                    continue;
                 }
 
                 string to = Convert.ToString(dyobj["FEMAIL"]);//可以同时发送给多个人
                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(to))
                 {
-                    return;
+                    continue;
                 }
                 //邮箱服务器
                 string mailserver = Convert.ToString(dyobj["FMAILSERVER"]);
