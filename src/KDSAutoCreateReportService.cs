@@ -84,10 +84,10 @@ namespace Kingdee.BOS.App.KDSService
 			{
 				foreach (KDDynamicDimensionData data in dataGroup)
 				{
-					// columnCount is the dimension count plus the largest extend-property count of
-					// any single dimension data. This is the width of the cells read back from the
+					// columnCount is the dimension count plus the largest total extend-property count
+					// of any single group. This is the width of the cells read back from the
 					// sheet.
-					columnCount = (dimensionCount + data.ExtendPropertyData.Count) > columnCount ? (dimensionCount + data.ExtendPropertyData.Count) : columnCount;
+					columnCount = (dimensionCount + dataGroup.Sum(d => d.ExtendPropertyData.Count)) > columnCount ? (dimensionCount + dataGroup.Sum(d => d.ExtendPropertyData.Count)) : columnCount;
 				}
 			}
 			
@@ -263,7 +263,7 @@ namespace Kingdee.BOS.App.KDSService
 						if (!string.IsNullOrWhiteSpace(tag) && tag.Contains("Item("))
 						{
 							//0|Item($Names,2400,A1,1,1)$Item(Dimension=企业网络?$ProfitCenterLevel4$Name,3041,A1,1,1)|1||F0_1||||2|0|SalesEntryForGross_SK_Origina|6|org_number|false|0|2,A1|
-							tag = tag.Substring(0, tag.IndexOf(")$"));
+							tag = tag.IndexOf(")$") >= 0 ? tag.Substring(0, tag.IndexOf(")$")) : tag;
 							if (tag.Contains(string.Format("({0},", reportItem.ItemNumber))
 								&& tag.Contains(string.Format(",{0},", reportItem.ItemDataTypeNumber)))
 							{
@@ -296,7 +296,7 @@ namespace Kingdee.BOS.App.KDSService
 							if (!string.IsNullOrWhiteSpace(tag) && tag.Contains("Item("))
 							{//Item($Names,10550,,TotalNum,3001,^DF12~`10107_1^,1,'2',99,'dbo',23,2,1)
 
-								tag = tag.Substring(0, tag.IndexOf(")$"));
+								tag = tag.IndexOf(")$") >= 0 ? tag.Substring(0, tag.IndexOf(")$")) : tag;
 								if (tag.Contains(string.Format("({0},", result[0]))
 									&& tag.Contains(string.Format(",{0},", result[1])))
 								{
