@@ -176,9 +176,9 @@ namespace Kingdee.BOS.App.KDSService
                 {
                     case enuReportType.SYNTHESIZE:
                         break;
-                    // Only SINGLESAMPLE is handled as a sample here; SINGLESAMPLE_CP falls to
-                    // default and deletes nothing.
+                    // SINGLESAMPLE and SINGLESAMPLE_CP are both handled as samples here.
                     case enuReportType.SINGLESAMPLE:
+                    case enuReportType.SINGLESAMPLE_CP:
                         this.DeleteSingleSample(ctx, kdsConetxt, report.FRptID.ToString());
                         break;
                     case enuReportType.REAL:
