@@ -659,8 +659,7 @@ namespace Kingdee.BOS.App.KDSService
                     }
                 }
 
-                // The extra PDF output is added whenever the parameter is empty or is anything
-                // other than "true".
+                // The extra PDF output is added only when the parameter is exactly "true".
                 if (GetIsTestOutputPdf(ctx))
                 {
                     var extFileInfos = TestOutputPdf(ctx, objRpt);
@@ -693,9 +692,8 @@ namespace Kingdee.BOS.App.KDSService
         {
             var userParameterService = Kingdee.BOS.Contracts.ServiceFactory.GetUserParameterService(ctx);
             var value = userParameterService.Load(ctx, "IsTestOutputPdf", 0, "");
-            // This returns true both when the parameter is missing and whenever it is not exactly
-            // "true".
-            return ObjectUtils.IsNullOrEmptyOrWhiteSpace(value) || value != "true";
+            // This returns true only when the parameter is exactly "true".
+            return !ObjectUtils.IsNullOrEmptyOrWhiteSpace(value) && value == "true";
         }
 
         private void ExportPrintInf(Context ctx, EKDReport report)
@@ -2364,7 +2362,7 @@ namespace Kingdee.BOS.App.KDSService
                                                     var lstItem = scheme.Items;
 
                                                     //清空内容
-                                                    currSheet.ClearRange(scheme.StartRowIndex + 1, scheme.StartColumnIndex, scheme.EndRowIndex - scheme.StartRowIndex + 1, scheme.EndColumnIndex - scheme.StartColumnIndex + 1, false);
+                                                    currSheet.ClearRange(scheme.StartRowIndex + 1, scheme.StartColumnIndex, scheme.EndRowIndex - scheme.StartRowIndex, scheme.EndColumnIndex - scheme.StartColumnIndex + 1, false);
                                                     ResetLockedRange(currSheet, scheme.StartRowIndex, scheme.StartColumnIndex, scheme.EndRowIndex, scheme.EndColumnIndex);
                                                     //计算当前数据共有多少行数据
                                                     int currentRptContentRows = dimensionDataList.Count + scheme.TitleCount + (scheme.ExistsSummary ? 1 : 0);
@@ -2927,7 +2925,7 @@ namespace Kingdee.BOS.App.KDSService
 
                     // Each dimension after the first also moves over by the extra property columns
                     // written after the previous one.
-                    var currentCol = startColumnIndex + dimension.DimensionItem.ColumnRelativePosition + colPosition++;
+                    var currentCol = startColumnIndex + colPosition++;
                     worksheet.SetTag(currentRow, currentCol, dimensionDataJson.ToJSONString());
                     worksheet.SetValue(currentRow, currentCol, dimension.Name);
 
@@ -2956,8 +2954,11 @@ namespace Kingdee.BOS.App.KDSService
                 {
                     if (isUseCustomFunction)
                     {
+                        var activeSheet = reportCtl.ActiveSheet;
+                        reportCtl.ActiveSheet = worksheet;
                         this.TryFillCustomFormula(ctx, currentRow, currentCol2, dynRptItem, reportCtl, dimensionDataGroup, reportType, 
                             profitCenterId, orgId, customFormulaInfos, allCustomFuncs);
+                        reportCtl.ActiveSheet = activeSheet;
                     }
                     else
                     {
@@ -3144,8 +3145,11 @@ namespace Kingdee.BOS.App.KDSService
             rptEntity.FRptType = rptType;
             rptEntity.FAcctPolicyId = inputRptProperty.AcctPolicyID;
             var calendar = Kingdee.BOS.App.KDSService.Calendar.RptCalendar.CreateInstance(ctx, inputRptProperty.AcctPolicyID, (int)rptEntity.FCycleID);
-            var yq = calendar.GetDateByYearAndPeriod(inputRptProperty.Year, inputRptProperty.Period);
-            rptEntity.FDay = yq.Item2;
+            if (calendar != null)
+            {
+                var yq = calendar.GetDateByYearAndPeriod(inputRptProperty.Year, inputRptProperty.Period);
+                rptEntity.FDay = yq.Item2;
+            }
             rptEntity.FYear = inputRptProperty.Year;
             rptEntity.FPeriod = inputRptProperty.Period;
             rptEntity.FCurrencyID = inputRptProperty.CurrencyID;

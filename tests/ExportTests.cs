@@ -170,7 +170,7 @@ namespace KDSService.Tests
                 Assert.Contains(entries, e => e.Contains("_R02_"));
             }
         }
-        /// <summary>The layout file holds the sheets' XML and, in the workbook's tag, the report's rules and print settings; each filled sheet is printed to a PDF beside it, unless IsTestOutputPdf is "true"; several reports give one zip.</summary>
+        /// <summary>The layout file holds the sheets' XML and, in the workbook's tag, the report's rules and print settings; each filled sheet is printed to a PDF beside it only when IsTestOutputPdf is "true"; several reports give one zip.</summary>
         [Fact]
         public void FmlExportWritesTheLayoutAndItsSheetPdfs()
         {
@@ -181,6 +181,9 @@ namespace KDSService.Tests
                 db.Seed($@"INSERT INTO T_KDS_RPTVERIFYFUNC (FID,FRPTID,FSHEETID,FCODE,FNAME,FFORMULA,FMESSAGE,FCONTROLNODE,FCONTROLSTRENGTH) VALUES (1,'{R1}','{S1}','V1','Rule1','B3=300','off','1','2');
                     INSERT INTO T_KDS_RPTVERIFYFUNC (FID,FRPTID,FSHEETID,FCODE,FNAME,FFORMULA,FMESSAGE,FCONTROLNODE,FCONTROLSTRENGTH) VALUES (2,'{R1}','{S1}','V2','Rule2','B1>0','low','2','1');");
                 Print(db, S1, "DejaVu Serif", "<Orientation>Landscape</Orientation>");
+
+                Assert.Equal(".fml", Path.GetExtension(Assert.Single(Svc(db).ExportToFmlFile(db.Ctx, new[] { R1.ToString() }))));
+                db.Seed("INSERT INTO T_BAS_USERPARAMETER (FID,FUSERID,FKEY,FPARAMETEROBJID,FPARAMETERS) VALUES ('u1',0,'','IsTestOutputPdf','true')");
 
                 var files = Svc(db).ExportToFmlFile(db.Ctx, new[] { R1.ToString() });
 
@@ -201,9 +204,6 @@ namespace KDSService.Tests
                 Assert.Contains("(R1C2: 100) Tj", pdf);
 
                 Assert.Equal(4, ZipEntries(Assert.Single(Svc(db).ExportToFmlFile(db.Ctx, new[] { R1.ToString(), R2.ToString() }))).Count);
-
-                db.Seed("INSERT INTO T_BAS_USERPARAMETER (FID,FUSERID,FKEY,FPARAMETEROBJID,FPARAMETERS) VALUES ('u1',0,'','IsTestOutputPdf','true')");
-                Assert.Equal(".fml", Path.GetExtension(Assert.Single(Svc(db).ExportToFmlFile(db.Ctx, new[] { R1.ToString() }))));
             }
         }
 

@@ -21,9 +21,13 @@ namespace FarPoint.Win.Spread
         public Font Font { get; set; }
         public object Tag { get; set; }
 
+        private SheetView activeSheet;
+
+        /// <summary>The sheet set last, else the first sheet.</summary>
         public SheetView ActiveSheet
         {
-            get { return Sheets.Count > 0 ? Sheets[0] : null; }
+            get { return activeSheet ?? (Sheets.Count > 0 ? Sheets[0] : null); }
+            set { activeSheet = value; }
         }
 
         /// <summary>Writes the workbook as an Excel file (xls, or xlsx with UseOOXMLFormat).</summary>
