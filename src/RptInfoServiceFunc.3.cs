@@ -474,7 +474,7 @@ namespace Kingdee.BOS.App.KDSService
                 // columns and the earlier cell (Value) in the Curr columns. The cell point is a
                 // column letter plus a 1-based row, e.g. row 4, column 2 gives ConvertFrom26(2)
                 // followed by "5".
-                row.ItemArray = new object[] { dup.Value.Item1, Tools.ConvertFrom26(dup.Value.Item3) + (dup.Value.Item2 + 1).ToString(), "", "", "", dup.Key.Item1, Tools.ConvertFrom26(dup.Key.Item3) + (dup.Key.Item2 + 1).ToString() };
+                row.ItemArray = new object[] { dup.Value.Item1, Tools.ConvertFrom26(dup.Value.Item3) + (dup.Value.Item2 + 1).ToString(), "", "", "", dup.Key.Item1 == dup.Value.Item1 ? string.Empty : dup.Key.Item1, Tools.ConvertFrom26(dup.Key.Item3) + (dup.Key.Item2 + 1).ToString() };
                 formulaDuplicate.Rows.Add(row);
             }
 
@@ -588,15 +588,15 @@ namespace Kingdee.BOS.App.KDSService
                                 {
                                     // 之前的位置
                                     Tuple<string, int, int> preCellPoint = formulaText[formula];
-                                    // 同一Sheet中的重复公式，当前位置的SheetName记为空字符串
+                                    // 同一Sheet中的重复公式，输出时当前位置的SheetName记为空字符串
                                     if (currCellPoint.Item1 == preCellPoint.Item1)
                                     {
-                                        // A repeat within one sheet is keyed with an empty sheet
-                                        // name, so CheckItemFormula writes an empty ShareSheetName
+                                        // A repeat within one sheet keeps its sheet name in the
+                                        // key; CheckItemFormula writes an empty ShareSheetName
                                         // for it. Only the first cell holding a formula is stored
                                         // in formulaText, so every later repeat points back to
                                         // that first cell, not to the previous repeat.
-                                        duplicateItemFormula.Add(new Tuple<string, int, int>(string.Empty, row, column), preCellPoint);
+                                        duplicateItemFormula.Add(currCellPoint, preCellPoint);
                                     }
                                     else
                                     {
