@@ -453,9 +453,9 @@ namespace Kingdee.BOS.App.KDSService
             string strKey = string.Empty;
             foreach (DataRow dr in dtData.Rows)
             {
-                // Only positive amounts are taken. Zero and negative stored amounts add nothing to
+                // Only nonzero amounts are taken. Zero stored amounts add nothing to
                 // dctItemAmount.
-                if (Convert.ToDecimal(dr["FAmount"]) > 0)
+                if (Convert.ToDecimal(dr["FAmount"]) != 0)
                 {
                     //如果有两个层级维度都被加进合计项明细科目公式中时，这里需要把多个维度取数金额相加
                     strKey = string.Format("{0}:{1}:{2}:{3}:{4}", dr["ItemNumber"], dr["ItemDataTypeNumber"], dr["FYear"], dr["FPeriod"], dr["FRptDimension"]);
