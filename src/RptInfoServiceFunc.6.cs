@@ -40,6 +40,10 @@ namespace Kingdee.BOS.App.KDSService
             // The filter ORs one ItemNumber clause per summary item, so an empty
             // dctItemSumExpression yields an empty filter string; each key is inserted quoted
             // as-is, so a key containing a single quote breaks the filter expression.
+            if (itemQuery.Count == 0)
+            {
+                return;
+            }
             var itemDatas = dtItemData.Select(string.Join(" OR ", itemQuery));
             foreach (var itemData in itemDatas)
             {
@@ -292,7 +296,7 @@ namespace Kingdee.BOS.App.KDSService
                     {
                         //找出按报表维度过滤并且作用域包含于当前作用域中除当前作用域外的数据
                         strSql += $@" 
-                               UNION  
+                               UNION ALL 
                                SELECT TB0.FNumber as ItemNumber,TB1.FNumber as ItemDataTypeNumber,TB1.FAutoGetData as AutoGetData,
                                       T0.FYear as Year,T0.FPeriod as Period,Sum(T0.FAmount)FAmount,T0.FRptDimension as RptDimension
                                FROM {model.CR_RptItemData} T0 
@@ -318,7 +322,7 @@ namespace Kingdee.BOS.App.KDSService
                         parameters.Add(new SqlParam("@FItemFormulaType2", KDDbType.Int32, (int)ItemFormulaTypeEnum.合计表达式));
                     }
 
-                    // UNION removes rows that are identical in both halves, and the outer group
+                    // UNION ALL keeps rows that are identical in both halves, and the outer group
                     // then sums the current scope and child totals per item, data type, year,
                     // period and dimension.
                     strSql = $@"SELECT ItemNumber,ItemDataTypeNumber,AutoGetData,Year,Period,Sum(FAmount)FAmount,RptDimension
