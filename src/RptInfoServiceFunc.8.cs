@@ -244,11 +244,11 @@ namespace Kingdee.BOS.App.KDSService
             // The LEFT JOIN keeps relations that have no name in the user's locale, and FNAME is
             // null for those.
             sql.AppendLine(@" LEFT JOIN T_KDS_RPTITEMRELATION_L KRIRL ON KRIR.FRELATIONID=KRIRL.FRELATIONID");
-            // Because the forbid-status filter sits in the join condition and not in a WHERE
-            // clause, disabled relations still come back, with only their localized name dropped.
+            // The forbid-status filter sits in a WHERE clause and not in the join condition, so
+            // disabled relations are excluded entirely.
             // The LCID is an integer, so formatting it into the SQL keeps the statement
             // well-formed.
-            sql.AppendFormat(@" AND KRIRL.FLOCALEID = {0} AND KRIR.FFORBIDSTATUS = 'A' ", ctx.UserLocale.LCID);
+            sql.AppendFormat(@" AND KRIRL.FLOCALEID = {0} WHERE KRIR.FFORBIDSTATUS = 'A' ", ctx.UserLocale.LCID);
             SqlParam param = new SqlParam("@RPTID", KDDbType.String, rptId.ToString());
             var tmpTable = DBUtils.ExecuteDataSet(ctx, sql.ToString(), param);
 
