@@ -290,7 +290,7 @@ namespace Kingdee.BOS.App.KDSService
                     sheet.FIndex = dr.GetInt32(dr.GetOrdinal("FIndex"));
                     sheet.FCurrencyID = dr.GetInt64(dr.GetOrdinal("FSheetCurrID"));
                     sheet.FCurrUnit = dr.GetInt64(dr.GetOrdinal("FSheetCurrUnit"));
-                    sheet.FCycleID = (KDRptCommon.Enums.KDSEnums.enuCycle)(dr.GetInt32(dr.GetOrdinal("FCycleID")));
+                    sheet.FCycleID = (KDRptCommon.Enums.KDSEnums.enuCycle)(dr.GetInt32(dr.GetOrdinal("FSheetCycleID")));
                     sheet.FYear = dr.GetInt32(dr.GetOrdinal("FSheetYear"));
                     sheet.FPeriod = dr.GetInt32(dr.GetOrdinal("FSheetPeriod"));
                     sheet.FDay = dr.GetDateTime(dr.GetOrdinal("FSheetDay"));
