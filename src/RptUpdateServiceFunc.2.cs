@@ -392,12 +392,20 @@ namespace Kingdee.BOS.App.KDSService
             foreach (var item in reportProfitCenterList)
             {
                 // A replaced report is deleted just before its copy is saved, and only if it still
-                // exists. If Save then fails, the old report is already gone.
-                if (item.Item2 != Guid.Empty && reportInfoService.CheckReportExistsById(ctx, kdsContext, item.Item2))
+                // exists. If Save then fails, the delete is rolled back.
+                Guid reportId;
+                using (KDTransactionScope trans = new KDTransactionScope(TransactionScopeOption.Required))
                 {
-                    Delete(ctx, kdsContext, item.Item2);
+                    if (item.Item2 != Guid.Empty && reportInfoService.CheckReportExistsById(ctx, kdsContext, item.Item2))
+                    {
+                        Delete(ctx, kdsContext, item.Item2);
+                    }
+                    reportId = Save(ctx, kdsContext, item.Item1);
+                    if (reportId != Guid.Empty)
+                    {
+                        trans.Complete();
+                    }
                 }
-                Guid reportId = Save(ctx, kdsContext, item.Item1);
                 if (reportId != Guid.Empty)
                 {
                     lstNewGuid.Add(reportId);
@@ -518,11 +526,19 @@ namespace Kingdee.BOS.App.KDSService
             {
                 // An existing report is replaced by deleting it first and then saving the copy. A
                 // report already deleted since validation is skipped.
-                if (item.Item2 != Guid.Empty && reportInfoService.CheckReportExistsById(ctx, kdsContext, item.Item2))
+                Guid reportId;
+                using (KDTransactionScope trans = new KDTransactionScope(TransactionScopeOption.Required))
                 {
-                    Delete(ctx, kdsContext, item.Item2);
+                    if (item.Item2 != Guid.Empty && reportInfoService.CheckReportExistsById(ctx, kdsContext, item.Item2))
+                    {
+                        Delete(ctx, kdsContext, item.Item2);
+                    }
+                    reportId = Save(ctx, kdsContext, item.Item1);
+                    if (reportId != Guid.Empty)
+                    {
+                        trans.Complete();
+                    }
                 }
-                Guid reportId = Save(ctx, kdsContext, item.Item1);
                 if (reportId != Guid.Empty)
                 {
                     lstNewGuid.Add(reportId);
