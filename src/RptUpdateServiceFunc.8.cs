@@ -265,9 +265,9 @@ namespace Kingdee.BOS.App.KDSService
                 if (!dictRptItemData.TryGetValue(ManualAdjustEntry.RptItemNumber, out group1)
                     || !dictRptItemDataTypeData.TryGetValue(ManualAdjustEntry.RptItemDataTypeNumber, out group2))
                 {
-                    // An unmatched item or data type number stops the whole loop with return, so
-                    // later entries are not added either.
-                    return;
+                    // An unmatched item or data type number skips only this entry; later entries
+                    // are still added.
+                    continue;
                 }
                 dyItem["RptItemID_Id"] = group1.First()["FItemId"];
                 dyItem["ItemDataTypeID_Id"] = group2.First()["FDataTypeID"];
