@@ -45,9 +45,9 @@ namespace Kingdee.BOS.App.KDSService.Schedule.BgService
             {
                 // every month
                 case 1:
-                    // Day must be valid for the current month; for example Day 31 in a 30-day
-                    // month makes the DateTime constructor throw.
-                    executeTime = new DateTime(this.Schedule.ExecuteTime.Year,this.Schedule.ExecuteTime.Month, autoSetting.Day);
+                    // A Day beyond the current month's length, for example Day 31 in a 30-day
+                    // month, is clamped to the last day of the month.
+                    executeTime = new DateTime(this.Schedule.ExecuteTime.Year,this.Schedule.ExecuteTime.Month, Math.Min(autoSetting.Day, DateTime.DaysInMonth(this.Schedule.ExecuteTime.Year, this.Schedule.ExecuteTime.Month)));
                     break;
                 // every day
                 case 2:
