@@ -224,9 +224,11 @@ namespace Kingdee.BOS.App.KDSService.Schedule.BgService
                         break;
                     case ExecuteFrequency.EveryMonth:
                         //从当月指定日开始运算
-                        dayOffset = DBReaderUtils.GetValue<int>(sch, "FDAY") - executeTime.Date.Day;
+                        int monthDay = DBReaderUtils.GetValue<int>(sch, "FDAY");
+                        dayOffset = Math.Min(monthDay, DateTime.DaysInMonth(executeTime.Year, executeTime.Month)) - executeTime.Date.Day;
                         date = executeTime.Date.AddDays(dayOffset);
-                        lastDate = date.AddMonths(-1);
+                        DateTime lastMonth = executeTime.Date.AddMonths(-1);
+                        lastDate = new DateTime(lastMonth.Year, lastMonth.Month, Math.Min(monthDay, DateTime.DaysInMonth(lastMonth.Year, lastMonth.Month)));
                         break;
                     default:
                         date = executeTime.Date;
