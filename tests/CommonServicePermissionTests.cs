@@ -345,6 +345,8 @@ namespace KDSService.Tests
                 Assert.Equal(0, svc.GetItemDataFiledYear(db.Ctx, 2023));
                 Assert.Equal(0, svc.GetItemDataFiledYear(db.Ctx, 0));
                 Assert.Throws<KDBusinessException>(() => svc.GetItemDataFiledYear(db.Ctx, 2019, 2021));
+                db.Seed("DELETE FROM T_KDS_ITEMDATAFILE; INSERT INTO T_KDS_ITEMDATAFILE (FID,FSTARTYEAR,FENDYEAR) VALUES (2,2021,2025); INSERT INTO T_KDS_ITEMDATAFILE (FID,FSTARTYEAR,FENDYEAR) VALUES (1,2016,2020)");
+                Assert.Equal(2020, svc.GetItemDataFiledYear(db.Ctx, 2018));
             }
         }
 

@@ -104,7 +104,7 @@ namespace KDSService.Tests
             }
         }
 
-        /// <summary>The parameter's frequency picks the time point: monthly on the schedule's day or a later one, daily before or after its hour.</summary>
+        /// <summary>The parameter's frequency picks the time point: monthly on the schedule's day (the month's last day when it has fewer) or a later one, daily before or after its hour.</summary>
         [Fact]
         public void ScheduleFrequencyPicksTheTimePoint()
         {
@@ -124,6 +124,10 @@ namespace KDSService.Tests
                 SeedSchedule(db, 1, 15, 0, "2000-01-01 00:00:00");
                 RunSchedule(db, noon);
                 Assert.Equal("501_71=10.0@1 501_72=10.0@1 502_71=4.0@1 502_72=25.0@1", Values(db, now));
+                SeedAmounts(db, now, 2000m, 100m, 400m, 100m);
+                SeedSchedule(db, 1, 31, 0, "2000-01-01 00:00:00");
+                RunSchedule(db, new DateTime(now.Year + 1, 4, 30, 12, 0, 0));
+                Assert.Equal("501_71=20.0@1 501_72=5.0@1 502_71=4.0@1 502_72=25.0@1", Values(db, now));
             }
         }
 

@@ -244,7 +244,8 @@ namespace KDSService.Tests
             {
                 var id = Report(db, "R6", 2024, 10,
                     Sheet("S1", null, 0, 1, "Item(1001,BAL)", 1m, 1, 1, "Item(1002,BAL)", 2m, 2, 1, "Item(1001,BAL)", 3m),
-                    Sheet("S2", null, 0, 0, "Item(1001,BAL)", 4m));
+                    Sheet("S2", null, 0, 0, "Item(1001,BAL)", 4m),
+                    Sheet("S3", null, 0, 0, "Item(1003,BAL)", 5m, 2, 1, "Item(1003,BAL)", 6m));
                 var other = Report(db, "B01", 2024, 10);
                 db.Seed(Data(21, other, 9612, 9621, 2m, shared: "1")
                     + $"INSERT INTO T_KDS_ITEMINRPT (FID,FRPTID,FITEMDATAID) VALUES (1,'{id}',21); INSERT INTO T_KDS_ITEMINRPT (FID,FRPTID,FITEMDATAID) VALUES (2,'{other}',21)");
@@ -255,6 +256,7 @@ namespace KDSService.Tests
                 {
                     "S1|B1|||||B3",
                     "S1|B1||||S2|A1",
+                    "S3|A1|||||B3",
                     "Sheet0|B2|" + other + "|B01|B01||",
                 }, rows);
             }

@@ -496,6 +496,7 @@ namespace KDSService.Tests
                 var rows = Svc(db).GetReportItemRelations(db.Ctx, Kds, R1).Rows.Cast<DataRow>().ToDictionary(r => r["FNUMBER"].ToString());
                 Assert.Contains("IR01", rows.Keys);
                 Assert.Contains("IR02", rows.Keys);
+                Assert.DoesNotContain("IR03", rows.Keys);
                 Assert.Equal("关系一", rows["IR01"]["FNAME"]);
                 Assert.Equal("2", rows["IR02"]["FCONTROLSTRENGTH"]);
                 Assert.Empty(Svc(db).GetReportItemRelations(db.Ctx, Kds, R2).Rows);
