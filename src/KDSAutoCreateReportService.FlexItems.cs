@@ -156,10 +156,10 @@ namespace Kingdee.BOS.App.KDSService
                         // falls back to 0 so bad values are skipped.
                         foreach (object[] item in jsonArray)
                         {
-                            foreach (Dictionary<string, object> item2 in item)
+                            foreach (Dictionary<string, object> dimension in item)
                             {
                                 object objDimensionId;
-                                if (item2.TryGetValue("Id", out objDimensionId))
+                                if (dimension.TryGetValue("Id", out objDimensionId))
                                 {
                                     long dimensionId = ObjectUtils.Object2Int64(objDimensionId, 0L);
                                     if (dimensionId > 0L && !lstDimensionIds.Contains(dimensionId))
@@ -286,9 +286,9 @@ namespace Kingdee.BOS.App.KDSService
             // a line, which become one KDDynamicFlexItem list per line.
             if (listFlexRow.Count > 0 && resData.Count > 0)
             {
-                foreach (List<KDDynamicDimensionData> item2 in resData)
+                foreach (List<KDDynamicDimensionData> dimensionSet in resData)
                 {
-                    foreach (KDDynamicDimensionData data in item2)
+                    foreach (KDDynamicDimensionData data in dimensionSet)
                     {
                         // data.ID is a string and is converted per lookup; a non-numeric ID throws
                         // here.

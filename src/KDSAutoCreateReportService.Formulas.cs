@@ -171,7 +171,7 @@ namespace Kingdee.BOS.App.KDSService
                     }
                     else if (cellExprToken.StartsWith("[")) //科目
                     {
-                        string item2 = string.Empty;
+                        string cellAddress = string.Empty;
                         var acctNumber = cellExprToken.Trim(new char[] { '[', ']' });
                         switch (itemFormulaName.ToUpperInvariant())
                         {
@@ -183,13 +183,13 @@ namespace Kingdee.BOS.App.KDSService
                                 sdItemInfos[4] = acctNumber;//替换科目
 
                                 currParam = string.Join(",", sdItemInfos);
-                                item2 = GetCellAddressByItemFormula(worksheet, itemFormulaName + $"({ currParam })");
+                                cellAddress = GetCellAddressByItemFormula(worksheet, itemFormulaName + $"({ currParam })");
                                 break;
                             
                             case "ITEM":
                             case "SFITEM":
                             case "GZDGITEM":
-                                item2 = GetCellAddressByItemFormula(worksheet, itemFormulaName + $"({ acctNumber },{ currParam })");
+                                cellAddress = GetCellAddressByItemFormula(worksheet, itemFormulaName + $"({ acctNumber },{ currParam })");
                                 break;
                             case "DITEM": //手工录入
                                 /*   ->获取当前单元格函数参数
@@ -213,7 +213,7 @@ namespace Kingdee.BOS.App.KDSService
 
                                         if (strTag.Contains(":"))
                                         {
-                                            item2 = GetCellAddressByItemFormula(worksheet, $"{itemFormulaName}({acctNumber},{currParam},{strTag})");
+                                            cellAddress = GetCellAddressByItemFormula(worksheet, $"{itemFormulaName}({acctNumber},{currParam},{strTag})");
                                         }
                                     }
                                 }
@@ -221,9 +221,9 @@ namespace Kingdee.BOS.App.KDSService
  
                         }
 
-                        if (!string.IsNullOrWhiteSpace(item2))
+                        if (!string.IsNullOrWhiteSpace(cellAddress))
                         {
-                            tempExpression.Add(item2);
+                            tempExpression.Add(cellAddress);
                         }
                     }
                     else
