@@ -192,9 +192,7 @@ namespace Kingdee.BOS.App.KDSService
                         {
                             result.IsSuccess = false;
                             AddOperateResult(result, rptId.ToString(), errMsg, false);
-                            // This passes BatchReportCalStateEnum.Failed. SetCalCulateReportState
-                            // writes the error text only when the state equals 3, so the text
-                            // reaches FERRORMESSAGE only if Failed is 3.
+                            // SetCalCulateReportState writes the error text for the failed state.
                             this.SetCalCulateReportState(ctx, rptId.ToString(), (int)BatchReportCalStateEnum.Failed, errMsg);
                         }
                     }
@@ -254,9 +252,9 @@ namespace Kingdee.BOS.App.KDSService
             // The calculation date comes from the system time service rather than the local clock.
             DateTime date = ServiceHelper.GetService<ITimeService>().GetSystemDateTime(ctx);
             List<SqlParam> param = new List<SqlParam>();
-            // Only state 3 overwrites FERRORMESSAGE. Any other state keeps the previous error text
-            // while updating the state and the calculation date.
-            if (state == 3)
+            // Only the failed state overwrites FERRORMESSAGE. Any other state keeps the previous
+            // error text while updating the state and the calculation date.
+            if (state == (int)BatchReportCalStateEnum.Failed)
             {
                 sql.AppendFormat("update {0} set FSTATE = @FSTATE, FCALDATE = @FCALDATE, FERRORMESSAGE=@FERRORMESSAGE where FRPTID = @FRPTID", KDSReportCommon.K3BatchReportRecalDBInfo.EN_TableName);
                 param.Add(new SqlParam("@FERRORMESSAGE", KDDbType.AnsiString, errormessage));
