@@ -37,14 +37,14 @@ namespace Kingdee.BOS.App.KDSService
 	{
 		public bool HaveRptSamplePermission(Context ctx, Guid sampleId)
 		{
-			string text = "SELECT COUNT(FID) FROM  t_cr_sysparameter \r\nWHERE fkey='FEnableDataAuthorization' AND Fvalue='1' AND facctsystemid=\r\n(SELECT facctsystemid FROM t_kds_rpt WHERE FRPTID=@FRptId)";
+			string sqlText = "SELECT COUNT(FID) FROM  t_cr_sysparameter \r\nWHERE fkey='FEnableDataAuthorization' AND Fvalue='1' AND facctsystemid=\r\n(SELECT facctsystemid FROM t_kds_rpt WHERE FRPTID=@FRptId)";
 			SqlParam[] @params = new SqlParam[1]
 			{
 				new SqlParam("@FRptId", KDDbType.String, sampleId.ToString())
 			};
 			// When the report's account system does not have data authorization enabled, every
 			// user may open the sample.
-			if (DBUtils.ExecuteScalar(ctx, text, 0, @params) <= 0)
+			if (DBUtils.ExecuteScalar(ctx, sqlText, 0, @params) <= 0)
 			{
 				return true;
 			}
@@ -54,7 +54,7 @@ namespace Kingdee.BOS.App.KDSService
 			select p.Id).Distinct());
 			// Access is granted when an audited ('C'), enabled ('A') rule assigned to the user or
 			// one of the user's roles either covers all samples or maps this sample.
-			text = $@"SELECT COUNT(T0.FRULEID) FROM T_KDS_RPTDATARULE T0
+			sqlText = $@"SELECT COUNT(T0.FRULEID) FROM T_KDS_RPTDATARULE T0
 INNER JOIN (
     SELECT DISTINCT FRULEID FROM
     (
@@ -69,7 +69,7 @@ LEFT JOIN T_KDS_RptDataRuleMapping T2
 ON T0.FRULEID=T2.FRULEID
 WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A' 
  AND (T0.FISALL='1' OR T2.FSAMPLEID='{sampleId}')";
-			if (DBUtils.ExecuteScalar(ctx, text, 0) <= 0)
+			if (DBUtils.ExecuteScalar(ctx, sqlText, 0) <= 0)
 			{
 				return false;
 			}
@@ -92,52 +92,52 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 		/// </summary>
 		private Dictionary<long, bool> GetAcctSystemPermissionSettings(Context ctx)
 		{
-			Dictionary<long, bool> dictionary = new Dictionary<long, bool>();
+			Dictionary<long, bool> permissionSettings = new Dictionary<long, bool>();
 			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, "SELECT a.FAcctSystemID,ISNULL(b.FVALUE,'0') as FValue\r\n            FROM T_ORG_ACCOUNTSYSTEM a \r\n            LEFT JOIN (SELECT FAcctSystemID,FValue FROM T_CR_SYSPARAMETER WHERE FSUBSYSTEMID='KDS' AND FKEY='FEnableDataAuthorization')  b\r\n            ON a.FAcctSystemID=b.FAcctSystemID"))
 			{
 				while (dataReader.Read())
 				{
-					long value = DBReaderUtils.GetValue<long>(dataReader, 0);
-					bool value2 = DBReaderUtils.GetValue<bool>(dataReader, 1);
+					long acctSystemId = DBReaderUtils.GetValue<long>(dataReader, 0);
+					bool isAuthorizationEnabled = DBReaderUtils.GetValue<bool>(dataReader, 1);
 					// The first row per account system wins, so a duplicate parameter row cannot
 					// overwrite it.
-					if (!dictionary.ContainsKey(value))
+					if (!permissionSettings.ContainsKey(acctSystemId))
 					{
-						dictionary.Add(value, value2);
+						permissionSettings.Add(acctSystemId, isAuthorizationEnabled);
 					}
 				}
 			}
-			return dictionary;
+			return permissionSettings;
 		}
 
 		public bool OpenRptInMultiClient(Context ctx)
 		{
-			string text = "SELECT TOP 1 FVALUE FROM T_CR_SYSPARAMETER WHERE FKEY='FOpenRptInMultiClient'";
-			return DBUtils.ExecuteScalar<bool>(ctx, text, defaultValue: false, null);
+			string sqlText = "SELECT TOP 1 FVALUE FROM T_CR_SYSPARAMETER WHERE FKEY='FOpenRptInMultiClient'";
+			return DBUtils.ExecuteScalar<bool>(ctx, sqlText, defaultValue: false, null);
 		}
 
 		public bool IsDynamicRptNotSaveZeroValue(Context ctx)
 		{
-			string text = "SELECT TOP 1 FVALUE FROM T_CR_SYSPARAMETER WHERE FKEY='FIsDynamicRptNotSaveZeroValue'";
-			return DBUtils.ExecuteScalar<bool>(ctx, text, defaultValue: false, null);
+			string sqlText = "SELECT TOP 1 FVALUE FROM T_CR_SYSPARAMETER WHERE FKEY='FIsDynamicRptNotSaveZeroValue'";
+			return DBUtils.ExecuteScalar<bool>(ctx, sqlText, defaultValue: false, null);
 		}
 
 		public Dictionary<long, bool> GetSystemParamterRptSubmitCtrl(Context ctx, string key, string subSystemId)
 		{
-			Dictionary<long, bool> dictionary = new Dictionary<long, bool>();
-			List<SqlParam> list = new List<SqlParam>();
-			list.Add(new SqlParam("@fsubsystemid", KDDbType.String, subSystemId));
-			list.Add(new SqlParam("@fkey", KDDbType.String, key));
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, "SELECT FACCTSYSTEMID,FVALUE FROM T_CR_SYSPARAMETER WHERE FSUBSYSTEMID = @fsubsystemid  AND FKEY= @fkey AND FSCOPETYPEID = 0", list))
+			Dictionary<long, bool> settingByAcctSystemId = new Dictionary<long, bool>();
+			List<SqlParam> sqlParams = new List<SqlParam>();
+			sqlParams.Add(new SqlParam("@fsubsystemid", KDDbType.String, subSystemId));
+			sqlParams.Add(new SqlParam("@fkey", KDDbType.String, key));
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, "SELECT FACCTSYSTEMID,FVALUE FROM T_CR_SYSPARAMETER WHERE FSUBSYSTEMID = @fsubsystemid  AND FKEY= @fkey AND FSCOPETYPEID = 0", sqlParams))
 			{
 				while (dataReader.Read())
 				{
 					// A repeated account system id in the result keeps the value of the last row
 					// read. Only the value "1" counts as true.
-					dictionary[Convert.ToInt64(dataReader["FACCTSYSTEMID"])] = (Convert.ToString(dataReader["FVALUE"]) == "1");
+					settingByAcctSystemId[Convert.ToInt64(dataReader["FACCTSYSTEMID"])] = (Convert.ToString(dataReader["FVALUE"]) == "1");
 				}
 			}
-			return dictionary;
+			return settingByAcctSystemId;
 		}
 
 		private string GetSystemParamter(Context ctx, long acctSystemId, long scopeTypeId, string key, string subSystemId)
@@ -211,14 +211,14 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 			queryBuilderParemeter.FormId = "Org_AccountSystem";
 			queryBuilderParemeter.SelectItems.Add(new SelectorItemInfo("FName"));
 			queryBuilderParemeter.FilterClauseWihtKey = $"FAcctSystemID = {acctSystemId}";
-			string text = string.Empty;
-			DataTable dataTable = queryService.GetDataTable(ctx, queryBuilderParemeter, null);
-			if (dataTable != null && dataTable.Rows.Count > 0)
+			string acctSystemName = string.Empty;
+			DataTable nameTable = queryService.GetDataTable(ctx, queryBuilderParemeter, null);
+			if (nameTable != null && nameTable.Rows.Count > 0)
 			{
-				text = dataTable.Rows[0][0].ToString();
+				acctSystemName = nameTable.Rows[0][0].ToString();
 			}
-			CallContext.SetData(key, text);
-			return text;
+			CallContext.SetData(key, acctSystemName);
+			return acctSystemName;
 		}
 
 		public string GetOrgNameByID(Context ctx, long orgId)
@@ -234,14 +234,14 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 			queryBuilderParemeter.FormId = "ORG_Organizations";
 			queryBuilderParemeter.SelectItems.Add(new SelectorItemInfo("FName"));
 			queryBuilderParemeter.FilterClauseWihtKey = $"FOrgId = {orgId}";
-			string text = string.Empty;
-			DataTable dataTable = queryService.GetDataTable(ctx, queryBuilderParemeter, null);
-			if (dataTable != null && dataTable.Rows.Count > 0)
+			string orgName = string.Empty;
+			DataTable nameTable = queryService.GetDataTable(ctx, queryBuilderParemeter, null);
+			if (nameTable != null && nameTable.Rows.Count > 0)
 			{
-				text = dataTable.Rows[0][0].ToString();
+				orgName = nameTable.Rows[0][0].ToString();
 			}
-			CallContext.SetData(key, text);
-			return text;
+			CallContext.SetData(key, orgName);
+			return orgName;
 		}
 
 		public string GetProfitCenterNameByID(Context ctx, long profitCenterId)
@@ -257,14 +257,14 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 			queryBuilderParemeter.FormId = "BD_ProfitCenter";
 			queryBuilderParemeter.SelectItems.Add(new SelectorItemInfo("FName"));
 			queryBuilderParemeter.FilterClauseWihtKey = $"FProfitCenterId = {profitCenterId}";
-			string text = string.Empty;
-			DataTable dataTable = queryService.GetDataTable(ctx, queryBuilderParemeter, null);
-			if (dataTable != null && dataTable.Rows.Count > 0)
+			string profitCenterName = string.Empty;
+			DataTable nameTable = queryService.GetDataTable(ctx, queryBuilderParemeter, null);
+			if (nameTable != null && nameTable.Rows.Count > 0)
 			{
-				text = dataTable.Rows[0][0].ToString();
+				profitCenterName = nameTable.Rows[0][0].ToString();
 			}
-			CallContext.SetData(key, text);
-			return text;
+			CallContext.SetData(key, profitCenterName);
+			return profitCenterName;
 		}
 
 		public DataTable GetCurrencyNumberAndName(Context ctx, long currencyId)
@@ -283,9 +283,9 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 			queryBuilderParemeter.SelectItems.Add(new SelectorItemInfo("FNumber"));
 			queryBuilderParemeter.SelectItems.Add(new SelectorItemInfo("FName"));
 			queryBuilderParemeter.FilterClauseWihtKey = $"FCurrencyID = {currencyId}";
-			DataTable dataTable = queryService.GetDataTable(ctx, queryBuilderParemeter, null);
-			CallContext.SetData(key, dataTable);
-			return dataTable;
+			DataTable currencyNumberAndName = queryService.GetDataTable(ctx, queryBuilderParemeter, null);
+			CallContext.SetData(key, currencyNumberAndName);
+			return currencyNumberAndName;
 		}
 
 		public DataTable GetCurrUnitNumberAndName(Context ctx, long currUnitId)
@@ -302,9 +302,9 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 			queryBuilderParemeter.SelectItems.Add(new SelectorItemInfo("FNumber"));
 			queryBuilderParemeter.SelectItems.Add(new SelectorItemInfo("FName"));
 			queryBuilderParemeter.FilterClauseWihtKey = $"FID = {currUnitId}";
-			DataTable dataTable = queryService.GetDataTable(ctx, queryBuilderParemeter, null);
-			CallContext.SetData(key, dataTable);
-			return dataTable;
+			DataTable currUnitNumberAndName = queryService.GetDataTable(ctx, queryBuilderParemeter, null);
+			CallContext.SetData(key, currUnitNumberAndName);
+			return currUnitNumberAndName;
 		}
 
 		public string GetReportTitleInfo(Context ctx, KDSContext kdsContext, Guid rptId)
@@ -321,116 +321,116 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 		/// </summary>
 		public string GetReportTitleInfo(Context ctx, EKDReport report)
 		{
-			StringBuilder stringBuilder = new StringBuilder();
+			StringBuilder title = new StringBuilder();
 			if (report.FRptType == KDSEnums.enuReportType.Custom)
 			{
-				stringBuilder.AppendFormat(ResManager.LoadKDString("自定义报表/{0}", "002408030024481", SubSystemType.KDS), report.FName);
+				title.AppendFormat(ResManager.LoadKDString("自定义报表/{0}", "002408030024481", SubSystemType.KDS), report.FName);
 			}
 			else
 			{
-				StringBuilder stringBuilder2 = new StringBuilder();
+				StringBuilder periodAndCurrencySuffix = new StringBuilder();
 				string acctSystemNameByID = GetAcctSystemNameByID(ctx, report.FAcctSystemId);
 				string orgNameByID = GetOrgNameByID(ctx, report.FOrgId);
 				string profitCenterNameByID = GetProfitCenterNameByID(ctx, report.FProfitCenterId);
-				string text;
+				string reportTypeName;
 				// A template has no period or currency, so its title ends after the name.
 				if (report.FIsSample)
 				{
-					text = ((report.FRptType != KDSEnums.enuReportType.ProfitCenterBalance) ? ResManager.LoadKDString("报表模板", "002408030020608", SubSystemType.KDS) : ResManager.LoadKDString("利润中心报表模板", "002408030026554", SubSystemType.KDS));
+					reportTypeName = ((report.FRptType != KDSEnums.enuReportType.ProfitCenterBalance) ? ResManager.LoadKDString("报表模板", "002408030020608", SubSystemType.KDS) : ResManager.LoadKDString("利润中心报表模板", "002408030026554", SubSystemType.KDS));
 				}
 				else
 				{
 					if (report.FRptType == KDSEnums.enuReportType.ProfitCenter)
 					{
-						text = ResManager.LoadKDString("利润中心报表", "002408030026555", SubSystemType.KDS);
+						reportTypeName = ResManager.LoadKDString("利润中心报表", "002408030026555", SubSystemType.KDS);
 					}
 					else if (report.FRptType == KDSEnums.enuReportType.AdjustReport)
 					{
-						text = ResManager.LoadKDString("调整报表", "002408030025405", SubSystemType.KDS);
+						reportTypeName = ResManager.LoadKDString("调整报表", "002408030025405", SubSystemType.KDS);
 					}
 					else
 					{
-						text = ResManager.LoadKDString("报表", "002408030020609", SubSystemType.KDS);
+						reportTypeName = ResManager.LoadKDString("报表", "002408030020609", SubSystemType.KDS);
 					}
 					string cycleNameByID = GetCycleNameByID(report.FCycleID);
 					// A regular report needs at least one sheet and an existing currency row. The
 					// first sheet supplies year, period, currency and amount unit.
 					DataTable currencyNumberAndName = GetCurrencyNumberAndName(ctx, report.Sheets[0].FCurrencyID);
-					string text2 = currencyNumberAndName.Rows[0]["FNumber"].ToString();
-					string text3 = currencyNumberAndName.Rows[0]["FName"].ToString();
+					string currencyNumber = currencyNumberAndName.Rows[0]["FNumber"].ToString();
+					string currencyName = currencyNumberAndName.Rows[0]["FName"].ToString();
 					DataTable currUnitNumberAndName = GetCurrUnitNumberAndName(ctx, report.Sheets[0].FCurrUnit);
-					string item = (currUnitNumberAndName != null && currUnitNumberAndName.Rows.Count > 0) ? currUnitNumberAndName.Rows[0]["FName"].ToString() : string.Empty;
+					string currUnitName = (currUnitNumberAndName != null && currUnitNumberAndName.Rows.Count > 0) ? currUnitNumberAndName.Rows[0]["FName"].ToString() : string.Empty;
 					// For example, year 2023, period 6 becomes "-2023年6期" followed by the cycle
 					// name, then "(code.name-unit)". The unit is blank when it is not found.
-					stringBuilder2.Append("-");
-					stringBuilder2.Append(report.Sheets[0].FYear);
-					stringBuilder2.Append(ResManager.LoadKDString("年", "002408030021264", SubSystemType.KDS));
-					stringBuilder2.Append(report.Sheets[0].FPeriod);
-					stringBuilder2.Append(ResManager.LoadKDString("期", "002408030021265", SubSystemType.KDS));
-					stringBuilder2.Append(cycleNameByID);
-					stringBuilder2.Append("(");
-					stringBuilder2.Append(text2);
-					stringBuilder2.Append(".");
-					stringBuilder2.Append(text3);
-					stringBuilder2.Append("-");
-					stringBuilder2.Append(item);
-					stringBuilder2.Append(")");
+					periodAndCurrencySuffix.Append("-");
+					periodAndCurrencySuffix.Append(report.Sheets[0].FYear);
+					periodAndCurrencySuffix.Append(ResManager.LoadKDString("年", "002408030021264", SubSystemType.KDS));
+					periodAndCurrencySuffix.Append(report.Sheets[0].FPeriod);
+					periodAndCurrencySuffix.Append(ResManager.LoadKDString("期", "002408030021265", SubSystemType.KDS));
+					periodAndCurrencySuffix.Append(cycleNameByID);
+					periodAndCurrencySuffix.Append("(");
+					periodAndCurrencySuffix.Append(currencyNumber);
+					periodAndCurrencySuffix.Append(".");
+					periodAndCurrencySuffix.Append(currencyName);
+					periodAndCurrencySuffix.Append("-");
+					periodAndCurrencySuffix.Append(currUnitName);
+					periodAndCurrencySuffix.Append(")");
 				}
-				stringBuilder.Append(text.Trim());
-				stringBuilder.Append("/");
-				stringBuilder.Append(acctSystemNameByID.Trim());
-				stringBuilder.Append("/");
-				stringBuilder.Append(orgNameByID.Trim());
+				title.Append(reportTypeName.Trim());
+				title.Append("/");
+				title.Append(acctSystemNameByID.Trim());
+				title.Append("/");
+				title.Append(orgNameByID.Trim());
 				// Only the profit-centre report types include the profit-centre name in the title.
 				if (report.FRptType == KDSEnums.enuReportType.ProfitCenterBalance || report.FRptType == KDSEnums.enuReportType.ProfitCenter)
 				{
-					stringBuilder.Append("/");
-					stringBuilder.Append(profitCenterNameByID.Trim());
+					title.Append("/");
+					title.Append(profitCenterNameByID.Trim());
 				}
-				stringBuilder.Append("/");
-				stringBuilder.Append(report.FNumber.Trim());
-				stringBuilder.Append("/");
-				stringBuilder.Append(report.FName.Trim());
-				stringBuilder.Append(stringBuilder2.ToString());
+				title.Append("/");
+				title.Append(report.FNumber.Trim());
+				title.Append("/");
+				title.Append(report.FName.Trim());
+				title.Append(periodAndCurrencySuffix.ToString());
 			}
-			return stringBuilder.ToString();
+			return title.ToString();
 		}
 
 		public Tuple<Dictionary<Guid, string>, Dictionary<Guid, EKDReport>> GetEKDReports(Context ctx, KDSContext kdsContext, Guid[] rptIds)
 		{
 			IKDSReportInfoService service = ServiceFactory.GetKDSReportInfoService(ctx);
-			Dictionary<Guid, string> dictionary = new Dictionary<Guid, string>();
-			Dictionary<Guid, EKDReport> dictionary2 = new Dictionary<Guid, EKDReport>();
-			Guid[] array = rptIds;
-			foreach (Guid guid in array)
+			Dictionary<Guid, string> reportTitles = new Dictionary<Guid, string>();
+			Dictionary<Guid, EKDReport> reports = new Dictionary<Guid, EKDReport>();
+			Guid[] reportIds = rptIds;
+			foreach (Guid reportId in reportIds)
 			{
 				// Report data is loaded here (hasData true), unlike the single-report title
 				// overload. A repeated id throws on Add.
-				EKDReport eKDReport = service.GetReportDetail(ctx, kdsContext, guid, hasData: true);
+				EKDReport eKDReport = service.GetReportDetail(ctx, kdsContext, reportId, hasData: true);
 				string reportTitleInfo = GetReportTitleInfo(ctx, eKDReport);
-				dictionary2.Add(guid, eKDReport);
-				dictionary.Add(guid, reportTitleInfo);
+				reports.Add(reportId, eKDReport);
+				reportTitles.Add(reportId, reportTitleInfo);
 			}
-			return new Tuple<Dictionary<Guid, string>, Dictionary<Guid, EKDReport>>(dictionary, dictionary2);
+			return new Tuple<Dictionary<Guid, string>, Dictionary<Guid, EKDReport>>(reportTitles, reports);
 		}
 
 		public Dictionary<string, string> GetRptDimensionAndFlexItemNumberMap(Context ctx, int[] dimensionIds)
 		{
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
-			string text = $@"SELECT T1.FNumber as DimeNumber,T2.FNumber as FlexNumber
+			Dictionary<string, string> flexNumberByDimensionNumber = new Dictionary<string, string>();
+			string sqlText = $@"SELECT T1.FNumber as DimeNumber,T2.FNumber as FlexNumber
                          FROM {"T_CR_DIMENSION"} T1 LEFT JOIN {"T_BD_FLEXITEMPROPERTY"} T2
                          ON T1.FBaseDataType=T2.FValueSource
                          WHERE T1.FID IN ({string.Join(",", dimensionIds)})";
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, text))
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText))
 			{
 				while (dataReader.Read())
 				{
 					// Add throws if two rows share a dimension number. This can happen when one
 					// base data type matches several flex item properties.
-					dictionary.Add(dataReader["DimeNumber"] as string, dataReader["FlexNumber"] as string);
+					flexNumberByDimensionNumber.Add(dataReader["DimeNumber"] as string, dataReader["FlexNumber"] as string);
 				}
 			}
-			return dictionary;
+			return flexNumberByDimensionNumber;
 		}
 
 		public Tuple<int, int> GetYearPeriodByDate(Context ctx, long acctPolicyId, int rptCycle, DateTime date)
@@ -489,8 +489,8 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 			string sqlText = $"SELECT TOP 1 FRPTID FROM T_KDS_RPT WHERE FRPTID=@FRPTID AND {reportPermissionFilter}";
 			// An empty or blank id from the query means the report is missing or filtered out by
 			// permission.
-			string text = DBUtils.ExecuteScalar(ctx, sqlText, string.Empty, new SqlParam("@FRPTID", KDDbType.AnsiString, rptId));
-			return !string.IsNullOrWhiteSpace(text);
+			string foundRptId = DBUtils.ExecuteScalar(ctx, sqlText, string.Empty, new SqlParam("@FRPTID", KDDbType.AnsiString, rptId));
+			return !string.IsNullOrWhiteSpace(foundRptId);
 		}
 
 		/// <summary>
@@ -513,35 +513,35 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 			{
 				return "1=1";
 			}
-			List<long> list = new List<long>();
-			List<long> list2 = new List<long>();
+			List<long> restrictedSystemIds = new List<long>();
+			List<long> unrestrictedSystemIds = new List<long>();
 			foreach (KeyValuePair<long, bool> item in acctSystemPermissionSettings)
 			{
 				if (item.Value)
 				{
-					list.Add(item.Key);
+					restrictedSystemIds.Add(item.Key);
 				}
 				else
 				{
-					list2.Add(item.Key);
+					unrestrictedSystemIds.Add(item.Key);
 				}
 			}
-			string text = string.Empty;
+			string filter = string.Empty;
 			// Reports in account systems without authorization stay visible to everyone.
-			if (list2.Count > 0)
+			if (unrestrictedSystemIds.Count > 0)
 			{
-				text = $" FAcctSystemID IN ({string.Join(",", list2)})";
+				filter = $" FAcctSystemID IN ({string.Join(",", unrestrictedSystemIds)})";
 			}
 			// Reports in account systems with authorization are visible only through samples
 			// mapped by the user's rules. With no rules, only the unrestricted systems remain.
-			if (list.Count > 0 && userPermitedRuleIds.Count > 0)
+			if (restrictedSystemIds.Count > 0 && userPermitedRuleIds.Count > 0)
 			{
-				text = $"({text} {((text.Length > 0) ? " OR " : "")} FSampleID IN (SELECT FSAMPLEID FROM T_KDS_RPTDATARULEMAPPING WHERE FRULEID IN ({string.Join(",", userPermitedRuleIds)})))";
+				filter = $"({filter} {((filter.Length > 0) ? " OR " : "")} FSampleID IN (SELECT FSAMPLEID FROM T_KDS_RPTDATARULEMAPPING WHERE FRULEID IN ({string.Join(",", userPermitedRuleIds)})))";
 			}
 			// When no branch produced a condition, the filter matches no rows rather than all
 			// rows.
-			text = ((text.Length <= 0) ? " 1=2" : text);
-			return text;
+			filter = ((filter.Length <= 0) ? " 1=2" : filter);
+			return filter;
 		}
 
 		/// <summary>
@@ -561,32 +561,32 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 			{
 				return "1=1";
 			}
-			List<long> list = new List<long>();
-			List<long> list2 = new List<long>();
+			List<long> restrictedSystemIds = new List<long>();
+			List<long> unrestrictedSystemIds = new List<long>();
 			foreach (KeyValuePair<long, bool> item in acctSystemPermissionSettings)
 			{
 				if (item.Value)
 				{
-					list.Add(item.Key);
+					restrictedSystemIds.Add(item.Key);
 				}
 				else
 				{
-					list2.Add(item.Key);
+					unrestrictedSystemIds.Add(item.Key);
 				}
 			}
-			string text = string.Empty;
-			if (list2.Count > 0)
+			string filter = string.Empty;
+			if (unrestrictedSystemIds.Count > 0)
 			{
-				text = $" FAcctSystemID IN ({string.Join(",", list2)})";
+				filter = $" FAcctSystemID IN ({string.Join(",", unrestrictedSystemIds)})";
 			}
-			if (list.Count > 0 && userPermitedRuleIds.Count > 0)
+			if (restrictedSystemIds.Count > 0 && userPermitedRuleIds.Count > 0)
 			{
-				text = $@"({text} {((text.Length > 0) ? "OR" : "")} EXISTS( SELECT * FROM 
+				filter = $@"({filter} {((filter.Length > 0) ? "OR" : "")} EXISTS( SELECT * FROM 
                                             (SELECT FSAMPLEID FROM T_KDS_RPTDATARULEMAPPING T  WHERE FRULEID IN ({string.Join(",", userPermitedRuleIds)})) T_PERM 
                                             WHERE FRPTID=T_PERM.FSAMPLEID))";
 			}
-			text = ((text.Length <= 0) ? " 1=2" : text);
-			return text;
+			filter = ((filter.Length <= 0) ? " 1=2" : filter);
+			return filter;
 		}
 
 		/// <summary>
@@ -598,14 +598,14 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'
 			PermissionService permissionService = new PermissionService();
 			List<Role> userRole = permissionService.GetUserRole(ctx, false);
 			isAll = false;
-			List<long> list = new List<long>();
+			List<long> ruleIds = new List<long>();
 			// A user with no roles gets no rules and isAll stays false, even when user-level
 			// mappings exist.
 			if (userRole.Count == 0)
 			{
-				return list;
+				return ruleIds;
 			}
-			string text = string.Join(",", (from p in userRole
+			string roleIds = string.Join(",", (from p in userRole
 			select p.Id).Distinct());
 			string sqlText = $@"
 SELECT T0.FRULEID,T0.FISALL FROM T_KDS_RPTDATARULE T0
@@ -615,7 +615,7 @@ INNER JOIN
     (
         SELECT FRULEID FROM T_KDS_USERDATARULEMAPPING WHERE FUSERID={ctx.UserId}
         UNION
-        SELECT FRULEID FROM T_KDS_ROLEDATARULEMAPPING WHERE FROLEID IN ({text})
+        SELECT FRULEID FROM T_KDS_ROLEDATARULEMAPPING WHERE FROLEID IN ({roleIds})
     ) tmp
 ) T1 
 ON T0.FRULEID=T1.FRULEID
@@ -629,12 +629,12 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 					isAll = (item["FISALL"].ToString() == "1");
 				}
 				long ruleId = DBReaderUtils.GetValue<long>(item, "FRULEID");
-				if (!list.Any((long p) => p == ruleId))
+				if (!ruleIds.Any((long p) => p == ruleId))
 				{
-					list.Add(ruleId);
+					ruleIds.Add(ruleId);
 				}
 			}
-			return list;
+			return ruleIds;
 		}
 
 		public bool IsRptPermissionSetting4CR(Context ctx)
@@ -664,56 +664,56 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 		public List<Tuple<int, string>> GetSchemeByKPIName(Context ctx, int kpiID, int OrgId, int SchemeId)
 		{
 			string sqlText = $"select FID, FName FROM T_KDS_KPIPERMISSION_L where FID in \r\n                                        (select FID from T_KDS_KPIPERMISSIONENTRY where FKPIID = {kpiID} and FORGID = {OrgId} and FSCHEMEID = {SchemeId})";
-			IEnumerator<IDataRecord> enumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator();
-			List<Tuple<int, string>> list = new List<Tuple<int, string>>();
-			while (enumerator.MoveNext())
+			IEnumerator<IDataRecord> permissionRowEnumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator();
+			List<Tuple<int, string>> permissions = new List<Tuple<int, string>>();
+			while (permissionRowEnumerator.MoveNext())
 			{
-				if (enumerator.Current != null)
+				if (permissionRowEnumerator.Current != null)
 				{
-					list.Add(new Tuple<int, string>(Convert.ToInt32(enumerator.Current["FID"]), enumerator.Current["FName"].ToString()));
+					permissions.Add(new Tuple<int, string>(Convert.ToInt32(permissionRowEnumerator.Current["FID"]), permissionRowEnumerator.Current["FName"].ToString()));
 				}
 			}
-			return list;
+			return permissions;
 		}
 
 		public List<Tuple<int, string, string>> GetPermissionSchemeBySchemeId(Context ctx, int SchemeId)
 		{
 			string sqlText = string.Empty;
-			string text = string.Empty;
-			List<int> list = new List<int>();
-			List<int> list2 = new List<int>();
-			List<Tuple<int, string, string>> list3 = new List<Tuple<int, string, string>>();
+			string schemeName = string.Empty;
+			List<int> kpiIds = new List<int>();
+			List<int> orgIds = new List<int>();
+			List<Tuple<int, string, string>> permissions = new List<Tuple<int, string, string>>();
 			sqlText = $"select a.FKPINAME as FKPIID, b.FORGID, b.FID as FSchemeId, c.FNAME as FSchemeName from T_KDS_KPI a, T_KDS_KPIParamScheme b, \r\n                                 T_KDS_KPIParamScheme_L c where a.FID = b.FID and b.FID = c.FID and a.FID = {SchemeId}";
-			using (IEnumerator<IDataRecord> enumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator())
+			using (IEnumerator<IDataRecord> schemeRowEnumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator())
 			{
-				while (enumerator.MoveNext())
+				while (schemeRowEnumerator.MoveNext())
 				{
-					if (enumerator.Current != null)
+					if (schemeRowEnumerator.Current != null)
 					{
-						list.Add(Convert.ToInt32(enumerator.Current["FKPIID"]));
-						list2.Add(Convert.ToInt32(enumerator.Current["FORGID"]));
-						text = Convert.ToString(enumerator.Current["FSchemeName"]);
+						kpiIds.Add(Convert.ToInt32(schemeRowEnumerator.Current["FKPIID"]));
+						orgIds.Add(Convert.ToInt32(schemeRowEnumerator.Current["FORGID"]));
+						schemeName = Convert.ToString(schemeRowEnumerator.Current["FSchemeName"]);
 					}
 				}
 			}
 			// Nothing is returned when the scheme has no KPI or organisation rows.
-			if (list.Count() == 0 || list2.Count() == 0)
+			if (kpiIds.Count() == 0 || orgIds.Count() == 0)
 			{
-				return list3;
+				return permissions;
 			}
 			// The scheme name read last is attached to every returned permission row.
 			sqlText = $@"select FID, FName FROM T_KDS_KPIPERMISSION_L where FID in 
-                                (select FID from T_KDS_KPIPERMISSIONENTRY where FKPIID in ({string.Join(",", list)}) and FORGID in ({string.Join(",", list2)}) and FSCHEMEID = {SchemeId})";
-			using (IEnumerator<IDataRecord> enumerator2 = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator())
+                                (select FID from T_KDS_KPIPERMISSIONENTRY where FKPIID in ({string.Join(",", kpiIds)}) and FORGID in ({string.Join(",", orgIds)}) and FSCHEMEID = {SchemeId})";
+			using (IEnumerator<IDataRecord> permissionRowEnumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator())
 			{
-				while (enumerator2.MoveNext())
+				while (permissionRowEnumerator.MoveNext())
 				{
-					if (enumerator2.Current != null)
+					if (permissionRowEnumerator.Current != null)
 					{
-						list3.Add(new Tuple<int, string, string>(Convert.ToInt32(enumerator2.Current["FID"]), enumerator2.Current["FName"].ToString(), text));
+						permissions.Add(new Tuple<int, string, string>(Convert.ToInt32(permissionRowEnumerator.Current["FID"]), permissionRowEnumerator.Current["FName"].ToString(), schemeName));
 					}
 				}
-				return list3;
+				return permissions;
 			}
 		}
 
