@@ -719,35 +719,35 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 
 		public void DeleteKPIAuthByKPIName(Context ctx, int kpiID, int FID, int OrgId, int SchemeId)
 		{
-			string empty = string.Empty;
-			empty = $" delete from T_KDS_KPIPERMISSIONENTRY where FID = {FID} and  FKPIID = {kpiID} and FORGID = {OrgId} and FSCHEMEID = {SchemeId}";
-			DBUtils.Execute(ctx, empty);
+			string sql = string.Empty;
+			sql = $" delete from T_KDS_KPIPERMISSIONENTRY where FID = {FID} and  FKPIID = {kpiID} and FORGID = {OrgId} and FSCHEMEID = {SchemeId}";
+			DBUtils.Execute(ctx, sql);
 		}
 
 		public void DeleteKPIAuthByKPIScheme(Context ctx, int SchemeId)
 		{
 			string sqlText = string.Empty;
-			List<int> list = new List<int>();
-			List<int> list2 = new List<int>();
+			List<int> kpiIds = new List<int>();
+			List<int> orgIds = new List<int>();
 			sqlText = $@"select a.FKPINAME as FKPIID, b.FORGID from T_KDS_KPI a, T_KDS_KPIParamScheme b 
                                  where a.FID = b.FID and a.FID = {SchemeId}";
-			using (IEnumerator<IDataRecord> enumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator())
+			using (IEnumerator<IDataRecord> recordEnumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator())
 			{
-				while (enumerator.MoveNext())
+				while (recordEnumerator.MoveNext())
 				{
-					if (enumerator.Current != null)
+					if (recordEnumerator.Current != null)
 					{
-						list.Add(Convert.ToInt32(enumerator.Current["FKPIID"]));
-						list2.Add(Convert.ToInt32(enumerator.Current["FORGID"]));
+						kpiIds.Add(Convert.ToInt32(recordEnumerator.Current["FKPIID"]));
+						orgIds.Add(Convert.ToInt32(recordEnumerator.Current["FORGID"]));
 					}
 				}
 			}
 			// Without KPI or organisation rows there is nothing to delete.
-			if (list.Count == 0 || list2.Count == 0)
+			if (kpiIds.Count == 0 || orgIds.Count == 0)
 			{
 				return;
 			}
-			sqlText = $" delete from T_KDS_KPIPERMISSIONENTRY where FKPIID in ({string.Join(",", list)}) and FORGID in ({string.Join(",", list2)}) and FSCHEMEID = {SchemeId} ";
+			sqlText = $" delete from T_KDS_KPIPERMISSIONENTRY where FKPIID in ({string.Join(",", kpiIds)}) and FORGID in ({string.Join(",", orgIds)}) and FSCHEMEID = {SchemeId} ";
 			DBUtils.Execute(ctx, sqlText);
 		}
 
@@ -771,19 +771,19 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 		public List<Tuple<string, int, int>> GetKPIParamScheme(Context ctx)
 		{
 			string sqlText = "select a.FKPINAME, b.FORGID, b.FID  from T_KDS_KPI a inner join T_KDS_KPIParamScheme b on a.FID = b.FID and b.FFORBIDSTATUS = 'A'";
-			IEnumerator<IDataRecord> enumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator();
-			List<Tuple<string, int, int>> list = new List<Tuple<string, int, int>>();
-			while (enumerator.MoveNext())
+			IEnumerator<IDataRecord> recordEnumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator();
+			List<Tuple<string, int, int>> kpiParamSchemes = new List<Tuple<string, int, int>>();
+			while (recordEnumerator.MoveNext())
 			{
-				if (enumerator.Current != null)
+				if (recordEnumerator.Current != null)
 				{
-					string item = enumerator.Current["FKPINAME"].ToString();
-					int item2 = Convert.ToInt32(enumerator.Current["FORGID"]);
-					int item3 = Convert.ToInt32(enumerator.Current["FID"]);
-					list.Add(new Tuple<string, int, int>(item, item2, item3));
+					string kpiName = recordEnumerator.Current["FKPINAME"].ToString();
+					int orgId = Convert.ToInt32(recordEnumerator.Current["FORGID"]);
+					int schemeId = Convert.ToInt32(recordEnumerator.Current["FID"]);
+					kpiParamSchemes.Add(new Tuple<string, int, int>(kpiName, orgId, schemeId));
 				}
 			}
-			return list;
+			return kpiParamSchemes;
 		}
 
 		public IOperationResult ImportKPIDefFromItemDataFormula(Context ctx, List<Tuple<string, int, int, string>> LstFormular)
@@ -793,15 +793,15 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 			BusinessInfo businessInfo = formMetadata.BusinessInfo;
 			ServiceFactory.CloseService(metaDataService);
 			DynamicObject dynamicObject = null;
-			IList<DynamicObject> list = new List<DynamicObject>();
+			IList<DynamicObject> kpiDefinitions = new List<DynamicObject>();
 			DateTime systemDateTime = ServiceHelper.GetService<ITimeService>().GetSystemDateTime(ctx);
 			// Each tuple becomes one audited ('C'), enabled ('A') KPI definition. The tuple holds
 			// name, item data type, item type and expression, in that order, stamped with the
 			// current user and server time.
 			for (int i = 0; i < LstFormular.Count(); i++)
 			{
-				DynamicObject dynamicObject2 = (dynamicObject = (DynamicObject)businessInfo.GetDynamicObjectType().CreateInstance());
-				dynamicObject2["Name"] = LstFormular[i].Item1;
+				DynamicObject kpiDefinition = (dynamicObject = (DynamicObject)businessInfo.GetDynamicObjectType().CreateInstance());
+				kpiDefinition["Name"] = LstFormular[i].Item1;
 				dynamicObject["ItemDataType_ID"] = Convert.ToInt32(LstFormular[i].Item2);
 				dynamicObject["ItemTypeID_ID"] = Convert.ToInt32(LstFormular[i].Item3);
 				dynamicObject["Express"] = LstFormular[i].Item4;
@@ -811,10 +811,10 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 				dynamicObject["ModifierId_Id"] = ctx.UserId;
 				dynamicObject["DocumentStatus"] = "C";
 				dynamicObject["ForbidStatus"] = "A";
-				list.Add(dynamicObject);
+				kpiDefinitions.Add(dynamicObject);
 			}
 			IOperationResult operationResult = null;
-			if (list != null && list.Count() > 0)
+			if (kpiDefinitions != null && kpiDefinitions.Count() > 0)
 			{
 				ISaveService service = ServiceFactory.GetService<ISaveService>(ctx);
 				try
@@ -824,7 +824,7 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 					// ignored.
 					OperateOptionUtils.SetIgnoreWarning(operateOption, ignoreWarning: false);
 					OperateOptionUtils.SetIsThrowValidationInfo(operateOption, flag: true);
-					operationResult = service.Save(ctx, businessInfo, list.ToArray(), operateOption, "");
+					operationResult = service.Save(ctx, businessInfo, kpiDefinitions.ToArray(), operateOption, "");
 					return operationResult;
 				}
 				finally
@@ -839,16 +839,16 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 		public List<Tuple<int, string>> GetKPIParamSchemeByKPIID(Context ctx, int kpiID)
 		{
 			string sqlText = $" select FID, FName from T_KDS_KPIParamScheme_L where FID in (select FID from T_KDS_KPI where FKPINAME = {kpiID})";
-			IEnumerator<IDataRecord> enumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator();
-			List<Tuple<int, string>> list = new List<Tuple<int, string>>();
-			while (enumerator.MoveNext())
+			IEnumerator<IDataRecord> recordEnumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator();
+			List<Tuple<int, string>> paramSchemes = new List<Tuple<int, string>>();
+			while (recordEnumerator.MoveNext())
 			{
-				if (enumerator.Current != null)
+				if (recordEnumerator.Current != null)
 				{
-					list.Add(new Tuple<int, string>(Convert.ToInt32(enumerator.Current["FID"]), enumerator.Current["FName"].ToString()));
+					paramSchemes.Add(new Tuple<int, string>(Convert.ToInt32(recordEnumerator.Current["FID"]), recordEnumerator.Current["FName"].ToString()));
 				}
 			}
-			return list;
+			return paramSchemes;
 		}
 
 		public void DeleteKPIUsedInParamScheme(Context ctx, int kpiID, string SchemeIds)
@@ -856,15 +856,15 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 			// Only entries that parse as integers are kept. The remaining ids are then placed
 			// directly into the IN lists.
 			SchemeIds = string.Join(",", (SchemeIds ?? string.Empty).Split(',').Select((string p) => p.Trim()).Where((string p) => long.TryParse(p, out long _)));
-			List<string> list = new List<string>();
-			list.Add($" delete from T_KDS_KPI where FID in ({SchemeIds}) and FKPINAME = {kpiID} ");
+			List<string> deleteSqls = new List<string>();
+			deleteSqls.Add($" delete from T_KDS_KPI where FID in ({SchemeIds}) and FKPINAME = {kpiID} ");
 			// The schemes and their names are deleted only after the KPI rows, and only when no
 			// other KPI row still uses the same FID. The order of the list matters for this check.
-			list.Add($" delete from T_KDS_KPIParamScheme where FID in ({SchemeIds}) and FID not in (select FID from T_KDS_KPI where FID in ({SchemeIds})) ");
-			list.Add($" delete from T_KDS_KPIParamScheme_L where FID in ({SchemeIds}) and FID not in (select FID from T_KDS_KPI where FID in ({SchemeIds})) ");
+			deleteSqls.Add($" delete from T_KDS_KPIParamScheme where FID in ({SchemeIds}) and FID not in (select FID from T_KDS_KPI where FID in ({SchemeIds})) ");
+			deleteSqls.Add($" delete from T_KDS_KPIParamScheme_L where FID in ({SchemeIds}) and FID not in (select FID from T_KDS_KPI where FID in ({SchemeIds})) ");
 			using (KDTransactionScope kDTransactionScope = new KDTransactionScope(TransactionScopeOption.Required))
 			{
-				DBUtils.ExecuteBatch(ctx, list, list.Count());
+				DBUtils.ExecuteBatch(ctx, deleteSqls, deleteSqls.Count());
 				kDTransactionScope.Complete();
 			}
 		}
@@ -872,15 +872,15 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 		public int GetCustomFuncId(Context ctx, string customFuncName)
 		{
 			string sqlText = "select FID from T_CR_CustomFunction where FNUMBER= @FNUMBER and FDocumentStatus!='Z' ";
-			IEnumerator<IDataRecord> enumerator = DBUtils.ExecuteEnumerable(ctx, sqlText, CommandType.Text, new SqlParam("@FNUMBER", KDDbType.String, customFuncName)).GetEnumerator();
+			IEnumerator<IDataRecord> recordEnumerator = DBUtils.ExecuteEnumerable(ctx, sqlText, CommandType.Text, new SqlParam("@FNUMBER", KDDbType.String, customFuncName)).GetEnumerator();
 			int result = 0;
 			// When several functions share the number, the last row read wins. 0 means no function
 			// was found.
-			while (enumerator.MoveNext())
+			while (recordEnumerator.MoveNext())
 			{
-				if (enumerator.Current != null)
+				if (recordEnumerator.Current != null)
 				{
-					result = Convert.ToInt32(enumerator.Current["FID"]);
+					result = Convert.ToInt32(recordEnumerator.Current["FID"]);
 				}
 			}
 			return result;
@@ -889,16 +889,16 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 		public List<int> GetCustomFuncItemDataTypeIDList(Context ctx, long customFuncId)
 		{
 			string sqlText = $"select FITEMDATATYPE from T_CR_FunctionDataSetting where FID={customFuncId}";
-			IEnumerator<IDataRecord> enumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator();
-			List<int> list = new List<int>();
-			while (enumerator.MoveNext())
+			IEnumerator<IDataRecord> recordEnumerator = DBUtils.ExecuteEnumerable(ctx, sqlText).GetEnumerator();
+			List<int> itemDataTypeIds = new List<int>();
+			while (recordEnumerator.MoveNext())
 			{
-				if (enumerator.Current != null)
+				if (recordEnumerator.Current != null)
 				{
-					list.Add(Convert.ToInt32(enumerator.Current["FITEMDATATYPE"]));
+					itemDataTypeIds.Add(Convert.ToInt32(recordEnumerator.Current["FITEMDATATYPE"]));
 				}
 			}
-			return list;
+			return itemDataTypeIds;
 		}
 
 		public long GetMainAcctBookForOrg(Context ctx, long accountOrgID)
@@ -954,14 +954,14 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 
 		public long GetMainOrgIDBySubOrgID(Context ctx, long subOrgID)
 		{
-			StringBuilder stringBuilder = new StringBuilder();
+			StringBuilder sqlBuilder = new StringBuilder();
 			// The first branch resolves a sub-organisation to its main organisation. The second
 			// returns the id itself when it already is a main organisation. Both are limited to
 			// the default, audited, enabled account system. 0 means neither matched.
-			stringBuilder.AppendFormat(" SELECT T1.FMainOrgID \r\n                                    FROM {0} T1 INNER JOIN {1} T2 ON T2.FEntryID=T1.FEntryID \r\n                                    INNER JOIN {2} T3 ON T3.FAcctSystemID=T1.FAcctSystemID \r\n                                    WHERE T3.FIsdefault='1' AND T1.FACOUNTTYPE=1 AND T3.FForbidStatus='A' \r\n                                    AND T3.FDocumentStatus='C' AND T2.FSubOrgID = @FSubOrgID ", "T_ORG_ACCTSYSENTRY", "T_ORG_ACCTSYSDETAIL", "T_ORG_ACCOUNTSYSTEM");
-			stringBuilder.AppendLine(" UNION ");
-			stringBuilder.AppendFormat(" SELECT T1.FMainOrgID \r\n                                    FROM {0} T1 INNER JOIN {1} T2 ON T2.FAcctSystemID = T1.FAcctSystemID \r\n                                    WHERE T2.FIsdefault='1' AND T1.FACOUNTTYPE=1 AND T2.FForbidStatus='A' \r\n                                    and T2.FDocumentStatus='C'  AND T1.FMainOrgID= @FMainOrgID ", "T_ORG_ACCTSYSENTRY", "T_ORG_ACCOUNTSYSTEM");
-			return DBUtils.ExecuteScalar(ctx, stringBuilder.ToString(), 0L, new SqlParam("@FSubOrgID", KDDbType.Int64, subOrgID), new SqlParam("@FMainOrgID", KDDbType.Int64, subOrgID));
+			sqlBuilder.AppendFormat(" SELECT T1.FMainOrgID \r\n                                    FROM {0} T1 INNER JOIN {1} T2 ON T2.FEntryID=T1.FEntryID \r\n                                    INNER JOIN {2} T3 ON T3.FAcctSystemID=T1.FAcctSystemID \r\n                                    WHERE T3.FIsdefault='1' AND T1.FACOUNTTYPE=1 AND T3.FForbidStatus='A' \r\n                                    AND T3.FDocumentStatus='C' AND T2.FSubOrgID = @FSubOrgID ", "T_ORG_ACCTSYSENTRY", "T_ORG_ACCTSYSDETAIL", "T_ORG_ACCOUNTSYSTEM");
+			sqlBuilder.AppendLine(" UNION ");
+			sqlBuilder.AppendFormat(" SELECT T1.FMainOrgID \r\n                                    FROM {0} T1 INNER JOIN {1} T2 ON T2.FAcctSystemID = T1.FAcctSystemID \r\n                                    WHERE T2.FIsdefault='1' AND T1.FACOUNTTYPE=1 AND T2.FForbidStatus='A' \r\n                                    and T2.FDocumentStatus='C'  AND T1.FMainOrgID= @FMainOrgID ", "T_ORG_ACCTSYSENTRY", "T_ORG_ACCOUNTSYSTEM");
+			return DBUtils.ExecuteScalar(ctx, sqlBuilder.ToString(), 0L, new SqlParam("@FSubOrgID", KDDbType.Int64, subOrgID), new SqlParam("@FMainOrgID", KDDbType.Int64, subOrgID));
 		}
 
 		public long GetRightAcctBookId(IDynamicFormView view, Context ctx, long acctBookId)
@@ -1069,60 +1069,60 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 
 		public List<MainRptItemData> GetMainRptItemData(Context ctx, int year, int period, string rptType)
 		{
-			List<MainRptItemData> list = new List<MainRptItemData>();
+			List<MainRptItemData> mainRptItemDataList = new List<MainRptItemData>();
 			List<long> permissionOrgIdList = GetPermissionOrgIdList(ctx, "KDS_Report");
 			if (permissionOrgIdList.Count == 0)
 			{
-				return list;
+				return mainRptItemDataList;
 			}
 			int itemDataFiledYear = ServiceFactory.GetKDSCommonService(ctx).GetItemDataFiledYear(ctx, year);
 			ItemDataFileTableModel itemDataFileTableModel = new ItemDataFileTableModel(itemDataFiledYear);
-			string text = "";
+			string sheetNameFilter = "";
 			// A blank rptType selects all three sheet families. An unknown type yields an empty
 			// condition.
-			text = ((!string.IsNullOrWhiteSpace(rptType)) ? ((rptType.ToLowerInvariant() == "balance") ? $"krid.FSheetName like '{"资产负债"}%'" : ((rptType.ToLowerInvariant() == "cashflow") ? $"krid.FSheetName like '{"现金流量"}%'" : ((!(rptType.ToLowerInvariant() == "profit")) ? "" : $"(krid.FSheetName like '{"利润"}%' or krid.FSheetName like '{"损益"}%')"))) : $"(krid.FSheetName like '{"资产负债"}%' or krid.FSheetName like '{"现金流量"}%' or krid.FSheetName like '{"利润"}%' or krid.FSheetName like '{"损益"}%')");
-			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.AppendLine(" Select oo.FOrgId,oo.FNumber as FOrgNumber,ool.FName as FOrgName,bri.FNumber as FRptItemNumber,bril.FItemName as FRptItemName,krid.FYear as FYear,krid.FPeriod as FPeriod,\r\n                    bc.FNumber as FCyNumber,bc.FCode as FCyCode,bcl.FName as FCyName,bc.FAmountDigits as FMoneyAmountDigits,\r\n                    bau.FNumber as FCurrUnitNumber,baul.FName as FCurrUnitName,\r\n                    bridt.FNumber as FItemDataTypeNumber,bridtl.FName as FItemDataTypeName,\r\n                    krid.FAmount,krid.FSheetId,krid.FSheetName,krid.FModifyDate");
-			stringBuilder.AppendFormat("   From {0}   krid ", itemDataFileTableModel.KDS_RptItemData);
-			stringBuilder.AppendLine("     Inner Join T_Org_Organizations  oo  On oo.FOrgId = krid.FOrgId ");
-			stringBuilder.AppendFormat("   Left Join T_Org_Organizations_l  ool  On oo.FOrgId = ool.FOrgId  And ool.FLocaleId = {0} ", ctx.UserLocale.LCID);
-			stringBuilder.AppendLine("     Inner Join T_BD_RptItem  bri  On krid.FRptItemId = bri.FItemId ");
-			stringBuilder.AppendFormat("   Left Join T_BD_RptItem_l  bril  On bri.FItemId = bril.FItemId And bril.FLocaleId = {0} ", ctx.UserLocale.LCID);
-			stringBuilder.AppendLine("     Inner Join T_BD_Currency  bc On krid.FCurrencyId = bc.FCurrencyId ");
-			stringBuilder.AppendFormat("   Left Join T_BD_Currency_l  bcl On bcl.FCurrencyId = bc.FCurrencyId And bcl.FLocaleId = {0} ", ctx.UserLocale.LCID);
-			stringBuilder.AppendLine("     Inner Join T_BD_AmountUnit  bau On krid.FCurrUnitId = bau.FId ");
-			stringBuilder.AppendFormat("   Left Join T_BD_AmountUnit_l  baul On baul.FId = bau.FId And baul.FLocaleId = {0} ", ctx.UserLocale.LCID);
-			stringBuilder.AppendLine("     Inner Join T_BD_RptItemDataType  bridt  On krid.FItemDataTypeId = bridt.FDataTypeId ");
-			stringBuilder.AppendFormat("   Left Join T_BD_RptItemDataType_l  bridtl  On bridt.FDataTypeId = bridtl.FDataTypeId And bridtl.FLocaleId = {0} ", ctx.UserLocale.LCID);
-			stringBuilder.AppendFormat("   Where krid.FRptType=1 And krid.FCycleId=4 And {0} And krid.FORGID in({1})", text, string.Join(",", permissionOrgIdList));
-			stringBuilder.AppendLine("     And krid.FYear=@Year And krid.FPeriod=@Period");
-			stringBuilder.AppendLine("     Order by krid.FSheetId");
-			List<SqlParam> list2 = new List<SqlParam>();
-			list2.Add(new SqlParam("@Year", KDDbType.Int32, year));
-			list2.Add(new SqlParam("@Period", KDDbType.Int32, period));
-			string text2 = "";
-			string text3 = "";
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, stringBuilder.ToString(), list2))
+			sheetNameFilter = ((!string.IsNullOrWhiteSpace(rptType)) ? ((rptType.ToLowerInvariant() == "balance") ? $"krid.FSheetName like '{"资产负债"}%'" : ((rptType.ToLowerInvariant() == "cashflow") ? $"krid.FSheetName like '{"现金流量"}%'" : ((!(rptType.ToLowerInvariant() == "profit")) ? "" : $"(krid.FSheetName like '{"利润"}%' or krid.FSheetName like '{"损益"}%')"))) : $"(krid.FSheetName like '{"资产负债"}%' or krid.FSheetName like '{"现金流量"}%' or krid.FSheetName like '{"利润"}%' or krid.FSheetName like '{"损益"}%')");
+			StringBuilder sqlBuilder = new StringBuilder();
+			sqlBuilder.AppendLine(" Select oo.FOrgId,oo.FNumber as FOrgNumber,ool.FName as FOrgName,bri.FNumber as FRptItemNumber,bril.FItemName as FRptItemName,krid.FYear as FYear,krid.FPeriod as FPeriod,\r\n                    bc.FNumber as FCyNumber,bc.FCode as FCyCode,bcl.FName as FCyName,bc.FAmountDigits as FMoneyAmountDigits,\r\n                    bau.FNumber as FCurrUnitNumber,baul.FName as FCurrUnitName,\r\n                    bridt.FNumber as FItemDataTypeNumber,bridtl.FName as FItemDataTypeName,\r\n                    krid.FAmount,krid.FSheetId,krid.FSheetName,krid.FModifyDate");
+			sqlBuilder.AppendFormat("   From {0}   krid ", itemDataFileTableModel.KDS_RptItemData);
+			sqlBuilder.AppendLine("     Inner Join T_Org_Organizations  oo  On oo.FOrgId = krid.FOrgId ");
+			sqlBuilder.AppendFormat("   Left Join T_Org_Organizations_l  ool  On oo.FOrgId = ool.FOrgId  And ool.FLocaleId = {0} ", ctx.UserLocale.LCID);
+			sqlBuilder.AppendLine("     Inner Join T_BD_RptItem  bri  On krid.FRptItemId = bri.FItemId ");
+			sqlBuilder.AppendFormat("   Left Join T_BD_RptItem_l  bril  On bri.FItemId = bril.FItemId And bril.FLocaleId = {0} ", ctx.UserLocale.LCID);
+			sqlBuilder.AppendLine("     Inner Join T_BD_Currency  bc On krid.FCurrencyId = bc.FCurrencyId ");
+			sqlBuilder.AppendFormat("   Left Join T_BD_Currency_l  bcl On bcl.FCurrencyId = bc.FCurrencyId And bcl.FLocaleId = {0} ", ctx.UserLocale.LCID);
+			sqlBuilder.AppendLine("     Inner Join T_BD_AmountUnit  bau On krid.FCurrUnitId = bau.FId ");
+			sqlBuilder.AppendFormat("   Left Join T_BD_AmountUnit_l  baul On baul.FId = bau.FId And baul.FLocaleId = {0} ", ctx.UserLocale.LCID);
+			sqlBuilder.AppendLine("     Inner Join T_BD_RptItemDataType  bridt  On krid.FItemDataTypeId = bridt.FDataTypeId ");
+			sqlBuilder.AppendFormat("   Left Join T_BD_RptItemDataType_l  bridtl  On bridt.FDataTypeId = bridtl.FDataTypeId And bridtl.FLocaleId = {0} ", ctx.UserLocale.LCID);
+			sqlBuilder.AppendFormat("   Where krid.FRptType=1 And krid.FCycleId=4 And {0} And krid.FORGID in({1})", sheetNameFilter, string.Join(",", permissionOrgIdList));
+			sqlBuilder.AppendLine("     And krid.FYear=@Year And krid.FPeriod=@Period");
+			sqlBuilder.AppendLine("     Order by krid.FSheetId");
+			List<SqlParam> sqlParams = new List<SqlParam>();
+			sqlParams.Add(new SqlParam("@Year", KDDbType.Int32, year));
+			sqlParams.Add(new SqlParam("@Period", KDDbType.Int32, period));
+			string previousSheetId = "";
+			string sheetId = "";
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlBuilder.ToString(), sqlParams))
 			{
-				// This instance is replaced when the first row is read, because the initial text2
+				// This instance is replaced when the first row is read, because the initial previousSheetId
 				// of "" never equals a real sheet id.
 				MainRptItemData mainRptItemData = new MainRptItemData();
 				while (dataReader.Read())
 				{
-					text3 = dataReader["FSheetId"].ToString();
+					sheetId = dataReader["FSheetId"].ToString();
 					// Grouping works only because the query orders rows by FSheetId. Every row of
 					// one sheet must arrive in one run, or the same sheet would be split into
 					// several MainRptItemData entries.
-					if (text3 != text2)
+					if (sheetId != previousSheetId)
 					{
 						mainRptItemData = new MainRptItemData();
-						mainRptItemData.RecordId = text3;
+						mainRptItemData.RecordId = sheetId;
 						mainRptItemData.OrgId = Convert.ToInt64(dataReader["FOrgId"]);
 						mainRptItemData.OrgNumber = dataReader["FOrgNumber"].ToString();
 						mainRptItemData.OrgName = dataReader["FOrgName"].ToString();
-						string text4 = dataReader["FSheetName"].ToString();
-						mainRptItemData.RptName = text4;
-						mainRptItemData.RptType = GetRptTypeByName(text4);
+						string sheetName = dataReader["FSheetName"].ToString();
+						mainRptItemData.RptName = sheetName;
+						mainRptItemData.RptType = GetRptTypeByName(sheetName);
 						mainRptItemData.Year = Convert.ToInt32(dataReader["FYear"]);
 						mainRptItemData.Period = Convert.ToInt32(dataReader["FPeriod"]);
 						mainRptItemData.CurrencyNumber = dataReader["FCyNumber"].ToString();
@@ -1131,14 +1131,14 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 						mainRptItemData.CurrUnitNumber = dataReader["FCurrUnitNumber"].ToString();
 						mainRptItemData.CurrUnitName = dataReader["FCurrUnitName"].ToString();
 						mainRptItemData.ModifyDate = Convert.ToDateTime(dataReader["FModifyDate"]).ToString("yyyy-MM-dd HH:mm:ss");
-						list.Add(mainRptItemData);
+						mainRptItemDataList.Add(mainRptItemData);
 					}
 					ItemData item = new ItemData(dataReader["FRptItemNumber"].ToString(), dataReader["FRptItemName"].ToString(), dataReader["FItemDataTypeNumber"].ToString(), dataReader["FItemDataTypeName"].ToString(), Convert.ToDecimal(dataReader["FAmount"]));
 					mainRptItemData.ItemDataList.Add(item);
 					// This remembers the current sheet id so the next row is compared against it.
-					text2 = text3;
+					previousSheetId = sheetId;
 				}
-				return list;
+				return mainRptItemDataList;
 			}
 		}
 
@@ -1167,21 +1167,21 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 
 		public Dictionary<string, bool> GetOwnerPermission(Context ctx, string formId)
 		{
-			Dictionary<string, bool> dictionary = new Dictionary<string, bool>();
-			string text = "SELECT FSAMEPERSONUNAUDIT,FISSAMEDELMAKER,FISNOTSAMEAUDITORMAKER,FISSAMEMODIFYMAKER FROM t_BAS_BillGlobalParameter WHERE FFORMID=@FFORMID";
+			Dictionary<string, bool> permissions = new Dictionary<string, bool>();
+			string sql = "SELECT FSAMEPERSONUNAUDIT,FISSAMEDELMAKER,FISNOTSAMEAUDITORMAKER,FISSAMEMODIFYMAKER FROM t_BAS_BillGlobalParameter WHERE FFORMID=@FFORMID";
 			SqlParam param = new SqlParam("@FFORMID", KDDbType.AnsiString, formId);
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, text, param))
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sql, param))
 			{
 				// Only the first parameter row is read. No row gives an empty dictionary.
 				if (dataReader.Read())
 				{
-					dictionary.Add("SAMEPERSONUNAUDIT", dataReader["FSAMEPERSONUNAUDIT"].ToString() == "1");
-					dictionary.Add("ISSAMEDELMAKER", dataReader["FISSAMEDELMAKER"].ToString() == "1");
-					dictionary.Add("ISNOTSAMEAUDITORMAKER", dataReader["FISNOTSAMEAUDITORMAKER"].ToString() == "1");
-					dictionary.Add("ISSAMEMODIFYMAKER", dataReader["FISSAMEMODIFYMAKER"].ToString() == "1");
+					permissions.Add("SAMEPERSONUNAUDIT", dataReader["FSAMEPERSONUNAUDIT"].ToString() == "1");
+					permissions.Add("ISSAMEDELMAKER", dataReader["FISSAMEDELMAKER"].ToString() == "1");
+					permissions.Add("ISNOTSAMEAUDITORMAKER", dataReader["FISNOTSAMEAUDITORMAKER"].ToString() == "1");
+					permissions.Add("ISSAMEMODIFYMAKER", dataReader["FISSAMEMODIFYMAKER"].ToString() == "1");
 				}
 			}
-			return dictionary;
+			return permissions;
 		}
 
 		public long GetMaterialMasterIdByNumber(Context ctx, string number)
@@ -1226,13 +1226,13 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 
 		public bool DetailStrategytypeStatus(Context ctx, string valueSource)
 		{
-			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.Append("SELECT DISTINCT ISNULL(T.FSTRATEGYTYPE,0) AS FSTRATEGYTYPE ");
-			stringBuilder.AppendFormat("FROM {0} B ", "T_BD_FLEXITEMPROPERTY");
-			stringBuilder.Append("INNER JOIN T_META_LOOKUPCLASS C ON C.FFORMID=B.FVALUESOURCE ");
-			stringBuilder.Append("INNER JOIN T_META_BASEDATATYPE T ON B.FVALUESOURCE=T.FBASEDATATYPEID ");
-			stringBuilder.Append("AND B.FVALUESOURCE=@FVALUESOURCE ");
-			DynamicObjectCollection dynamicObjectCollection = DBUtils.ExecuteDynamicObject(ctx, stringBuilder.ToString(), null, null, CommandType.Text, new SqlParam("@FVALUESOURCE", KDDbType.String, valueSource));
+			StringBuilder sqlBuilder = new StringBuilder();
+			sqlBuilder.Append("SELECT DISTINCT ISNULL(T.FSTRATEGYTYPE,0) AS FSTRATEGYTYPE ");
+			sqlBuilder.AppendFormat("FROM {0} B ", "T_BD_FLEXITEMPROPERTY");
+			sqlBuilder.Append("INNER JOIN T_META_LOOKUPCLASS C ON C.FFORMID=B.FVALUESOURCE ");
+			sqlBuilder.Append("INNER JOIN T_META_BASEDATATYPE T ON B.FVALUESOURCE=T.FBASEDATATYPEID ");
+			sqlBuilder.Append("AND B.FVALUESOURCE=@FVALUESOURCE ");
+			DynamicObjectCollection dynamicObjectCollection = DBUtils.ExecuteDynamicObject(ctx, sqlBuilder.ToString(), null, null, CommandType.Text, new SqlParam("@FVALUESOURCE", KDDbType.String, valueSource));
 			if (dynamicObjectCollection != null && dynamicObjectCollection.Count > 0 && BaseDataIsOrgSepr(dynamicObjectCollection[0]["FSTRATEGYTYPE"]))
 			{
 				return true;
@@ -1258,32 +1258,32 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 		public List<long> GetOrgIdsdByAccountOrgId(Context ctx, long acctSystemId, long OrgId)
 		{
 			string sqlText = "SELECT T2.FSUBORGID FROM T_ORG_ACCTSYSDETAIL T2 INNER JOIN  T_ORG_ACCTSYSENTRY T1 ON  T1.FENTRYID = T2.FENTRYID\r\nINNER JOIN T_ORG_ACCOUNTSYSTEM T0 ON  T0.FACCTSYSTEMID = T1.FACCTSYSTEMID\r\nINNER JOIN  T_ORG_ORGANIZATIONS ST21  ON T2.FSUBORGID=ST21.FORGID AND ST21.FDOCUMENTSTATUS = 'C' AND ST21.FFORBIDSTATUS = 'A'\r\nWHERE T0.FACCTSYSTEMID = @FACCTSYSTEMID AND T1.FMAINORGID =@FMAINORGID ";
-			List<SqlParam> list = new List<SqlParam>();
-			list.Add(new SqlParam("@FACCTSYSTEMID", KDDbType.Int64, acctSystemId));
-			list.Add(new SqlParam("@FMAINORGID", KDDbType.Int64, OrgId));
-			List<long> list2 = new List<long>();
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, list))
+			List<SqlParam> sqlParams = new List<SqlParam>();
+			sqlParams.Add(new SqlParam("@FACCTSYSTEMID", KDDbType.Int64, acctSystemId));
+			sqlParams.Add(new SqlParam("@FMAINORGID", KDDbType.Int64, OrgId));
+			List<long> subOrgIds = new List<long>();
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, sqlParams))
 			{
 				while (dataReader.Read())
 				{
-					list2.Add(DBReaderUtils.GetValue<long>(dataReader, "FSUBORGID"));
+					subOrgIds.Add(DBReaderUtils.GetValue<long>(dataReader, "FSUBORGID"));
 				}
 			}
-			return list2;
+			return subOrgIds;
 		}
 
 		public Dictionary<string, string> GetNumberFieldName(Context ctx)
 		{
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
+			Dictionary<string, string> numberFieldNames = new Dictionary<string, string>();
 			string sqlText = "SELECT FNUMBERFIELDNAME,FFORMID FROM T_META_LOOKUPCLASS ";
 			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText))
 			{
 				while (dataReader.Read())
 				{
-					dictionary[dataReader["FFORMID"].ToString()] = dataReader["FNUMBERFIELDNAME"].ToString();
+					numberFieldNames[dataReader["FFORMID"].ToString()] = dataReader["FNUMBERFIELDNAME"].ToString();
 				}
 			}
-			return dictionary;
+			return numberFieldNames;
 		}
 
 		public static bool UpdateReCalTime(Context ctx, string rptId)
@@ -1293,24 +1293,24 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 
 		public static Dictionary<long, long> GetAcctPolicyByBook(Context ctx, long[] bookIds)
 		{
-			Dictionary<long, long> dictionary = new Dictionary<long, long>();
+			Dictionary<long, long> policyIdByBookId = new Dictionary<long, long>();
 			// An empty array returns at once. Only audited, enabled books are mapped, and each
 			// distinct book appears once.
 			if (bookIds.Length == 0)
 			{
-				return dictionary;
+				return policyIdByBookId;
 			}
-			long[] array = bookIds.Distinct().ToArray();
+			long[] distinctBookIds = bookIds.Distinct().ToArray();
 			string sqlText = $@"SELECT K.FBOOKID,K.FACCTPOLICYID FROM T_BD_ACCOUNTBOOK K WHERE K.FDOCUMENTSTATUS='C' AND FFORBIDSTATUS='A'
-                            AND EXISTS (SELECT /*+ cardinality(B {array.Length}) */ FID FROM TABLE(fn_StrSplit(@IDS, ',',1)) B WHERE B.FID=K.FBOOKID)";
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, new SqlParam("@IDS", KDDbType.udt_inttable, array)))
+                            AND EXISTS (SELECT /*+ cardinality(B {distinctBookIds.Length}) */ FID FROM TABLE(fn_StrSplit(@IDS, ',',1)) B WHERE B.FID=K.FBOOKID)";
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, new SqlParam("@IDS", KDDbType.udt_inttable, distinctBookIds)))
 			{
 				while (dataReader.Read())
 				{
-					dictionary[Convert.ToInt64(dataReader["FBOOKID"])] = Convert.ToInt64(dataReader["FACCTPOLICYID"]);
+					policyIdByBookId[Convert.ToInt64(dataReader["FBOOKID"])] = Convert.ToInt64(dataReader["FACCTPOLICYID"]);
 				}
 			}
-			return dictionary;
+			return policyIdByBookId;
 		}
 
 		public bool GetNotSameRejectMaker(Context ctx, string[] rptIds)
