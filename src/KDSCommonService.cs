@@ -1321,11 +1321,11 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 			{
 				return true;
 			}
-			string[] array = rptIds.Distinct().ToArray();
-			string sqlText = $@"SELECT COUNT(1) FROM T_KDS_RPT T WHERE EXISTS (SELECT /*+ cardinality(B {array.Length}) */ FID FROM TABLE(fn_StrSplit(@IDS, ',',2)) B WHERE B.FID=T.FRPTID) AND T.FAUDITORID!=@FAUDITORID";
+			string[] distinctRptIds = rptIds.Distinct().ToArray();
+			string sqlText = $@"SELECT COUNT(1) FROM T_KDS_RPT T WHERE EXISTS (SELECT /*+ cardinality(B {distinctRptIds.Length}) */ FID FROM TABLE(fn_StrSplit(@IDS, ',',2)) B WHERE B.FID=T.FRPTID) AND T.FAUDITORID!=@FAUDITORID";
 			SqlParam[] @params = new SqlParam[2]
 			{
-				new SqlParam("@IDS", KDDbType.udt_stringtable, array),
+				new SqlParam("@IDS", KDDbType.udt_stringtable, distinctRptIds),
 				new SqlParam("@FAUDITORID", KDDbType.Int64, ctx.UserId)
 			};
 			return DBUtils.ExecuteScalar(ctx, sqlText, 0, @params) == 0;
@@ -1333,85 +1333,85 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 
 		public Dictionary<string, string> GetItemNameByNumber(Context ctx, IList<string> itemNumber)
 		{
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
+			Dictionary<string, string> itemNames = new Dictionary<string, string>();
 			if (itemNumber == null || itemNumber.Count == 0)
 			{
-				return dictionary;
+				return itemNames;
 			}
-			string[] value = itemNumber.Distinct().ToArray();
-			string sqlWithCardinality = StringUtils.GetSqlWithCardinality(value.Length, "@IDS", 2, true);
+			string[] distinctItemNumbers = itemNumber.Distinct().ToArray();
+			string sqlWithCardinality = StringUtils.GetSqlWithCardinality(distinctItemNumbers.Length, "@IDS", 2, true);
 			string sqlText = "SELECT M.FNUMBER,ML.FRPTSHOWNAME FROM T_BD_RPTITEM M \r\n                            LEFT JOIN T_BD_RPTITEM_L ML ON M.FITEMID=ML.FITEMID\r\n                            INNER JOIN " + sqlWithCardinality + " A ON M.FNUMBER=A.FID WHERE FLOCALEID=@FLOCALEID";
-			List<SqlParam> list = new List<SqlParam>();
-			list.Add(new SqlParam("@IDS", KDDbType.udt_stringtable, value));
-			list.Add(new SqlParam("@FLOCALEID", KDDbType.Int32, ctx.UserLocale.LCID));
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, list))
+			List<SqlParam> sqlParams = new List<SqlParam>();
+			sqlParams.Add(new SqlParam("@IDS", KDDbType.udt_stringtable, distinctItemNumbers));
+			sqlParams.Add(new SqlParam("@FLOCALEID", KDDbType.Int32, ctx.UserLocale.LCID));
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, sqlParams))
 			{
 				while (dataReader.Read())
 				{
-					dictionary[Convert.ToString(dataReader["FNUMBER"])] = Convert.ToString(dataReader["FRPTSHOWNAME"]);
+					itemNames[Convert.ToString(dataReader["FNUMBER"])] = Convert.ToString(dataReader["FRPTSHOWNAME"]);
 				}
 			}
-			return dictionary;
+			return itemNames;
 		}
 
 		public Dictionary<string, string> GetLocaleShowName(Context ctx, IList<string> showName)
 		{
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
-			return dictionary;
+			Dictionary<string, string> localeShowNames = new Dictionary<string, string>();
+			return localeShowNames;
 		}
 
 		public Dictionary<long, Dictionary<int, LocaleValue>> GetMultLocaleShowName(Context ctx, IList<string> showName, int curLocaleId = 0)
 		{
-			Dictionary<long, Dictionary<int, LocaleValue>> dictionary = new Dictionary<long, Dictionary<int, LocaleValue>>();
+			Dictionary<long, Dictionary<int, LocaleValue>> localeValuesById = new Dictionary<long, Dictionary<int, LocaleValue>>();
 			// Null or empty input returns an empty map without querying.
 			if (showName == null || showName.Count == 0)
 			{
-				return dictionary;
+				return localeValuesById;
 			}
-			string[] array = showName.Distinct().ToArray();
-			string sqlWithCardinality = StringUtils.GetSqlWithCardinality(array.Length, "@IDS", 3, true);
+			string[] distinctTexts = showName.Distinct().ToArray();
+			string sqlWithCardinality = StringUtils.GetSqlWithCardinality(distinctTexts.Length, "@IDS", 3, true);
 			string sqlText = $"SELECT EL.FID,EL.FTEXT FROM T_KDS_RPTLOCALE_L EL INNER JOIN {sqlWithCardinality} A ON A.FID=EL.FTEXT ";
-			Dictionary<string, long> dictionary2 = new Dictionary<string, long>();
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, new SqlParam("@IDS", KDDbType.udt_nvarchartable, array)))
+			Dictionary<string, long> idsByText = new Dictionary<string, long>();
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, new SqlParam("@IDS", KDDbType.udt_nvarchartable, distinctTexts)))
 			{
 				while (dataReader.Read())
 				{
 					// If several ids carry the same text, the last id read is the one kept for
 					// that text.
-					dictionary2[Convert.ToString(dataReader["FTEXT"])] = Convert.ToInt64(dataReader["FID"]);
+					idsByText[Convert.ToString(dataReader["FTEXT"])] = Convert.ToInt64(dataReader["FID"]);
 				}
 			}
-			if (dictionary2.Count == 0)
+			if (idsByText.Count == 0)
 			{
-				return dictionary;
+				return localeValuesById;
 			}
-			long[] value = dictionary2.Values.Distinct().ToArray();
-			sqlWithCardinality = StringUtils.GetSqlWithCardinality(value.Length, "@IDS", 1, true);
+			long[] distinctTextIds = idsByText.Values.Distinct().ToArray();
+			sqlWithCardinality = StringUtils.GetSqlWithCardinality(distinctTextIds.Length, "@IDS", 1, true);
 			// When curLocaleId is above 0, only that locale is returned. Rows come ordered by
 			// FRPTID descending, and later rows overwrite earlier ones in the per-locale
 			// dictionary. So for a shared id, the text with the smallest FRPTID wins.
 			sqlText = $"SELECT EL.FID,EL.FLOCALEID,EL.FTEXT FROM T_KDS_RPTLOCALE_L EL LEFT JOIN T_KDS_RPTLOCALE E ON EL.FID=E.FID RIGHT JOIN {sqlWithCardinality} A ON A.FID=EL.FID {((curLocaleId > 0) ? (" WHERE EL.FLOCALEID=" + curLocaleId) : string.Empty)} ORDER BY E.FRPTID DESC";
-			DynamicObjectCollection l_dt = DBUtils.ExecuteDynamicObject(ctx, sqlText, null, null, CommandType.Text, new SqlParam("@IDS", KDDbType.udt_inttable, value));
-			string[] array2 = array;
-			foreach (string key in array2)
+			DynamicObjectCollection l_dt = DBUtils.ExecuteDynamicObject(ctx, sqlText, null, null, CommandType.Text, new SqlParam("@IDS", KDDbType.udt_inttable, distinctTextIds));
+			string[] textsToMap = distinctTexts;
+			foreach (string key in textsToMap)
 			{
 				// Texts with no match in T_KDS_RPTLOCALE_L are left out of the result.
-				if (!dictionary2.TryGetValue(key, out long value2))
+				if (!idsByText.TryGetValue(key, out long textId))
 				{
 					continue;
 				}
-				IEnumerable<DynamicObject> enumerable = from p in l_dt
-				where Convert.ToInt64(p["FID"]) == value2
+				IEnumerable<DynamicObject> localeRows = from p in l_dt
+				where Convert.ToInt64(p["FID"]) == textId
 				select p;
-				Dictionary<int, LocaleValue> dictionary3 = new Dictionary<int, LocaleValue>();
-				foreach (DynamicObject item in enumerable)
+				Dictionary<int, LocaleValue> valuesByLocale = new Dictionary<int, LocaleValue>();
+				foreach (DynamicObject item in localeRows)
 				{
-					int num = Convert.ToInt32(item["FLOCALEID"]);
-					dictionary3[num] = new LocaleValue(Convert.ToString(item["FTEXT"]), num);
+					int localeId = Convert.ToInt32(item["FLOCALEID"]);
+					valuesByLocale[localeId] = new LocaleValue(Convert.ToString(item["FTEXT"]), localeId);
 				}
-				dictionary[value2] = dictionary3;
+				localeValuesById[textId] = valuesByLocale;
 			}
-			return dictionary;
+			return localeValuesById;
 		}
 
 		public bool UpdateNotItemInfo(Context ctx, string rptId, string sheetId, IList<Tuple<long, int, string>> CellInfo)
@@ -1427,76 +1427,76 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 			IDBService service = ServiceFactory.GetService<IDBService>(ctx);
 			if (newIdCount > 0)
 			{
-				IList<Tuple<long, int, string>> list = new List<Tuple<long, int, string>>();
-				IEnumerable<long> sequenceInt = service.GetSequenceInt64(ctx, "T_KDS_RPTLOCALE", newIdCount);
-				int num = 0;
+				IList<Tuple<long, int, string>> cellsWithIds = new List<Tuple<long, int, string>>();
+				IEnumerable<long> newTextIds = service.GetSequenceInt64(ctx, "T_KDS_RPTLOCALE", newIdCount);
+				int nextIdIndex = 0;
 				foreach (Tuple<long, int, string> item in CellInfo)
 				{
 					if (item.Item1 == 0)
 					{
 						// The new ids are handed out in cell order. Cells that already have an id
 						// keep it.
-						list.Add(new Tuple<long, int, string>(sequenceInt.ElementAt(num), item.Item2, item.Item3));
-						num++;
+						cellsWithIds.Add(new Tuple<long, int, string>(newTextIds.ElementAt(nextIdIndex), item.Item2, item.Item3));
+						nextIdIndex++;
 						continue;
 					}
-					list.Add(item);
+					cellsWithIds.Add(item);
 				}
 				// From here on every cell has a non-zero id, so the header and text merges below
 				// all use real ids.
-				CellInfo = list;
+				CellInfo = cellsWithIds;
 			}
-			IList<long> list2 = (from p in CellInfo
+			IList<long> distinctIds = (from p in CellInfo
 			select p.Item1).Distinct().ToList();
-			List<SqlObject> list3 = new List<SqlObject>();
+			List<SqlObject> sqlObjects = new List<SqlObject>();
 			// One header merge per distinct id inserts the (id, report, sheet) row only when it is
 			// missing.
-			foreach (long item2 in list2)
+			foreach (long textId in distinctIds)
 			{
 				// A null or blank report or sheet id is stored as a single space, so the merge key
 				// stays comparable.
-				string text = (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(rptId) ? " " : rptId);
-				string text2 = (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(sheetId) ? " " : sheetId);
-				string rptIdLiteral = text.Replace("'", "''");
-				string sheetIdLiteral = text2.Replace("'", "''");
+				string storedRptId = (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(rptId) ? " " : rptId);
+				string storedSheetId = (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(sheetId) ? " " : sheetId);
+				string rptIdLiteral = storedRptId.Replace("'", "''");
+				string sheetIdLiteral = storedSheetId.Replace("'", "''");
 				string sql = $@"MERGE INTO T_KDS_RPTLOCALE A
-                    USING (SELECT DISTINCT {item2} FID,'{rptIdLiteral}' FRPTID,'{sheetIdLiteral}' FSHEETID FROM T_KDS_RPTLOCALE) B
+                    USING (SELECT DISTINCT {textId} FID,'{rptIdLiteral}' FRPTID,'{sheetIdLiteral}' FSHEETID FROM T_KDS_RPTLOCALE) B
                     ON(A.FID=B.FID AND A.FRPTID=B.FRPTID AND A.FSHEETID=B.FSHEETID) WHEN NOT MATCHED THEN INSERT (FID,FRPTID,FSHEETID) VALUES(@FID,@FRPTID,@FSHEETID) ";
 				List<SqlParam> parameters = new List<SqlParam>
 				{
-					new SqlParam("@FID", KDDbType.Int64, item2),
-					new SqlParam("@FRPTID", KDDbType.AnsiString, text),
-					new SqlParam("@FSHEETID", KDDbType.AnsiString, text2)
+					new SqlParam("@FID", KDDbType.Int64, textId),
+					new SqlParam("@FRPTID", KDDbType.AnsiString, storedRptId),
+					new SqlParam("@FSHEETID", KDDbType.AnsiString, storedSheetId)
 				};
-				list3.Add(new SqlObject(sql, parameters));
+				sqlObjects.Add(new SqlObject(sql, parameters));
 			}
 			// Each cell gets its own FPKID in advance. The FPKID is used only when the merge
 			// inserts, and an update leaves the existing FPKID alone.
-			IEnumerable<long> sequenceInt2 = service.GetSequenceInt64(ctx, "T_KDS_RPTLOCALE_L", CellInfo.Count);
+			IEnumerable<long> newPkIds = service.GetSequenceInt64(ctx, "T_KDS_RPTLOCALE_L", CellInfo.Count);
 			// A (FID, FLOCALEID) pair that already exists has its text overwritten. A new pair is
 			// inserted.
 			for (int i = 0; i < CellInfo.Count; i++)
 			{
-				string sql2 = $@"MERGE INTO T_KDS_RPTLOCALE_L A
+				string textSql = $@"MERGE INTO T_KDS_RPTLOCALE_L A
                     USING (SELECT DISTINCT {CellInfo[i].Item1} FID,{CellInfo[i].Item2} FLOCALEID FROM T_KDS_RPTLOCALE_L) B
                     ON(A.FID=B.FID AND A.FLOCALEID=B.FLOCALEID)
                     WHEN MATCHED THEN UPDATE SET A.FTEXT=@FTEXT1
                     WHEN NOT MATCHED THEN INSERT (FPKID,FID,FLOCALEID,FTEXT) VALUES(@FPKID,@FID,@FLOCALEID,@FTEXT2) ";
-				List<SqlParam> parameters2 = new List<SqlParam>
+				List<SqlParam> textParameters = new List<SqlParam>
 				{
 					new SqlParam("@FTEXT1", KDDbType.String, CellInfo[i].Item3),
-					new SqlParam("@FPKID", KDDbType.Int64, sequenceInt2.ElementAt(i)),
+					new SqlParam("@FPKID", KDDbType.Int64, newPkIds.ElementAt(i)),
 					new SqlParam("@FID", KDDbType.Int64, CellInfo[i].Item1),
 					new SqlParam("@FLOCALEID", KDDbType.Int32, CellInfo[i].Item2),
 					new SqlParam("@FTEXT2", KDDbType.String, CellInfo[i].Item3)
 				};
-				list3.Add(new SqlObject(sql2, parameters2));
+				sqlObjects.Add(new SqlObject(textSql, textParameters));
 			}
 			// The header and text statements run as one transaction, so a failure leaves neither
 			// half written.
 			using (KDTransactionScope kDTransactionScope = new KDTransactionScope(TransactionScopeOption.Required))
 			{
-				DBUtils.ExecuteBatch(ctx, list3);
+				DBUtils.ExecuteBatch(ctx, sqlObjects);
 				kDTransactionScope.Complete();
 			}
 			return true;
@@ -1506,90 +1506,90 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 		{
 			// The formInfo keys are form ids. Only forms registered in T_META_LOOKUPCLASS take
 			// part.
-			string[] array = formInfo.Keys.Distinct().ToArray();
-			string sqlWithCardinality = StringUtils.GetSqlWithCardinality(array.Length, "@FID", 2, true);
+			string[] formIds = formInfo.Keys.Distinct().ToArray();
+			string sqlWithCardinality = StringUtils.GetSqlWithCardinality(formIds.Length, "@FID", 2, true);
 			string sqlText = $"SELECT FFORMID,FTABLENAME,FPKFIELDNAME FROM T_META_LOOKUPCLASS S INNER JOIN {sqlWithCardinality} A ON A.FID=S.FFORMID";
-			SqlParam param = new SqlParam("@FID", KDDbType.udt_stringtable, array);
-			DynamicObjectCollection dynamicObjectCollection = DBUtils.ExecuteDynamicObject(ctx, sqlText, null, null, CommandType.Text, param);
-			if (dynamicObjectCollection == null || dynamicObjectCollection.Count == 0)
+			SqlParam param = new SqlParam("@FID", KDDbType.udt_stringtable, formIds);
+			DynamicObjectCollection lookupForms = DBUtils.ExecuteDynamicObject(ctx, sqlText, null, null, CommandType.Text, param);
+			if (lookupForms == null || lookupForms.Count == 0)
 			{
 				return false;
 			}
-			StringBuilder stringBuilder = new StringBuilder();
-			List<SqlParam> list = new List<SqlParam>();
-			for (int i = 0; i < dynamicObjectCollection.Count; i++)
+			StringBuilder nameSql = new StringBuilder();
+			List<SqlParam> sqlParams = new List<SqlParam>();
+			for (int i = 0; i < lookupForms.Count; i++)
 			{
-				if (stringBuilder.Length > 0)
+				if (nameSql.Length > 0)
 				{
-					stringBuilder.Append(" UNION ALL ");
+					nameSql.Append(" UNION ALL ");
 				}
-				formInfo.TryGetValue(Convert.ToString(dynamicObjectCollection[i]["FFORMID"]), out IList<long> value);
+				formInfo.TryGetValue(Convert.ToString(lookupForms[i]["FFORMID"]), out IList<long> pkIds);
 				// A form with no ids contributes no SELECT. Each form that does contribute gets
 				// its own @FID{i} table parameter.
-				if (value != null && value.Count != 0)
+				if (pkIds != null && pkIds.Count != 0)
 				{
-					long[] array2 = value.Distinct().ToArray();
+					long[] distinctPkIds = pkIds.Distinct().ToArray();
 					string pkValueName = $"@FID{i}";
-					sqlWithCardinality = StringUtils.GetSqlWithCardinality(array2.Length, pkValueName, 1, true);
+					sqlWithCardinality = StringUtils.GetSqlWithCardinality(distinctPkIds.Length, pkValueName, 1, true);
 					// Only names that have no existing locale text with the same locale and text
 					// are picked up. Names already registered are not duplicated.
-					stringBuilder.AppendFormat(" SELECT '{0}' TABLENAME,{1}.{4},{1}.FLOCALEID,{1}.FNAME FROM {0} {1} INNER JOIN {2} {3} ON {1}.{4}={3}.FID WHERE NOT EXISTS(SELECT 1 FROM T_KDS_RPTLOCALE_L C WHERE C.FLOCALEID={1}.FLOCALEID AND C.FTEXT={1}.FNAME) ", dynamicObjectCollection[i]["FTABLENAME"] + "_L", "A" + i, sqlWithCardinality, "B" + i, dynamicObjectCollection[i]["FPKFIELDNAME"]);
-					list.Add(new SqlParam(pkValueName, KDDbType.udt_inttable, array2));
+					nameSql.AppendFormat(" SELECT '{0}' TABLENAME,{1}.{4},{1}.FLOCALEID,{1}.FNAME FROM {0} {1} INNER JOIN {2} {3} ON {1}.{4}={3}.FID WHERE NOT EXISTS(SELECT 1 FROM T_KDS_RPTLOCALE_L C WHERE C.FLOCALEID={1}.FLOCALEID AND C.FTEXT={1}.FNAME) ", lookupForms[i]["FTABLENAME"] + "_L", "A" + i, sqlWithCardinality, "B" + i, lookupForms[i]["FPKFIELDNAME"]);
+					sqlParams.Add(new SqlParam(pkValueName, KDDbType.udt_inttable, distinctPkIds));
 				}
 			}
-			DynamicObjectCollection dynamicObjectCollection2 = DBUtils.ExecuteDynamicObject(ctx, stringBuilder.ToString(), null, null, CommandType.Text, list.ToArray());
-			if (dynamicObjectCollection2 == null || dynamicObjectCollection2.Count == 0)
+			DynamicObjectCollection nameRows = DBUtils.ExecuteDynamicObject(ctx, nameSql.ToString(), null, null, CommandType.Text, sqlParams.ToArray());
+			if (nameRows == null || nameRows.Count == 0)
 			{
 				return false;
 			}
 			// One new text id is made per distinct "table_pk" pair. All locales of the same record
 			// then share that id, for example "T_X_L_100" for both locale rows of key 100.
-			IList<string> list2 = (from p in dynamicObjectCollection2
+			IList<string> recordKeys = (from p in nameRows
 			select $"{p["TABLENAME"]}_{p[1]}").Distinct().ToList();
 			IDBService service = ServiceFactory.GetService<IDBService>(ctx);
-			IEnumerable<long> sequenceInt = service.GetSequenceInt64(ctx, "T_KDS_RPTLOCALE", list2.Count);
-			Dictionary<string, long> dictionary = new Dictionary<string, long>();
-			for (int j = 0; j < list2.Count; j++)
+			IEnumerable<long> newTextIds = service.GetSequenceInt64(ctx, "T_KDS_RPTLOCALE", recordKeys.Count);
+			Dictionary<string, long> textIdByRecordKey = new Dictionary<string, long>();
+			for (int j = 0; j < recordKeys.Count; j++)
 			{
-				dictionary[list2[j]] = sequenceInt.ElementAt(j);
+				textIdByRecordKey[recordKeys[j]] = newTextIds.ElementAt(j);
 			}
-			IList<Tuple<long, int, string>> list3 = new List<Tuple<long, int, string>>();
-			long value2 = 0L;
-			foreach (DynamicObject item in dynamicObjectCollection2)
+			IList<Tuple<long, int, string>> localeCells = new List<Tuple<long, int, string>>();
+			long textId = 0L;
+			foreach (DynamicObject item in nameRows)
 			{
-				if (dictionary.TryGetValue($"{item["TABLENAME"]}_{item[1]}", out value2))
+				if (textIdByRecordKey.TryGetValue($"{item["TABLENAME"]}_{item[1]}", out textId))
 				{
-					list3.Add(new Tuple<long, int, string>(value2, Convert.ToInt32(item["FLOCALEID"]), Convert.ToString(item["FNAME"])));
+					localeCells.Add(new Tuple<long, int, string>(textId, Convert.ToInt32(item["FLOCALEID"]), Convert.ToString(item["FNAME"])));
 				}
 			}
 			// The new ids are non-zero, so UpdateNotItemInfo writes them directly without drawing
 			// more header ids.
-			UpdateNotItemInfo(ctx, rptId, sheetId, list3);
+			UpdateNotItemInfo(ctx, rptId, sheetId, localeCells);
 			return true;
 		}
 
 		private List<CSRptSampleModel> GetRptSampleBySourceType(Context ctx, KDSEnums.enuReportType rptType, string sourceType)
 		{
-			List<CSRptSampleModel> list = new List<CSRptSampleModel>();
-			string text = "SELECT FCATEGORYID,FCAGEGORYNAME,FSAMPLENUMBER,FSAMPLENAME,FCONTENT,FRPTTYPES FROM T_KDS_DOWNLOADRPTSAMPLE WHERE FSOURCETYPE=@FSOURCETYPE";
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, text, new SqlParam("@FSOURCETYPE", KDDbType.String, sourceType)))
+			List<CSRptSampleModel> samples = new List<CSRptSampleModel>();
+			string sql = "SELECT FCATEGORYID,FCAGEGORYNAME,FSAMPLENUMBER,FSAMPLENAME,FCONTENT,FRPTTYPES FROM T_KDS_DOWNLOADRPTSAMPLE WHERE FSOURCETYPE=@FSOURCETYPE";
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sql, new SqlParam("@FSOURCETYPE", KDDbType.String, sourceType)))
 			{
 				while (dataReader.Read())
 				{
-					string text2 = Convert.ToString(dataReader["FRPTTYPES"]);
-					List<int> list2 = new List<int>();
-					if (!string.IsNullOrWhiteSpace(text2))
+					string rptTypesText = Convert.ToString(dataReader["FRPTTYPES"]);
+					List<int> rptTypes = new List<int>();
+					if (!string.IsNullOrWhiteSpace(rptTypesText))
 					{
-						string[] source = text2.Split(new char[1]
+						string[] rptTypeParts = rptTypesText.Split(new char[1]
 						{
 							';'
 						}, StringSplitOptions.RemoveEmptyEntries);
-						list2 = source.Select((string r) => Convert.ToInt32(r)).ToList();
+						rptTypes = rptTypeParts.Select((string r) => Convert.ToInt32(r)).ToList();
 					}
 					// An empty type list means the sample applies to every report type.
-					if (list2.Count == 0 || list2.Contains((int)rptType))
+					if (rptTypes.Count == 0 || rptTypes.Contains((int)rptType))
 					{
-						CSRptSampleModel item = new CSRptSampleModel
+						CSRptSampleModel sample = new CSRptSampleModel
 						{
 							CategoryId = Convert.ToInt32(dataReader["FCATEGORYID"]),
 							CategoryName = Convert.ToString(dataReader["FCAGEGORYNAME"]),
@@ -1597,168 +1597,168 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 							SampleName = Convert.ToString(dataReader["FSAMPLENAME"]),
 							Content = (dataReader["FCONTENT"] as byte[])
 						};
-						list.Add(item);
+						samples.Add(sample);
 					}
 				}
-				return list;
+				return samples;
 			}
 		}
 
 		public List<CSRptSampleModel> GetCSRptSample(Context ctx, KDSEnums.enuReportType rptType)
 		{
-			List<CSRptSampleModel> list = new List<CSRptSampleModel>();
-			list = this.GetRptSampleBySourceType(ctx, rptType, "0");
+			List<CSRptSampleModel> samples = new List<CSRptSampleModel>();
+			samples = this.GetRptSampleBySourceType(ctx, rptType, "0");
 			// Samples are downloaded once when none exist, then read again. The result can still
 			// be empty.
-			if (list.Count == 0)
+			if (samples.Count == 0)
 			{
 				RptSampleUpgradeTool rptSampleUpgradeTool = new RptSampleUpgradeTool();
 				rptSampleUpgradeTool.DownloadRptSample(ctx);
-				list = this.GetRptSampleBySourceType(ctx, rptType, "0");
+				samples = this.GetRptSampleBySourceType(ctx, rptType, "0");
 			}
-			return list;
+			return samples;
 		}
 
 		[Obsolete("作废")]
 		public Dictionary<string, byte[]> GetUpgradeXMLSample(string strDBId, KDSEnums.enuReportType rptType)
 		{
-			Dictionary<string, byte[]> dictionary = new Dictionary<string, byte[]>();
-			string text = PathUtils.GetPhysicalPath(KeyConst.TEMPFILEPATH, strDBId) + "\\ReportSamples";
+			Dictionary<string, byte[]> zippedSamples = new Dictionary<string, byte[]>();
+			string sampleFolder = PathUtils.GetPhysicalPath(KeyConst.TEMPFILEPATH, strDBId) + "\\ReportSamples";
 			// The database-specific folder is tried first, then the shared folder.
-			if (!Directory.Exists(text))
+			if (!Directory.Exists(sampleFolder))
 			{
-				text = PathUtils.GetPhysicalPath(KeyConst.TEMPFILEPATH, string.Empty) + "\\ReportSamples";
-				if (!Directory.Exists(text))
+				sampleFolder = PathUtils.GetPhysicalPath(KeyConst.TEMPFILEPATH, string.Empty) + "\\ReportSamples";
+				if (!Directory.Exists(sampleFolder))
 				{
-					return dictionary;
+					return zippedSamples;
 				}
 			}
-			int num = (int)rptType;
-			Dictionary<string, List<int>> dictionary2 = this.ReadRptTypeInfo(text);
-			Dictionary<string, List<int>> dictionary3 = DealFileInfo(dictionary2);
-			FileInfo[] files = new DirectoryInfo(text).GetFiles();
+			int rptTypeValue = (int)rptType;
+			Dictionary<string, List<int>> typeInfoAll = this.ReadRptTypeInfo(sampleFolder);
+			Dictionary<string, List<int>> typesByFileName = DealFileInfo(typeInfoAll);
+			FileInfo[] files = new DirectoryInfo(sampleFolder).GetFiles();
 			KDZipLib kDZipLib = new KDZipLib();
-			FileInfo[] array = files;
-			foreach (FileInfo fileInfo in array)
+			FileInfo[] sampleFiles = files;
+			foreach (FileInfo fileInfo in sampleFiles)
 			{
-				if (dictionary3.TryGetValue(fileInfo.Name, out List<int> value) && value.Contains(num))
+				if (typesByFileName.TryGetValue(fileInfo.Name, out List<int> fileRptTypes) && fileRptTypes.Contains(rptTypeValue))
 				{
-					dictionary[fileInfo.Name] = kDZipLib.Zip(File.ReadAllBytes(fileInfo.FullName));
+					zippedSamples[fileInfo.Name] = kDZipLib.Zip(File.ReadAllBytes(fileInfo.FullName));
 				}
 			}
-			return DealFileInfoAll(dictionary2, dictionary);
+			return DealFileInfoAll(typeInfoAll, zippedSamples);
 		}
 
 		private Dictionary<string, byte[]> DealFileInfoAll(Dictionary<string, List<int>> typeInfoAll, Dictionary<string, byte[]> typeInfo)
 		{
-			Dictionary<string, byte[]> dictionary = new Dictionary<string, byte[]>();
-			string empty = string.Empty;
+			Dictionary<string, byte[]> filesByKey = new Dictionary<string, byte[]>();
+			string fileName = string.Empty;
 			foreach (KeyValuePair<string, List<int>> item in typeInfoAll)
 			{
 				// File keys take the form "name&suffix". Only the part before '&' names the file.
-				empty = item.Key.Split('&')[0];
-				if (typeInfo.TryGetValue(empty, out byte[] value))
+				fileName = item.Key.Split('&')[0];
+				if (typeInfo.TryGetValue(fileName, out byte[] fileBytes))
 				{
-					dictionary[item.Key] = value;
+					filesByKey[item.Key] = fileBytes;
 				}
 			}
-			return dictionary;
+			return filesByKey;
 		}
 
 		private Dictionary<string, List<int>> DealFileInfo(Dictionary<string, List<int>> typeInfoAll)
 		{
-			Dictionary<string, List<int>> dictionary = new Dictionary<string, List<int>>();
+			Dictionary<string, List<int>> typesByFileName = new Dictionary<string, List<int>>();
 			if (typeInfoAll == null || typeInfoAll.Count == 0)
 			{
-				return dictionary;
+				return typesByFileName;
 			}
 			foreach (KeyValuePair<string, List<int>> item in typeInfoAll)
 			{
-				dictionary[item.Key.Split('&')[0]] = item.Value;
+				typesByFileName[item.Key.Split('&')[0]] = item.Value;
 			}
-			return dictionary;
+			return typesByFileName;
 		}
 
 		private Dictionary<string, List<int>> ReadRptTypeInfo(string path)
 		{
-			Dictionary<string, List<int>> dictionary = new Dictionary<string, List<int>>();
+			Dictionary<string, List<int>> typesByFileKey = new Dictionary<string, List<int>>();
 			if (!File.Exists(path + "\\RptInfo.txt"))
 			{
-				return dictionary;
+				return typesByFileKey;
 			}
 			using (StreamReader streamReader = new StreamReader(path + "\\RptInfo.txt", Encoding.UTF8))
 			{
-				string text;
-				while ((text = streamReader.ReadLine()) != null)
+				string line;
+				while ((line = streamReader.ReadLine()) != null)
 				{
 					// Each line must hold "fileName|type;type". A line without '|' throws, and a
 					// repeated file key throws.
-					string[] array = text.Split('|');
-					dictionary.Add(array[0], array[1].Split(new char[1]
+					string[] parts = line.Split('|');
+					typesByFileKey.Add(parts[0], parts[1].Split(new char[1]
 					{
 						';'
 					}, StringSplitOptions.RemoveEmptyEntries).Select((string p) => Convert.ToInt32(p))
 						.ToList());
 				}
-				return dictionary;
+				return typesByFileKey;
 			}
 		}
 
 		public Dictionary<string, Tuple<int, int, int>> GetGLAcctBookCurrentYearPeriodMaxPeriod(Context ctx)
 		{
-			Dictionary<string, Tuple<int, int, int>> dictionary = new Dictionary<string, Tuple<int, int, int>>();
+			Dictionary<string, Tuple<int, int, int>> periodsByBookKey = new Dictionary<string, Tuple<int, int, int>>();
 			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, "\r\n                                SELECT\tAB.FACCTSYSTEMID,\r\n\t\t                                AB.FACCOUNTORGID,\r\n\t\t                                OD.FYEAR,\r\n\t\t                                OD.FPERIOD,\r\n\t\t                                MAX(AP.FPERIOD) MAXPERIOD\r\n                                FROM T_BD_ACCOUNTBOOK AB\r\n                                INNER JOIN T_BD_ACCOUNTPERIOD OD\r\n\t                                ON AB.FPERIODID = OD.FID AND AB.FCURRENTYEAR = OD.FYEAR \r\n\t                                AND AB.FCURRENTPERIOD = OD.FPERIOD AND AB.FBOOKTYPE = '1'\r\n                                INNER JOIN T_BD_ACCOUNTPERIOD AP\r\n\t                                ON AP.FID = OD.FID AND AP.FYEAR = OD.FYEAR\r\n                                GROUP BY\tAB.FACCTSYSTEMID,\r\n\t\t\t                                AB.FACCOUNTORGID,\r\n\t\t\t                                OD.FYEAR,\r\n\t\t\t                                OD.FPERIOD,\r\n\t\t\t                                OD.FPERIODSTARTDATE,\r\n\t\t\t                                OD.FPERIODENDDATE"))
 			{
 				while (dataReader.Read())
 				{
 					// The key is "accountSystemId_orgId". The value is the current year, the
 					// current period and the last period number of that year.
-					dictionary[$"{Convert.ToInt64(dataReader["FACCTSYSTEMID"])}_{Convert.ToInt64(dataReader["FACCOUNTORGID"])}"] = new Tuple<int, int, int>(Convert.ToInt32(dataReader["FYEAR"]), Convert.ToInt32(dataReader["FPERIOD"]), Convert.ToInt32(dataReader["MAXPERIOD"]));
+					periodsByBookKey[$"{Convert.ToInt64(dataReader["FACCTSYSTEMID"])}_{Convert.ToInt64(dataReader["FACCOUNTORGID"])}"] = new Tuple<int, int, int>(Convert.ToInt32(dataReader["FYEAR"]), Convert.ToInt32(dataReader["FPERIOD"]), Convert.ToInt32(dataReader["MAXPERIOD"]));
 				}
 			}
-			return dictionary;
+			return periodsByBookKey;
 		}
 
 		public List<string> GetAllFlexItemNumber(Context ctx)
 		{
-			List<string> list = new List<string>();
+			List<string> flexItemNumbers = new List<string>();
 			string sqlText = "SELECT FNUMBER FROM T_BD_FLEXITEMPROPERTY";
 			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText))
 			{
 				while (dataReader.Read())
 				{
-					list.Add(Convert.ToString(dataReader["FNUMBER"]));
+					flexItemNumbers.Add(Convert.ToString(dataReader["FNUMBER"]));
 				}
 			}
-			return list;
+			return flexItemNumbers;
 		}
 
 		public List<string> GetAllAcctNumber(Context ctx)
 		{
-			List<string> list = new List<string>();
+			List<string> acctNumbers = new List<string>();
 			string sqlText = "SELECT DISTINCT FNUMBER FROM T_BD_ACCOUNT";
 			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText))
 			{
 				while (dataReader.Read())
 				{
-					list.Add(Convert.ToString(dataReader["FNUMBER"]));
+					acctNumbers.Add(Convert.ToString(dataReader["FNUMBER"]));
 				}
 			}
-			return list;
+			return acctNumbers;
 		}
 
 		public List<string> GetAllCurrencyNumber(Context ctx)
 		{
-			List<string> list = new List<string>();
+			List<string> currencyNumbers = new List<string>();
 			string sqlText = "SELECT DISTINCT FNUMBER FROM T_BD_CURRENCY";
 			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText))
 			{
 				while (dataReader.Read())
 				{
-					list.Add(Convert.ToString(dataReader["FNUMBER"]));
+					currencyNumbers.Add(Convert.ToString(dataReader["FNUMBER"]));
 				}
 			}
-			return list;
+			return currencyNumbers;
 		}
 
 		public void WriteOperateLog(Context ctx, KDSContext kdsContext, Guid reportId, KDSEnums.KDOperNumber operNumber)
@@ -1775,49 +1775,49 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 
 		public List<string> GetAuditedRptList(Context ctx, int acctSystemId, int orgId, int policyId, int year, int period)
 		{
-			List<string> list = new List<string>();
+			List<string> rptIds = new List<string>();
 			string sqlText = $"SELECT FRPTID FROM T_KDS_RPT WHERE FACCTSYSTEMID=@FACCTSYSTEMID AND FORGID=@FORGID AND FPOLICYID=@FPOLICYID AND FYEAR=@FYEAR AND FPERIOD=@FPERIOD AND FDOCUMENTSTATUS='C' AND FCYCLEID=4\r\n                                AND FISSAMPLE='0' AND FRPTTYPE IN({string.Join(",", new List<int>
 			{
 				17,
 				1
 			})})";
-			List<SqlParam> list2 = new List<SqlParam>();
-			list2.Add(new SqlParam("@FACCTSYSTEMID", KDDbType.Int64, acctSystemId));
-			list2.Add(new SqlParam("@FORGID", KDDbType.Int64, orgId));
-			list2.Add(new SqlParam("@FPOLICYID", KDDbType.Int64, policyId));
-			list2.Add(new SqlParam("@FYEAR", KDDbType.Int32, year));
-			list2.Add(new SqlParam("@FPERIOD", KDDbType.Int32, period));
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, list2))
+			List<SqlParam> sqlParams = new List<SqlParam>();
+			sqlParams.Add(new SqlParam("@FACCTSYSTEMID", KDDbType.Int64, acctSystemId));
+			sqlParams.Add(new SqlParam("@FORGID", KDDbType.Int64, orgId));
+			sqlParams.Add(new SqlParam("@FPOLICYID", KDDbType.Int64, policyId));
+			sqlParams.Add(new SqlParam("@FYEAR", KDDbType.Int32, year));
+			sqlParams.Add(new SqlParam("@FPERIOD", KDDbType.Int32, period));
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, sqlParams))
 			{
 				while (dataReader.Read())
 				{
-					list.Add(Convert.ToString(dataReader["FRPTID"]));
+					rptIds.Add(Convert.ToString(dataReader["FRPTID"]));
 				}
-				return list;
+				return rptIds;
 			}
 		}
 
 		public List<string> GetSubmitedRptList(Context ctx, int acctSystemId, int orgId, int policyId, int year, int period)
 		{
-			List<string> list = new List<string>();
+			List<string> rptIds = new List<string>();
 			string sqlText = $"SELECT FRPTID FROM T_KDS_RPT WHERE FACCTSYSTEMID=@FACCTSYSTEMID AND FORGID=@FORGID AND FPOLICYID=@FPOLICYID AND FYEAR=@FYEAR AND FPERIOD=@FPERIOD AND FDOCUMENTSTATUS IN('B','C') AND FCYCLEID=4\r\n                                AND FISSAMPLE='0' AND FRPTTYPE IN({string.Join(",", new List<int>
 			{
 				17,
 				1
 			})})";
-			List<SqlParam> list2 = new List<SqlParam>();
-			list2.Add(new SqlParam("@FACCTSYSTEMID", KDDbType.Int64, acctSystemId));
-			list2.Add(new SqlParam("@FORGID", KDDbType.Int64, orgId));
-			list2.Add(new SqlParam("@FPOLICYID", KDDbType.Int64, policyId));
-			list2.Add(new SqlParam("@FYEAR", KDDbType.Int32, year));
-			list2.Add(new SqlParam("@FPERIOD", KDDbType.Int32, period));
-			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, list2))
+			List<SqlParam> sqlParams = new List<SqlParam>();
+			sqlParams.Add(new SqlParam("@FACCTSYSTEMID", KDDbType.Int64, acctSystemId));
+			sqlParams.Add(new SqlParam("@FORGID", KDDbType.Int64, orgId));
+			sqlParams.Add(new SqlParam("@FPOLICYID", KDDbType.Int64, policyId));
+			sqlParams.Add(new SqlParam("@FYEAR", KDDbType.Int32, year));
+			sqlParams.Add(new SqlParam("@FPERIOD", KDDbType.Int32, period));
+			using (IDataReader dataReader = DBUtils.ExecuteReader(ctx, sqlText, sqlParams))
 			{
 				while (dataReader.Read())
 				{
-					list.Add(Convert.ToString(dataReader["FRPTID"]));
+					rptIds.Add(Convert.ToString(dataReader["FRPTID"]));
 				}
-				return list;
+				return rptIds;
 			}
 		}
 
@@ -1849,150 +1849,150 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 			// The upper account number is replaced before querying, so the range covers what
 			// GetMaxAccountNumber returns for it.
 			acctMaxNumber = KDSCalSvcCommonFunction.GetMaxAccountNumber(ctx, acctMaxNumber);
-			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.Append("select V.FVOUCHERID,E.FENTRYID,V.FDATE,E.FEXPLANATION,\r\n                        V.FACCOUNTBOOKID,E.FACCOUNTID,A.FNUMBER FACCTNUMBER,E.FDETAILID,E.FCURRENCYID,\r\n                        CASE WHEN E.FDC=1 THEN E.FAMOUNTFOR ELSE 0 END  FDAMOUNTFOR,\r\n                        CASE WHEN E.FDC=-1 THEN E.FAMOUNTFOR ELSE 0 END FCAMOUNTFOR,\r\n                        E.FDEBIT,E.FCREDIT,\r\n                        E.FAMOUNT,E.FAMOUNT*E.FDC FAMOUNT2,E.FAMOUNTFOR,E.FAMOUNTFOR*E.FDC FAMOUNTFOR2,\r\n                        CASE WHEN E.FDC=1 THEN E.FBASEUNITQTY ELSE 0 END  FDBASEUNITQTY,\r\n                        CASE WHEN E.FDC=-1 THEN E.FBASEUNITQTY ELSE 0 END FCBASEUNITQTY,\r\n                        E.FBASEUNITQTY*E.FDC FBASEUNITQTY2\r\n                    from T_GL_VOUCHER V \r\n                    inner join T_GL_VOUCHERENTRY E on V.FVOUCHERID=E.FVOUCHERID\r\n                    inner join T_BD_ACCOUNT A on E.FACCOUNTID=A.FACCTID and A.FACCTTBLID=@acctTableId\r\n                    where V.FINVALID='0' AND V.FDOCUMENTSTATUS<>'Z' AND V.FACCOUNTBOOKID=@acctBookId and A.FNUMBER>=@acctMinNumber and A.FNUMBER<=@acctMaxNumber");
+			StringBuilder sql = new StringBuilder();
+			sql.Append("select V.FVOUCHERID,E.FENTRYID,V.FDATE,E.FEXPLANATION,\r\n                        V.FACCOUNTBOOKID,E.FACCOUNTID,A.FNUMBER FACCTNUMBER,E.FDETAILID,E.FCURRENCYID,\r\n                        CASE WHEN E.FDC=1 THEN E.FAMOUNTFOR ELSE 0 END  FDAMOUNTFOR,\r\n                        CASE WHEN E.FDC=-1 THEN E.FAMOUNTFOR ELSE 0 END FCAMOUNTFOR,\r\n                        E.FDEBIT,E.FCREDIT,\r\n                        E.FAMOUNT,E.FAMOUNT*E.FDC FAMOUNT2,E.FAMOUNTFOR,E.FAMOUNTFOR*E.FDC FAMOUNTFOR2,\r\n                        CASE WHEN E.FDC=1 THEN E.FBASEUNITQTY ELSE 0 END  FDBASEUNITQTY,\r\n                        CASE WHEN E.FDC=-1 THEN E.FBASEUNITQTY ELSE 0 END FCBASEUNITQTY,\r\n                        E.FBASEUNITQTY*E.FDC FBASEUNITQTY2\r\n                    from T_GL_VOUCHER V \r\n                    inner join T_GL_VOUCHERENTRY E on V.FVOUCHERID=E.FVOUCHERID\r\n                    inner join T_BD_ACCOUNT A on E.FACCOUNTID=A.FACCTID and A.FACCTTBLID=@acctTableId\r\n                    where V.FINVALID='0' AND V.FDOCUMENTSTATUS<>'Z' AND V.FACCOUNTBOOKID=@acctBookId and A.FNUMBER>=@acctMinNumber and A.FNUMBER<=@acctMaxNumber");
 			// The end date is exclusive.
-			stringBuilder.Append(" and V.FDATE>=@startDate and V.FDATE<@endDate");
+			sql.Append(" and V.FDATE>=@startDate and V.FDATE<@endDate");
 			// A currency id of 0 or less means all currencies.
 			if (currencyId > 0)
 			{
-				stringBuilder.Append(" and E.FCURRENCYID=@currencyId");
+				sql.Append(" and E.FCURRENCYID=@currencyId");
 			}
 			if (!includeUnPostVch)
 			{
-				stringBuilder.Append(" and V.FPOSTED=1");
+				sql.Append(" and V.FPOSTED=1");
 			}
 			if (excludeAdjustVch)
 			{
-				stringBuilder.Append(" and V.FISADJUSTVOUCHER='0'");
+				sql.Append(" and V.FISADJUSTVOUCHER='0'");
 			}
-			List<SqlParam> list = new List<SqlParam>();
-			list.Add(new SqlParam("@acctTableId", KDDbType.Int64, acctTableId));
-			list.Add(new SqlParam("@acctBookId", KDDbType.Int64, acctBookId));
-			list.Add(new SqlParam("@acctMinNumber", KDDbType.String, acctMinNumber));
-			list.Add(new SqlParam("@acctMaxNumber", KDDbType.String, acctMaxNumber));
-			list.Add(new SqlParam("@startDate", KDDbType.DateTime, DateTimeFormatUtils.ToDateTime(startDate)));
-			list.Add(new SqlParam("@endDate", KDDbType.DateTime, DateTimeFormatUtils.ToDateTime(endDate)));
+			List<SqlParam> sqlParams = new List<SqlParam>();
+			sqlParams.Add(new SqlParam("@acctTableId", KDDbType.Int64, acctTableId));
+			sqlParams.Add(new SqlParam("@acctBookId", KDDbType.Int64, acctBookId));
+			sqlParams.Add(new SqlParam("@acctMinNumber", KDDbType.String, acctMinNumber));
+			sqlParams.Add(new SqlParam("@acctMaxNumber", KDDbType.String, acctMaxNumber));
+			sqlParams.Add(new SqlParam("@startDate", KDDbType.DateTime, DateTimeFormatUtils.ToDateTime(startDate)));
+			sqlParams.Add(new SqlParam("@endDate", KDDbType.DateTime, DateTimeFormatUtils.ToDateTime(endDate)));
 			if (currencyId > 0)
 			{
-				list.Add(new SqlParam("@currencyId", KDDbType.Int64, currencyId));
+				sqlParams.Add(new SqlParam("@currencyId", KDDbType.Int64, currencyId));
 			}
-			DataSet dataSet = DBUtils.ExecuteDataSet(ctx, stringBuilder.ToString(), list);
+			DataSet dataSet = DBUtils.ExecuteDataSet(ctx, sql.ToString(), sqlParams);
 			return dataSet.Tables[0];
 		}
 
 		public List<long> GetVchIdExistsToFilter(Context ctx, List<long> vchIdHS, string acctNumber, string vchGroupNo, string vchGroupId, string vchSDate, string vchEDate, List<string> lstFlexNumber, List<string> AcctDems)
 		{
-			long[] value = vchIdHS.Distinct().ToArray();
-			string sqlWithCardinality = Kingdee.BOS.Util.StringUtils.GetSqlWithCardinality(value.Length, "@VCHID", 1, true);
-			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.AppendFormat("SELECT DISTINCT V.FVOUCHERID,E.FENTRYID \r\n                              FROM T_GL_VOUCHER V INNER JOIN T_GL_VOUCHERENTRY E ON V.FVOUCHERID=E.FVOUCHERID \r\n                                  INNER JOIN T_BD_ACCOUNT A ON E.FACCOUNTID=A.FACCTID \r\n                                  INNER JOIN {0} T ON V.FVOUCHERID=T.FID", sqlWithCardinality);
-			StringBuilder stringBuilder2 = new StringBuilder(" WHERE 1=1 ");
-			List<SqlParam> list = new List<SqlParam>();
-			list.Add(new SqlParam("@VCHID", KDDbType.udt_inttable, value));
+			long[] distinctVchIds = vchIdHS.Distinct().ToArray();
+			string sqlWithCardinality = Kingdee.BOS.Util.StringUtils.GetSqlWithCardinality(distinctVchIds.Length, "@VCHID", 1, true);
+			StringBuilder selectSql = new StringBuilder();
+			selectSql.AppendFormat("SELECT DISTINCT V.FVOUCHERID,E.FENTRYID \r\n                              FROM T_GL_VOUCHER V INNER JOIN T_GL_VOUCHERENTRY E ON V.FVOUCHERID=E.FVOUCHERID \r\n                                  INNER JOIN T_BD_ACCOUNT A ON E.FACCOUNTID=A.FACCTID \r\n                                  INNER JOIN {0} T ON V.FVOUCHERID=T.FID", sqlWithCardinality);
+			StringBuilder whereSql = new StringBuilder(" WHERE 1=1 ");
+			List<SqlParam> sqlParams = new List<SqlParam>();
+			sqlParams.Add(new SqlParam("@VCHID", KDDbType.udt_inttable, distinctVchIds));
 			if (!Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(acctNumber))
 			{
 				// This matches the account number itself or any number below it with a "."
 				// separator. For example, "1001" matches "1001" and "1001.01".
-				stringBuilder2.Append("AND ( A.FNUMBER =@FACCTNUMBER OR  A.FNUMBER LIKE @FACCTNUMBERLIKE )");
-				list.Add(new SqlParam("@FACCTNUMBER", KDDbType.String, acctNumber));
-				list.Add(new SqlParam("@FACCTNUMBERLIKE", KDDbType.String, acctNumber + ".%"));
+				whereSql.Append("AND ( A.FNUMBER =@FACCTNUMBER OR  A.FNUMBER LIKE @FACCTNUMBERLIKE )");
+				sqlParams.Add(new SqlParam("@FACCTNUMBER", KDDbType.String, acctNumber));
+				sqlParams.Add(new SqlParam("@FACCTNUMBERLIKE", KDDbType.String, acctNumber + ".%"));
 			}
 			if (!Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(vchGroupNo))
 			{
-				stringBuilder2.Append("AND V.FVOUCHERGROUPNO=@FVOUCHERGROUPNO ");
-				list.Add(new SqlParam("@FVOUCHERGROUPNO", KDDbType.Int64, Convert.ToInt64(vchGroupNo)));
+				whereSql.Append("AND V.FVOUCHERGROUPNO=@FVOUCHERGROUPNO ");
+				sqlParams.Add(new SqlParam("@FVOUCHERGROUPNO", KDDbType.Int64, Convert.ToInt64(vchGroupNo)));
 			}
 			if (!Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(vchGroupId))
 			{
 				// The join goes on the select part and its condition on the where part, since the
 				// two builders are joined only at execution.
-				stringBuilder.Append(" INNER JOIN T_BD_VOUCHERGROUP B ON V.FVOUCHERGROUPID = B.FVCHGROUPID ");
-				stringBuilder2.Append(" AND B.FNUMBER=@FNUMBER ");
-				list.Add(new SqlParam("@FNUMBER", KDDbType.AnsiString, vchGroupId));
+				selectSql.Append(" INNER JOIN T_BD_VOUCHERGROUP B ON V.FVOUCHERGROUPID = B.FVCHGROUPID ");
+				whereSql.Append(" AND B.FNUMBER=@FNUMBER ");
+				sqlParams.Add(new SqlParam("@FNUMBER", KDDbType.AnsiString, vchGroupId));
 			}
 			if (!Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(vchSDate))
 			{
-				stringBuilder2.Append("AND V.FDATE>=@FSDATE ");
-				list.Add(new SqlParam("@FSDATE", KDDbType.DateTime, DateTimeFormatUtils.ToDateTime(vchSDate, "yyyyMMdd")));
+				whereSql.Append("AND V.FDATE>=@FSDATE ");
+				sqlParams.Add(new SqlParam("@FSDATE", KDDbType.DateTime, DateTimeFormatUtils.ToDateTime(vchSDate, "yyyyMMdd")));
 			}
 			if (!Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(vchEDate))
 			{
-				stringBuilder2.Append("AND V.FDATE<=@FEDATE ");
-				list.Add(new SqlParam("@FEDATE", KDDbType.DateTime, DateTimeFormatUtils.ToDateTime(vchEDate, "yyyyMMdd")));
+				whereSql.Append("AND V.FDATE<=@FEDATE ");
+				sqlParams.Add(new SqlParam("@FEDATE", KDDbType.DateTime, DateTimeFormatUtils.ToDateTime(vchEDate, "yyyyMMdd")));
 			}
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
+			Dictionary<string, string> acctDemListByFlex = new Dictionary<string, string>();
 			// Every flex number gets the same quoted list of AcctDems. When AcctDems is empty the
 			// list is an empty string, which means no number filter.
 			foreach (string item in lstFlexNumber)
 			{
-				string text = string.Empty;
+				string quotedAcctDems = string.Empty;
 				if (AcctDems.Count > 0)
 				{
-					StringBuilder stringBuilder3 = new StringBuilder();
+					StringBuilder acctDemBuilder = new StringBuilder();
 					foreach (string acctDem in AcctDems)
 					{
-						stringBuilder3.Append("'" + (acctDem ?? string.Empty).Replace("'", "''") + "',");
+						acctDemBuilder.Append("'" + (acctDem ?? string.Empty).Replace("'", "''") + "',");
 					}
-					text = stringBuilder3.ToString().TrimEnd(',');
+					quotedAcctDems = acctDemBuilder.ToString().TrimEnd(',');
 				}
-				dictionary.Add(item, text);
+				acctDemListByFlex.Add(item, quotedAcctDems);
 			}
 			if (lstFlexNumber.Count > 0)
 			{
-				StringBuilder stringBuilder4 = new StringBuilder();
+				StringBuilder flexKeySql = new StringBuilder();
 				Dictionary<string, DynamicObject> flexDataSoure = GetFlexDataSoure(ctx, lstFlexNumber);
-				foreach (KeyValuePair<string, DynamicObject> item2 in flexDataSoure)
+				foreach (KeyValuePair<string, DynamicObject> flexSource in flexDataSoure)
 				{
-					if (stringBuilder4.Length > 0)
+					if (flexKeySql.Length > 0)
 					{
-						stringBuilder4.Append("UNION ");
+						flexKeySql.Append("UNION ");
 					}
-					string value2 = string.Empty;
-					dictionary.TryGetValue(item2.Key, out value2);
-					if (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(value2))
+					string flexAcctDems = string.Empty;
+					acctDemListByFlex.TryGetValue(flexSource.Key, out flexAcctDems);
+					if (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(flexAcctDems))
 					{
 						// Without account dimension numbers, every key of the source table is read
 						// for that flex item.
-						stringBuilder4.AppendFormat("SELECT '{0}' FFLEXNUMBER,TO_CHAR({1}) FPKFIELDNAME,{2} FVALUETYPE FROM {3} ", item2.Value["FFLEXNUMBER"].ToString(), item2.Value["FPKFIELDNAME"].ToString(), item2.Value["FVALUETYPE"].ToString(), item2.Value["FTABLENAME"].ToString());
+						flexKeySql.AppendFormat("SELECT '{0}' FFLEXNUMBER,TO_CHAR({1}) FPKFIELDNAME,{2} FVALUETYPE FROM {3} ", flexSource.Value["FFLEXNUMBER"].ToString(), flexSource.Value["FPKFIELDNAME"].ToString(), flexSource.Value["FVALUETYPE"].ToString(), flexSource.Value["FTABLENAME"].ToString());
 					}
 					else
 					{
 						// With dimension numbers, only rows whose number field is in the quoted
 						// list are read. Those values were quote-escaped above.
-						stringBuilder4.AppendFormat("SELECT '{0}' FFLEXNUMBER,TO_CHAR({1}) FPKFIELDNAME,{2} FVALUETYPE FROM {3} WHERE {4} IN({5}) ", item2.Value["FFLEXNUMBER"].ToString(), item2.Value["FPKFIELDNAME"].ToString(), item2.Value["FVALUETYPE"].ToString(), item2.Value["FTABLENAME"].ToString(), item2.Value["FNUMBERFIELDNAME"].ToString(), value2);
+						flexKeySql.AppendFormat("SELECT '{0}' FFLEXNUMBER,TO_CHAR({1}) FPKFIELDNAME,{2} FVALUETYPE FROM {3} WHERE {4} IN({5}) ", flexSource.Value["FFLEXNUMBER"].ToString(), flexSource.Value["FPKFIELDNAME"].ToString(), flexSource.Value["FVALUETYPE"].ToString(), flexSource.Value["FTABLENAME"].ToString(), flexSource.Value["FNUMBERFIELDNAME"].ToString(), flexAcctDems);
 					}
 				}
-				DynamicObjectCollection dynamicObjectCollection = DBUtils.ExecuteDynamicObject(ctx, stringBuilder4.ToString());
-				if (dynamicObjectCollection != null && dynamicObjectCollection.Count() > 0)
+				DynamicObjectCollection flexKeys = DBUtils.ExecuteDynamicObject(ctx, flexKeySql.ToString());
+				if (flexKeys != null && flexKeys.Count() > 0)
 				{
-					StringBuilder stringBuilder5 = new StringBuilder();
-					foreach (DynamicObject item3 in dynamicObjectCollection)
+					StringBuilder detailFilter = new StringBuilder();
+					foreach (DynamicObject flexKey in flexKeys)
 					{
-						int num = Convert.ToInt32(item3["FVALUETYPE"]);
+						int valueType = Convert.ToInt32(flexKey["FVALUETYPE"]);
 						// A value type of 0 compares the key unquoted, as a number. A value type
 						// of 1 compares it as a quoted string. Other value types add no condition.
-						if (num == 0)
+						if (valueType == 0)
 						{
-							stringBuilder5.AppendFormat("{0}={1} OR ", item3["FFLEXNUMBER"].ToString(), item3["FPKFIELDNAME"].ToString());
+							detailFilter.AppendFormat("{0}={1} OR ", flexKey["FFLEXNUMBER"].ToString(), flexKey["FPKFIELDNAME"].ToString());
 						}
-						else if (num == 1)
+						else if (valueType == 1)
 						{
-							stringBuilder5.AppendFormat("{0}='{1}' OR ", item3["FFLEXNUMBER"].ToString(), item3["FPKFIELDNAME"].ToString());
+							detailFilter.AppendFormat("{0}='{1}' OR ", flexKey["FFLEXNUMBER"].ToString(), flexKey["FPKFIELDNAME"].ToString());
 						}
 					}
 					// The Substring drops the trailing "OR " left by the loop. For example, "A=1
 					// OR B=2 OR " becomes "A=1 OR B=2 ".
-					if (stringBuilder5.Length > 0)
+					if (detailFilter.Length > 0)
 					{
-						stringBuilder.AppendFormat(" AND E.FDETAILID IN (SELECT DISTINCT FID FROM T_BD_FLEXITEMDETAILV WHERE {0})", stringBuilder5.ToString().Substring(0, stringBuilder5.Length - 3));
+						selectSql.AppendFormat(" AND E.FDETAILID IN (SELECT DISTINCT FID FROM T_BD_FLEXITEMDETAILV WHERE {0})", detailFilter.ToString().Substring(0, detailFilter.Length - 3));
 					}
 				}
 			}
 			// The select builder and the where builder are joined only here, so every extra join
-			// has to be added to stringBuilder before this point.
-			DynamicObjectCollection dynamicObjectCollection2 = DBUtils.ExecuteDynamicObject(ctx, stringBuilder.ToString() + stringBuilder2.ToString(), null, null, CommandType.Text, list.ToArray());
-			return dynamicObjectCollection2.Select((DynamicObject v) => Convert.ToInt64(v["FVOUCHERID"])).ToList();
+			// has to be added to selectSql before this point.
+			DynamicObjectCollection vchRows = DBUtils.ExecuteDynamicObject(ctx, selectSql.ToString() + whereSql.ToString(), null, null, CommandType.Text, sqlParams.ToArray());
+			return vchRows.Select((DynamicObject v) => Convert.ToInt64(v["FVOUCHERID"])).ToList();
 		}
 
 		public static string ReplaceDataTableFilterSpecialChar(string oldStr)
@@ -2004,14 +2004,14 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 			// Each special character is wrapped in square brackets so a DataTable filter treats it
 			// literally. A single quote is doubled instead, because a bracketed quote would still
 			// end the string literal.
-			string input = Regex.Replace(oldStr, "[\\[\\+\\\\\\|\\(\\)\\^\\*\\\"\\]'%~#-&]", (Match match) => (!(match.Value == "'")) ? ("[" + match.Value + "]") : "''");
-			return input;
+			string escaped = Regex.Replace(oldStr, "[\\[\\+\\\\\\|\\(\\)\\^\\*\\\"\\]'%~#-&]", (Match match) => (!(match.Value == "'")) ? ("[" + match.Value + "]") : "''");
+			return escaped;
 		}
 
 		public static Dictionary<string, DynamicObject> GetFlexDataSoure(Context ctx, List<string> flexNumbers)
 		{
-			string[] array = flexNumbers.Distinct().ToArray();
-			string text = $@"SELECT T2.FNUMBER,T2.FVALUETYPE,T2.FVALUESOURCE,T2.FFLEXNUMBER,
+			string[] distinctFlexNumbers = flexNumbers.Distinct().ToArray();
+			string sql = $@"SELECT T2.FNUMBER,T2.FVALUETYPE,T2.FVALUESOURCE,T2.FFLEXNUMBER,
                                             CASE T2.FVALUETYPE WHEN '0' THEN T3.FTABLENAME WHEN '1' THEN 'T_BAS_ASSISTANTDATAENTRY' END FTABLENAME,
                                             CASE T2.FVALUETYPE WHEN '0' THEN T3.FPKFIELDNAME WHEN '1' THEN 'FENTRYID' END FPKFIELDNAME,
                                             CASE T2.FVALUETYPE WHEN '0' THEN T3.FNAMEISLOCALE WHEN '1' THEN 1 END FNAMEISLOCALE,
@@ -2019,10 +2019,10 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
                                             CASE T2.FVALUETYPE WHEN '0' THEN T3.FNUMBERFIELDNAME WHEN '1' THEN 'FNUMBER' END FNUMBERFIELDNAME
                                             FROM T_BD_FLEXITEMPROPERTY T2
                                             LEFT JOIN T_META_LOOKUPCLASS T3 ON T2.FVALUESOURCE = T3.FFORMID
-                                            INNER JOIN {StringUtils.GetSqlWithCardinality(array.Length, "@FID", 2, true)} Tmp ON T2.FNUMBER=Tmp.FID ";
-			SqlParam param = new SqlParam("@FID", KDDbType.udt_stringtable, array);
-			DynamicObjectCollection dynamicObjectCollection = DBUtils.ExecuteDynamicObject(ctx, text, null, null, CommandType.Text, param);
-			return dynamicObjectCollection.ToDictionary((DynamicObject p) => p["FNUMBER"].ToString());
+                                            INNER JOIN {StringUtils.GetSqlWithCardinality(distinctFlexNumbers.Length, "@FID", 2, true)} Tmp ON T2.FNUMBER=Tmp.FID ";
+			SqlParam param = new SqlParam("@FID", KDDbType.udt_stringtable, distinctFlexNumbers);
+			DynamicObjectCollection flexRows = DBUtils.ExecuteDynamicObject(ctx, sql, null, null, CommandType.Text, param);
+			return flexRows.ToDictionary((DynamicObject p) => p["FNUMBER"].ToString());
 		}
 
 		public DynamicObject GetCloseAccount(Context ctx, CloseAccountEntry closeAccountEntry)
@@ -2031,15 +2031,15 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 			// or in the close year at or before the close period. Only the first match is
 			// returned, or null when there is none.
 			string sqlText = "select FSCOPETYPEID,FCYCLEID,FSTARTYEAR,FSTARTPERIOD,FCLOSEYEAR,FCLOSEPERIOD from T_CR_CloseAccount where \r\n                            FSCOPETYPEID = @FSCOPETYPEID AND FCYCLEID = @FCYCLEID AND \r\n                            ((@FCLOSEYEAR >=FSTARTYEAR AND @FCLOSEYEAR < FCLOSEYEAR) OR (FCLOSEYEAR =@FCLOSEYEAR AND FCLOSEPERIOD >= @FCLOSEPERIOD))";
-			List<SqlParam> list = new List<SqlParam>();
-			list.Add(new SqlParam("@FSCOPETYPEID", KDDbType.Int64, closeAccountEntry.FSCOPETYPEID));
-			list.Add(new SqlParam("@FCYCLEID", KDDbType.Int32, closeAccountEntry.FCYCLEID));
-			list.Add(new SqlParam("@FCLOSEYEAR", KDDbType.Int32, closeAccountEntry.FCLOSEYEAR));
-			list.Add(new SqlParam("@FCLOSEPERIOD", KDDbType.Int32, closeAccountEntry.FCLOSEPERIOD));
-			DynamicObjectCollection dynamicObjectCollection = DBUtils.ExecuteDynamicObject(ctx, sqlText, null, null, CommandType.Text, list.ToArray());
-			if (dynamicObjectCollection != null && dynamicObjectCollection.Count > 0)
+			List<SqlParam> sqlParams = new List<SqlParam>();
+			sqlParams.Add(new SqlParam("@FSCOPETYPEID", KDDbType.Int64, closeAccountEntry.FSCOPETYPEID));
+			sqlParams.Add(new SqlParam("@FCYCLEID", KDDbType.Int32, closeAccountEntry.FCYCLEID));
+			sqlParams.Add(new SqlParam("@FCLOSEYEAR", KDDbType.Int32, closeAccountEntry.FCLOSEYEAR));
+			sqlParams.Add(new SqlParam("@FCLOSEPERIOD", KDDbType.Int32, closeAccountEntry.FCLOSEPERIOD));
+			DynamicObjectCollection closeAccounts = DBUtils.ExecuteDynamicObject(ctx, sqlText, null, null, CommandType.Text, sqlParams.ToArray());
+			if (closeAccounts != null && closeAccounts.Count > 0)
 			{
-				return dynamicObjectCollection[0];
+				return closeAccounts[0];
 			}
 			return null;
 		}
