@@ -589,19 +589,12 @@ namespace Kingdee.BOS.App.KDSService
                                     // 之前的位置
                                     Tuple<string, int, int> preCellPoint = formulaText[formula];
                                     // 同一Sheet中的重复公式，输出时当前位置的SheetName记为空字符串
-                                    if (currCellPoint.Item1 == preCellPoint.Item1)
-                                    {
-                                        // A repeat within one sheet keeps its sheet name in the
-                                        // key; CheckItemFormula writes an empty ShareSheetName
-                                        // for it. Only the first cell holding a formula is stored
-                                        // in formulaText, so every later repeat points back to
-                                        // that first cell, not to the previous repeat.
-                                        duplicateItemFormula.Add(currCellPoint, preCellPoint);
-                                    }
-                                    else
-                                    {
-                                        duplicateItemFormula.Add(currCellPoint, preCellPoint);
-                                    }
+                                    // A repeat keeps its sheet name in the key; CheckItemFormula
+                                    // writes an empty ShareSheetName for one within the same sheet.
+                                    // Only the first cell holding a formula is stored in
+                                    // formulaText, so every later repeat points back to that first
+                                    // cell, not to the previous repeat.
+                                    duplicateItemFormula.Add(currCellPoint, preCellPoint);
                                 }
                                 else
                                 {
