@@ -407,11 +407,10 @@ namespace Kingdee.BOS.App.KDSService
 
                     if (ekdReport.FRptType == KDSEnums.enuReportType.InternalElimination)
                     {
-                        // dimId is never assigned in this branch, so the key condition depends on
-                        // a value carried over from earlier.
                         if (_Check == false)
                             foreach (Dictionary<string, object> item in jDatas)
                             {
+                                item.TryGetValue("Id", out dimId);
                                 item.TryGetValue("CompanyNumber", out dimNumber);
                                 item.TryGetValue("Dimensions", out dimName);
                                 if (!dimId.IsNullOrEmptyOrWhiteSpace() && !dimNumber.IsNullOrEmptyOrWhiteSpace())

@@ -50,8 +50,10 @@ namespace Kingdee.BOS.App.KDSService
 			}
 			PermissionService permissionService = new PermissionService();
 			List<Role> userRole = permissionService.GetUserRole(ctx, false);
+			// A user with no roles gets role id 0, which no role has, so the IN list is never
+			// empty.
 			string l_userRoles = string.Join(",", (from p in userRole
-			select p.Id).Distinct());
+			select p.Id).Distinct().DefaultIfEmpty(0L));
 			// Access is granted when an audited ('C'), enabled ('A') rule assigned to the user or
 			// one of the user's roles either covers all samples or maps this sample.
 			sqlText = $@"SELECT COUNT(T0.FRULEID) FROM T_KDS_RPTDATARULE T0
@@ -1519,15 +1521,15 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 			List<SqlParam> sqlParams = new List<SqlParam>();
 			for (int i = 0; i < lookupForms.Count; i++)
 			{
-				if (nameSql.Length > 0)
-				{
-					nameSql.Append(" UNION ALL ");
-				}
 				formInfo.TryGetValue(Convert.ToString(lookupForms[i]["FFORMID"]), out IList<long> pkIds);
 				// A form with no ids contributes no SELECT. Each form that does contribute gets
 				// its own @FID{i} table parameter.
 				if (pkIds != null && pkIds.Count != 0)
 				{
+					if (nameSql.Length > 0)
+					{
+						nameSql.Append(" UNION ALL ");
+					}
 					long[] distinctPkIds = pkIds.Distinct().ToArray();
 					string pkValueName = $"@FID{i}";
 					sqlWithCardinality = StringUtils.GetSqlWithCardinality(distinctPkIds.Length, pkValueName, 1, true);
@@ -1536,6 +1538,10 @@ WHERE T0.FDOCUMENTSTATUS = 'C' AND T0.FFORBIDSTATUS = 'A'";
 					nameSql.AppendFormat(" SELECT '{0}' TABLENAME,{1}.{4},{1}.FLOCALEID,{1}.FNAME FROM {0} {1} INNER JOIN {2} {3} ON {1}.{4}={3}.FID WHERE NOT EXISTS(SELECT 1 FROM T_KDS_RPTLOCALE_L C WHERE C.FLOCALEID={1}.FLOCALEID AND C.FTEXT={1}.FNAME) ", lookupForms[i]["FTABLENAME"] + "_L", "A" + i, sqlWithCardinality, "B" + i, lookupForms[i]["FPKFIELDNAME"]);
 					sqlParams.Add(new SqlParam(pkValueName, KDDbType.udt_inttable, distinctPkIds));
 				}
+			}
+			if (nameSql.Length == 0)
+			{
+				return false;
 			}
 			DynamicObjectCollection nameRows = DBUtils.ExecuteDynamicObject(ctx, nameSql.ToString(), null, null, CommandType.Text, sqlParams.ToArray());
 			if (nameRows == null || nameRows.Count == 0)

@@ -131,8 +131,8 @@ namespace Kingdee.BOS.App.KDSService
             strSql.Append(string.Format(" inner join T_ORG_ACCOUNTSYSTEM_L accl on t.facctsystemid=accl.facctsystemid and accl.flocaleid={0} ", ctx.UserLocale.LCID));
             strSql.Append(string.Format(" inner join T_ORG_ORGANIZATIONS_L orgl on SCH.forgid=orgl.forgid and orgl.flocaleid={0} ", ctx.UserLocale.LCID));
             // The correlated subquery keeps, for each KPI, the TOP rows ordered by newest modify
-            // date and then by largest value. The org filter, if given, goes inside it, so the
-            // limit is applied after filtering by org.
+            // date and then by largest value. The org, account-system and year/period filters go
+            // inside it, so the limit is applied to the rows of that month only.
             strSql.Append(string.Format(" WHERE T.FID IN (SELECT TOP {0} a.FID ", top));
             strSql.Append(" FROM T_KPI_KPICalculateValueList a ");
             strSql.Append(" INNER JOIN T_KDS_KPIPARAMSCHEME  b ");
@@ -142,20 +142,18 @@ namespace Kingdee.BOS.App.KDSService
             {
                 strSql.Append(string.Format(" and b.FORGID in ({0}) ", string.Join(",", orgID)));
             }
-            // The KPI, account-system and year/period filters come after the subquery. They narrow
-            // the outer rows but do not change which rows the TOP picks.
+            if (acctSystemID != 0)
+            {
+                strSql.Append(string.Format(" and a.facctsystemid={0} ", acctSystemID));
+            }
+            // Year and period come from queryTime's calendar month. With queryType 2, March 2024
+            // becomes February 2024.
+            strSql.Append(string.Format(" and a.FYEAR={0} and a.FPERIOD={1} ", queryTime.Year,queryTime.Month));
             strSql.Append(" ORDER BY a.FMODIFYDATE DESC, a.FVALUE DESC) ");
             if (KPIID != null && KPIID.Count>0)
             {
                 strSql.Append(string.Format(" and T.FKPIID in ({0}) ", string.Join(",", KPIID)));
             }
-            if (acctSystemID != 0)
-            {
-                strSql.Append(string.Format(" and t.facctsystemid={0} ", acctSystemID));
-            }
-            // Year and period come from queryTime's calendar month. With queryType 2, March 2024
-            // becomes February 2024.
-            strSql.Append(string.Format(" and T.FYEAR={0} and T.FPERIOD={1} ", queryTime.Year,queryTime.Month));
             foreach (IDataRecord dr in DBUtils.ExecuteEnumerable(ctx, strSql.ToString(), CommandType.Text,new SqlParam[0]))
             {
                 // One KPIHtml5Item is kept per KPI ID. Later rows add or replace the value for
@@ -256,23 +254,19 @@ namespace Kingdee.BOS.App.KDSService
             //根据计算结果修改数据
             valueResult.ToList().ForEach(k =>
             {
-                // When the scheme already has rows for this period, only KPIs that already have a
-                // row get updated. A KPI that is new to an existing scheme gets no new row on this
-                // branch.
-                if (schemeDic.ContainsKey(k.Key.Split('_')[0]))
+                // A scheme and KPI pair that already has a row for this period is updated. Any
+                // other pair, including a KPI that is new to an existing scheme, gets a new row.
+                if (schemeDic.ContainsKey(k.Key.Split('_')[0]) && schemeDic[k.Key.Split('_')[0]].ContainsKey(k.Key.Split('_')[1]))
                 {
-                    if (schemeDic[k.Key.Split('_')[0]].ContainsKey(k.Key.Split('_')[1]))
-                    {
-                        // Only the first stored row for the scheme and KPI is overwritten. Any
-                        // other rows for the same pair in this period stay as they were.
-                        DynamicObject dr = schemeDic[k.Key.Split('_')[0]][k.Key.Split('_')[1]].First();
-                        // Results that start with "#" are saved as 0 instead of being converted.
-                        // Without this check, Convert.ToDecimal would throw and the whole save
-                        // would fail.
-                        dr["Value"] = (k.Value.ToString().StartsWith("#")) ? 0 : Convert.ToDecimal(k.Value);
-                        schemeDic[k.Key.Split('_')[0]][k.Key.Split('_')[1]].First()["MODIFYDATE"] = excuteTime;
-                        newDys.Add(schemeDic[k.Key.Split('_')[0]][k.Key.Split('_')[1]].First());
-                    }
+                    // Only the first stored row for the scheme and KPI is overwritten. Any
+                    // other rows for the same pair in this period stay as they were.
+                    DynamicObject dr = schemeDic[k.Key.Split('_')[0]][k.Key.Split('_')[1]].First();
+                    // Results that start with "#" are saved as 0 instead of being converted.
+                    // Without this check, Convert.ToDecimal would throw and the whole save
+                    // would fail.
+                    dr["Value"] = (k.Value.ToString().StartsWith("#")) ? 0 : Convert.ToDecimal(k.Value);
+                    schemeDic[k.Key.Split('_')[0]][k.Key.Split('_')[1]].First()["MODIFYDATE"] = excuteTime;
+                    newDys.Add(schemeDic[k.Key.Split('_')[0]][k.Key.Split('_')[1]].First());
                 }
                 else
                 {

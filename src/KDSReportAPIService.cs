@@ -677,7 +677,7 @@ namespace Kingdee.BOS.App.KDSService
             string[] enum_DataType = { "EXCEL", "ITEMDATA", "JSON" };
             if (!enum_DataType.Contains(dataType.ToUpperInvariant()))
             {
-                throw new NotSupportedException(ResManager.LoadKDString("dataType 仅支持 EXCEL, ITEMDATA, JSON","00215139030033330",SubSystemType.KDS));
+                throw new KDBusinessException("", ResManager.LoadKDString("dataType 仅支持 EXCEL, ITEMDATA, JSON","00215139030033330",SubSystemType.KDS));
             }
         }
         #endregion

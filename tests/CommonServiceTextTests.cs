@@ -77,10 +77,11 @@ namespace KDSService.Tests
         {
             using (var db = new TestDb())
             {
-                db.Seed(BrandTable + @";INSERT INTO T_KDS_RPTLOCALE_L (FPKID,FID,FLOCALEID,FTEXT) VALUES (900,900,2052,'品牌乙')");
+                db.Seed(BrandTable + @";INSERT INTO T_KDS_RPTLOCALE_L (FPKID,FID,FLOCALEID,FTEXT) VALUES (900,900,2052,'品牌乙');
+                    INSERT INTO T_META_LOOKUPCLASS (FFORMID,FTABLENAME,FPKFIELDNAME) VALUES ('TST_Other','T_TST_BRAND','FBRANDID')");
                 var svc = Service(db);
                 Assert.False(svc.DealFlexFillMul(db.Ctx, "R2", "S2", new Dictionary<string, IList<long>> { { "TST_Unknown", new List<long> { 7001 } } }));
-                var form = new Dictionary<string, IList<long>> { { "TST_Brand", new List<long> { 7001, 7002 } } };
+                var form = new Dictionary<string, IList<long>> { { "TST_Brand", new List<long> { 7001, 7002 } }, { "TST_Other", new List<long>() } };
                 Assert.True(svc.DealFlexFillMul(db.Ctx, "R2", "S2", form));
                 long id = db.Scalar<long>("SELECT FID FROM T_KDS_RPTLOCALE_L WHERE FTEXT='品牌甲'");
                 Assert.Equal(id, db.Scalar<long>("SELECT FID FROM T_KDS_RPTLOCALE_L WHERE FTEXT='Brand A' AND FLOCALEID=1033"));

@@ -150,6 +150,7 @@ namespace KDSService.Tests
                 Assert.Equal("501_71=20.0@1 501_72=15.0@1 502_71=0.0@1 502_72=0.0@1", Values(db, june));
 
                 SeedAmounts(db, june, 3000m, 300m, 800m, 200m);
+                db.Seed("DELETE FROM T_KPI_KPICALCULATEVALUELIST WHERE FKPIID=72 AND FYEAR=2023"); // a KPI new to schemes that have rows
                 svc.AutoCalculate(db.Ctx, june);
                 Assert.Equal("501_71=30.0@1 501_72=10.0@1 502_71=8.0@1 502_72=25.0@1", Values(db, june));
                 Assert.Equal(8, db.Scalar<long>("SELECT COUNT(1) FROM T_KPI_KPICALCULATEVALUELIST"));
@@ -174,7 +175,7 @@ namespace KDSService.Tests
                 var top = svc.GetKPITop(db.Ctx, new List<int> { 71, 72 }, 1, 1, false, 1, DateTime.MinValue).OrderBy(k => k.KPIID).ToList();
                 Assert.Equal(new[] { "收入:总部=12.3 16.345 ", "费用率:分部=25 22.5 %" },
                     top.Select(k => string.Format("{0}:{1} {2} {3}", k.KPIName, string.Join(",", k.KPIValues.Select(v => v.Key + "=" + v.Value)), k.Amount, k.KPIType)));
-                Assert.Empty(svc.GetKPITop(db.Ctx, new List<int> { 71 }, 1, 1, false, 2, DateTime.MinValue));
+                Assert.Equal(new[] { 71L }, svc.GetKPITop(db.Ctx, new List<int> { 71 }, 1, 1, false, 2, DateTime.MinValue).Select(k => k.KPIID));
 
                 var org = svc.GetKPIOrg(db.Ctx, new List<int> { 71 }, new List<long> { 12 }, 1, false, 0, now).Single();
                 Assert.Equal(new Dictionary<string, float> { { "分部", 4f } }, org.KPIValues);

@@ -121,6 +121,9 @@ namespace KDSService.Tests
                 var other = Call(db, reportType: 12);
                 Assert.Equal("1", (string)other["status"]);
                 Assert.Equal("给定的报表类型参数不支持", (string)other["message"]);
+                var pdf = Call(db, dataType: "Pdf");
+                Assert.Equal("1", (string)pdf["status"]);
+                Assert.Equal("dataType 仅支持 EXCEL, ITEMDATA, JSON", (string)pdf["message"]);
             }
         }
 
