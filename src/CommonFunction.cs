@@ -345,6 +345,9 @@ namespace Kingdee.BOS.App.KDSService
                     case KDSEnums.enuCycle.Quarterly:
                         lastPeriod = 4;
                         break;
+                    case KDSEnums.enuCycle.SEMIANNUAL:
+                        lastPeriod = 2;
+                        break;
                     case KDSEnums.enuCycle.Monthly:
                         lastPeriod = 12;
                         break;

@@ -185,6 +185,11 @@ namespace KDSService.Tests
                 db.Seed("UPDATE T_KDS_RPT SET FDOCUMENTSTATUS='A' WHERE FRPTID='" + existing + "'");
                 Assert.StartsWith(SaveRefused, run());
                 Assert.Equal(1L, db.Scalar<long>($"SELECT COUNT(*) FROM T_KDS_RPT WHERE FRPTID='{existing}'"));
+
+                // A half-year template made for the prior period in the first half: the second half of the year before.
+                db.Seed($@"UPDATE T_KDS_RPT SET FCYCLEID=6 WHERE FRPTID='{Sample}'; UPDATE T_KDS_AUTOCREATESCHEME SET FAUTOPRIORPERIODRPT='1';
+                    UPDATE T_KDS_RPT SET FCYCLEID=6,FYEAR=2023,FPERIOD=2,FDOCUMENTSTATUS='C' WHERE FRPTID='{existing}'");
+                Assert.Equal("存在相同属性的报表,且现有的报表处于已审核状态，不允许覆盖。报表生成失败！", run());
             }
         }
 
